@@ -1,0 +1,1 @@
+namespace BelviFen.Recovery;public sealed record RepairAuditEntry(DateTimeOffset TimestampUtc,Guid DiskId,Guid PlanId,string Key,RecoveryProblemKind Problem,RepairSourceKind Source,string ExpectedSha256,string VerifiedSha256,string Result,string Error=null);public sealed record RepairExecutionReport(Guid PlanId,int Repaired,int Failed,IReadOnlyList<RepairAuditEntry> Entries);

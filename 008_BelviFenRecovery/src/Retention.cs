@@ -1,0 +1,1 @@
+namespace BelviFen.Recovery;public sealed record ProviderRevisionCandidate(string Revision,DateTimeOffset ModifiedUtc,long Size,bool IsRestorable);public sealed record RecoveryForkSourceSnapshot(string Fingerprint,int ObjectCount,long AllocatedBytes,DateTimeOffset CapturedUtc);

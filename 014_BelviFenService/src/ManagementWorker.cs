@@ -1,0 +1,129 @@
+using System.Text;
+using System.Text.Json;
+using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using BelviFen.Core;
+using BelviFen.Licensing.Client;
+using BelviFen.Management;
+using BelviFen.Storage.Chunk;
+using BelviFen.Target;
+using Microsoft.Extensions.Hosting;
+
+namespace BelviFen.Service;
+
+/// <summary>
+/// GUI ↔ SYSTEM IPC monitora UI.
+/// </summary>
+public sealed class ManagementWorker(
+    ManagementDispatcher dispatcher,
+    IDiskConfigurationStore configurations,
+    DiskLifecycleCoordinator lifecycle,
+    LicenseCoordinator licensing,
+    RollingFileLog log) : BackgroundService
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        _ = AutoMountAsync(stoppingToken);
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            var pipe = CreatePipe();
+            try
+            {
+                await pipe.WaitForConnectionAsync(stoppingToken).ConfigureAwait(false);
+                _ = HandleAndDisposeAsync(pipe, stoppingToken);
+            }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                await pipe.DisposeAsync().ConfigureAwait(false);
+                break;
+            }
+            catch (Exception ex)
+            {
+                await pipe.DisposeAsync().ConfigureAwait(false);
+                log.Write($"Management IPC error: {ex}");
+            }
+        }
+    }
+
+    private async Task HandleAndDisposeAsync(NamedPipeServerStream pipe, CancellationToken ct)
+    {
+        await using (pipe)
+        {
+            try { await HandleAsync(pipe, ct).ConfigureAwait(false); }
+            catch (Exception ex) { log.Write($"Management client failed: {ex}"); }
+        }
+    }
+
+    private static NamedPipeServerStream CreatePipe()
+    {
+        // Jawny SID, bez LocalAccountSid: interaktywny CreatorOwner nie mapuje się na pełne
+        // prawa pipe listy ACL na Windows Server (Access denied 5 po połączeniu).
+        var acl = new PipeSecurity();
+        const PipeAccessRights ClientRights =
+            PipeAccessRights.ReadData |
+            PipeAccessRights.WriteData |
+            PipeAccessRights.CreateNewInstance |
+            PipeAccessRights.ReadExtendedAttributes |
+            PipeAccessRights.WriteExtendedAttributes |
+            PipeAccessRights.ReadAttributes |
+            PipeAccessRights.WriteAttributes |
+            PipeAccessRights.ReadPermissions;
+        acl.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), ClientRights, AccessControlType.Allow));
+        acl.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        return NamedPipeServerStreamAcl.Create(
+            "BelviFen.Management",
+            PipeDirection.InOut,
+            maxNumberOfServerInstances: 8,
+            PipeTransmissionMode.Byte,
+            PipeOptions.Asynchronous,
+            inBufferSize: 0,
+            outBufferSize: 0,
+            acl);
+    }
+
+    private async Task HandleAsync(Stream pipe, CancellationToken ct)
+    {
+        using var reader = new StreamReader(pipe, Encoding.UTF8, true, leaveOpen: true);
+        using var writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
+        ManagementResponse response;
+        try
+        {
+            var request = JsonSerializer.Deserialize<ManagementRequest>(await reader.ReadLineAsync(ct).ConfigureAwait(false) ?? throw new InvalidDataException("Puste żądanie IPC."), Json)
+                ?? throw new InvalidDataException("Nieprawidłowe żądanie IPC.");
+            var result = await dispatcher.DispatchAsync(request.Operation, request.Payload, ct).ConfigureAwait(false);
+            response = new(
+                true,
+                result is null ? null : JsonSerializer.SerializeToElement(result, result.GetType(), Json));
+        }
+        catch (Exception ex)
+        {
+            var id = Guid.NewGuid().ToString("N")[..12];
+            log.Write($"ErrorId={id} Management operation failed: {ex}");
+            response = new(
+                false,
+                null,
+                ManagementErrorMapper.ToUserMessage(ex),
+                $"ErrorId={id}; {ex.GetType().Name}: {ex.Message}");
+        }
+        await writer.WriteLineAsync(JsonSerializer.Serialize(response, Json)).ConfigureAwait(false);
+    }
+
+    private async Task AutoMountAsync(CancellationToken ct)
+    {
+        try
+        {
+            foreach (var disk in await configurations.LoadAsync(ct).ConfigureAwait(false))
+                if (disk.AutoMount)
+                    try
+                    {
+                        await licensing.EnsureMayStartProtectedOperationAsync(ct).ConfigureAwait(false);
+                        await lifecycle.MountAsync(disk.DiskId, ct).ConfigureAwait(false);
+                    }
+                    catch (Exception ex) { log.Write($"Auto-mount {disk.DiskId} failed: {ex}"); }
+        }
+        catch (Exception ex) { log.Write($"Auto-mount configuration failed: {ex}"); }
+    }
+}
