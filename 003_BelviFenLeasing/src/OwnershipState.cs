@@ -12,5 +12,9 @@ public enum OwnershipState
     /// </summary>
     OwnershipUncertain,
     OwnershipLost,
-    Releasing
+    Releasing,
+    /// <summary>
+    /// Nothing is known about the lease: the disk is not mounted here.
+    /// </summary>
+    Unknown = 7
 }

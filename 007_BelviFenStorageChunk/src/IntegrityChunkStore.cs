@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Collections.Concurrent;
 using System.Text;
@@ -223,10 +224,10 @@ public sealed class IntegrityChunkStore : IRevisionedChunkStore, IRevisionMetada
     private static string MetadataKey(string blockKey)=>MetadataPrefix+blockKey[BlocksPrefix.Length..]+".json";
     private static string BlockKey(string metadataKey)=>BlocksPrefix+metadataKey[MetadataPrefix.Length..^".json".Length];
     /// <summary>
-    /// The block file name without extension must parse as a long index, for example
-    /// "blocks/42.blk" gives 42.
+    /// The block file name without extension must parse as the hex index that ChunkBlockStorage
+    /// writes, for example "blocks/000000000000002a.blk" gives 42.
     /// </summary>
-    private static IntegrityChunkDescriptor ToDescriptor(ChunkIntegrityDocument value){if(!long.TryParse(Path.GetFileNameWithoutExtension(value.ChunkKey),out var index))throw new InvalidDataException($"Nieprawidłowa nazwa chunka '{value.ChunkKey}'.");return new IntegrityChunkDescriptor(value.ChunkKey,index,value.Size,value.Sha256,value.RemoteRevision,value.Generation,value.UpdatedUtc);}
+    private static IntegrityChunkDescriptor ToDescriptor(ChunkIntegrityDocument value){if(!long.TryParse(Path.GetFileNameWithoutExtension(value.ChunkKey),NumberStyles.AllowHexSpecifier,CultureInfo.InvariantCulture,out var index))throw new InvalidDataException($"Nieprawidłowa nazwa chunka '{value.ChunkKey}'.");return new IntegrityChunkDescriptor(value.ChunkKey,index,value.Size,value.Sha256,value.RemoteRevision,value.Generation,value.UpdatedUtc);}
     private static string Hex(byte[] hash)=>Convert.ToHexString(hash);
     /// <summary>
     /// A null revision hashes as an empty string, so null and empty revisions share a checksum.

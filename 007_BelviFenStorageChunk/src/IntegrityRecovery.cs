@@ -18,7 +18,8 @@ public enum IntegrityProtectionState
 {
     NotInitialized = 0,
     Active = 1,
-    Error = 2
+    Error = 2,
+    Unknown = 3
 }
 
 /// <summary>

@@ -19,7 +19,7 @@ public sealed record RemoteWriteCondition(
             throw new ArgumentException("Token wersji nie może być pusty.", nameof(versionToken));
         }
 
-        return new RemoteWriteCondition(RemoteWriteMode.IfVersionMatches, versionToken);
+        return new RemoteWriteCondition(RemoteWriteMode.UpdateIfVersionMatches, versionToken);
     }
 }
 

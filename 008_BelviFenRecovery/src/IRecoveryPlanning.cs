@@ -65,7 +65,7 @@ public interface IRecoveryForkOperations
 {
     ValueTask<RecoveryForkSourceSnapshot> CaptureSourceAsync(string sourceLocationOpaqueId,
         CancellationToken cancellationToken = default);
-    ValueTask<(long Bytes, string? Revision)> EstimateAsync(string sourceLocationOpaqueId,
+    ValueTask<(long RequiredBytes, string Method)> EstimateAsync(string sourceLocationOpaqueId,
         RecoveryForkSourceSnapshot snapshot, CancellationToken cancellationToken = default);
     ValueTask<string> PreparePendingDestinationAsync(RecoveryForkPlan plan, CancellationToken cancellationToken = default);
     /// <summary>

@@ -23,7 +23,7 @@ public sealed class RecoveryPlanner : IRecoveryPlanner
         foreach (var descriptor in chunks)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var inspection = await _integrity.InspectChunkAsync(descriptor.Key, deep: true, cancellationToken).ConfigureAwait(false);
+            var inspection = await _integrity.InspectChunkAsync(descriptor.Key, verifyPayload: true, cancellationToken).ConfigureAwait(false);
             // Local inspection runs only when the clean cache also implements
             // ILocalChunkRecoverySource. Otherwise local stays null and both local checks below
             // are skipped.
@@ -33,20 +33,20 @@ public sealed class RecoveryPlanner : IRecoveryPlanner
             // Checked before the remote state on purpose. A corrupted unsynced local copy is
             // flagged as unrepairable even when the remote is Ok, because the remote may hold
             // older data.
-            if (local?.State == LocalRecoveryChunkState.Corrupted)
+            if (local?.State == LocalRecoveryChunkState.DirtyCorrupted)
             {
                 items.Add(Item(descriptor, inspection, RecoveryProblemKind.DirtyLocalCorruption, RepairSourceKind.None, null, "Niezsynchronizowana lokalna wersja jest uszkodzona; remote może być starszy.", false));
                 continue;
             }
             // A bad local cache with a verified remote is planned as a rebuild from remote. When
             // both are bad, the chunk falls through to the remote repair steps.
-            if (local?.State == LocalRecoveryChunkState.MissingOrInvalid && inspection.State == IntegrityChunkState.Ok)
+            if (local?.State == LocalRecoveryChunkState.CleanCorrupted && inspection.State == IntegrityChunkState.Valid)
             {
                 items.Add(Item(descriptor, inspection, RecoveryProblemKind.RepairableRemoteCopy, RepairSourceKind.VerifiedRemote, null, "Uszkodzony CLEAN cache można odtworzyć ze zweryfikowanej kopii remote.", true)); continue;
             }
             // The remote is healthy and the local copy is not bad, so this chunk gets no plan
             // item.
-            if (inspection.State == IntegrityChunkState.Ok) continue;
+            if (inspection.State == IntegrityChunkState.Valid) continue;
             // The cache read is keyed on the expected SHA-256, so only a copy matching the
             // descriptor counts as a source.
             if (_cleanCache is not null && await _cleanCache.TryReadVerifiedCleanAsync(descriptor.Key, descriptor.Sha256, cancellationToken).ConfigureAwait(false) is not null)
@@ -77,7 +77,7 @@ public sealed class RecoveryPlanner : IRecoveryPlanner
             }
             // A RevisionConflict with no observed revision falls to MetadataConflict. So do any
             // states not listed here.
-            var problem = inspection.State switch { IntegrityChunkState.Missing => RecoveryProblemKind.MissingUnrecoverable, IntegrityChunkState.Corrupted => RecoveryProblemKind.CorruptedUnrecoverable, IntegrityChunkState.RevisionConflict when inspection.ObservedRevision is not null => RecoveryProblemKind.RevisionConflict, _ => RecoveryProblemKind.MetadataConflict };
+            var problem = inspection.State switch { IntegrityChunkState.MissingUnexpectedly => RecoveryProblemKind.MissingUnrecoverable, IntegrityChunkState.Corrupted => RecoveryProblemKind.CorruptedUnrecoverable, IntegrityChunkState.Conflict when inspection.ObservedRevision is not null => RecoveryProblemKind.RevisionConflict, _ => RecoveryProblemKind.MetadataConflict };
             items.Add(Item(descriptor, inspection, problem, RepairSourceKind.None, null, "Nie znaleziono zweryfikowanego źródła odpowiadającego oczekiwanemu SHA-256.", false));
         }
         return new RepairPlan(Guid.NewGuid(), diskId, DateTimeOffset.UtcNow, items);

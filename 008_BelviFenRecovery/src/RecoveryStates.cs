@@ -11,7 +11,13 @@ public enum RecoveryForkTransactionState
     SourceValidated,
     DestinationVerified,
     Ready,
-    Failed
+    Failed,
+    // Progress-only states reported by the provider operations. The copy stages rank below the
+    // verification stages, so a single >= comparison tells verification progress apart.
+    CopyingInProvider = 7,
+    SnapshottingSource = 8,
+    Verifying = 9,
+    VerifyingCopy = 10
 }
 
 public enum RecoveryProblemKind
