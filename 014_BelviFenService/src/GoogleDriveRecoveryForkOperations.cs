@@ -41,7 +41,7 @@ internal sealed class GoogleDriveRecoveryForkOperations(
             fingerprint, entries.Count, bytes, DateTimeOffset.UtcNow);
     }
 
-    public async ValueTask<(long AdditionalBytes, string Method)> EstimateAsync(
+    public async ValueTask<(long RequiredBytes, string Method)> EstimateAsync(
         string sourceLocationOpaqueId, RecoveryForkSourceSnapshot snapshot,
         CancellationToken cancellationToken = default)
     {
@@ -108,7 +108,7 @@ internal sealed class GoogleDriveRecoveryForkOperations(
         var inspected = await ManifestInspector.InspectAsync(store, cancellationToken).ConfigureAwait(false);
         // The copy must still carry the source disk id here; activation, which renames it, comes
         // later.
-        if (inspected.Kind != FolderInspectionKind.BelviFenFolder
+        if (inspected.Kind != FolderInspectionKind.ExistingDisk
             || inspected.Manifest?.DiskId != plan.SourceDiskId)
             throw new InvalidDataException("Kopia recovery nie zawiera oczekiwanego manifestu źródłowego.");
         // The result is discarded; the call is kept so that unreadable ownership data fails
@@ -121,7 +121,7 @@ internal sealed class GoogleDriveRecoveryForkOperations(
         await using var integrity = await IntegrityChunkStore.OpenAsync(
             store, plan.SourceDiskId, log, cancellationToken).ConfigureAwait(false);
         var report = await integrity.ScanAsync(
-            IntegrityScanMode.FullContent, value => progress?.Report(new RecoveryForkProgress(
+            IntegrityScanMode.Full, value => progress?.Report(new RecoveryForkProgress(
                 RecoveryForkTransactionState.Verifying, value.ChunksChecked, value.ChunksTotal,
                 value.BytesChecked, value.BytesTotal, $"Weryfikowanie {value.CurrentKey}")), cancellationToken)
             .ConfigureAwait(false);
@@ -157,7 +157,7 @@ internal sealed class GoogleDriveRecoveryForkOperations(
             store, plan.DestinationDiskId, log, cancellationToken).ConfigureAwait(false))
         {
             var integrityReport = await integrity.ScanAsync(
-                IntegrityScanMode.SafeRepair, cancellationToken: cancellationToken).ConfigureAwait(false);
+                IntegrityScanMode.Initialize, cancellationToken: cancellationToken).ConfigureAwait(false);
             if (!integrityReport.Success)
                 throw new ChunkStoreIntegrityException("Nie udało się odbudować integralności kopii Google Drive.");
         }

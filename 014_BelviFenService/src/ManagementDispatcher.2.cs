@@ -22,17 +22,17 @@ public sealed partial class ManagementDispatcher
             throw new InvalidDataException("Callback OAuth jest nieprawidłowy.");
         // Snapshots of both lists are taken before any change, so the catch block can restore them
         // exactly.
-        var previousProviders = (await fz.LoadAsync(ct).ConfigureAwait(false)).ToList();
-        var previousDisks = (await fy.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var previousProviders = (await providers.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var previousDisks = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         // Disks are unmounted before the OAuth exchange, so a rejected request never uses up the
         // one-time authorization code.
         EnsureDropboxDisksUnmounted(previousDisks);
-        var completion = await gg.CompleteAsync(request.SessionId, callback, ct).ConfigureAwait(false);
+        var completion = await dropboxOAuth.CompleteAsync(request.SessionId, callback, ct).ConfigureAwait(false);
         var result = completion.Authentication;
         // Each sign-in gets a fresh id, so the old and new secrets can exist side by side until
         // the switch is committed.
         var credentialId = "dropbox-oauth-" + Guid.NewGuid().ToString("N");
-        await ga.StoreAsync(
+        await credentials.StoreAsync(
                 credentialId,
                 DropboxStoredCredential.OAuth(result.RefreshToken, result.AppKey).Serialize(),
                 ct)
@@ -57,15 +57,15 @@ public sealed partial class ManagementDispatcher
                 result.AccountId,
                 completion.UseCustomApp,
                 completion.UseCustomApp ? completion.CustomAppKey : null));
-            await fz.SaveAsync(all, ct).ConfigureAwait(false);
-            await fy.SaveAsync(RebindDropboxDisks(previousDisks, credentialId), ct).ConfigureAwait(false);
+            await providers.SaveAsync(all, ct).ConfigureAwait(false);
+            await configurations.SaveAsync(RebindDropboxDisks(previousDisks, credentialId), ct).ConfigureAwait(false);
             // The old credential is deleted only after both lists point to the new id. A crash in
             // between leaves an orphaned secret, never a disk bound to a deleted one.
             if (old is not null && !string.Equals(old.CredentialId, credentialId, StringComparison.Ordinal))
             {
                 try
                 {
-                    await ga.DeleteAsync(old.CredentialId, ct).ConfigureAwait(false);
+                    await credentials.DeleteAsync(old.CredentialId, ct).ConfigureAwait(false);
                 }
                 catch (IOException)
                 {
@@ -73,7 +73,7 @@ public sealed partial class ManagementDispatcher
                     // file is left in place.
                 }
             }
-            gm.Write($"Dropbox OAuth connected account={result.AccountId} scopes={result.GrantedScopes.Count}");
+            log.Write($"Dropbox OAuth connected account={result.AccountId} scopes={result.GrantedScopes.Count}");
             var view = new CloudProviderView(
                 StorageProvider.Dropbox,
                 true,
@@ -83,7 +83,7 @@ public sealed partial class ManagementDispatcher
                 ProviderAuthenticationKind.OAuthPkce,
                 completion.UseCustomApp,
                 completion.UseCustomApp ? completion.CustomAppKey : null,
-                gg.DeveloperTokenEnabled);
+                dropboxOAuth.DeveloperTokenEnabled);
             return view;
         }
         catch
@@ -94,17 +94,17 @@ public sealed partial class ManagementDispatcher
             await RestoreProviderBindingAsync(previousProviders, previousDisks).ConfigureAwait(false);
             // CancellationToken.None is used so cleanup still runs when the failure was a
             // cancellation of ct.
-            await ga.DeleteAsync(credentialId, CancellationToken.None).ConfigureAwait(false);
+            await credentials.DeleteAsync(credentialId, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
 
     private BeginOneDriveOAuthResponse BeginOneDriveOAuth()
     {
-        var start = gh.Begin();
+        var start = oneDriveOAuth.Begin();
         // Only the first 8 characters of the session id are logged. This throws if the id is
         // shorter than 8.
-        gm.Write($"OneDrive OAuth PKCE started session={start.SessionId[..8]} redirect={start.RedirectUri}");
+        log.Write($"OneDrive OAuth PKCE started session={start.SessionId[..8]} redirect={start.RedirectUri}");
         return new BeginOneDriveOAuthResponse(
             start.SessionId,
             start.AuthorizationUri.ToString(),
@@ -120,18 +120,18 @@ public sealed partial class ManagementDispatcher
             throw new InvalidDataException("Callback OneDrive OAuth jest nieprawidłowy.");
         // Disks are loaded before the exchange and saved later with only their CredentialId
         // changed. Disk edits made in the meantime are overwritten.
-        var disks = (await fy.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var disks = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         EnsureProviderDisksUnmounted(disks, StorageProvider.OneDrive, "OneDrive");
-        var credential = await gh.CompleteAsync(request.SessionId, callback, ct).ConfigureAwait(false);
+        var credential = await oneDriveOAuth.CompleteAsync(request.SessionId, callback, ct).ConfigureAwait(false);
         var credentialId = "onedrive-oauth-" + Guid.NewGuid().ToString("N");
-        await ga.StoreAsync(credentialId, credential.Serialize(), ct).ConfigureAwait(false);
+        await credentials.StoreAsync(credentialId, credential.Serialize(), ct).ConfigureAwait(false);
         try
         {
             // No persistence callback is passed here. Any token refresh during this test stays in
             // memory only, and the stored copy is the one written just above.
             var tokens = new OneDriveAccessTokenProvider(credential);
             await tokens.GetAsync(ct).ConfigureAwait(false);
-            var all = (await fz.LoadAsync(ct).ConfigureAwait(false)).ToList();
+            var all = (await providers.LoadAsync(ct).ConfigureAwait(false)).ToList();
             var old = all.SingleOrDefault(item => item.Provider == StorageProvider.OneDrive);
             all.RemoveAll(item => item.Provider == StorageProvider.OneDrive);
             all.Add(new ProviderConfiguration(
@@ -141,19 +141,19 @@ public sealed partial class ManagementDispatcher
                 DateTimeOffset.UtcNow,
                 ProviderAuthenticationKind.OAuthPkce,
                 credential.AccountId));
-            await fz.SaveAsync(all, ct).ConfigureAwait(false);
+            await providers.SaveAsync(all, ct).ConfigureAwait(false);
             for (var index = 0; index < disks.Count; index++)
             {
                 if (disks[index].Provider == StorageProvider.OneDrive)
                     disks[index] = disks[index] with { CredentialId = credentialId };
             }
-            await fy.SaveAsync(disks, ct).ConfigureAwait(false);
+            await configurations.SaveAsync(disks, ct).ConfigureAwait(false);
             // A failure here is caught by the catch below and deletes the new credential, even
             // though providers and disks were already saved with it.
             if (old is not null &&
                 !string.Equals(old.CredentialId, credentialId, StringComparison.Ordinal))
-                await ga.DeleteAsync(old.CredentialId, ct).ConfigureAwait(false);
-            gm.Write("OneDrive OAuth connected account=" + credential.AccountId +
+                await credentials.DeleteAsync(old.CredentialId, ct).ConfigureAwait(false);
+            log.Write("OneDrive OAuth connected account=" + credential.AccountId +
                        " driveType=" + credential.DriveType);
             var descriptor = ProviderProductCatalog.Get(StorageProvider.OneDrive);
             return new CloudProviderView(StorageProvider.OneDrive,
@@ -171,14 +171,14 @@ public sealed partial class ManagementDispatcher
         {
             // Unlike the Dropbox path, nothing is restored here. If the failure comes after the
             // provider or disk save, those lists may still reference this deleted credential id.
-            await ga.DeleteAsync(credentialId, CancellationToken.None).ConfigureAwait(false);
+            await credentials.DeleteAsync(credentialId, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
 
     private async Task<CloudProviderView> TestConfiguredOneDriveAsync(CancellationToken ct)
     {
-        var providers = await fz.LoadAsync(ct).ConfigureAwait(false);
+        var providers = await this.providers.LoadAsync(ct).ConfigureAwait(false);
         var configured = providers.SingleOrDefault(item => item.Provider == StorageProvider.OneDrive) ??
                          throw new InvalidOperationException("OneDrive nie jest skonfigurowany.");
         var credential = await OneDriveCredentialAsync(configured.CredentialId, ct).ConfigureAwait(false);
@@ -203,11 +203,11 @@ public sealed partial class ManagementDispatcher
 
     private async Task<bool> RemoveOneDriveConfigurationAsync(CancellationToken ct)
     {
-        var providers = (await fz.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var providers = (await this.providers.LoadAsync(ct).ConfigureAwait(false)).ToList();
         var current = providers.SingleOrDefault(item => item.Provider == StorageProvider.OneDrive);
         // Removing a provider that is not configured counts as success.
         if (current is null) return true;
-        var disks = (await fy.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var disks = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         EnsureProviderDisksUnmounted(disks, StorageProvider.OneDrive, "OneDrive");
         // Disks stay in the list with a null CredentialId, so they remain defined but have no
         // account until one is connected again.
@@ -218,20 +218,20 @@ public sealed partial class ManagementDispatcher
         }
         // Disks are unbound before the provider entry and the secret are removed. If a later step
         // fails, no disk points to a missing credential.
-        await fy.SaveAsync(disks, ct).ConfigureAwait(false);
+        await configurations.SaveAsync(disks, ct).ConfigureAwait(false);
         providers.Remove(current);
-        await fz.SaveAsync(providers, ct).ConfigureAwait(false);
+        await this.providers.SaveAsync(providers, ct).ConfigureAwait(false);
         // The secret is removed last. If this fails, the configuration is already gone and only
         // the encrypted file remains.
-        await ga.DeleteAsync(current.CredentialId, ct).ConfigureAwait(false);
-        gm.Write("OneDrive OAuth disconnected; encrypted refresh token removed locally.");
+        await credentials.DeleteAsync(current.CredentialId, ct).ConfigureAwait(false);
+        log.Write("OneDrive OAuth disconnected; encrypted refresh token removed locally.");
         return true;
     }
 
     private BeginGoogleDriveOAuthResponse BeginGoogleDriveOAuth()
     {
-        var start = gi.Begin();
-        gm.Write($"Google Drive OAuth PKCE started session={start.SessionId[..8]} redirect={start.RedirectUri}");
+        var start = googleDriveOAuth.Begin();
+        log.Write($"Google Drive OAuth PKCE started session={start.SessionId[..8]} redirect={start.RedirectUri}");
         return new BeginGoogleDriveOAuthResponse(
             start.SessionId,
             start.AuthorizationUri.ToString(),
@@ -245,20 +245,20 @@ public sealed partial class ManagementDispatcher
     {
         if (!Uri.TryCreate(request.CallbackUri, UriKind.Absolute, out var callback))
             throw new InvalidDataException("Callback Google OAuth jest nieprawidłowy.");
-        var disks = (await fy.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var disks = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         EnsureProviderDisksUnmounted(disks, StorageProvider.GoogleDrive, "Google Drive");
-        var credential = await gi.CompleteAsync(request.SessionId, callback, ct).ConfigureAwait(false);
+        var credential = await googleDriveOAuth.CompleteAsync(request.SessionId, callback, ct).ConfigureAwait(false);
         var credentialId = "google-drive-oauth-" + Guid.NewGuid().ToString("N");
-        await ga.StoreAsync(credentialId, credential.Serialize(), ct).ConfigureAwait(false);
+        await credentials.StoreAsync(credentialId, credential.Serialize(), ct).ConfigureAwait(false);
         try
         {
             var tokens = new GoogleDriveAccessTokenProvider(credential);
             await tokens.GetAsync(ct).ConfigureAwait(false);
             // Listing the root folders checks that the account is usable for browsing, not just
             // that a token can be issued.
-            await using (var browser = new GoogleDriveProviderBrowser(credential, log: gm.Write))
+            await using (var browser = new GoogleDriveProviderBrowser(credential, log: log.Write))
                 await browser.ListFoldersAsync(null, ct).ConfigureAwait(false);
-            var all = (await fz.LoadAsync(ct).ConfigureAwait(false)).ToList();
+            var all = (await providers.LoadAsync(ct).ConfigureAwait(false)).ToList();
             var old = all.SingleOrDefault(item => item.Provider == StorageProvider.GoogleDrive);
             all.RemoveAll(item => item.Provider == StorageProvider.GoogleDrive);
             all.Add(new ProviderConfiguration(
@@ -268,35 +268,35 @@ public sealed partial class ManagementDispatcher
                 DateTimeOffset.UtcNow,
                 ProviderAuthenticationKind.OAuthPkce,
                 credential.AccountId));
-            await fz.SaveAsync(all, ct).ConfigureAwait(false);
+            await providers.SaveAsync(all, ct).ConfigureAwait(false);
             for (var index = 0; index < disks.Count; index++)
             {
                 if (disks[index].Provider == StorageProvider.GoogleDrive)
                     disks[index] = disks[index] with { CredentialId = credentialId };
             }
-            await fy.SaveAsync(disks, ct).ConfigureAwait(false);
+            await configurations.SaveAsync(disks, ct).ConfigureAwait(false);
             if (old is not null &&
                 !string.Equals(old.CredentialId, credentialId, StringComparison.Ordinal))
-                await ga.DeleteAsync(old.CredentialId, ct).ConfigureAwait(false);
-            gm.Write("Google Drive OAuth connected account=" + credential.AccountId);
+                await credentials.DeleteAsync(old.CredentialId, ct).ConfigureAwait(false);
+            log.Write("Google Drive OAuth connected account=" + credential.AccountId);
             return GoogleDriveView(credential, credentialId);
         }
         catch
         {
-            await ga.DeleteAsync(credentialId, CancellationToken.None).ConfigureAwait(false);
+            await credentials.DeleteAsync(credentialId, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
 
     private async Task<CloudProviderView> TestConfiguredGoogleDriveAsync(CancellationToken ct)
     {
-        var providers = await fz.LoadAsync(ct).ConfigureAwait(false);
+        var providers = await this.providers.LoadAsync(ct).ConfigureAwait(false);
         var configured = providers.SingleOrDefault(item => item.Provider == StorageProvider.GoogleDrive) ??
                          throw new InvalidOperationException("Google Drive nie jest skonfigurowany.");
         var credential = await GoogleDriveCredentialAsync(configured.CredentialId, ct).ConfigureAwait(false);
         var tokens = new GoogleDriveAccessTokenProvider(credential);
         await tokens.GetAsync(ct).ConfigureAwait(false);
-        await using (var browser = new GoogleDriveProviderBrowser(credential, log: gm.Write))
+        await using (var browser = new GoogleDriveProviderBrowser(credential, log: log.Write))
             await browser.ListFoldersAsync(null, ct).ConfigureAwait(false);
         return GoogleDriveView(credential, configured.CredentialId);
     }
@@ -327,21 +327,21 @@ public sealed partial class ManagementDispatcher
 
     private async Task<bool> RemoveGoogleDriveConfigurationAsync(CancellationToken ct)
     {
-        var providers = (await fz.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var providers = (await this.providers.LoadAsync(ct).ConfigureAwait(false)).ToList();
         var current = providers.SingleOrDefault(item => item.Provider == StorageProvider.GoogleDrive);
         if (current is null) return true;
-        var disks = (await fy.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var disks = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         EnsureProviderDisksUnmounted(disks, StorageProvider.GoogleDrive, "Google Drive");
         for (var index = 0; index < disks.Count; index++)
         {
             if (disks[index].Provider == StorageProvider.GoogleDrive)
                 disks[index] = disks[index] with { CredentialId = null };
         }
-        await fy.SaveAsync(disks, ct).ConfigureAwait(false);
+        await configurations.SaveAsync(disks, ct).ConfigureAwait(false);
         providers.Remove(current);
-        await fz.SaveAsync(providers, ct).ConfigureAwait(false);
-        await ga.DeleteAsync(current.CredentialId, ct).ConfigureAwait(false);
-        gm.Write("Google Drive OAuth disconnected; encrypted refresh token removed locally.");
+        await this.providers.SaveAsync(providers, ct).ConfigureAwait(false);
+        await credentials.DeleteAsync(current.CredentialId, ct).ConfigureAwait(false);
+        log.Write("Google Drive OAuth disconnected; encrypted refresh token removed locally.");
         return true;
     }
 
@@ -349,7 +349,7 @@ public sealed partial class ManagementDispatcher
     {
         // Migration runs first, so older stored layouts resolve to a current provider entry.
         await EnsureProviderMigrationAsync(ct).ConfigureAwait(false);
-        var providers = await fz.LoadAsync(ct).ConfigureAwait(false);
+        var providers = await this.providers.LoadAsync(ct).ConfigureAwait(false);
         var provider = providers.SingleOrDefault(item => item.Provider == StorageProvider.Dropbox) ??
                        throw new InvalidDataException("Dropbox nie jest skonfigurowany.");
         // The credential is resolved separately from provider.CredentialId and may differ from it.
@@ -366,19 +366,19 @@ public sealed partial class ManagementDispatcher
             provider.AuthenticationKind,
             provider.UseCustomApp,
             provider.UseCustomApp ? provider.CustomAppKey : null,
-            gg.DeveloperTokenEnabled);
+            dropboxOAuth.DeveloperTokenEnabled);
     }
 
     private async Task<bool> RemoveDropboxConfigurationAsync(CancellationToken ct)
     {
-        var providers = (await fz.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var providers = (await this.providers.LoadAsync(ct).ConfigureAwait(false)).ToList();
         var current = providers.SingleOrDefault(item => item.Provider == StorageProvider.Dropbox);
         if (current is null) return true;
-        var disks = (await fy.LoadAsync(ct).ConfigureAwait(false)).ToList();
-        // Removal is refused while any Dropbox disk is in a state other than NotMounted, including
+        var disks = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        // Removal is refused while any Dropbox disk is in a state other than Unmounted, including
         // transitional states.
         if (disks.Where(item => item.Provider == StorageProvider.Dropbox)
-            .Any(item => gb.GetStatus(item.DiskId).MountState != MountState.NotMounted))
+            .Any(item => runtime.GetStatus(item.DiskId).MountState != DiskMountState.Unmounted))
             throw new InvalidOperationException(
                 "Przed rozłączeniem konta Dropbox odłącz wszystkie dyski Dropbox.");
         // Remote revocation is attempted before local changes. Errors other than an authentication
@@ -392,28 +392,28 @@ public sealed partial class ManagementDispatcher
         {
             // A remote user revocation already removed the grant. Local
             // encrypted material is still cleared deliberately below.
-            gm.Write("Dropbox disconnect: remote grant was already inactive; removing local credential.");
+            log.Write("Dropbox disconnect: remote grant was already inactive; removing local credential.");
         }
         for (var index = 0; index < disks.Count; index++)
         {
             if (disks[index].Provider == StorageProvider.Dropbox)
                 disks[index] = disks[index] with { CredentialId = null };
         }
-        await fy.SaveAsync(disks, ct).ConfigureAwait(false);
+        await configurations.SaveAsync(disks, ct).ConfigureAwait(false);
         providers.Remove(current);
-        await fz.SaveAsync(providers, ct).ConfigureAwait(false);
-        await ga.DeleteAsync(current.CredentialId, ct).ConfigureAwait(false);
-        gm.Write("Dropbox OAuth disconnected; encrypted credential removed.");
+        await this.providers.SaveAsync(providers, ct).ConfigureAwait(false);
+        await credentials.DeleteAsync(current.CredentialId, ct).ConfigureAwait(false);
+        log.Write("Dropbox OAuth disconnected; encrypted credential removed.");
         return true;
     }
 
     private async Task<string> StoreCredentialAsync(SecretRequest request, CancellationToken ct)
     {
         // Manual tokens are accepted only when developer-token mode is on.
-        if (!gg.DeveloperTokenEnabled)
+        if (!dropboxOAuth.DeveloperTokenEnabled)
             throw new InvalidOperationException("Ręczny access token jest dostępny wyłącznie w trybie developerskim.");
         var id = "dropbox-" + Guid.NewGuid().ToString("N");
-        await ga.StoreAsync(
+        await credentials.StoreAsync(
                 id,
                 DropboxStoredCredential.Developer(request.Token).Serialize(),
                 ct)

@@ -37,7 +37,7 @@ public sealed partial class ManagementDispatcher
         // it only satisfies the minimum-size check so the name, cache limit and letter are still
         // validated.
         ValidateNewRequest(request.DisplayName, 64L * 1024 * 1024, request.CacheLimitBytes, request.DriveLetter);
-        IReadOnlyList<DiskConfiguration> loaded = await fy.LoadAsync(ct).ConfigureAwait(false);
+        IReadOnlyList<DiskConfiguration> loaded = await configurations.LoadAsync(ct).ConfigureAwait(false);
         List<DiskConfiguration> all = loaded.ToList();
         int index = all.FindIndex(item => item.DiskId == request.DiskId);
         if (index < 0)
@@ -47,7 +47,7 @@ public sealed partial class ManagementDispatcher
 
         // Settings may only change while the disk is unmounted, so a mounted session never sees
         // its configuration replaced underneath it.
-        if (gb.GetStatus(request.DiskId).MountState != DiskMountState.Unmounted)
+        if (runtime.GetStatus(request.DiskId).MountState != DiskMountState.Unmounted)
         {
             throw new InvalidOperationException("Przed edycją konfiguracji odłącz dysk.");
         }
@@ -61,53 +61,53 @@ public sealed partial class ManagementDispatcher
             PreferredDriveLetter = char.ToUpperInvariant(request.DriveLetter),
             AutoMount = request.AutoMount
         };
-        await fy.SaveAsync(all, ct).ConfigureAwait(false);
+        await configurations.SaveAsync(all, ct).ConfigureAwait(false);
         return all[index];
     }
 
     private async Task<bool> DeleteDiskConfigurationAsync(DiskIdRequest request, CancellationToken ct)
     {
-        if (gb.GetStatus(request.DiskId).MountState != DiskMountState.Unmounted)
+        if (runtime.GetStatus(request.DiskId).MountState != DiskMountState.Unmounted)
         {
             throw new InvalidOperationException("Przed usunięciem konfiguracji odłącz dysk.");
         }
 
-        List<DiskConfiguration> all = (await fy.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        List<DiskConfiguration> all = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         // Zero removed entries means the id was unknown; the file is not rewritten in that case.
         if (all.RemoveAll(item => item.DiskId == request.DiskId) == 0)
         {
             throw new KeyNotFoundException("Nie znaleziono konfiguracji dysku.");
         }
 
-        await fy.SaveAsync(all, ct).ConfigureAwait(false);
+        await configurations.SaveAsync(all, ct).ConfigureAwait(false);
         // Only the configuration entry goes away; remote data and the local cache stay where they
         // are.
-        gm.Write($"Disk {request.DiskId}: usunięto wyłącznie konfigurację; remote storage i cache pozostawiono bez zmian.");
+        log.Write($"Disk {request.DiskId}: usunięto wyłącznie konfigurację; remote storage i cache pozostawiono bez zmian.");
         return true;
     }
 
     private async Task<BelviFen.Management.RecoveryArchiveResult> ArchiveRecoveryCacheAsync(BelviFen.Management.ArchiveRecoveryCacheRequest request, CancellationToken ct)
     {
         // Archiving a cache in use by a mounted disk is refused.
-        if (gb.GetStatus(request.DiskId).MountState != DiskMountState.Unmounted)
+        if (runtime.GetStatus(request.DiskId).MountState != DiskMountState.Unmounted)
         {
             throw new InvalidOperationException("Cache recovery można zarchiwizować wyłącznie wtedy, gdy dysk jest odłączony.");
         }
 
-        DiskConfiguration disk = (await fy.LoadAsync(ct).ConfigureAwait(false))
+        DiskConfiguration disk = (await configurations.LoadAsync(ct).ConfigureAwait(false))
             .SingleOrDefault(item => item.DiskId == request.DiskId)
             ?? throw new KeyNotFoundException("Nie znaleziono konfiguracji dysku.");
         EnsureProviderDiskOperationsEnabled(disk.Provider);
         // The caller's ConfirmUseRemoteVersion flag is passed through unchanged.
-        BelviFen.Management.RecoveryArchiveResult result = await ge.ArchiveAsync(disk, request.ConfirmUseRemoteVersion, ct).ConfigureAwait(false);
-        gm.Write($"Disk {request.DiskId}: recovery cache archived path={result.ArchivePath} " +
+        BelviFen.Management.RecoveryArchiveResult result = await recoveryCache.ArchiveAsync(disk, request.ConfirmUseRemoteVersion, ct).ConfigureAwait(false);
+        log.Write($"Disk {request.DiskId}: recovery cache archived path={result.ArchivePath} " +
                  $"wal={result.WalFiles} bytes={result.ArchivedBytes}; remote storage unchanged.");
         return result;
     }
 
     private async Task<bool> ResumeNewDiskSetupAsync(DiskIdRequest request, CancellationToken ct)
     {
-        IReadOnlyList<DiskConfiguration> disks = await fy.LoadAsync(ct).ConfigureAwait(false);
+        IReadOnlyList<DiskConfiguration> disks = await configurations.LoadAsync(ct).ConfigureAwait(false);
         DiskConfiguration disk = disks.SingleOrDefault(item => item.DiskId == request.DiskId)
             ?? throw new KeyNotFoundException("Nie znaleziono konfiguracji dysku.");
         EnsureProviderDiskOperationsEnabled(disk.Provider);
@@ -125,7 +125,7 @@ public sealed partial class ManagementDispatcher
         // and any other object blocks the resume.
         if (IsInstallationBound(disk.Provider) && inspection.Kind != FolderInspectionKind.ExistingDisk)
         {
-            Guid installationId = await gj.GetOrCreateAsync(ct).ConfigureAwait(false);
+            Guid installationId = await installationIdentity.GetOrCreateAsync(ct).ConfigureAwait(false);
             await InstallationBoundOwnership.VerifyAsync(store, disk.DiskId, installationId, ct).ConfigureAwait(false);
             // An empty prefix lists the whole store, so every key except the three setup markers
             // counts as foreign data.
@@ -146,7 +146,7 @@ public sealed partial class ManagementDispatcher
             // Re-inspect so the checks below run against what was actually written, not the
             // in-memory manifest.
             inspection = await ManifestInspector.InspectAsync(store, ct).ConfigureAwait(false);
-            gm.Write($"Disk {disk.DiskId}: odtworzono brakujący manifest niedokończonego workflow {disk.Provider}; " +
+            log.Write($"Disk {disk.DiskId}: odtworzono brakujący manifest niedokończonego workflow {disk.Provider}; " +
                      "ownership zweryfikowany, blocks puste.");
         }
 
@@ -168,7 +168,7 @@ public sealed partial class ManagementDispatcher
         // manifest is also tied to this installation before it is touched.
         if (IsInstallationBound(disk.Provider))
         {
-            await InstallationBoundOwnership.VerifyAsync(store, disk.DiskId, await gj.GetOrCreateAsync(ct).ConfigureAwait(false), ct).ConfigureAwait(false);
+            await InstallationBoundOwnership.VerifyAsync(store, disk.DiskId, await installationIdentity.GetOrCreateAsync(ct).ConfigureAwait(false), ct).ConfigureAwait(false);
         }
 
         // Any single object under "blocks" means data was already written, so the loop throws on
@@ -181,14 +181,14 @@ public sealed partial class ManagementDispatcher
         // The canonical manifest is written only after all guards pass, and the workflow is
         // authorized afterwards, so a failure leaves the disk still pending.
         await ManifestInspector.WriteCanonicalAsync(store, manifest, ct).ConfigureAwait(false);
-        gc.AuthorizeNewDiskCreatedByCurrentWorkflow(disk.DiskId);
-        gm.Write($"Disk {disk.DiskId}: jawnie wznowiono setup; manifest zgodny, blocks puste.");
+        lifecycle.AuthorizeNewDiskCreatedByCurrentWorkflow(disk.DiskId);
+        log.Write($"Disk {disk.DiskId}: jawnie wznowiono setup; manifest zgodny, blocks puste.");
         return true;
     }
 
     private Task<DisconnectResult> UnmountAsync(UnmountRequest request, CancellationToken ct)
     {
-        return gc.UnmountAsync(request.DiskId, request.DisconnectAnyway, ct, null);
+        return lifecycle.UnmountAsync(request.DiskId, request.DisconnectAnyway, ct, null);
     }
 
     /// <summary>
@@ -198,14 +198,14 @@ public sealed partial class ManagementDispatcher
     /// </summary>
     private async Task EnsureProviderMigrationAsync(CancellationToken ct)
     {
-        IReadOnlyList<ProviderConfiguration> providers = await fz.LoadAsync(ct).ConfigureAwait(false);
+        IReadOnlyList<ProviderConfiguration> providers = await this.providers.LoadAsync(ct).ConfigureAwait(false);
         List<ProviderConfiguration> configured = providers.ToList();
         if (configured.Any(item => item.Provider == StorageProvider.Dropbox))
         {
             return;
         }
 
-        string credentialId = (await fy.LoadAsync(ct).ConfigureAwait(false))
+        string credentialId = (await configurations.LoadAsync(ct).ConfigureAwait(false))
             .FirstOrDefault(item => item.Provider == StorageProvider.Dropbox && !string.IsNullOrWhiteSpace(item.CredentialId))
             ?.CredentialId;
         if (credentialId == null)
@@ -218,11 +218,11 @@ public sealed partial class ManagementDispatcher
             credentialId,
             "Poświadczenie istniejącego dysku",
             DateTimeOffset.UtcNow,
-            ProviderAuthenticationKind.Legacy,
+            ProviderAuthenticationKind.DeveloperAccessToken,
             null,
             false,
             null));
-        await fz.SaveAsync(configured, ct).ConfigureAwait(false);
+        await this.providers.SaveAsync(configured, ct).ConfigureAwait(false);
     }
 
     private async Task<string> ResolveCredentialAsync(StorageProvider provider, string requested, CancellationToken ct)
@@ -242,7 +242,7 @@ public sealed partial class ManagementDispatcher
         await EnsureProviderMigrationAsync(ct).ConfigureAwait(false);
         // SingleOrDefault throws if the provider list holds more than one entry for the same
         // provider.
-        string credentialId = (await fz.LoadAsync(ct).ConfigureAwait(false))
+        string credentialId = (await providers.LoadAsync(ct).ConfigureAwait(false))
             .SingleOrDefault(item => item.Provider == provider)
             ?.CredentialId;
         if (credentialId == null)
@@ -255,14 +255,14 @@ public sealed partial class ManagementDispatcher
 
     private async Task<bool> CredentialIsUsedByDiskAsync(string credentialId, CancellationToken ct)
     {
-        return (await fy.LoadAsync(ct).ConfigureAwait(false))
+        return (await configurations.LoadAsync(ct).ConfigureAwait(false))
             .Any(item => string.Equals(item.CredentialId, credentialId, StringComparison.Ordinal));
     }
 
     private void EnsureDropboxDisksUnmounted(IEnumerable<DiskConfiguration> disks)
     {
         if (disks.Where(item => item.Provider == StorageProvider.Dropbox)
-            .Any(item => gb.GetStatus(item.DiskId).MountState != DiskMountState.Unmounted))
+            .Any(item => runtime.GetStatus(item.DiskId).MountState != DiskMountState.Unmounted))
         {
             throw new InvalidOperationException("Przed zmianą konta Dropbox odłącz wszystkie dyski Dropbox.");
         }
@@ -271,7 +271,7 @@ public sealed partial class ManagementDispatcher
     private void EnsureProviderDisksUnmounted(IEnumerable<DiskConfiguration> disks, StorageProvider provider, string displayName)
     {
         if (disks.Where(item => item.Provider == provider)
-            .Any(item => gb.GetStatus(item.DiskId).MountState != DiskMountState.Unmounted))
+            .Any(item => runtime.GetStatus(item.DiskId).MountState != DiskMountState.Unmounted))
         {
             throw new InvalidOperationException("Przed zmianą konta " + displayName + " odłącz wszystkie jego dyski.");
         }
@@ -297,18 +297,18 @@ public sealed partial class ManagementDispatcher
     {
         try
         {
-            await fz.SaveAsync(previousProviders, CancellationToken.None).ConfigureAwait(false);
-            await fy.SaveAsync(previousDisks, CancellationToken.None).ConfigureAwait(false);
+            await providers.SaveAsync(previousProviders, CancellationToken.None).ConfigureAwait(false);
+            await configurations.SaveAsync(previousDisks, CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
-            gm.Write($"Dropbox credential binding rollback failed: {ex}");
+            log.Write($"Dropbox credential binding rollback failed: {ex}");
         }
     }
 
     private async ValueTask<DropboxStoredCredential> DropboxCredentialAsync(string credentialId, CancellationToken ct)
     {
-        return DropboxStoredCredential.Parse(await ga.RetrieveAsync(credentialId, ct).ConfigureAwait(false));
+        return DropboxStoredCredential.Parse(await credentials.RetrieveAsync(credentialId, ct).ConfigureAwait(false));
     }
 
     private async ValueTask<DropboxFolderClient> DropboxClientAsync(string credentialId, CancellationToken ct)
@@ -318,17 +318,17 @@ public sealed partial class ManagementDispatcher
 
     private async ValueTask<OneDriveStoredCredential> OneDriveCredentialAsync(string credentialId, CancellationToken ct)
     {
-        return OneDriveStoredCredential.Parse(await ga.RetrieveAsync(credentialId, ct).ConfigureAwait(false));
+        return OneDriveStoredCredential.Parse(await credentials.RetrieveAsync(credentialId, ct).ConfigureAwait(false));
     }
 
     private async ValueTask<GoogleDriveStoredCredential> GoogleDriveCredentialAsync(string credentialId, CancellationToken ct)
     {
-        return GoogleDriveStoredCredential.Parse(await ga.RetrieveAsync(credentialId, ct).ConfigureAwait(false));
+        return GoogleDriveStoredCredential.Parse(await credentials.RetrieveAsync(credentialId, ct).ConfigureAwait(false));
     }
 
     private ValueTask PersistOneDriveCredentialAsync(string credentialId, OneDriveStoredCredential credential, CancellationToken ct)
     {
-        return new ValueTask(ga.StoreAsync(credentialId, credential.Serialize(), ct));
+        return new ValueTask(credentials.StoreAsync(credentialId, credential.Serialize(), ct));
     }
 
     /// <summary>
@@ -345,22 +345,22 @@ public sealed partial class ManagementDispatcher
                 return new DropboxChunkStore(
                     await DropboxCredentialAsync(credentialId ?? throw new InvalidDataException("Brak credential Dropbox."), ct).ConfigureAwait(false),
                     path,
-                    gm.Write,
+                    log.Write,
                     3,
                     default(TimeSpan?));
             case StorageProvider.OneDrive:
                 return new OneDriveVersionedObjectStore(
                     await OneDriveCredentialAsync(credentialId ?? throw new InvalidDataException("Brak credential OneDrive."), ct).ConfigureAwait(false),
                     path,
-                    gm.Write,
+                    log.Write,
                     null,
                     (updated, token) => PersistOneDriveCredentialAsync(credentialId, updated, token));
             // Google Drive falls through to NotSupportedException when its disks are disabled.
-            case StorageProvider.GoogleDrive when gl.GoogleDriveDisksEnabled:
+            case StorageProvider.GoogleDrive when providerAvailability.GoogleDriveDisksEnabled:
                 return new GoogleDriveObjectStore(
                     await GoogleDriveCredentialAsync(credentialId ?? throw new InvalidDataException("Brak credential Google Drive."), ct).ConfigureAwait(false),
                     path,
-                    gm.Write,
+                    log.Write,
                     null);
         }
 
@@ -416,7 +416,7 @@ public sealed partial class ManagementDispatcher
 
     private void EnsureProviderDiskOperationsEnabled(StorageProvider provider)
     {
-        if (provider == StorageProvider.GoogleDrive && !gl.GoogleDriveDisksEnabled)
+        if (provider == StorageProvider.GoogleDrive && !providerAvailability.GoogleDriveDisksEnabled)
         {
             throw new NotSupportedException("Obsługa dysków Google Drive nie jest dołączona do tego wydania BelviFen.");
         }
@@ -450,7 +450,7 @@ public sealed partial class ManagementDispatcher
         }
     }
 
-    private sealed partial record PendingRecoveryFork(
+    private sealed record PendingRecoveryFork(
         StorageProvider Provider,
         RecoveryForkPlan Plan,
         BelviFenManifest Manifest,

@@ -21,15 +21,6 @@ namespace BelviFen.Service;
 
 public sealed partial class ManagementDispatcher
 {
-    private sealed partial record PendingRecoveryFork(
-        StorageProvider Provider,
-        RecoveryForkPlan Plan,
-        BelviFenManifest Manifest,
-        string CredentialId,
-        IRecoveryForkOperations Operations,
-        RecoveryForkCoordinator Coordinator,
-        bool Resume);
-
     /// <summary>
     /// Request bodies for the management API; positional records so System.Text.Json binds each
     /// body by constructor parameter name, and value equality compares every field.

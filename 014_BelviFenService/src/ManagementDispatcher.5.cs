@@ -11,28 +11,28 @@ public sealed partial class ManagementDispatcher
     /// </summary>
     private async Task RunIntegrityOperationAsync(ManagementOperationProgress operation, IntegrityScanRequest request)
     {
-        var token = _operations.Token(operation.OperationId);
+        var token = operations.Token(operation.OperationId);
         try
         {
             // Scan, repair and export all require the disk to be unmounted before any work starts.
             var disk = await GetUnmountedDiskAsync(request.DiskId, token).ConfigureAwait(false);
-            _operations.Report(operation.OperationId, "Sprawdzanie chunków");
-            var report = await _recovery.ScanAsync(
+            operations.Report(operation.OperationId, "Sprawdzanie chunków");
+            var report = await recovery.ScanAsync(
                     disk,
                     request.Mode,
-                    value => _operations.ReportIntegrity(operation.OperationId, value),
+                    value => operations.ReportIntegrity(operation.OperationId, value),
                     token)
                 .ConfigureAwait(false);
-            _operations.CompleteIntegrity(operation.OperationId, report);
+            operations.CompleteIntegrity(operation.OperationId, report);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
-            _operations.MarkCanceled(operation.OperationId);
+            operations.MarkCanceled(operation.OperationId);
         }
         catch (Exception exception)
         {
-            _log.Write($"Recovery scan failed: {exception}");
-            _operations.Fail(operation.OperationId, exception);
+            log.Write($"Recovery scan failed: {exception}");
+            operations.Fail(operation.OperationId, exception);
         }
     }
 
@@ -42,27 +42,27 @@ public sealed partial class ManagementDispatcher
     /// </summary>
     private async Task RunRepairOperationAsync(ManagementOperationProgress operation, ExecuteRepairRequest request)
     {
-        var token = _operations.Token(operation.OperationId);
+        var token = operations.Token(operation.OperationId);
         try
         {
             var disk = await GetUnmountedDiskAsync(request.DiskId, token).ConfigureAwait(false);
-            _operations.Report(operation.OperationId, "Naprawa i read-back");
-            var report = await _recovery.ExecuteRepairAsync(
+            operations.Report(operation.OperationId, "Naprawa i read-back");
+            var report = await recovery.ExecuteRepairAsync(
                     disk,
                     request.PlanId,
-                    (done, total, key) => _operations.ReportRecovery(operation.OperationId, done, total, key),
+                    (done, total, key) => operations.ReportRecovery(operation.OperationId, done, total, key),
                     token)
                 .ConfigureAwait(false);
-            _operations.CompleteRecovery(operation.OperationId, $"Naprawiono i zweryfikowano {report.Repaired} chunków.");
+            operations.CompleteRecovery(operation.OperationId, $"Naprawiono i zweryfikowano {report.Repaired} chunków.");
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
-            _operations.MarkCanceled(operation.OperationId);
+            operations.MarkCanceled(operation.OperationId);
         }
         catch (Exception exception)
         {
-            _log.Write($"Repair failed: {exception}");
-            _operations.Fail(operation.OperationId, exception);
+            log.Write($"Repair failed: {exception}");
+            operations.Fail(operation.OperationId, exception);
         }
     }
 
@@ -72,27 +72,27 @@ public sealed partial class ManagementDispatcher
     /// </summary>
     private async Task RunExportOperationAsync(ManagementOperationProgress operation, ExportVhdxRequest request)
     {
-        var token = _operations.Token(operation.OperationId);
+        var token = operations.Token(operation.OperationId);
         try
         {
             var disk = await GetUnmountedDiskAsync(request.DiskId, token).ConfigureAwait(false);
-            var report = await _recovery.ExportAsync(
+            var report = await recovery.ExportAsync(
                     disk,
                     request.DestinationPath,
                     request.VerifyAfterExport,
-                    value => _operations.ReportExport(operation.OperationId, value),
+                    value => operations.ReportExport(operation.OperationId, value),
                     token)
                 .ConfigureAwait(false);
-            _operations.CompleteRecovery(operation.OperationId, $"Eksport zakończony: {report.DestinationPath}; verified={report.ChunksVerified}.");
+            operations.CompleteRecovery(operation.OperationId, $"Eksport zakończony: {report.DestinationPath}; verified={report.ChunksVerified}.");
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
-            _operations.MarkCanceled(operation.OperationId);
+            operations.MarkCanceled(operation.OperationId);
         }
         catch (Exception exception)
         {
-            _log.Write($"VHDX export failed: {exception}");
-            _operations.Fail(operation.OperationId, exception);
+            log.Write($"VHDX export failed: {exception}");
+            operations.Fail(operation.OperationId, exception);
         }
     }
 
@@ -102,18 +102,18 @@ public sealed partial class ManagementDispatcher
     /// </summary>
     private async Task RunRecoveryForkOperationAsync(ManagementOperationProgress operation, PendingRecoveryFork pending, BeginRecoveryForkRequest request, ProviderProductDescriptor product)
     {
-        var token = _operations.Token(operation.OperationId);
+        var token = operations.Token(operation.OperationId);
         try
         {
             var progress = new Progress<RecoveryForkProgress>(value =>
             {
-                _operations.ReportRecovery(operation.OperationId, value.ObjectsCompleted, value.ObjectsTotal, value.Message);
-                // Once the destination manifest is verified, the stage label switches to full copy
-                // verification; the >= comparison relies on later RecoveryForkState values being
-                // declared after DestinationManifestVerified.
-                if (value.State >= RecoveryForkState.DestinationManifestVerified)
+                operations.ReportRecovery(operation.OperationId, value.ObjectsCompleted, value.ObjectsTotal, value.Message);
+                // Once the copy is being verified, the stage label switches to full copy
+                // verification; the >= comparison relies on the verification states being
+                // declared after Verifying.
+                if (value.State >= RecoveryForkTransactionState.Verifying)
                 {
-                    _operations.Report(operation.OperationId, "Pełna weryfikacja kopii");
+                    operations.Report(operation.OperationId, "Pełna weryfikacja kopii");
                 }
             });
             RecoveryForkReport report;
@@ -132,8 +132,8 @@ public sealed partial class ManagementDispatcher
                     .ConfigureAwait(false);
             }
 
-            _operations.Report(operation.OperationId, "Zapisywanie konfiguracji");
-            var configurations = (await _configurationStore.LoadAsync(token).ConfigureAwait(false)).ToList();
+            operations.Report(operation.OperationId, "Zapisywanie konfiguracji");
+            var configurations = (await this.configurations.LoadAsync(token).ConfigureAwait(false)).ToList();
             // A recovered disk must not reuse an id already in the configuration, so saving stops
             // here rather than adding a duplicate entry; the failure is reported through the
             // general catch.
@@ -161,20 +161,20 @@ public sealed partial class ManagementDispatcher
                 configurations,
                 request.CachePath);
             configurations.Add(disk);
-            await _configurationStore.SaveAsync(configurations, token).ConfigureAwait(false);
+            await this.configurations.SaveAsync(configurations, token).ConfigureAwait(false);
             // The pending fork is dropped only after the configuration is saved, so a fork that
             // fails or is canceled earlier stays registered under its transaction id.
             _recoveryForks.TryRemove(request.TransactionId, out _);
-            _operations.CompleteRecovery(operation.OperationId, $"Recovery zakończone. Utworzono niezależny dysk {disk.DisplayName}.");
+            operations.CompleteRecovery(operation.OperationId, $"Recovery zakończone. Utworzono niezależny dysk {disk.DisplayName}.");
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
         {
-            _operations.MarkCanceled(operation.OperationId);
+            operations.MarkCanceled(operation.OperationId);
         }
         catch (Exception exception)
         {
-            _log.Write($"{product.DisplayName} Recovery Fork failed: {exception}");
-            _operations.Fail(operation.OperationId, exception);
+            log.Write($"{product.DisplayName} Recovery Fork failed: {exception}");
+            operations.Fail(operation.OperationId, exception);
         }
     }
 
@@ -185,8 +185,8 @@ public sealed partial class ManagementDispatcher
             // Mount and unmount run with CancellationToken.None, so once started they cannot be
             // canceled through the operation registry; their failures, including cancellation
             // exceptions, all end in Fail.
-            await _license.EnsureMayStartProtectedOperationAsync(CancellationToken.None).ConfigureAwait(false);
-            await _coordinator.MountAsync(
+            await licensing.EnsureMayStartProtectedOperationAsync(CancellationToken.None).ConfigureAwait(false);
+            await lifecycle.MountAsync(
                     request.DiskId,
                     CancellationToken.None,
                     message =>
@@ -194,19 +194,19 @@ public sealed partial class ManagementDispatcher
                         // Messages starting with "Inicjalizacja" or "Przypisywanie" are shown
                         // under one drive-letter stage label; all other messages pass through
                         // unchanged.
-                        _operations.Report(
+                        operations.Report(
                             operation.OperationId,
                             message.StartsWith("Inicjalizacja", StringComparison.Ordinal) || message.StartsWith("Przypisywanie", StringComparison.Ordinal)
                                 ? "Przypisywanie litery dysku"
                                 : message);
                     })
                 .ConfigureAwait(false);
-            _operations.Complete(operation.OperationId);
+            operations.Complete(operation.OperationId);
         }
         catch (Exception exception)
         {
-            _log.Write($"Operation {operation.OperationId} mount failed: {exception}");
-            _operations.Fail(operation.OperationId, exception);
+            log.Write($"Operation {operation.OperationId} mount failed: {exception}");
+            operations.Fail(operation.OperationId, exception);
         }
     }
 
@@ -214,31 +214,31 @@ public sealed partial class ManagementDispatcher
     {
         try
         {
-            var result = await _coordinator.UnmountAsync(
+            var result = await lifecycle.UnmountAsync(
                     request.DiskId,
                     request.DisconnectAnyway,
                     CancellationToken.None,
                     message =>
                     {
-                        _operations.Report(operation.OperationId, message);
-                        _log.Write($"Operation {operation.OperationId} unmount: {message}");
+                        operations.Report(operation.OperationId, message);
+                        log.Write($"Operation {operation.OperationId} unmount: {message}");
                     })
                 .ConfigureAwait(false);
             // When the disk did not disconnect, the operation waits for the user with the result
             // instead of completing or failing.
             if (result.Disconnected)
             {
-                _operations.Complete(operation.OperationId);
+                operations.Complete(operation.OperationId);
             }
             else
             {
-                _operations.AwaitingUser(operation.OperationId, result);
+                operations.AwaitingUser(operation.OperationId, result);
             }
         }
         catch (Exception exception)
         {
-            _log.Write($"Operation {operation.OperationId} unmount failed: {exception}");
-            _operations.Fail(operation.OperationId, exception);
+            log.Write($"Operation {operation.OperationId} unmount failed: {exception}");
+            operations.Fail(operation.OperationId, exception);
         }
     }
 }

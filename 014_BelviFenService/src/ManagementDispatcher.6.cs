@@ -18,50 +18,51 @@ namespace BelviFen.Service;
 
 public sealed partial class ManagementDispatcher
 {
-    private sealed partial class ao
+    private ManagementOperationProgress BeginIntegrityScan(IntegrityScanRequest request)
     {
-        internal async Task st()
+        ManagementOperationProgress operation = operations.Begin("Kontrola integralności dysku", request.DiskId,
+            ["Synchronizacja cache", "Sprawdzanie chunków", "Raport integralności"]);
+        _ = Task.Run(async () =>
         {
             // Writes are suspended before the try, so if SuspendWrites throws, ResumeWrites in the
             // finally is not reached. Once it returns, writes are resumed on every path: success,
             // cancellation or failure.
-            sr.gb.SuspendWrites(request.DiskId);
-            CancellationToken token = sr.gd.Token(operation.OperationId);
+            runtime.SuspendWrites(request.DiskId);
+            CancellationToken token = operations.Token(operation.OperationId);
             try
             {
                 // The local flush runs before the remote flush so that pending data reaches the
                 // remote store before the chunks are scanned.
-                await sr.gb.FlushLocalAsync(request.DiskId, token).ConfigureAwait(false);
-                await sr.gb.FlushRemoteAsync(request.DiskId, token).ConfigureAwait(false);
-                sr.gd.Report(operation.OperationId, "Sprawdzanie chunków");
-                // The progress callback is created once and cached in ss, so later scans reuse the
-                // same delegate.
-                IntegrityScanReport integrity = await sr.gb.ScanIntegrityAsync(request.DiskId, request.Mode, ss ??= delegate (IntegrityScanProgress progress)
+                await runtime.FlushLocalAsync(request.DiskId, token).ConfigureAwait(false);
+                await runtime.FlushRemoteAsync(request.DiskId, token).ConfigureAwait(false);
+                operations.Report(operation.OperationId, "Sprawdzanie chunków");
+                IntegrityScanReport integrity = await runtime.ScanIntegrityAsync(request.DiskId, request.Mode, progress =>
                 {
-                    sr.gd.ReportIntegrity(operation.OperationId, progress);
+                    operations.ReportIntegrity(operation.OperationId, progress);
                 }, token).ConfigureAwait(false);
-                sr.gd.CompleteIntegrity(operation.OperationId, integrity);
+                operations.CompleteIntegrity(operation.OperationId, integrity);
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
-                sr.gd.MarkCanceled(operation.OperationId);
+                operations.MarkCanceled(operation.OperationId);
             }
             catch (Exception exception)
             {
-                sr.gm.Write($"Operation {operation.OperationId} integrity scan failed: {exception}");
-                sr.gd.Fail(operation.OperationId, exception);
+                log.Write($"Operation {operation.OperationId} integrity scan failed: {exception}");
+                operations.Fail(operation.OperationId, exception);
             }
             finally
             {
-                sr.gb.ResumeWrites(request.DiskId);
+                runtime.ResumeWrites(request.DiskId);
             }
-        }
+        });
+        return operation;
     }
 
     public async Task<DiagnosticsSnapshot> GetDiagnosticsAsync(CancellationToken ct)
     {
-        IReadOnlyList<DiskConfiguration> disks = await fy.LoadAsync(ct).ConfigureAwait(false);
-        DiskRuntimeStatus[] statuses = disks.Select(item => gb.GetStatus(item.DiskId)).ToArray();
+        IReadOnlyList<DiskConfiguration> disks = await configurations.LoadAsync(ct).ConfigureAwait(false);
+        DiskRuntimeStatus[] statuses = disks.Select(item => runtime.GetStatus(item.DiskId)).ToArray();
         IReadOnlyList<CloudProviderView> providers = await ListProvidersAsync(ct).ConfigureAwait(false);
 
         string iscsiStatus;

@@ -14,10 +14,10 @@ public sealed partial class ManagementDispatcher
 {
     private async Task<string> UpdateCredentialAsync(UpdateCredentialRequest request, CancellationToken ct)
     {
-        if (!_dropboxOAuth.DeveloperTokenEnabled)
+        if (!dropboxOAuth.DeveloperTokenEnabled)
             throw new InvalidOperationException("Ręczny access token jest dostępny wyłącznie w trybie developerskim.");
 
-        var existing = await _configurationStore.LoadAsync(ct).ConfigureAwait(false);
+        var existing = await configurations.LoadAsync(ct).ConfigureAwait(false);
         var all = existing.ToList();
         var index = all.FindIndex(item => item.DiskId == request.DiskId);
         if (index < 0) throw new KeyNotFoundException("Nie znaleziono konfiguracji dysku.");
@@ -26,13 +26,13 @@ public sealed partial class ManagementDispatcher
             throw new InvalidOperationException("Wybrany dysk nie używa Dropbox.");
         // Only an unmounted disk may switch token, so a running mount never changes credentials
         // while it is in use.
-        if (_runtime.GetStatus(disk.DiskId).MountState != DiskMountState.Unmounted)
+        if (runtime.GetStatus(disk.DiskId).MountState != DiskMountState.Unmounted)
             throw new InvalidOperationException("Przed zmianą tokenu odłącz dysk.");
 
         // A fresh id per update keeps the old credential readable until the configuration points
         // at the new one; a failed test then leaves the disk on its previous token.
         var newCredentialId = "dropbox-" + Guid.NewGuid().ToString("N");
-        await _credentialVault.StoreAsync(newCredentialId, DropboxStoredCredential.Developer(request.Token).Serialize(), ct)
+        await credentials.StoreAsync(newCredentialId, DropboxStoredCredential.Developer(request.Token).Serialize(), ct)
             .ConfigureAwait(false);
         try
         {
@@ -42,7 +42,7 @@ public sealed partial class ManagementDispatcher
             var account = await client.TestConnectionAsync(ct).ConfigureAwait(false);
             var oldId = disk.CredentialId;
             all[index] = disk with { CredentialId = newCredentialId };
-            await _configurationStore.SaveAsync(all, ct).ConfigureAwait(false);
+            await configurations.SaveAsync(all, ct).ConfigureAwait(false);
             // The old credential is deleted only when no other disk still refers to it;
             // credentials can be shared between disk configurations.
             if (!string.IsNullOrWhiteSpace(oldId) && !all.Any(item => item.DiskId != disk.DiskId
@@ -50,7 +50,7 @@ public sealed partial class ManagementDispatcher
             {
                 // A failed delete of the old entry is ignored because the disk already uses the
                 // new credential; only an orphaned vault entry remains.
-                try { await _credentialVault.DeleteAsync(oldId, ct).ConfigureAwait(false); }
+                try { await credentials.DeleteAsync(oldId, ct).ConfigureAwait(false); }
                 catch (IOException) { }
             }
             return account;
@@ -60,7 +60,7 @@ public sealed partial class ManagementDispatcher
             // Rolls back only the new vault entry. If SaveAsync had already succeeded and the
             // exception comes later, the configuration would point at a deleted id, so the steps
             // after the save are kept to the guarded delete above.
-            await _credentialVault.DeleteAsync(newCredentialId, CancellationToken.None).ConfigureAwait(false);
+            await credentials.DeleteAsync(newCredentialId, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
@@ -95,7 +95,7 @@ public sealed partial class ManagementDispatcher
             .ConfigureAwait(false) ?? throw new InvalidDataException("Brak credential OneDrive.");
         var credential = await OneDriveCredentialAsync(credentialId, ct).ConfigureAwait(false);
         await using var browser = new OneDriveProviderBrowser(credential,
-            log: _fileLog.Write,
+            log: log.Write,
             persistCredential: (updated, token) => PersistOneDriveCredentialAsync(credentialId, updated, token));
         var folders = await browser.ListFoldersAsync(string.IsNullOrWhiteSpace(request.Path) ? null : request.Path, ct)
             .ConfigureAwait(false);
@@ -109,7 +109,7 @@ public sealed partial class ManagementDispatcher
             .ConfigureAwait(false) ?? throw new InvalidDataException("Brak credential OneDrive.");
         var credential = await OneDriveCredentialAsync(credentialId, ct).ConfigureAwait(false);
         await using var browser = new OneDriveProviderBrowser(credential,
-            log: _fileLog.Write,
+            log: log.Write,
             persistCredential: (updated, token) => PersistOneDriveCredentialAsync(credentialId, updated, token));
         var folder = await browser.CreateFolderAsync(string.IsNullOrWhiteSpace(request.ParentPath) ? null : request.ParentPath,
                 request.Name, ct).ConfigureAwait(false);
@@ -121,7 +121,7 @@ public sealed partial class ManagementDispatcher
         var credentialId = await ResolveCredentialAsync(StorageProvider.GoogleDrive, request.CredentialId, ct)
             .ConfigureAwait(false) ?? throw new InvalidDataException("Brak credential Google Drive.");
         var credential = await GoogleDriveCredentialAsync(credentialId, ct).ConfigureAwait(false);
-        await using var browser = new GoogleDriveProviderBrowser(credential, log: _fileLog.Write);
+        await using var browser = new GoogleDriveProviderBrowser(credential, log: log.Write);
         var folders = await browser.ListFoldersAsync(string.IsNullOrWhiteSpace(request.Path) ? null : request.Path, ct)
             .ConfigureAwait(false);
         return folders.Select(folder => new DropboxFolderView(
@@ -133,23 +133,15 @@ public sealed partial class ManagementDispatcher
         var credentialId = await ResolveCredentialAsync(StorageProvider.GoogleDrive, request.CredentialId, ct)
             .ConfigureAwait(false) ?? throw new InvalidDataException("Brak credential Google Drive.");
         var credential = await GoogleDriveCredentialAsync(credentialId, ct).ConfigureAwait(false);
-        await using var browser = new GoogleDriveProviderBrowser(credential, log: _fileLog.Write);
+        await using var browser = new GoogleDriveProviderBrowser(credential, log: log.Write);
         var folder = await browser.CreateFolderAsync(string.IsNullOrWhiteSpace(request.ParentPath) ? null : request.ParentPath,
                 request.Name, ct).ConfigureAwait(false);
         return new DropboxFolderView(folder.Name, folder.OpaqueId, folder.DisplayPath, folder.ParentOpaqueId);
     }
 
-    private async Task<FolderInspection> InspectFolderAsync(InspectRequest request, CancellationToken ct)
-    {
-        var credentialId = await ResolveCredentialAsync(request.Provider, request.CredentialId, ct).ConfigureAwait(false);
-        await using var store = await OpenStoreAsync(request.Provider, request.FolderPath, credentialId, ct)
-            .ConfigureAwait(false);
-        return await ManifestInspector.InspectAsync(store, ct).ConfigureAwait(false);
-    }
-
     private async Task<DiskConfiguration> CreateDiskAsync(CreateDiskRequest request, CancellationToken ct)
     {
-        await _licenseCoordinator.EnsureMayStartProtectedOperationAsync(ct).ConfigureAwait(false);
+        await licensing.EnsureMayStartProtectedOperationAsync(ct).ConfigureAwait(false);
         ValidateNewRequest(request.DisplayName, request.LogicalSize, request.CacheLimitBytes, request.DriveLetter);
         var credentialId = await ResolveCredentialAsync(request.Provider, request.CredentialId, ct).ConfigureAwait(false);
         // Creation is allowed only into an empty folder, so an existing disk's manifest or chunks
@@ -158,7 +150,7 @@ public sealed partial class ManagementDispatcher
         if (inspection.Kind != FolderInspectionKind.Empty)
             throw new InvalidOperationException("Nowy dysk można utworzyć wyłącznie w pustym folderze.");
 
-        var existing = (await _configurationStore.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var existing = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         // Paths are compared without trailing slashes and case-insensitively, so "/Disks/A/" and
         // "/disks/a" count as the same folder.
         if (existing.Any(item => item.Provider == request.Provider
@@ -182,7 +174,7 @@ public sealed partial class ManagementDispatcher
                     // Ownership is written after the manifest; if it fails, the manifest is
                     // deleted so the folder is empty again and creation can be retried.
                     await InstallationBoundOwnership.CreateAsync(store, diskId,
-                        await _installationStore.GetOrCreateAsync(ct).ConfigureAwait(false), ct).ConfigureAwait(false);
+                        await installationIdentity.GetOrCreateAsync(ct).ConfigureAwait(false), ct).ConfigureAwait(false);
                 }
                 catch
                 {
@@ -190,7 +182,7 @@ public sealed partial class ManagementDispatcher
                     // a rollback error is only logged, and the original exception is rethrown.
                     try { await store.DeleteAsync("manifest.json", CancellationToken.None).ConfigureAwait(false); }
                     catch (Exception diagnosticException)
-                    { _fileLog.Write(
+                    { log.Write(
                         $"Installation-bound create rollback failed provider={request.Provider} " +
                         $"disk={diskId}: {diagnosticException.Message}"); }
                     throw;
@@ -200,12 +192,12 @@ public sealed partial class ManagementDispatcher
 
         var configuration = BuildConfiguration(diskId, request.DisplayName, request.Provider, request.FolderPath,
             request.LogicalSize, 4 * 1024 * 1024, 512, request.CacheLimitBytes, request.DriveLetter,
-            request.AutoMount, credentialId, explicitlyCreated: true, existing, request.CachePath);
+            request.AutoMount, credentialId, isNew: true, existing, request.CachePath);
         existing.Add(configuration);
-        await _configurationStore.SaveAsync(existing, ct).ConfigureAwait(false);
+        await configurations.SaveAsync(existing, ct).ConfigureAwait(false);
         // Marks the disk as created by this workflow, apart from attached disks built with
-        // explicitlyCreated: false.
-        _lifecycleCoordinator.AuthorizeNewDiskCreatedByCurrentWorkflow(diskId);
+        // isNew: false.
+        lifecycle.AuthorizeNewDiskCreatedByCurrentWorkflow(diskId);
         return configuration;
     }
 
@@ -216,7 +208,7 @@ public sealed partial class ManagementDispatcher
         var inspection = await InspectFolderAsync(new InspectRequest(request.Provider, request.FolderPath, credentialId), ct);
         // The manifest must still equal the one the client saw during inspection; a folder changed
         // in between aborts the attach.
-        if (inspection.Kind != FolderInspectionKind.Valid || inspection.Manifest != request.Manifest)
+        if (inspection.Kind != FolderInspectionKind.ExistingDisk || inspection.Manifest != request.Manifest)
             throw new InvalidOperationException("Manifest zmienił się od czasu rozpoznania folderu. Attach przerwany.");
         if (IsInstallationBound(request.Provider))
         {
@@ -225,9 +217,9 @@ public sealed partial class ManagementDispatcher
             // For installation-bound providers, the disk must belong to this installation before
             // it can be attached; disks from another installation go through Recovery Fork.
             await InstallationBoundOwnership.VerifyAsync(store, request.Manifest.DiskId,
-                await _installationStore.GetOrCreateAsync(ct).ConfigureAwait(false), ct).ConfigureAwait(false);
+                await installationIdentity.GetOrCreateAsync(ct).ConfigureAwait(false), ct).ConfigureAwait(false);
         }
-        var existing = (await _configurationStore.LoadAsync(ct).ConfigureAwait(false)).ToList();
+        var existing = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         // Duplicates are checked by disk id, so the same disk cannot be configured twice even from
         // a different path.
         if (existing.Any(item => item.DiskId == request.Manifest.DiskId))
@@ -235,10 +227,10 @@ public sealed partial class ManagementDispatcher
 
         var configuration = BuildConfiguration(request.Manifest.DiskId, request.DisplayName, request.Provider,
             request.FolderPath, request.Manifest.LogicalSize, request.Manifest.ChunkSize, request.Manifest.SectorSize,
-            request.CacheLimitBytes, request.DriveLetter, request.AutoMount, credentialId, explicitlyCreated: false,
+            request.CacheLimitBytes, request.DriveLetter, request.AutoMount, credentialId, isNew: false,
             existing, request.CachePath);
         existing.Add(configuration);
-        await _configurationStore.SaveAsync(existing, ct).ConfigureAwait(false);
+        await configurations.SaveAsync(existing, ct).ConfigureAwait(false);
         return configuration;
     }
 
@@ -249,7 +241,7 @@ public sealed partial class ManagementDispatcher
         // Recovery Fork needs an installation-bound provider. Google Drive also needs its disk
         // feature enabled; other providers need server-side recovery in the catalog.
         if (!IsInstallationBound(request.Provider) || (request.Provider == StorageProvider.GoogleDrive
-            && !_providerAvailability.GoogleDriveDisksEnabled) || (request.Provider != StorageProvider.GoogleDrive
+            && !providerAvailability.GoogleDriveDisksEnabled) || (request.Provider != StorageProvider.GoogleDrive
             && !ProviderProductCatalog.Get(request.Provider).ServerSideRecoveryImplemented))
             throw new NotSupportedException($"Recovery Fork nie jest dostępny dla providera {request.Provider}.");
         if (string.IsNullOrWhiteSpace(request.SourceFolderPath) || string.IsNullOrWhiteSpace(request.DestinationParentPath))
@@ -258,12 +250,12 @@ public sealed partial class ManagementDispatcher
 
         var credentialId = await ResolveCredentialAsync(request.Provider, request.CredentialId, ct).ConfigureAwait(false)
             ?? throw new InvalidDataException("Brak credential " + product.DisplayName + ".");
-        var localInstallation = await _installationStore.GetOrCreateAsync(ct).ConfigureAwait(false);
+        var localInstallation = await installationIdentity.GetOrCreateAsync(ct).ConfigureAwait(false);
         await using (var source = await OpenStoreAsync(request.Provider, request.SourceFolderPath, credentialId, ct)
             .ConfigureAwait(false))
         {
             var inspection = await ManifestInspector.InspectAsync(source, ct).ConfigureAwait(false);
-            if (inspection.Kind != FolderInspectionKind.Valid || inspection.Manifest != request.Manifest)
+            if (inspection.Kind != FolderInspectionKind.ExistingDisk || inspection.Manifest != request.Manifest)
                 throw new InvalidOperationException("Manifest źródłowy zmienił się. Analiza recovery została przerwana.");
             var ownership = await InstallationBoundOwnership.ReadAsync(source, ct).ConfigureAwait(false);
             // A disk already owned here must be attached normally; a fork would copy it for no
@@ -278,18 +270,18 @@ public sealed partial class ManagementDispatcher
         {
             var credential = await OneDriveCredentialAsync(credentialId, ct).ConfigureAwait(false);
             forkOperations = new OneDriveRecoveryForkOperations(credential, (updated, token) =>
-                PersistOneDriveCredentialAsync(credentialId, updated, token), _fileLog.Write);
+                PersistOneDriveCredentialAsync(credentialId, updated, token), log.Write);
             providerId = "onedrive";
         }
         else
         {
             var credential = await GoogleDriveCredentialAsync(credentialId, ct).ConfigureAwait(false);
-            forkOperations = new GoogleDriveRecoveryForkOperations(credential, _fileLog.Write);
+            forkOperations = new GoogleDriveRecoveryForkOperations(credential, log.Write);
             providerId = "google-drive";
         }
         var coordinator = new RecoveryForkCoordinator(forkOperations, Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelviFen", "Recovery"),
-            _fileLog.Write);
+            log.Write);
         // An unfinished fork for the same disk, installation and source is resumed before a new
         // analysis starts, so an interrupted copy is not started over.
         var plan = await coordinator.FindResumableAsync(providerId, request.Manifest.DiskId,
@@ -312,85 +304,28 @@ public sealed partial class ManagementDispatcher
             throw new KeyNotFoundException("Plan Recovery Fork wygasł. Sprawdź folder źródłowy ponownie.");
         ValidateNewRequest(request.DisplayName, pending.Manifest.LogicalSize, request.CacheLimitBytes, request.DriveLetter);
         var product = ProviderProductCatalog.Get(pending.Provider);
-        var operation = _progress.Begin(
+        var operation = operations.Begin(
             "Odzyskiwanie dysku " + product.DisplayName, pending.Plan.DestinationDiskId,
             ["Kopiowanie danych w " + product.DisplayName, "Kontrola niezmienności źródła",
              "Pełna weryfikacja kopii", "Aktywacja nowego dysku", "Zapisywanie konfiguracji"]);
         // Runs detached from the request; the caller gets the progress handle at once and follows
         // the copy through stage updates, so no exception from this body reaches the pipe client.
-        _ = Task.Run(async () =>
-        {
-            // The request's operation lease is taken over here, so it stays held after the
-            // dispatcher returns; without it the background work would run with no lease once the
-            // request finished.
-            var parentLease = _lifecycleCoordinator.DetachCurrentOperationLease();
-            await using var operationLease = parentLease is not null
-                ? await _lifecycleCoordinator.ConvertOperationLeaseToIndependentAsync(parentLease,
-                    CancellationToken.None).ConfigureAwait(false)
-                : await _lifecycleCoordinator.AcquireIndependentOperationLeaseAsync(
-                    CancellationToken.None).ConfigureAwait(false);
-            try
-            {
-                // CancellationToken.None is deliberate: the fork must not be torn down by the
-                // request token, which is already finished by the time this runs. Stop requests
-                // arrive through the lease reporter instead.
-                var result = await pending.Coordinator.ExecuteAsync(pending.Plan, pending.Resume,
-                    CancellationToken.None, operationLease.Reporter).ConfigureAwait(false);
-                // Stages 0 to 2 are reported from inside ExecuteAsync through the reporter; this
-                // jumps to "Aktywacja nowego dysku" (index 3) once copy and verification succeed.
-                _progress.UpdateStage(operation.OperationId, 3);
-
-                await using var destination = await OpenStoreAsync(pending.Provider, result.DestinationFolderPath,
-                    pending.CredentialId, CancellationToken.None).ConfigureAwait(false);
-                // Ownership is read back from the new folder so the configuration records the
-                // generation the coordinator actually wrote, not one derived from the source.
-                var ownership = await InstallationBoundOwnership.ReadAsync(destination, CancellationToken.None)
-                    .ConfigureAwait(false);
-                _progress.UpdateStage(operation.OperationId, 4);
-
-                // existing is passed empty here; the stored list is loaded only after the copy, so
-                // a configuration added during a long fork is not overwritten by a stale snapshot.
-                var configuration = BuildConfiguration(pending.Plan.DestinationDiskId,
-                    request.DisplayName.Trim(), pending.Provider, result.DestinationFolderPath,
-                    pending.Manifest.LogicalSize, pending.Manifest.ChunkSize, pending.Manifest.SectorSize,
-                    request.CacheLimitBytes, request.DriveLetter, autoMount: false,
-                    pending.CredentialId, explicitlyCreated: false, existing: [],
-                    request.CachePath, parentDiskId: pending.Plan.SourceDiskId,
-                    recoveryForkDiskId: pending.Plan.TransactionId, ownership.OwnershipGeneration);
-                var configurations = (await _configurationStore.LoadAsync(CancellationToken.None).ConfigureAwait(false))
-                    .ToList();
-                configurations.Add(configuration);
-                await _configurationStore.SaveAsync(configurations, CancellationToken.None).ConfigureAwait(false);
-                // The pending plan is removed only on success; an interrupted or failed fork keeps
-                // it, so a later Begin with the same transaction id can still find it.
-                _recoveryForks.TryRemove(request.TransactionId, out _);
-                _progress.Complete(operation.OperationId,
-                    $"Utworzono nowy dysk recovery fork {product.DisplayName}. Źródło zostało nietknięte.");
-            }
-            catch (RecoveryForkInterruptedException ex)
-            {
-                _progress.Fail(operation.OperationId,
-                    $"Recovery Fork został przerwany i można go wznowić: {ex.Message}");
-            }
-            catch (Exception)
-            {
-                _progress.Fail(operation.OperationId, "Nie udało się utworzyć recovery fork.");
-            }
-        });
+        _ = Task.Run(() => RunRecoveryForkOperationAsync(operation, pending, request, product));
         return operation;
     }
 
     private async Task<bool> MountAsync(DiskIdRequest request, CancellationToken ct)
     {
-        // The license check runs before mounting; BeginMount does not make this check.
-        await _licenseCoordinator.EnsureMayStartProtectedOperationAsync(ct).ConfigureAwait(false);
-        await _lifecycleCoordinator.MountAsync(request.DiskId, ct).ConfigureAwait(false);
+        // The license check runs before mounting; BeginMount makes the same check in
+        // RunMountOperationAsync.
+        await licensing.EnsureMayStartProtectedOperationAsync(ct).ConfigureAwait(false);
+        await lifecycle.MountAsync(request.DiskId, ct).ConfigureAwait(false);
         return true;
     }
 
     private ManagementOperationProgress BeginMount(DiskIdRequest request)
     {
-        var operation = _progress.Begin("Podłączanie dysku", request.DiskId,
+        var operation = operations.Begin("Podłączanie dysku", request.DiskId,
         [
             "Sprawdzanie usługi Microsoft iSCSI",
             "Otwieranie storage i sprawdzanie cache/WAL",
@@ -400,54 +335,37 @@ public sealed partial class ManagementDispatcher
             "Przypisywanie litery dysku",
             "Dysk został podłączony"
         ]);
-        _ = Task.Run(async () =>
-        {
-            // Same lease handover as in BeginRecoveryFork; the mount keeps its lease after the
-            // request ends and stops on the lease token rather than the request token.
-            var parentLease = _lifecycleCoordinator.DetachCurrentOperationLease();
-            await using var operationLease = parentLease is not null
-                ? await _lifecycleCoordinator.ConvertOperationLeaseToIndependentAsync(parentLease,
-                    CancellationToken.None).ConfigureAwait(false)
-                : await _lifecycleCoordinator.AcquireIndependentOperationLeaseAsync(
-                    CancellationToken.None).ConfigureAwait(false);
-            // Any exception from MountAsync here is not caught, so this progress operation is
-            // never marked failed or complete by this method.
-            await _lifecycleCoordinator.MountAsync(request.DiskId, operationLease.CancellationToken, message =>
-            {
-                // Maps lifecycle log messages onto the seven stage labels above by substring. The
-                // first matching arm wins, so both the durability switch and storage open land on
-                // stage 1, and both target steps land on stage 2. Messages that match nothing give
-                // -1 and leave the stage unchanged.
-                var stage = message switch
-                {
-                    var text when text.Contains("STEP:iscsi_service", StringComparison.Ordinal) => 0,
-                    var text when text.Contains("STEP:pending_durability_switch", StringComparison.Ordinal) => 1,
-                    var text when text.Contains("STEP:storage_open", StringComparison.Ordinal) => 1,
-                    var text when text.Contains("STEP:target_sessions_start", StringComparison.Ordinal) => 2,
-                    var text when text.Contains("STEP:target_start", StringComparison.Ordinal) => 2,
-                    var text when text.Contains("STEP:initiator_login", StringComparison.Ordinal) => 3,
-                    var text when text.Contains("STEP:disk_wait", StringComparison.Ordinal) => 4,
-                    var text when text.Contains("STEP:drive_letter", StringComparison.Ordinal) => 5,
-                    var text when text.Contains("DISK_READY", StringComparison.Ordinal) => 6,
-                    _ => -1
-                };
-                if (stage >= 0) _progress.UpdateStage(operation.OperationId, stage);
-            })
-            .ConfigureAwait(false);
-        });
+        // The body records the license refusal or any mount failure as Failed on the operation.
+        _ = Task.Run(() => RunMountOperationAsync(operation, request));
+        return operation;
+    }
+
+    private ManagementOperationProgress BeginUnmount(UnmountRequest request)
+    {
+        // The kind names the disconnect, so a timeout maps to the disconnect message.
+        var operation = operations.Begin("Odłączanie dysku", request.DiskId,
+        [
+            "Przygotowanie Windows do odłączenia",
+            "Zapisywanie lokalnego cache",
+            "Synchronizacja z chmurą",
+            "Rozłączanie sesji iSCSI",
+            "Zatrzymywanie targetu iSCSI",
+            "Dysk został odłączony"
+        ]);
+        _ = Task.Run(() => RunUnmountOperationAsync(operation, request));
         return operation;
     }
 
     private async Task<LicenseStatusView> GetLicenseStatusAsync(CancellationToken ct)
-        => ToView(await _licenseCoordinator.GetStatusAsync(ct).ConfigureAwait(false));
+        => ToView(await licensing.GetStatusAsync(ct).ConfigureAwait(false));
 
     private async Task<LicenseStatusView> RefreshLicenseAsync(CancellationToken ct)
-        => ToView(await _licenseCoordinator.RefreshNowAsync(ct).ConfigureAwait(false));
+        => ToView(await licensing.RefreshNowAsync(ct).ConfigureAwait(false));
 
     private async Task<BeginLicenseDeviceAuthorizationView>
         BeginLicenseDeviceAuthorizationAsync(CancellationToken ct)
     {
-        var response = await _licenseCoordinator.BeginDeviceAuthorizationAsync(ct).ConfigureAwait(false);
+        var response = await licensing.BeginDeviceAuthorizationAsync(ct).ConfigureAwait(false);
         return new BeginLicenseDeviceAuthorizationView(response.DeviceCode, response.UserCode,
             response.VerificationUri, response.VerificationUriComplete, response.ExpiresAt, response.PollIntervalSeconds);
     }
@@ -455,7 +373,7 @@ public sealed partial class ManagementDispatcher
     private async Task<PollLicenseDeviceAuthorizationView>
         PollLicenseDeviceAuthorizationAsync(PollLicenseDeviceAuthorizationRequest request, CancellationToken ct)
     {
-        var status = await _licenseCoordinator.TryCompleteDeviceAuthorizationAsync(request.DeviceCode, ct)
+        var status = await licensing.TryCompleteDeviceAuthorizationAsync(request.DeviceCode, ct)
             .ConfigureAwait(false);
         // A null status means authorization is still pending; the client keeps polling.
         return status is null
@@ -464,17 +382,17 @@ public sealed partial class ManagementDispatcher
     }
 
     private async Task<LicenseStatusView> ActivateLicenseAsync(ActivateLicenseRequest request, CancellationToken ct)
-        => ToView(await _licenseCoordinator.ActivateAsync(request.LicenseKey, ct).ConfigureAwait(false));
+        => ToView(await licensing.ActivateAsync(request.LicenseKey, ct).ConfigureAwait(false));
 
     private async Task<bool> DeactivateLicenseAsync(CancellationToken ct)
     {
-        var configurations = await _configurationStore.LoadAsync(ct).ConfigureAwait(false);
+        var configurations = await this.configurations.LoadAsync(ct).ConfigureAwait(false);
         // Deactivation is refused while any disk is mounted or still has dirty chunks to upload.
-        var activeDisk = configurations.Select(disk => _runtime.GetStatus(disk.DiskId))
+        var activeDisk = configurations.Select(disk => runtime.GetStatus(disk.DiskId))
             .FirstOrDefault(status => status.MountState != DiskMountState.Unmounted || status.DirtyChunks > 0);
         if (activeDisk is not null)
             throw new InvalidOperationException("Przed dezaktywacją odłącz wszystkie dyski i zakończ synchronizację dirty cache/WAL.");
-        await _licenseCoordinator.DeactivateAsync(ct).ConfigureAwait(false);
+        await licensing.DeactivateAsync(ct).ConfigureAwait(false);
         return true;
     }
 }

@@ -74,33 +74,13 @@ public sealed partial class ManagementDispatcher
 
     private ManagementOperationProgress BeginRecoveryScan(IntegrityScanRequest request)
     {
-        // The stage names listed here are the ones the Update calls below refer to by index and
-        // label.
+        // RunIntegrityOperationAsync reports its stage by the label "Sprawdzanie chunków".
         var operation=operations.Begin(request.Mode==IntegrityScanMode.Full?"Pełna kontrola recovery":"Szybka kontrola recovery",
             request.DiskId,["Otwieranie bezpiecznej sesji recovery","Sprawdzanie chunków","Raport integralności"]);
         // Fire-and-forget: the caller gets the operation handle at once and polls
-        // GetOperationProgress. Every exception is turned into Cancel or Fail on the registry,
-        // because nothing awaits this task.
-        _=Task.Run(async()=>
-        {
-            try
-            {
-                operations.Update(operation.OperationId,0,"Otwieranie bezpiecznej sesji recovery");
-                var r=await recovery.ScanAsync(request.DiskId,request.Mode,operation.CancellationToken);
-                // Stage index 1 with the scan's own progress fraction scaled to a percentage, for
-                // example 0.4567 becomes 45.7.
-                operations.Update(operation.OperationId,1,"Raport integralności",Math.Round(r.Progress*100,1));
-                operations.Complete(operation.OperationId,JsonSerializer.SerializeToElement(r,Json));
-            }
-            catch(OperationCanceledException)
-            {
-                operations.Cancel(operation.OperationId);
-            }
-            catch(Exception exception)
-            {
-                operations.Fail(operation.OperationId,exception.Message);
-            }
-        });
+        // GetOperationProgress. The body turns every exception into Canceled or Failed on the
+        // registry, because nothing awaits this task.
+        _=Task.Run(()=>RunIntegrityOperationAsync(operation,request));
         return operation;
     }
     /// <summary>
@@ -112,35 +92,13 @@ public sealed partial class ManagementDispatcher
     private ManagementOperationProgress BeginRepair(ExecuteRepairRequest request)
     {
         var operation=operations.Begin("Bezpieczna naprawa",request.DiskId,["Walidacja planu i lease","Naprawa i read-back","Końcowa weryfikacja"]);
-        _=Task.Run(async()=>
-        {
-            try
-            {
-                // The progress callback does nothing, so this operation stays at its initial stage
-                // until it completes, fails or is cancelled.
-                var result=await recovery.ExecuteRepairAsync(request.DiskId,request.ScanId,request.Plan,_=>Task.CompletedTask,operation.CancellationToken);
-                operations.Complete(operation.OperationId,JsonSerializer.SerializeToElement(result,Json));
-            }
-            catch(OperationCanceledException){operations.Cancel(operation.OperationId);}
-            catch(Exception exception){operations.Fail(operation.OperationId,exception.Message);}
-        });
+        _=Task.Run(()=>RunRepairOperationAsync(operation,request));
         return operation;
     }
     private ManagementOperationProgress BeginExport(ExportVhdxRequest request)
     {
         var operation=operations.Begin("Eksport do VHDX",request.DiskId,["Preflight integralności","Tworzenie dynamicznego VHDX","Weryfikacja eksportu"]);
-        _=Task.Run(async()=>
-        {
-            try
-            {
-                // Destination path, format, complete-chunks-only flag and output size cap are
-                // passed through unchecked. Any validation happens inside the recovery service.
-                var result=await recovery.ExportToVhdxAsync(request.DiskId,new VhdxExportRequest(request.DestinationPath,request.Format,request.CompleteChunksOnly,request.MaximumOutputBytes),_=>Task.CompletedTask,operation.CancellationToken);
-                operations.Complete(operation.OperationId,JsonSerializer.SerializeToElement(result,Json));
-            }
-            catch(OperationCanceledException){operations.Cancel(operation.OperationId);}
-            catch(Exception exception){operations.Fail(operation.OperationId,exception.Message);}
-        });
+        _=Task.Run(()=>RunExportOperationAsync(operation,request));
         return operation;
     }
     /// <summary>
@@ -171,36 +129,36 @@ public sealed partial class ManagementDispatcher
         // SingleOrDefault throws if the stored list holds two entries for the same provider. The
         // save paths here remove the old entry before adding a new one.
         var dropbox=values.SingleOrDefault(item=>item.Provider==StorageProvider.Dropbox);
-        var cloudflare=values.SingleOrDefault(item=>item.Provider==StorageProvider.CloudflareR2);
+        var oneDrive=values.SingleOrDefault(item=>item.Provider==StorageProvider.OneDrive);
         var googleDrive=values.SingleOrDefault(item=>item.Provider==StorageProvider.GoogleDrive);
         var driveProduct=ProviderProductCatalog.Get(StorageProvider.Dropbox);
-        var cloudflareProduct=ProviderProductCatalog.Get(StorageProvider.CloudflareR2);
+        var oneDriveProduct=ProviderProductCatalog.Get(StorageProvider.OneDrive);
         var googleDriveProduct=ProviderProductCatalog.Get(StorageProvider.GoogleDrive);
-        var localProduct=ProviderProductCatalog.Get(StorageProvider.LocalTest);
+        var localProduct=ProviderProductCatalog.Get(StorageProvider.Local);
         // Always returns exactly four entries in a fixed order. Providers without a stored
         // configuration are shown as not connected, and the local test provider is always listed
         // as available.
         return
         [
             new CloudProviderView(StorageProvider.Dropbox,dropbox is not null,dropbox is null?"Nie skonfigurowano":"Połączono",
-                dropbox?.Account,dropbox?.CredentialId,dropbox?.AuthenticationKind??ProviderAuthenticationKind.DropboxPkce,dropbox?.UseCustomApp ?? false,
+                dropbox?.Account,dropbox?.CredentialId,dropbox?.AuthenticationKind??ProviderAuthenticationKind.OAuthPkce,dropbox?.UseCustomApp ?? false,
                 dropbox?.UseCustomApp==true?dropbox.CustomAppKey:null,dropboxOAuth.DeveloperTokenEnabled,driveProduct.DisplayName,
                 driveProduct.Status,driveProduct.MobilityPolicy,driveProduct.CanConfigure,driveProduct.ServerSideRecoveryImplemented,
                 driveProduct.Advantages,driveProduct.Limitations,driveProduct.RecoveryPolicy),
-            new CloudProviderView(StorageProvider.CloudflareR2,cloudflare is not null,cloudflare is null?"Nie skonfigurowano":"Połączono",
-                cloudflare?.Account,cloudflare?.CredentialId,ProviderAuthenticationKind.DropboxPkce,false,null,false,cloudflareProduct.DisplayName,
-                cloudflareProduct.Status,cloudflareProduct.MobilityPolicy,cloudflareProduct.CanConfigure,cloudflareProduct.ServerSideRecoveryImplemented,
-                cloudflareProduct.Advantages,cloudflareProduct.Limitations,cloudflareProduct.RecoveryPolicy),
+            new CloudProviderView(StorageProvider.OneDrive,oneDrive is not null,oneDrive is null?"Nie skonfigurowano":"Połączono",
+                oneDrive?.Account,oneDrive?.CredentialId,ProviderAuthenticationKind.OAuthPkce,false,null,false,oneDriveProduct.DisplayName,
+                oneDriveProduct.Status,oneDriveProduct.MobilityPolicy,oneDriveProduct.CanConfigure,oneDriveProduct.ServerSideRecoveryImplemented,
+                oneDriveProduct.Advantages,oneDriveProduct.Limitations,oneDriveProduct.RecoveryPolicy),
             new CloudProviderView(StorageProvider.GoogleDrive,googleDrive is not null,googleDrive is null?"Nie skonfigurowano":"Połączono",
-                googleDrive?.Account,googleDrive?.CredentialId,ProviderAuthenticationKind.DropboxPkce,false,null,false,googleDriveProduct.DisplayName,
+                googleDrive?.Account,googleDrive?.CredentialId,ProviderAuthenticationKind.OAuthPkce,false,null,false,googleDriveProduct.DisplayName,
                 googleDriveProduct.Status,googleDriveProduct.MobilityPolicy,providerAvailability.GoogleDriveDisksEnabled,providerAvailability.GoogleDriveDisksEnabled,
                 googleDriveProduct.Advantages,googleDriveProduct.Limitations,googleDriveProduct.RecoveryPolicy),
-            new CloudProviderView(StorageProvider.LocalTest,true,"Dostępny","Lokalny storage testowy",null,ProviderAuthenticationKind.DropboxAccessToken,false,null,false,
+            new CloudProviderView(StorageProvider.Local,true,"Dostępny","Lokalny storage testowy",null,ProviderAuthenticationKind.DeveloperAccessToken,false,null,false,
                 localProduct.DisplayName,localProduct.Status,localProduct.MobilityPolicy,localProduct.CanConfigure,localProduct.ServerSideRecoveryImplemented,
                 localProduct.Advantages,localProduct.Limitations,localProduct.RecoveryPolicy)
         ];
     }
-    private static CloudProviderView ProductView(ProviderProductDescriptor product,string status)=>new(product.Provider,false,status,null,null,ProviderAuthenticationKind.DropboxAccessToken,false,null,false,product.DisplayName,product.Status,product.MobilityPolicy,product.CanConfigure,product.ServerSideRecoveryImplemented,product.Advantages,product.Limitations,product.RecoveryPolicy);
+    private static CloudProviderView ProductView(ProviderProductDescriptor product,string status)=>new(product.Provider,false,status,null,null,ProviderAuthenticationKind.DeveloperAccessToken,false,null,false,product.DisplayName,product.Status,product.MobilityPolicy,product.CanConfigure,product.ServerSideRecoveryImplemented,product.Advantages,product.Limitations,product.RecoveryPolicy);
 
     private async Task<CloudProviderView> ConfigureDropboxAsync(ConfigureDropboxRequest request,CancellationToken ct)
     {
@@ -235,8 +193,8 @@ public sealed partial class ManagementDispatcher
                 await credentials.DeleteAsync(old.CredentialId,ct).ConfigureAwait(false);
             // The returned view always reports the manual-token authentication kind, because this
             // path stores only a developer token.
-            return new CloudProviderView(StorageProvider.Dropbox,true,"Połączono",account,credentialId,ProviderAuthenticationKind.DropboxAccessToken,false,null,false,
-                null,ProviderProductStatus.Stable,ProviderMobilityPolicy.SameAccountPrimary,true,false,null,null,null);
+            return new CloudProviderView(StorageProvider.Dropbox,true,"Połączono",account,credentialId,ProviderAuthenticationKind.DeveloperAccessToken,false,null,false,
+                null,ProviderProductStatus.Available,ProviderMobilityPolicy.PortableExclusiveLease,true,false,null,null,null);
         }
         catch
         {

@@ -59,6 +59,9 @@ public sealed class ManagementWorker(
 
     private static NamedPipeServerStream CreatePipe()
     {
+        // Off Windows the pipe is a Unix domain socket, which takes no ACL.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream("BelviFen.Management", PipeDirection.InOut, 8, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         // Jawny SID, bez LocalAccountSid: interaktywny CreatorOwner nie mapuje się na pełne
         // prawa pipe listy ACL na Windows Server (Access denied 5 po połączeniu).
         var acl = new PipeSecurity();

@@ -23,7 +23,7 @@ internal sealed class OneDriveRecoveryForkOperations(
         await using var store = Store(sourceLocationOpaqueId);
         var entries = new List<string>();
         long bytes = 0;
-        await foreach (var key in store.ListAsync(cancellationToken: cancellationToken).ConfigureAwait(false))
+        await foreach (var key in store.ListAsync(string.Empty, cancellationToken).ConfigureAwait(false))
         {
             var info = await store.StatAsync(key, cancellationToken).ConfigureAwait(false);
             entries.Add($"{key}\n{info.Length}\n{info.VersionToken}");
@@ -123,7 +123,7 @@ internal sealed class OneDriveRecoveryForkOperations(
     {
         await using var store = Store(destinationLocationOpaqueId);
         var copied = await BelviFen.Management.ManifestInspector.InspectAsync(store, cancellationToken).ConfigureAwait(false);
-        if (copied.Kind != FolderInspectionKind.BelviFenDisk || copied.Manifest?.DiskId != plan.SourceDiskId)
+        if (copied.Kind != FolderInspectionKind.ExistingDisk || copied.Manifest?.DiskId != plan.SourceDiskId)
             throw new InvalidDataException("Kopia recovery nie zawiera oczekiwanego manifestu źródłowego.");
         _ = await InstallationBoundOwnership.ReadAsync(store, cancellationToken).ConfigureAwait(false);
 
@@ -132,7 +132,7 @@ internal sealed class OneDriveRecoveryForkOperations(
 
         await using var integrity = await IntegrityChunkStore.OpenAsync(store, plan.SourceDiskId, log, cancellationToken)
             .ConfigureAwait(false);
-        var scan = await integrity.ScanAsync(IntegrityScanMode.FullContent, value =>
+        var scan = await integrity.ScanAsync(IntegrityScanMode.Full, value =>
             progress?.Report(new(RecoveryForkTransactionState.VerifyingCopy, value.ChunksChecked,
                 value.ChunksTotal, value.BytesChecked, value.BytesTotal, $"Weryfikowanie {value.CurrentKey}")),
             cancellationToken).ConfigureAwait(false);
@@ -158,7 +158,7 @@ internal sealed class OneDriveRecoveryForkOperations(
         await BelviFen.Management.ManifestInspector.WriteCanonicalAsync(store, destinationManifest, cancellationToken).ConfigureAwait(false);
         await using var integrity = await IntegrityChunkStore.OpenAsync(store, plan.DestinationDiskId, log, cancellationToken)
             .ConfigureAwait(false);
-        var rebuilt = await integrity.ScanAsync(IntegrityScanMode.BuildBaseline, null, cancellationToken).ConfigureAwait(false);
+        var rebuilt = await integrity.ScanAsync(IntegrityScanMode.Initialize, null, cancellationToken).ConfigureAwait(false);
         if (!rebuilt.Success)
             throw new ChunkStoreIntegrityException("Nie udało się odbudować ochrony integralności kopii recovery.");
         await using var activationStore = Store(destinationLocationOpaqueId);

@@ -17,7 +17,7 @@ public sealed class OperationProgressRegistry
     public ManagementOperationProgress Begin(string kind, Guid diskId, IReadOnlyList<string> steps)
     {
         // With an empty step list the current step name is null and the index stays 0.
-        var x = new ManagementOperationProgress(Guid.NewGuid(), kind, diskId, ManagementOperationState.Started, 0, steps, steps.Count > 0 ? steps[0] : null, null, 0, 0, null, 0, 0, 0, 0, 0, null, 0, 0, null);
+        var x = new ManagementOperationProgress(Guid.NewGuid(), kind, diskId, ManagementOperationState.Running, 0, steps, steps.Count > 0 ? steps[0] : null, null, 0, 0, null, 0, 0, 0, 0, 0, null, 0, 0, null);
         // Each update replaces the whole record via a with-expression; concurrent updates to the
         // same operation can overwrite one another, with the last write winning.
         _operations[x.OperationId] = x;

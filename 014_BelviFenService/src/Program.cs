@@ -127,7 +127,11 @@ licensingOptions.Validate();
 builder.Services.AddSingleton(licensingOptions);
 builder.Services.AddSingleton(new LicenseStateStore(Path.Combine(appDataPath, "license-state.json")));
 builder.Services.AddSingleton<ILicenseDeviceSecretStore, CredentialLicenseDeviceSecretStore>();
-builder.Services.AddSingleton<IDeviceFingerprintProvider, WindowsDeviceFingerprintProvider>();
+// Off Windows a stand-in hashes this machine's id in place of the registry MachineGuid.
+if (OperatingSystem.IsWindows())
+    builder.Services.AddSingleton<IDeviceFingerprintProvider, WindowsDeviceFingerprintProvider>();
+else
+    builder.Services.AddSingleton<IDeviceFingerprintProvider>(new StandInDeviceFingerprintProvider());
 builder.Services.AddSingleton<LicenseCertificateVerifier>();
 builder.Services.AddSingleton<ILicenseApiClient>(_ =>
 {
@@ -147,11 +151,13 @@ builder.Services.AddSingleton(provider => new LicenseCoordinator(
     provider.GetRequiredService<LicenseCertificateVerifier>(),
     cancellationToken => provider.GetRequiredService<InstallationIdentityStore>().GetOrCreateAsync(cancellationToken),
     log.Write));
-builder.Services.AddSingleton<TargetRuntime>();
-// Both types resolve to the same TargetRuntime singleton instead of two separate instances.
-builder.Services.AddSingleton<IDiskTargetRuntime>(provider => provider.GetRequiredService<TargetRuntime>());
+// Registered once, so the container disposes the runtime once at shutdown.
+builder.Services.AddSingleton<IDiskTargetRuntime, TargetRuntime>();
+// Off Windows a stand-in takes the place of the iSCSI initiator and disk management.
 builder.Services.AddSingleton<IWindowsDiskManager>(
-    _ => new SafeWindowsDiskManager(new PowerShellWindowsDiskManager(log.Write)));
+    _ => new SafeWindowsDiskManager(OperatingSystem.IsWindows()
+        ? new PowerShellWindowsDiskManager(log.Write)
+        : new StandInWindowsDiskManager(log.Write)));
 var diskLifecycleOptions = builder.Configuration.GetSection("DiskLifecycle")
                              .Get<DiskLifecycleOptions>()
                          ?? new DiskLifecycleOptions();

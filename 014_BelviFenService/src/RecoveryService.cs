@@ -151,7 +151,7 @@ public sealed class RecoveryService(
             integrity = await IntegrityChunkStore.OpenAsync(remote, disk.DiskId, _log.Write, ct).ConfigureAwait(false);
             // Recovery works only on disks whose integrity protection is already initialized. Any
             // other state aborts the open and triggers the cleanup below.
-            if (integrity.GetIntegrityStatus().Protection != IntegrityProtectionState.Initialized)
+            if (integrity.GetIntegrityStatus().Protection != IntegrityProtectionState.Active)
                 throw new InvalidOperationException("Recovery Center wymaga zainicjalizowanej ochrony integralności POC-08.");
             // This is the default gate for providers that get neither a remote lease nor
             // installation-bound ownership. It reports Owned with fencing token 0 and never blocks
@@ -225,7 +225,7 @@ public sealed class RecoveryService(
     /// </summary>
     private async ValueTask<IChunkStore> OpenRemoteAsync(DiskConfiguration disk, CancellationToken ct) => disk.Provider switch
     {
-        StorageProvider.LocalFileSystem => new LocalChunkStore(disk.RemotePath),
+        StorageProvider.Local => new LocalChunkStore(disk.RemotePath),
         StorageProvider.Dropbox => new DropboxChunkStore(DropboxStoredCredential.Parse(await _credentials.RetrieveAsync(disk.CredentialId ?? throw new InvalidDataException("Dropbox nie jest połączony."), ct).ConfigureAwait(false)),
             disk.RemotePath, _log.Write, 3, null),
         StorageProvider.OneDrive => new OneDriveVersionedObjectStore(OneDriveStoredCredential.Parse(await _credentials.RetrieveAsync(disk.CredentialId ?? throw new InvalidDataException("OneDrive nie jest połączony."), ct).ConfigureAwait(false)),

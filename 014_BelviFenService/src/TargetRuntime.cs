@@ -52,7 +52,7 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
     IRemoteWriteGate? writeGate = null;
     try
     {
-      if (disk.Provider == StorageProvider.DropboxAppFolder)
+      if (disk.Provider == StorageProvider.Dropbox)
       {
         var options = new RemoteLeaseOptions
         {
@@ -82,12 +82,13 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
           disk.DiskId,
           log.Write,
           cancellationToken).ConfigureAwait(false);
-        // Runs a full scan only for a brand-new disk with no integrity data yet; an existing disk
-        // with missing protection is left for an explicit scan instead.
+        // Runs an Initialize scan, which turns integrity protection on, only for a brand-new disk
+        // with no integrity data yet; an existing disk without protection is left for an explicit
+        // scan instead.
         if (disk.NewDiskPendingInitialization
-          && integrity.GetIntegrityStatus().Protection == IntegrityProtectionState.Missing)
+          && integrity.GetIntegrityStatus().Protection == IntegrityProtectionState.NotInitialized)
         {
-          await integrity.ScanAsync(IntegrityScanMode.Full, null, cancellationToken)
+          await integrity.ScanAsync(IntegrityScanMode.Initialize, null, cancellationToken)
             .ConfigureAwait(false);
         }
         cache = await CachedChunkStore.OpenAsync(
@@ -104,9 +105,9 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
           cancellationToken: cancellationToken).ConfigureAwait(false);
         current = cache;
       }
-      else if (disk.Provider is StorageProvider.OneDriveAppFolder or StorageProvider.GoogleDriveFolderFile)
+      else if (disk.Provider is StorageProvider.OneDrive or StorageProvider.GoogleDrive)
       {
-        if (disk.Provider == StorageProvider.GoogleDriveFolderFile
+        if (disk.Provider == StorageProvider.GoogleDrive
           && !providerAvailability.GoogleDriveDisksEnabled)
         {
           throw new NotSupportedException(
@@ -130,9 +131,9 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
           log.Write,
           cancellationToken).ConfigureAwait(false);
         if (disk.NewDiskPendingInitialization
-          && integrity.GetIntegrityStatus().Protection == IntegrityProtectionState.Missing)
+          && integrity.GetIntegrityStatus().Protection == IntegrityProtectionState.NotInitialized)
         {
-          await integrity.ScanAsync(IntegrityScanMode.Full, null, cancellationToken)
+          await integrity.ScanAsync(IntegrityScanMode.Initialize, null, cancellationToken)
             .ConfigureAwait(false);
         }
         cache = await CachedChunkStore.OpenAsync(
@@ -157,9 +158,9 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
           log.Write,
           cancellationToken).ConfigureAwait(false);
         if (disk.NewDiskPendingInitialization
-          && integrity.GetIntegrityStatus().Protection == IntegrityProtectionState.Missing)
+          && integrity.GetIntegrityStatus().Protection == IntegrityProtectionState.NotInitialized)
         {
-          await integrity.ScanAsync(IntegrityScanMode.Full, null, cancellationToken)
+          await integrity.ScanAsync(IntegrityScanMode.Initialize, null, cancellationToken)
             .ConfigureAwait(false);
         }
         current = integrity;
@@ -169,7 +170,7 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
         disk.LogicalSize,
         disk.ChunkSize,
         disk.SectorSize,
-        expectedMetadataDiskId: disk.DiskId,
+        expectedDiskId: disk.DiskId,
         cancellationToken: cancellationToken).ConfigureAwait(false);
       // Linked to the caller's token, so cancelling the start request also stops the listener; the
       // source itself is cancelled on stop.
@@ -332,7 +333,7 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
     {
       return new DiskRuntimeStatus(
         id,
-        DiskMountState.Inactive,
+        DiskMountState.Unmounted,
         CloudState.Unknown,
         0,
         0,
@@ -381,16 +382,16 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
     var pending = cache.DirtyChunks + cache.UploadingChunks;
     var lease = running.Lease?.GetSnapshot();
     var ownership = lease?.State ?? running.WriteGate?.State ?? OwnershipState.Unknown;
-    // The first matching condition wins: corruption or split ownership, then dirty data while
-    // offline, then offline or an expired lease, then the integrity result. For example, 3 dirty
+    // The first matching condition wins: corruption or lost ownership, then dirty data while
+    // offline, then offline or an uncertain lease, then the integrity result. For example, 3 dirty
     // chunks while offline give RecoveryRequired, not RemoteUnavailable.
     var health = cache.CorruptedChunks > 0
       || integrity.Health == DiskHealthState.Corrupted
-      || ownership == OwnershipState.Split
+      || ownership == OwnershipState.OwnershipLost
       ? DiskHealthState.Corrupted
       : pending > 0 && !cache.RemoteOnline
         ? DiskHealthState.RecoveryRequired
-        : !cache.RemoteOnline || ownership == OwnershipState.Expired
+        : !cache.RemoteOnline || ownership == OwnershipState.OwnershipUncertain
           ? DiskHealthState.RemoteUnavailable
           : integrity.Health;
     return new DiskRuntimeStatus(
@@ -527,12 +528,12 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
   {
     return disk.Provider switch
     {
-      StorageProvider.LocalFolder => new LocalChunkStore(disk.RemotePath),
-      StorageProvider.DropboxAppFolder => new DropboxChunkStore(
+      StorageProvider.Local => new LocalChunkStore(disk.RemotePath),
+      StorageProvider.Dropbox => new DropboxChunkStore(
           DropboxStoredCredential.Parse(await credentials.RetrieveAsync(disk.CredentialId ?? throw new InvalidDataException("Dropbox nie jest połączony."), ct).ConfigureAwait(false)),
           disk.RemotePath,
           log.Write),
-      StorageProvider.OneDriveAppFolder => new OneDriveVersionedObjectStore(
+      StorageProvider.OneDrive => new OneDriveVersionedObjectStore(
           OneDriveStoredCredential.Parse(await credentials.RetrieveAsync(disk.CredentialId ?? throw new InvalidDataException("OneDrive nie jest połączony."), ct).ConfigureAwait(false)),
           disk.RemotePath,
           log.Write,
@@ -541,7 +542,7 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
               disk.CredentialId,
               credential.Serialize(),
               token))),
-      StorageProvider.GoogleDriveFolderFile when providerAvailability.GoogleDriveDisksEnabled => new GoogleDriveObjectStore(
+      StorageProvider.GoogleDrive when providerAvailability.GoogleDriveDisksEnabled => new GoogleDriveObjectStore(
           GoogleDriveStoredCredential.Parse(await credentials.RetrieveAsync(disk.CredentialId ?? throw new InvalidDataException("Google Drive nie jest połączony."), ct).ConfigureAwait(false)),
           disk.RemotePath,
           log.Write),
