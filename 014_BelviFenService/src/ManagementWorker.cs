@@ -27,6 +27,9 @@ public sealed class ManagementWorker(
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         _ = AutoMountAsync(stoppingToken);
+        // Off Windows the pipe is a socket file that goes away with its last server instance; an
+        // idle instance held for the worker's lifetime keeps it in place between two clients.
+        using var keepAlive = OperatingSystem.IsWindows() ? null : CreatePipe();
         while (!stoppingToken.IsCancellationRequested)
         {
             var pipe = CreatePipe();
