@@ -1,7 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json.Serialization;
-using BelviFen.Configuration;
-using BelviFen.Drive;
 using BelviFen.Storage.Chunk;
 
 namespace BelviFen.Management;

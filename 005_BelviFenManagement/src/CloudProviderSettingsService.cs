@@ -1,8 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using BelviFen.Fuse;
-using BelviFen.Credentials;
 using BelviFen.Storage.Chunk;
 
 namespace BelviFen.Management;

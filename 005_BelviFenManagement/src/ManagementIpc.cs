@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.Json;
 namespace BelviFen.Management;
 public sealed record ManagementRequest(string Operation, JsonElement Payload);
-public sealed record ManagementResponse(bool Success, JsonElement? Result, string UserMessage, string? TechnicalDetails = null);
+public sealed record ManagementResponse(bool Success, JsonElement? Result, string? UserMessage = null, string? TechnicalDetails = null);
 public sealed class ManagementPipeClient
 {
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);

@@ -1,11 +1,10 @@
 namespace BelviFen.Management;
 
-public enum FolderInspectionKind { Empty, NewDisk, AttachCandidate, Busy, ProtectionRequired, Unsupported, Unauthorized, Damaged }
 /// <summary>
-/// Message, RequiresRecoveryFork and OwnerInstallationId are optional, so a result can carry only a
-/// kind and a manifest.
+/// Every field after Kind is optional, so a result can carry only a kind, or a kind and a
+/// manifest.
 /// </summary>
-public sealed record FolderInspection(FolderInspectionKind Kind, BelviFenManifest? Manifest, string? Message = null,
+public sealed record FolderInspection(FolderInspectionKind Kind, BelviFenManifest? Manifest = null, string? Message = null,
     bool RequiresRecoveryFork = false, Guid? OwnerInstallationId = null);
 /// <summary>
 /// CreateDiskRequest carries LogicalSize for a new disk; AttachDiskRequest takes an existing

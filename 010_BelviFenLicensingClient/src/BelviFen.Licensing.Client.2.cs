@@ -5,7 +5,7 @@ public sealed record LicenseCertificateClaims(int Version, string Issuer, System
 /// <summary>
 /// Nullable fields stay empty when no activation is held.
 /// </summary>
-public sealed record LicenseStatus(LocalLicenseState State, string? Kind, string? PlanCode, int SeatCount, System.DateTimeOffset? LicensedUntil, System.DateTimeOffset? RefreshAfter, System.DateTimeOffset? OfflineUntil, System.DateTimeOffset? LastSuccessfulContact, System.Guid? ActivationId, string Message)
+public sealed record LicenseStatus(LocalLicenseState State, string? Kind, string? PlanCode, int SeatCount, System.DateTimeOffset? LicensedUntil = null, System.DateTimeOffset? RefreshAfter = null, System.DateTimeOffset? OfflineUntil = null, System.DateTimeOffset? LastSuccessfulContact = null, System.Guid? ActivationId = null, string? Message = null)
 {
     /// <summary>
     /// Four states permit starting protected work; any other LocalLicenseState, including values
