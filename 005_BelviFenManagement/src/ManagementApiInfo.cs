@@ -15,7 +15,7 @@ public sealed record LicenseStatusView(
     DateTimeOffset? LastSuccessfulContact,
     Guid? ActivationId,
     bool MayStartProtectedOperation,
-    string Message);
+    string? Message);
 
 /// <summary>Request to activate a license with a license key.</summary>
 public sealed record ActivateLicenseRequest(string LicenseKey);

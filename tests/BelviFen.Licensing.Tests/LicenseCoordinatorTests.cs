@@ -1,0 +1,147 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using BelviFen.Licensing.Client;
+
+namespace BelviFen.Licensing.Tests;
+
+/// <summary>
+/// The coordinator against a licence API on a loopback port that refuses everything, as the
+/// licence stand-in does. The key pairs are made here and thrown away: no certificate verifies.
+/// </summary>
+public sealed class LicenseCoordinatorTests : IDisposable
+{
+    private const string Refusal = "Serwer licencji odmawia aktywacji.";
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "belvifen-tests", Guid.NewGuid().ToString("N"));
+    private readonly Guid _installationId = Guid.NewGuid();
+    private readonly ECDsa _trustedKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    private readonly HttpListener _listener = new();
+    private readonly HttpClient _http;
+    private readonly Task _serving;
+    private readonly LicenseStateStore _store;
+    private readonly LicenseCoordinator _coordinator;
+    private int _requests;
+
+    public LicenseCoordinatorTests()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        _listener.Start();
+        _serving = ServeRefusalsAsync();
+
+        var options = new LicensingClientOptions
+        {
+            ApiBaseUrl = $"http://127.0.0.1:{port}/",
+            CertificateKeyId = "test-key",
+            Issuer = "test-issuer",
+            CertificatePublicKeyPem = _trustedKey.ExportSubjectPublicKeyInfoPem(),
+        };
+        options.Validate();
+        _http = new HttpClient { BaseAddress = new Uri(options.ApiBaseUrl), Timeout = options.RequestTimeout };
+        _store = new LicenseStateStore(Path.Combine(_root, "license-state.json"));
+        _coordinator = new LicenseCoordinator(options, _store, new FixedSecret(), new FixedDevice(),
+            new LicenseApiClient(_http), new LicenseCertificateVerifier(options), _ => ValueTask.FromResult(_installationId));
+    }
+
+    public void Dispose()
+    {
+        _listener.Stop();
+        _listener.Close();
+        _http.Dispose();
+        _trustedKey.Dispose();
+        if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
+    }
+
+    [Fact]
+    public async Task AFreshInstallIsNotActivatedAndTheGateRefusesWithTheServersMessage()
+    {
+        var status = await _coordinator.GetStatusAsync();
+        Assert.Equal(LocalLicenseState.NotActivated, status.State);
+        Assert.False(status.MayStartProtectedOperation);
+        Assert.Equal(0, _requests);
+
+        var refused = await Assert.ThrowsAsync<LicenseApiException>(() => _coordinator.EnsureMayStartProtectedOperationAsync());
+        Assert.Equal(Refusal, refused.Message);
+        Assert.Equal(403, refused.StatusCode);
+        Assert.Equal(1, _requests);
+        Assert.Null(await _store.LoadAsync());
+    }
+
+    [Fact]
+    public async Task ACertificateSignedByAnotherKeyIsInvalidAndBlocksWithoutAsking()
+    {
+        using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var contact = DateTimeOffset.UtcNow.AddHours(-1);
+        await _store.SaveAsync(new StoredLicenseState(1, Certificate(otherKey), contact));
+        Assert.Equal(contact, (await new LicenseStateStore(Path.Combine(_root, "license-state.json")).LoadAsync())!.LastSuccessfulContact);
+
+        var status = await _coordinator.GetStatusAsync();
+        Assert.Equal(LocalLicenseState.Invalid, status.State);
+        Assert.Contains("Podpis certyfikatu licencji jest nieprawidłowy.", status.Message);
+        Assert.Null(status.ActivationId);
+
+        await Assert.ThrowsAsync<LicenseRequiredException>(() => _coordinator.EnsureMayStartProtectedOperationAsync());
+        Assert.Equal(0, _requests);
+
+        await _store.DeleteAsync();
+        Assert.Null(await _store.LoadAsync());
+    }
+
+    [Fact]
+    public void DefaultSettingsKeepLicensingOnAndAreRefusedUntilConfigured()
+    {
+        var defaults = new LicensingClientOptions();
+        Assert.True(defaults.Enabled);
+        Assert.Throws<InvalidOperationException>(defaults.Validate);
+        Assert.Throws<InvalidOperationException>((defaults with { ApiBaseUrl = "http://127.0.0.1:1/", RequestTimeout = TimeSpan.Zero }).Validate);
+    }
+
+    /// <summary>A well-formed certificate for this installation, signed with the given key.</summary>
+    private string Certificate(ECDsa signer)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var claims = new LicenseCertificateClaims(1, "test-issuer", Guid.NewGuid(), Guid.NewGuid(), _installationId,
+            "trial", "active", "trial", 1, now, now.AddDays(1), now.AddDays(30), now.AddDays(7));
+        var head = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { typ = "DRL1", alg = "ES256", kid = "test-key" }));
+        var body = Base64Url(JsonSerializer.SerializeToUtf8Bytes(claims, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        var signature = signer.SignData(Encoding.ASCII.GetBytes(head + "." + body), HashAlgorithmName.SHA256,
+            DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+        return head + "." + body + "." + Base64Url(signature);
+    }
+
+    private static string Base64Url(byte[] value) =>
+        Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    private async Task ServeRefusalsAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
+            Interlocked.Increment(ref _requests);
+            context.Response.StatusCode = 403;
+            context.Response.ContentType = "application/json";
+            var body = JsonSerializer.SerializeToUtf8Bytes(new { code = "license_refused", title = Refusal });
+            await context.Response.OutputStream.WriteAsync(body);
+            context.Response.Close();
+        }
+    }
+
+    private sealed class FixedSecret : ILicenseDeviceSecretStore
+    {
+        public Task<string> GetOrCreateAsync(CancellationToken cancellationToken = default) => Task.FromResult("device-secret");
+        public Task<string> GetAsync(CancellationToken cancellationToken = default) => Task.FromResult("device-secret");
+    }
+
+    private sealed class FixedDevice : IDeviceFingerprintProvider
+    {
+        public string GetDeviceName() => "test-device";
+        public string GetFingerprintHash() => new('0', 64);
+    }
+}
