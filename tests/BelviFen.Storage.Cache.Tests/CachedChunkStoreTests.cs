@@ -1,0 +1,146 @@
+using BelviFen.Leasing;
+using BelviFen.Storage.Cache;
+using BelviFen.Storage.Chunk;
+
+namespace BelviFen.Storage.Cache.Tests;
+
+public sealed class CachedChunkStoreTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "belvifen-tests", Guid.NewGuid().ToString("N"));
+    private string CachePath => Path.Combine(_root, "cache");
+    private string RemotePath => Path.Combine(_root, "remote");
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
+    }
+
+    private ValueTask<CachedChunkStore> OpenAsync(ICacheFaultInjector? faults = null, IRemoteWriteGate? gate = null, long? previousToken = null, long maxSize = 1 << 20)
+        => CachedChunkStore.OpenAsync(new LocalChunkStore(RemotePath), new CachedChunkStoreOptions
+        {
+            Path = CachePath,
+            MaxSizeBytes = maxSize,
+            StartBackgroundUploader = false,
+            BaseRetryDelay = TimeSpan.FromMilliseconds(1),
+            RemoteWriteGate = gate,
+            RecoverablePreviousFencingToken = previousToken,
+        }, null, faults);
+
+    private static byte[] Data(byte value) => Enumerable.Repeat(value, 16).ToArray();
+
+    [Fact]
+    public async Task DiskWrittenThroughTheCacheReachesTheRemoteAfterFlushRemote()
+    {
+        var storage = await ChunkBlockStorage.OpenAsync(await OpenAsync(), 4096, 512);
+        await storage.WriteAsync(1000, Data(7));
+        Assert.Equal(2, storage.DirtyChunkCount); // the manifest and chunk 1
+        var read = new byte[16];
+        await storage.ReadAsync(1000, read);
+        Assert.Equal(Data(7), read);
+
+        await storage.FlushRemoteAsync();
+        Assert.Equal(0, storage.DirtyChunkCount);
+        await storage.DisposeAsync();
+        await using var remote = await ChunkBlockStorage.OpenAsync(new LocalChunkStore(RemotePath), 4096, 512);
+        Array.Clear(read);
+        await remote.ReadAsync(1000, read);
+        Assert.Equal(Data(7), read);
+    }
+
+    [Theory]
+    [InlineData(CacheFaultPoint.AfterWalFlush)]
+    [InlineData(CacheFaultPoint.AfterChunkWrite)]
+    [InlineData(CacheFaultPoint.AfterChunkFlush)]
+    [InlineData(CacheFaultPoint.AfterDirtyMetadata)]
+    [InlineData(CacheFaultPoint.BeforeUpload)]
+    [InlineData(CacheFaultPoint.AfterUploadBeforeMarkClean)]
+    public async Task CrashAtEachFaultPointLosesNoAcknowledgedWrite(CacheFaultPoint point)
+    {
+        var faults = new CrashAt(point, "b") { Armed = false };
+        var crashed = await OpenAsync(faults);
+        await crashed.WriteAsync("a", Data(1));
+        await crashed.WriteAsync("b", Data(2));
+        faults.Armed = true;
+        if (point < CacheFaultPoint.BeforeUpload)
+            await Assert.ThrowsAsync<CacheCrashSimulationException>(async () => await crashed.WriteAsync("b", Data(3)));
+        else
+            await Assert.ThrowsAsync<CacheCrashSimulationException>(async () => await crashed.FlushRemoteAsync());
+
+        // The crashed instance is abandoned, not disposed, as after a real crash.
+        await using var reopened = await OpenAsync();
+        Assert.Equal(Data(1), await reopened.ReadAsync("a"));
+        Assert.Equal(point < CacheFaultPoint.BeforeUpload ? Data(3) : Data(2), await reopened.ReadAsync("b"));
+        Assert.Equal(0, (await CachedChunkStore.InspectOfflineAsync(CachePath, default)).WalFiles);
+        await reopened.FlushRemoteAsync();
+        Assert.Equal(0, reopened.DirtyCount);
+        Assert.Equal(await reopened.ReadAsync("b"), await new LocalChunkStore(RemotePath).ReadAsync("b"));
+    }
+
+    [Fact]
+    public async Task ForeignFencingTokenEndsInRecoveryConflictAndChangesNothing()
+    {
+        var crashed = await OpenAsync(new CrashAt(CacheFaultPoint.AfterWalFlush, "b"), new Gate(5));
+        await crashed.WriteAsync("a", Data(1));
+        await Assert.ThrowsAsync<CacheCrashSimulationException>(async () => await crashed.WriteAsync("b", Data(2)));
+        var before = Snapshot();
+
+        await Assert.ThrowsAsync<RecoveryConflictException>(async () => await OpenAsync(gate: new Gate(7)));
+        Assert.Equal(before, Snapshot());
+        Assert.False(Directory.Exists(RemotePath));
+
+        // The same installation's replaced lease may recover it under the new token.
+        await using var recovered = await OpenAsync(gate: new Gate(7), previousToken: 5);
+        Assert.Equal(Data(2), await recovered.ReadAsync("b"));
+        Assert.Equal(2, recovered.DirtyCount);
+    }
+
+    [Fact]
+    public async Task InspectOfflineCountsDirtyChunksAndWalFiles()
+    {
+        Assert.Equal(new OfflineCacheState(0, 0, 0, 0), await CachedChunkStore.InspectOfflineAsync(CachePath, default));
+        var crashed = await OpenAsync(new CrashAt(CacheFaultPoint.AfterWalFlush, "c"));
+        await crashed.WriteAsync("a", Data(1));
+        await crashed.WriteAsync("b", Data(2));
+        await Assert.ThrowsAsync<CacheCrashSimulationException>(async () => await crashed.WriteAsync("c", Data(3)));
+
+        Assert.Equal(new OfflineCacheState(2, 0, 32, 1), await CachedChunkStore.InspectOfflineAsync(CachePath, default));
+    }
+
+    [Fact]
+    public async Task EvictionDropsOnlyCleanCopiesAndDirtyDataThatCannotFitIsRefused()
+    {
+        await using var cache = await OpenAsync(maxSize: 48);
+        await cache.WriteAsync("a", Data(1));
+        await cache.WriteAsync("b", Data(2));
+        await cache.FlushRemoteAsync();
+        await cache.ReadAsync("a");
+        await cache.WriteAsync("c", Data(3));
+        await cache.WriteAsync("d", Data(4));
+        await cache.WriteAsync("e", Data(5));
+
+        await Assert.ThrowsAsync<ChunkCacheFullException>(async () => await cache.WriteAsync("f", Data(6)));
+        Assert.Equal(new[] { Data(3), Data(4), Data(5) }, new[] { await cache.ReadAsync("c"), await cache.ReadAsync("d"), await cache.ReadAsync("e") });
+        Assert.Equal(3, cache.DirtyCount);
+        Assert.Equal(48, cache.GetStatus().CacheSizeBytes);
+        Assert.Equal(Data(1), await cache.ReadAsync("a"));
+    }
+
+    private Dictionary<string, string> Snapshot() => Directory.EnumerateFiles(CachePath, "*", SearchOption.AllDirectories)
+        .ToDictionary(path => path, path => Convert.ToHexString(System.IO.File.ReadAllBytes(path)));
+
+    private sealed class CrashAt(CacheFaultPoint point, string key) : ICacheFaultInjector
+    {
+        public bool Armed { get; set; } = true;
+
+        public ValueTask HitAsync(CacheFaultPoint hit, string hitKey, CancellationToken cancellationToken)
+            => Armed && hit == point && hitKey == key ? throw new CacheCrashSimulationException(hit, hitKey) : ValueTask.CompletedTask;
+    }
+
+    private sealed class Gate(long token) : IRemoteWriteGate
+    {
+        public OwnershipState State => OwnershipState.Owned;
+        public long? FencingToken => token;
+        public void EnsureLocalWriteAllowed() { }
+        public ValueTask EnsureRemoteWriteAllowedAsync(CancellationToken cancellationToken = default) => ValueTask.CompletedTask;
+    }
+}
