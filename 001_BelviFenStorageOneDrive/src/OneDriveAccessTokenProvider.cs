@@ -31,7 +31,7 @@ public sealed class OneDriveAccessTokenProvider
             // result instead of each spending the refresh token.
             if(_accessToken is not null&&DateTimeOffset.UtcNow<_expiresUtc.AddMinutes(-5))return _accessToken;
             using var http=new HttpClient{Timeout=TimeSpan.FromSeconds(60)};
-            using var response=await http.PostAsync("https://login.microsoftonline.com/common/oauth2/v2.0/token",new FormUrlEncodedContent(new Dictionary<string,string>{
+            using var response=await http.PostAsync(OneDrivePkceSession.LoginUri("token"),new FormUrlEncodedContent(new Dictionary<string,string>{
                 ["client_id"]=credential.ClientId,["grant_type"]="refresh_token",["refresh_token"]=_refreshToken,["scope"]=string.Join(' ',OneDrivePkceSession.Scopes)
             }),cancellationToken).ConfigureAwait(false);
             var text=await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);

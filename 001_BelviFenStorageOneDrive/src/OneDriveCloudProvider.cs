@@ -12,10 +12,8 @@ public sealed class OneDriveCloudProvider:ICloudProvider,IAsyncDisposable
     public string ProviderId=>Id;
     public string DisplayName=>"Microsoft OneDrive";
     public ProviderCapabilities Capabilities{get;}=new(
-        ProviderCapability.ChunkUpload|ProviderCapability.ChunkDownload|ProviderCapability.ObjectDelete|
-        ProviderCapability.ObjectVersioning|ProviderCapability.EventualListing|ProviderCapability.ConcurrencyPreconditions|
-        ProviderCapability.BrowserForFolder|ProviderCapability.AccountAuthentication|ProviderCapability.RecoveryCopy|
-        ProviderCapability.QuotaAvailable|ProviderCapability.Diagnostics);
+        ProviderCapability.FolderBrowser|ProviderCapability.OAuth|ProviderCapability.RefreshTokens|
+        ProviderCapability.ServerSideTreeCopy|ProviderCapability.InstallationBoundOwnership|ProviderCapability.RecoveryFork);
     public IChunkStore ObjectStore{get;}
     public IRemoteLeaseManager LeaseManager{get;}
     public IProviderBrowser Browser{get;}

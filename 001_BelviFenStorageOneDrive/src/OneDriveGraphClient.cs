@@ -12,7 +12,11 @@ internal sealed class OneDriveGraphClient(
     OneDriveMetrics metrics,
     Action<string>? log = null)
 {
-    private static readonly Uri Graph = new("https://graph.microsoft.com/v1.0/");
+    /// <summary>
+    /// BELVIFEN_ONEDRIVE_GRAPH_URL points every Graph call at another address, such as a local
+    /// stand-in; unset, the real Graph endpoint is used.
+    /// </summary>
+    internal static Uri Graph => new(Environment.GetEnvironmentVariable("BELVIFEN_ONEDRIVE_GRAPH_URL") is { Length: > 0 } url ? url : "https://graph.microsoft.com/v1.0/");
     public async Task<(HttpResponseMessage Response, TimeSpan Elapsed)> SendAsync(HttpRequestMessage request, string operation, CancellationToken ct)
     {
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await accessToken(ct).ConfigureAwait(false));
@@ -61,8 +65,8 @@ internal sealed class OneDriveGraphClient(
             await EnsureSuccessAsync(response, itemId, ct).ConfigureAwait(false);
             var page = await response.Content.ReadFromJsonAsync<JsonElement>(ct).ConfigureAwait(false);
             foreach (var value in page.GetProperty("value").EnumerateArray()) yield return value.Clone();
-            // The next page is fetched with the same bearer token, so only https links on
-            // graph.microsoft.com are followed.
+            // The next page is fetched with the same bearer token, so only links on the Graph
+            // endpoint's own scheme and host are followed.
             next = page.TryGetProperty("@odata.nextLink", out var link) ? ValidateGraphUri(link.GetString()) : null;
         }
     }
@@ -77,11 +81,11 @@ internal sealed class OneDriveGraphClient(
         throw response.StatusCode switch
         {
             HttpStatusCode.Unauthorized => new ChunkStoreAuthenticationException("Autoryzacja OneDrive wygasła lub została cofnięta. Połącz konto ponownie."),
-            HttpStatusCode.Forbidden => new ChunkStoreApiException("OneDrive odmówił dostępu. Sprawdź uprawnienie Files.ReadWrite."),
+            HttpStatusCode.Forbidden => new ChunkStoreApiException("OneDrive odmówił dostępu. Sprawdź uprawnienie Files.ReadWrite.", false),
             HttpStatusCode.NotFound => new ChunkNotFoundException(key),
             HttpStatusCode.Conflict or HttpStatusCode.PreconditionFailed => new RemoteWriteConflictException(key, message),
             HttpStatusCode.TooManyRequests => new ChunkStoreRateLimitException(message, response.Headers.RetryAfter?.Delta),
-            _ => (int)response.StatusCode >= 500 ? new ChunkStoreApiException(message, true) : new ChunkStoreApiException(message)
+            _ => (int)response.StatusCode >= 500 ? new ChunkStoreApiException(message, true) : new ChunkStoreApiException(message, false)
         };
     }
     public static Uri GraphUri(string relative) => new(Graph, relative);
@@ -105,7 +109,7 @@ internal sealed class OneDriveGraphClient(
     {
         if (string.IsNullOrWhiteSpace(value)) return null;
         var uri = new Uri(value, UriKind.Absolute);
-        if (uri.Scheme != Uri.UriSchemeHttps || !uri.Host.Equals("graph.microsoft.com", StringComparison.OrdinalIgnoreCase)) throw new ChunkStoreIntegrityException("Microsoft Graph zwrócił nieoczekiwany nextLink.");
+        if (uri.Scheme != Graph.Scheme || !uri.Host.Equals(Graph.Host, StringComparison.OrdinalIgnoreCase)) throw new ChunkStoreIntegrityException("Microsoft Graph zwrócił nieoczekiwany nextLink.");
         return uri;
     }
 }

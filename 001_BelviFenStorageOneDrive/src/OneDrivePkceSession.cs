@@ -40,10 +40,15 @@ public sealed class OneDrivePkceSession
             ["code_challenge_method"] = "S256",
             ["prompt"] = "select_account"
         };
-        var url = "https://login.microsoftonline.com/common/oauth2/v2.0/authorize?" + string.Join('&', query.Select(static item => Uri.EscapeDataString(item.Key) + "=" + Uri.EscapeDataString(item.Value)));
+        var url = LoginUri("authorize") + "?" + string.Join('&', query.Select(static item => Uri.EscapeDataString(item.Key) + "=" + Uri.EscapeDataString(item.Value)));
         Start = new OneDriveOAuthStart(Guid.NewGuid().ToString("N"), new Uri(url), redirectUri, DateTimeOffset.UtcNow.AddMinutes(10));
     }
     public OneDriveOAuthStart Start { get; }
+    /// <summary>
+    /// BELVIFEN_ONEDRIVE_LOGIN_URL points the authorize and token endpoints at another address,
+    /// such as a local stand-in; unset, Microsoft's common endpoint is used.
+    /// </summary>
+    internal static string LoginUri(string endpoint) => (Environment.GetEnvironmentVariable("BELVIFEN_ONEDRIVE_LOGIN_URL") is { Length: > 0 } url ? url : "https://login.microsoftonline.com/common/oauth2/v2.0/") + endpoint;
     public static bool IsExpectedLoopbackCallback(Uri expected, Uri actual) => expected.Scheme.Equals(actual.Scheme, StringComparison.OrdinalIgnoreCase) && expected.IsLoopback && actual.IsLoopback && expected.Port == actual.Port && expected.AbsolutePath.TrimEnd('/').Equals(actual.AbsolutePath.TrimEnd('/'), StringComparison.Ordinal);
     public async Task<OneDriveStoredCredential> CompleteAsync(Uri callback, CancellationToken cancellationToken = default)
     {
@@ -61,7 +66,7 @@ public sealed class OneDrivePkceSession
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) };
         // The redirect_uri must be the same string sent in the authorize URL, which is why it is
         // taken from Start rather than rebuilt.
-        using var tokenResponse = await http.PostAsync("https://login.microsoftonline.com/common/oauth2/v2.0/token", new FormUrlEncodedContent(new Dictionary<string,string>{["client_id"]=_clientId,["grant_type"]="authorization_code",["code"]=code,["redirect_uri"]=Start.RedirectUri.ToString(),["code_verifier"]=_verifier,["scope"]=string.Join(' ',Scopes)}), cancellationToken).ConfigureAwait(false);
+        using var tokenResponse = await http.PostAsync(LoginUri("token"), new FormUrlEncodedContent(new Dictionary<string,string>{["client_id"]=_clientId,["grant_type"]="authorization_code",["code"]=code,["redirect_uri"]=Start.RedirectUri.ToString(),["code_verifier"]=_verifier,["scope"]=string.Join(' ',Scopes)}), cancellationToken).ConfigureAwait(false);
         var tokenText = await tokenResponse.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         if (!tokenResponse.IsSuccessStatusCode) throw new InvalidOperationException($"Microsoft OAuth HTTP {(int)tokenResponse.StatusCode}: {Trim(tokenText)}");
         using var document = JsonDocument.Parse(tokenText);
@@ -69,7 +74,7 @@ public sealed class OneDrivePkceSession
         // GetProperty throws KeyNotFoundException when refresh_token is absent, which happens when
         // offline_access was not granted; the null check only covers a JSON null.
         var refreshToken = document.RootElement.GetProperty("refresh_token").GetString() ?? throw new InvalidDataException("Microsoft nie zwrócił refresh tokenu/offline access.");
-        using var graph = new HttpClient { BaseAddress = new Uri("https://graph.microsoft.com/v1.0/") };
+        using var graph = new HttpClient { BaseAddress = OneDriveGraphClient.Graph };
         graph.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
         // Both Graph calls are issued before either status is checked, so a failing profile
         // request still leaves the drive response to be disposed.

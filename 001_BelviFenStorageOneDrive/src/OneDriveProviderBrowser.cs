@@ -9,9 +9,9 @@ public sealed class OneDriveProviderBrowser:IProviderBrowser,IAsyncDisposable
     private readonly OneDriveStoredCredential _credential;
     private readonly HttpClient _http;
     private readonly OneDriveGraphClient _graph;
-    public OneDriveProviderBrowser(OneDriveStoredCredential credential,HttpClient? httpClient=null,Action<string>? log=null,Func<OneDriveStoredCredential,CancellationToken,ValueTask>? persistRotatedCredential=null)
+    public OneDriveProviderBrowser(OneDriveStoredCredential credential,HttpClient? httpClient=null,Action<string>? log=null,Func<OneDriveStoredCredential,CancellationToken,ValueTask>? persistCredential=null)
     {
-        _credential=credential;_http=httpClient??new HttpClient{Timeout=TimeSpan.FromSeconds(60)};var tokens=new OneDriveAccessTokenProvider(credential,persistRotatedCredential);
+        _credential=credential;_http=httpClient??new HttpClient{Timeout=TimeSpan.FromSeconds(60)};var tokens=new OneDriveAccessTokenProvider(credential,persistCredential);
         _graph=new OneDriveGraphClient(_http,tokens.GetAsync,new OneDriveMetrics(),log);
     }
 

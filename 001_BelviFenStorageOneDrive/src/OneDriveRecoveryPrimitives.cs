@@ -157,7 +157,7 @@ public sealed class InstallationBoundWriteGate : IRemoteWriteGate
     /// Volatile access lets MarkVerified on one thread be seen by write checks on other threads.
     /// </summary>
     public OwnershipState State => Volatile.Read(ref _owned) == 1
-        ? OwnershipState.Owned : OwnershipState.Lost;
+        ? OwnershipState.Owned : OwnershipState.OwnershipLost;
     public long? FencingToken => null;
     public void MarkVerified() => Volatile.Write(ref _owned, 1);
     public void EnsureLocalWriteAllowed()

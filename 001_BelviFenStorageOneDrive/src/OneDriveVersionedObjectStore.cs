@@ -18,8 +18,8 @@ public sealed class OneDriveVersionedObjectStore : IVersionedObjectStore
     private readonly OneDriveGraphClient _graph;
     private readonly OneDriveLocation _root;
     private readonly OneDriveMetrics _metrics;
-    public OneDriveVersionedObjectStore(OneDriveStoredCredential credential, string rootOpaqueId, Action<string>? log=null, HttpClient? httpClient=null, Func<OneDriveStoredCredential,CancellationToken,ValueTask>? persistRotatedCredential=null)
-        : this(rootOpaqueId, new OneDriveAccessTokenProvider(credential, persistRotatedCredential).GetAsync, credential.DriveId, log, httpClient) { }
+    public OneDriveVersionedObjectStore(OneDriveStoredCredential credential, string rootOpaqueId, Action<string>? log=null, HttpClient? httpClient=null, Func<OneDriveStoredCredential,CancellationToken,ValueTask>? persistCredential=null)
+        : this(rootOpaqueId, new OneDriveAccessTokenProvider(credential, persistCredential).GetAsync, credential.DriveId, log, httpClient) { }
     public OneDriveVersionedObjectStore(string rootOpaqueId, Func<CancellationToken,ValueTask<string>> accessToken, string expectedDriveId, Action<string>? log=null, HttpClient? httpClient=null)
     { _http=httpClient??new HttpClient{Timeout=TimeSpan.FromSeconds(100)}; _metrics=new(); _graph=new(_http,accessToken,_metrics,log); _root=OneDriveLocation.Parse(rootOpaqueId); if(!string.Equals(_root.DriveId,expectedDriveId,StringComparison.Ordinal)) throw new InvalidDataException("Wybrany folder nie należy do połączonego konta OneDrive."); }
     public OneDriveMetrics Metrics=>_metrics;
@@ -44,7 +44,7 @@ public sealed class OneDriveVersionedObjectStore : IVersionedObjectStore
     {
         // Only unconditional writes are accepted; any conditional mode throws before anything is
         // sent, so callers cannot rely on version checks.
-        key=OneDriveGraphClient.NormalizeKey(key); if(condition.Mode!=RemoteWriteMode.Unconditional) throw new NotSupportedException("OneDrive Personal nie zapewnił stabilnej atomowości CAS w live spike; conditional write jest wyłączony.");
+        key=OneDriveGraphClient.NormalizeKey(key); if(condition.Mode!=RemoteWriteMode.Replace) throw new NotSupportedException("OneDrive Personal nie zapewnił stabilnej atomowości CAS w live spike; conditional write jest wyłączony.");
         // Parent folders must exist before the PUT by path, otherwise the upload has nowhere to
         // land.
         await EnsureParentFoldersAsync(key,cancellationToken).ConfigureAwait(false);
@@ -56,7 +56,7 @@ public sealed class OneDriveVersionedObjectStore : IVersionedObjectStore
     public async ValueTask DeleteAsync(string key, CancellationToken cancellationToken=default)=>await DeleteObjectAsync(key,RemoteDeleteCondition.Unconditional,cancellationToken).ConfigureAwait(false);
     public async ValueTask DeleteObjectAsync(string key, RemoteDeleteCondition condition, CancellationToken cancellationToken=default)
     { key=OneDriveGraphClient.NormalizeKey(key); if(!string.IsNullOrWhiteSpace(condition.ExpectedVersionToken)) throw new NotSupportedException("Conditional delete jest wyłączony dla OneDrive Personal."); using var request=new HttpRequestMessage(HttpMethod.Delete,OneDriveGraphClient.GraphUri(ItemByPath(key))); var (response,_)=await _graph.SendAsync(request,"DELETE "+key,cancellationToken).ConfigureAwait(false); using(response) await _graph.EnsureSuccessAsync(response,key,cancellationToken).ConfigureAwait(false); }
-    public async IAsyncEnumerable<string> ListAsync(string? prefix, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken=default)
+    public async IAsyncEnumerable<string> ListAsync(string? prefix="", [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken=default)
     {
         var normalized=string.IsNullOrWhiteSpace(prefix)?string.Empty:OneDriveGraphClient.NormalizeKey(prefix);
         var start=_root.ItemId;
@@ -78,7 +78,7 @@ public sealed class OneDriveVersionedObjectStore : IVersionedObjectStore
             var name=segments[index]; var childKey="drives/"+OneDriveGraphClient.Escape(_root.DriveId)+"/items/"+OneDriveGraphClient.Escape(parentId)+":/"+Uri.EscapeDataString(name)+"?$select=id,folder";
             // A file sitting where a folder is needed stops the write, since the object could
             // never be placed under it.
-            try{ var existing=await _graph.GetJsonAsync(childKey,name,ct).ConfigureAwait(false); if(!existing.TryGetProperty("folder",out _)) throw new ChunkStoreApiException("'"+name+"' istnieje w OneDrive, ale nie jest folderem."); parentId=existing.GetProperty("id").GetString()!; continue; }
+            try{ var existing=await _graph.GetJsonAsync(childKey,name,ct).ConfigureAwait(false); if(!existing.TryGetProperty("folder",out _)) throw new ChunkStoreApiException("'"+name+"' istnieje w OneDrive, ale nie jest folderem.",false); parentId=existing.GetProperty("id").GetString()!; continue; }
             catch(ChunkNotFoundException){}
             // conflictBehavior "fail" makes a concurrent create surface as a conflict rather than
             // producing a renamed duplicate folder.
