@@ -126,7 +126,10 @@ internal sealed class GraphApi(ItemStore store, TokenIssuer tokens, string drive
     {
         StoredItem? current = folder;
         foreach (var name in path.Split('/'))
-            if (current is not { IsFolder: true } || (current = Child(current, name)) is null) return null;
+        {
+            if (current is not { IsFolder: true }) return null;
+            current = Child(current, name);
+        }
         return current;
     }
 
