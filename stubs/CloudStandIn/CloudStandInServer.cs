@@ -1,6 +1,6 @@
 // Stand-in for the cloud servers the OneDrive and Google Drive code talks to: Microsoft sign-in and
-// Graph, Google sign-in and Drive v3, all on one loopback port. Each part maps its own routes here,
-// so another API is one more Map call.
+// Graph, Google sign-in and Drive v3, and the licence API (which always refuses), all on one
+// loopback port. Each part maps its own routes here, so another API is one more Map call.
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -30,6 +30,7 @@ public static class CloudStandInServer
         app.MapGet("/google/auth", (HttpRequest request) => google.Authorize(request));
         app.MapPost("/google/token", (HttpRequest request) => google.TokenAsync(request, requireSecret: true));
         new DriveApi(new ItemStore(Path.Combine(dataFolder, "googledrive"), ""), google).Map(app);
+        LicenceApi.Map(app);
         return app;
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for the Microsoft sign-in and Graph, Google sign-in and Drive v3 servers (see
-// CloudStandInServer). Usage: CloudStandIn <port> [data folder]; the folder defaults to
+// Stand-in for the Microsoft sign-in and Graph, Google sign-in and Drive v3 servers and the licence
+// API (see CloudStandInServer). Usage: CloudStandIn <port> [data folder]; the folder defaults to
 // BELVIFEN_CLOUD_STANDIN_DATA, else belvifen-cloud-standin under the temp folder.
 using BelviFen.CloudStandIn;
 using Microsoft.AspNetCore.Builder;
