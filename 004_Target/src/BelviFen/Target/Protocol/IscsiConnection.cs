@@ -455,8 +455,9 @@ internal sealed class IscsiConnection(
         // Good results with data go out as Data-In PDUs; the last of them carries the status, so
         // no separate response PDU follows. Data beyond the expected length is dropped; a
         // shortfall sets the underflow flag and residual, e.g. 36 bytes against 96 expected gives
-        // residual 60.
-        if (result.Status == ScsiResult.Good && result.Data.Length != 0)
+        // residual 60. With nothing expected, the data goes nowhere and the response PDU below
+        // reports it as overflow.
+        if (result.Status == ScsiResult.Good && result.Data.Length != 0 && expected != 0)
         {
             var actual = checked((int)Math.Min((uint)result.Data.Length,
                 expected));
@@ -495,7 +496,7 @@ internal sealed class IscsiConnection(
         if (result.Status == ScsiResult.Good)
         {
             IscsiResponseAccounting.ApplyTransferResidual(
-                b, expected, processedTransferLength);
+                b, expected, processedTransferLength + (uint)result.Data.Length);
         }
         Sequence(b, true);
         LogScsiResponse(b, sense.Length, true);
