@@ -37,6 +37,22 @@ public sealed class DropboxChunkStore
     private long _rateLimitEvents;
     private long _conflicts;
 
+    public DropboxChunkStore(
+        DropboxStoredCredential credential,
+        string rootPath,
+        Action<string>? log = null,
+        int maxAttempts = 3,
+        TimeSpan? requestTimeout = null)
+        : this(
+            new DropboxSdkTransport(credential, requestTimeout ?? TimeSpan.FromSeconds(100)),
+            rootPath,
+            log,
+            maxAttempts,
+            TimeSpan.FromMilliseconds(200),
+            Task.Delay)
+    {
+    }
+
     internal DropboxChunkStore(
         IDropboxTransport transport,
         string rootPath,
@@ -204,12 +220,12 @@ public sealed class DropboxChunkStore
     {
         ArgumentNullException.ThrowIfNull(condition);
 
-        // Maps the generic write conditions onto Dropbox write modes: ReplaceAlways overwrites,
+        // Maps the generic write conditions onto Dropbox write modes: Replace overwrites,
         // CreateIfAbsent adds, and UpdateIfVersionMatches updates only from the given revision.
         // Any other mode is rejected.
         var metadata = condition.Mode switch
         {
-            RemoteWriteMode.ReplaceAlways => await WriteReplaceWithMetadataAsync(key, data, cancellationToken)
+            RemoteWriteMode.Replace => await WriteReplaceWithMetadataAsync(key, data, cancellationToken)
                 .ConfigureAwait(false),
             RemoteWriteMode.CreateIfAbsent => await CreateIfAbsentAsync(key, data, cancellationToken)
                 .ConfigureAwait(false),
@@ -469,11 +485,11 @@ public sealed class DropboxChunkStore
     private static RemoteObjectInfo ToRemoteInfo(string key, RevisionedChunkMetadata metadata)
     {
         return new RemoteObjectInfo(
-            key: key,
-            size: metadata.Size,
-            versionToken: metadata.VersionToken,
-            contentHash: metadata.ContentHash,
-            serverModifiedUtc: metadata.ServerModifiedUtc);
+            key,
+            metadata.Size,
+            metadata.VersionToken,
+            metadata.ContentHash,
+            metadata.ServerModifiedUtc);
     }
 
     private static void ValidateDownloadedHash(string key, DropboxObject value)

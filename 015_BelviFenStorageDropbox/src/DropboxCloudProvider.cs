@@ -30,13 +30,15 @@ public sealed class DropboxCloudProvider : ICloudProvider
     public string ProviderId => Id;
     public string DisplayName => "Dropbox";
     public ProviderCapabilities Capabilities { get; } = new(
-        ProviderCapability.VersionedReadWriteStore |
-        ProviderCapability.AtomicCreateIfAbsent |
-        ProviderCapability.ConditionalVersionMatch |
-        ProviderCapability.TimeBoundedLease |
-        ProviderCapability.RevocablePairingCode |
-        ProviderCapability.LimitedFolderSelection |
-        ProviderCapability.SafeReadWriteLease);
+        ProviderCapability.VersionHistory |
+        ProviderCapability.ConditionalCreate |
+        ProviderCapability.ConditionalUpdate |
+        ProviderCapability.RevisionMatch |
+        ProviderCapability.OAuth |
+        ProviderCapability.RefreshTokens |
+        ProviderCapability.FolderBrowser |
+        ProviderCapability.DeleteByVersion |
+        ProviderCapability.ServerSideHash);
 
     public BelviFen.Storage.Chunk.IChunkStore ObjectStore { get; }
     public IRemoteLeaseManager LeaseManager { get; }

@@ -6,7 +6,7 @@ namespace BelviFen.Storage.Dropbox;
 /// Adds no behaviour; leasing relies on the conditional writes that the Dropbox chunk store
 /// supports.
 /// </summary>
-public sealed class DropboxRemoteLeaseManager : ConditionalRemoteLeaseManager
+public sealed class DropboxRemoteLeaseManager : RevisionedRemoteLeaseManager
 {
     public DropboxRemoteLeaseManager(
         DropboxChunkStore store,

@@ -440,7 +440,7 @@ internal sealed class DropboxSdkTransport : IDropboxTransport, IAsyncDisposable
         {
             return new ChunkStoreNetworkException(
                 $"Dropbox {operation} '{path}': przekroczono timeout.",
-                transientNetworkFailure: true,
+                isTimeout: true,
                 exception);
         }
 
@@ -448,7 +448,7 @@ internal sealed class DropboxSdkTransport : IDropboxTransport, IAsyncDisposable
         {
             return new ChunkStoreNetworkException(
                 $"Dropbox {operation} '{path}': błąd sieci.",
-                transientNetworkFailure: false,
+                isTimeout: false,
                 exception);
         }
 
@@ -458,7 +458,7 @@ internal sealed class DropboxSdkTransport : IDropboxTransport, IAsyncDisposable
             // retried while 409 cannot.
             return new ChunkStoreApiException(
                 $"Dropbox {operation} '{path}': HTTP {http.StatusCode}.",
-                isRetryable: http.StatusCode >= 500,
+                isTransient: http.StatusCode >= 500,
                 exception);
         }
 
@@ -466,13 +466,13 @@ internal sealed class DropboxSdkTransport : IDropboxTransport, IAsyncDisposable
         {
             return new ChunkStoreApiException(
                 $"Dropbox {operation} '{path}': błąd API.",
-                isRetryable: false,
+                isTransient: false,
                 exception);
         }
 
         return new ChunkStoreApiException(
             $"Dropbox {operation} '{path}': nieoczekiwany błąd providera.",
-            isRetryable: false,
+            isTransient: false,
             exception);
     }
 }
