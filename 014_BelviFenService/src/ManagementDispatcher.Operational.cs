@@ -43,10 +43,11 @@ public sealed partial class ManagementDispatcher
             var oldId = disk.CredentialId;
             all[index] = disk with { CredentialId = newCredentialId };
             await configurations.SaveAsync(all, ct).ConfigureAwait(false);
-            // The old credential is deleted only when no other disk still refers to it;
-            // credentials can be shared between disk configurations.
+            // The old credential is deleted only when no other disk and no provider entry still
+            // refers to it; credentials can be shared between disk configurations and the account.
             if (!string.IsNullOrWhiteSpace(oldId) && !all.Any(item => item.DiskId != disk.DiskId
-                 && string.Equals(item.CredentialId, oldId, StringComparison.Ordinal)))
+                 && string.Equals(item.CredentialId, oldId, StringComparison.Ordinal))
+                 && !(await providers.LoadAsync(ct).ConfigureAwait(false)).Any(item => string.Equals(item.CredentialId, oldId, StringComparison.Ordinal)))
             {
                 // A failed delete of the old entry is ignored because the disk already uses the
                 // new credential; only an orphaned vault entry remains.

@@ -24,7 +24,7 @@ internal sealed class ServiceTestHost : IAsyncDisposable
         Environment.SetEnvironmentVariable("BELVIFEN_DPAPI_KEY_FILE", Path.Combine(root, "machine.key"));
         Environment.SetEnvironmentVariable("BELVIFEN_DROPBOX_ROOT", Path.Combine(root, "dropbox"));
         System.IO.File.WriteAllText(Path.Combine(root, "machine-id"), Guid.NewGuid().ToString("N"));
-        var licensing = new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Build()
+        var licensing = new ConfigurationBuilder().AddJsonFile(ServiceSettingsPath()).Build()
             .GetSection("Licensing").Get<LicensingClientOptions>()! with { ApiBaseUrl = CloudStandInServer.BaseAddress(standIn) + "licensing/" };
         licensing.Validate();
         var log = new RollingFileLog(Path.Combine(root, "Logs"));
@@ -72,6 +72,13 @@ internal sealed class ServiceTestHost : IAsyncDisposable
         await standIn.StartAsync();
         return new ServiceTestHost(root, standIn);
     }
+
+    /// <summary>
+    /// The service's own appsettings.json in the source tree: in the test output it is overwritten
+    /// by the Target program's file of the same name.
+    /// </summary>
+    private static string ServiceSettingsPath([System.Runtime.CompilerServices.CallerFilePath] string source = "")
+        => Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "014_BelviFenService", "appsettings.json");
 
     /// <summary>A loopback port free at the time of the call.</summary>
     public static int FreePort()
