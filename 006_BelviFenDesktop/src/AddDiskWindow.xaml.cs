@@ -109,7 +109,7 @@ public partial class AddDiskWindow : DXWindow
     }
     private async void CreateFolder_Click(object sender, RoutedEventArgs e) => await GuardAsync(async () =>
     {
-        var created = await _client.SendAsync<object, BelviFen.Management.DropboxFolderView>(Provider == BelviFen.Management.StorageProvider.OneDrive ? "CreateOneDriveFolder" : Provider == BelviFen.Management.StorageProvider.GoogleDrive ? "CreateGoogleDriveFolder" : "CreateDropboxFolder", new { path = CurrentPath(), name = NewFolderName.Text });
+        var created = await _client.SendAsync<object, BelviFen.Management.DropboxFolderView>(Provider == BelviFen.Management.StorageProvider.OneDrive ? "CreateOneDriveFolder" : Provider == BelviFen.Management.StorageProvider.GoogleDrive ? "CreateGoogleDriveFolder" : "CreateDropboxFolder", new { parentPath = CurrentPath(), name = NewFolderName.Text });
         if (IsOpaqueCloudProvider)
         {
             _cloudHistory.Push((created.ParentPath ?? _remotePath, FolderPath.Text));

@@ -4,10 +4,12 @@ using BelviFen.Licensing.Client;
 using BelviFen.Management;
 using BelviFen.Storage.Chunk;
 using BelviFen.Storage.Dropbox;
+using BelviFen.Storage.GoogleDrive;
+using BelviFen.Storage.OneDrive;
 
 namespace BelviFen.Service.Tests;
 
-public sealed class DiskLifecycleTests : IAsyncLifetime
+public sealed partial class DiskLifecycleTests : IAsyncLifetime
 {
     private const long DiskSize = 64L * 1024 * 1024;
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -20,6 +22,8 @@ public sealed class DiskLifecycleTests : IAsyncLifetime
     [Theory]
     [InlineData(StorageProvider.Local)]
     [InlineData(StorageProvider.Dropbox)]
+    [InlineData(StorageProvider.OneDrive)]
+    [InlineData(StorageProvider.GoogleDrive)]
     public async Task MountedDiskServesIscsiAndBeginUnmountFlushesAndStopsIt(StorageProvider provider)
     {
         var disk = await NewDiskAsync(provider, pendingInitialization: true);
@@ -70,32 +74,50 @@ public sealed class DiskLifecycleTests : IAsyncLifetime
         Assert.Equal(DiskMountState.Unmounted, _host.Get<IDiskTargetRuntime>().GetStatus(disk.DiskId).MountState);
     }
 
-    /// <summary>A disk folder with its manifest and a saved configuration, as CreateDisk leaves them.</summary>
-    private async Task<DiskConfiguration> NewDiskAsync(StorageProvider provider, bool pendingInitialization)
+    /// <summary>
+    /// A disk folder with its manifest (and, on OneDrive and Google Drive, the owner's marker) and a
+    /// saved configuration, as CreateDisk leaves them.
+    /// </summary>
+    private async Task<DiskConfiguration> NewDiskAsync(StorageProvider provider, bool pendingInitialization, Guid? owner = null)
     {
         var diskId = Guid.NewGuid();
         string? credentialId = null;
+        var remotePath = provider == StorageProvider.Local ? Path.Combine(_host.Root, "disk") : "/BelviFen/disk";
         if (provider == StorageProvider.Dropbox)
         {
             credentialId = "dropbox-test";
             await _host.Get<ICredentialVault>().StoreAsync(credentialId, DropboxStoredCredential.Developer("developer-token").Serialize());
         }
+        else if (provider is StorageProvider.OneDrive or StorageProvider.GoogleDrive)
+        {
+            credentialId = (await _host.Get<IProviderConfigurationStore>().LoadAsync()).SingleOrDefault(item => item.Provider == provider)?.CredentialId
+                ?? (await SignInAsync(provider)).CredentialId;
+            remotePath = (await CreateFolderAsync(provider, null, "disk-" + diskId.ToString("N"))).Path;
+        }
         var disk = new DiskConfiguration
         {
             DiskId = diskId, DisplayName = "Test " + provider, Provider = provider, LogicalSize = DiskSize,
-            RemotePath = provider == StorageProvider.Local ? Path.Combine(_host.Root, "disk") : "/BelviFen/disk",
+            RemotePath = remotePath,
             CachePath = Path.Combine(_host.Root, "Cache"), CacheLimitBytes = DiskSize, TargetIqn = $"iqn.2026-10.example.belvifen:{diskId:N}",
             TargetPort = ServiceTestHost.FreePort(), AutoMount = false, NewDiskPendingInitialization = pendingInitialization, CredentialId = credentialId
         };
         await using (var store = await OpenStoreAsync(disk))
+        {
             await ManifestInspector.CreateAsync(store, new BelviFenManifest(1, diskId, DiskSize, disk.ChunkSize, 512));
+            if (provider is StorageProvider.OneDrive or StorageProvider.GoogleDrive)
+                await InstallationBoundOwnership.CreateAsync(store, diskId, owner ?? await _host.Get<BelviFen.Leasing.InstallationIdentityStore>().GetOrCreateAsync());
+        }
         await _host.Get<IDiskConfigurationStore>().SaveAsync([disk]);
         return disk;
     }
 
-    private async Task<IChunkStore> OpenStoreAsync(DiskConfiguration disk) => disk.Provider == StorageProvider.Local
-        ? new LocalChunkStore(disk.RemotePath)
-        : new DropboxChunkStore(DropboxStoredCredential.Parse(await _host.Get<ICredentialVault>().RetrieveAsync(disk.CredentialId!)), disk.RemotePath, null);
+    private async Task<IChunkStore> OpenStoreAsync(DiskConfiguration disk) => disk.Provider switch
+    {
+        StorageProvider.Local => new LocalChunkStore(disk.RemotePath),
+        StorageProvider.Dropbox => new DropboxChunkStore(DropboxStoredCredential.Parse(await _host.Get<ICredentialVault>().RetrieveAsync(disk.CredentialId!)), disk.RemotePath, null),
+        StorageProvider.OneDrive => new OneDriveVersionedObjectStore(OneDriveStoredCredential.Parse(await _host.Get<ICredentialVault>().RetrieveAsync(disk.CredentialId!)), disk.RemotePath),
+        _ => new GoogleDriveObjectStore(GoogleDriveStoredCredential.Parse(await _host.Get<ICredentialVault>().RetrieveAsync(disk.CredentialId!)), disk.RemotePath)
+    };
 
     private Task<object?> DispatchAsync(string operation, object payload)
         => _host.Get<ManagementDispatcher>().DispatchAsync(operation, JsonSerializer.SerializeToElement(payload, Json), CancellationToken.None);

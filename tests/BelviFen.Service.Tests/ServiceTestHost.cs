@@ -3,6 +3,7 @@ using BelviFen.Leasing;
 using BelviFen.Licensing.Client;
 using BelviFen.Management;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -10,19 +11,21 @@ namespace BelviFen.Service.Tests;
 
 /// <summary>
 /// The service's objects wired as Program.cs wires them off Windows, over a temp folder, with the
-/// licence settings of the service's appsettings.json pointed at a cloud stand-in on a free port.
+/// licence settings of the service's appsettings.json pointed at a cloud stand-in on a free port,
+/// which also serves the OneDrive and Google Drive calls.
 /// </summary>
 internal sealed class ServiceTestHost : IAsyncDisposable
 {
     private readonly WebApplication _standIn;
     private readonly ServiceProvider _services;
 
-    private ServiceTestHost(string root, WebApplication standIn)
+    private ServiceTestHost(string root, WebApplication standIn, bool googleDriveDisksEnabled)
     {
         Root = root;
         _standIn = standIn;
         Environment.SetEnvironmentVariable("BELVIFEN_DPAPI_KEY_FILE", Path.Combine(root, "machine.key"));
         Environment.SetEnvironmentVariable("BELVIFEN_DROPBOX_ROOT", Path.Combine(root, "dropbox"));
+        foreach (var (name, value) in CloudStandInServer.Environment(CloudStandInServer.BaseAddress(standIn))) Environment.SetEnvironmentVariable(name, value);
         System.IO.File.WriteAllText(Path.Combine(root, "machine-id"), Guid.NewGuid().ToString("N"));
         var licensing = new ConfigurationBuilder().AddJsonFile(ServiceSettingsPath()).Build()
             .GetSection("Licensing").Get<LicensingClientOptions>()! with { ApiBaseUrl = CloudStandInServer.BaseAddress(standIn) + "licensing/" };
@@ -35,12 +38,12 @@ internal sealed class ServiceTestHost : IAsyncDisposable
         services.AddSingleton<IDiskConfigurationStore>(new JsonDiskConfigurationStore(Path.Combine(root, "disks.json")));
         services.AddSingleton<IProviderConfigurationStore>(new JsonProviderConfigurationStore(Path.Combine(root, "providers.json")));
         services.AddSingleton<ICredentialVault>(new EncryptedJsonCredentialVault(Path.Combine(root, "Credentials", "credentials.json")));
-        services.AddSingleton(new ProviderAvailabilityOptions());
+        services.AddSingleton(new ProviderAvailabilityOptions { GoogleDriveDisksEnabled = googleDriveDisksEnabled });
         services.AddSingleton(new DropboxOAuthOptions());
         services.AddSingleton<DropboxOAuthCoordinator>();
         services.AddSingleton(new OneDriveOAuthOptions());
         services.AddSingleton<OneDriveOAuthCoordinator>();
-        services.AddSingleton(new GoogleDriveOAuthOptions());
+        services.AddSingleton(new GoogleDriveOAuthOptions { ClientSecret = "test-secret" });
         services.AddSingleton<GoogleDriveOAuthCoordinator>();
         services.AddSingleton(provider => new LicenseCoordinator(licensing,
             new LicenseStateStore(Path.Combine(root, "license-state.json")),
@@ -64,13 +67,26 @@ internal sealed class ServiceTestHost : IAsyncDisposable
 
     public T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
-    public static async Task<ServiceTestHost> StartAsync()
+    /// <summary>While set, stand-in requests whose path it matches hang until their caller gives up.</summary>
+    public Func<PathString, bool>? Stall { get; set; }
+
+    /// <summary>Completes when the first request has been stalled.</summary>
+    public TaskCompletionSource Stalled { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public static async Task<ServiceTestHost> StartAsync(bool googleDriveDisksEnabled = true)
     {
         var root = Path.Combine(Path.GetTempPath(), "belvifen-service-tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         var standIn = CloudStandInServer.Create(0, Path.Combine(root, "cloud"));
+        ServiceTestHost? host = null;
+        standIn.Use(async (context, next) =>
+        {
+            if (host?.Stall?.Invoke(context.Request.Path) != true) { await next(context); return; }
+            host.Stalled.TrySetResult();
+            await Task.Delay(Timeout.Infinite, context.RequestAborted).ContinueWith(_ => { });
+        });
         await standIn.StartAsync();
-        return new ServiceTestHost(root, standIn);
+        return host = new ServiceTestHost(root, standIn, googleDriveDisksEnabled);
     }
 
     /// <summary>

@@ -1,0 +1,153 @@
+using System.Text.Json;
+using BelviFen.Management;
+using BelviFen.Storage.Chunk;
+
+namespace BelviFen.Service.Tests;
+
+/// <summary>OneDrive and Google Drive through the dispatcher, on the cloud stand-in.</summary>
+public sealed partial class DiskLifecycleTests
+{
+    [Theory]
+    [InlineData(StorageProvider.OneDrive)]
+    [InlineData(StorageProvider.GoogleDrive)]
+    public async Task SignInConnectsTheAccountWhichIsListedTestedAndRemoved(StorageProvider provider)
+    {
+        await Assert.ThrowsAsync<InvalidOperationException>(() => SignInAsync(provider, state: "forged"));
+        var connected = await SignInAsync(provider);
+
+        Assert.Equal((true, "Stand-in User", connected.CredentialId), await ListedAsync(provider));
+        Assert.Equal(connected.CredentialId, ((CloudProviderView)(await DispatchAsync("TestConfigured" + Name(provider), new { }))!).CredentialId);
+        Assert.Equal(true, await DispatchAsync("Remove" + Name(provider) + "Configuration", new { }));
+        Assert.Equal((false, null, null), await ListedAsync(provider));
+    }
+
+    [Theory]
+    [InlineData(StorageProvider.OneDrive)]
+    [InlineData(StorageProvider.GoogleDrive)]
+    public async Task FoldersAreCreatedAndListedUnderTheParentGiven(StorageProvider provider)
+    {
+        await SignInAsync(provider);
+        var parent = await CreateFolderAsync(provider, null, "Dyski");
+        var child = await CreateFolderAsync(provider, parent.Path, "dysk");
+
+        Assert.Equal(parent.Path, child.ParentPath);
+        Assert.Equal([child.Path], (await ListFoldersAsync(provider, parent.Path)).Select(folder => folder.Path));
+        Assert.Equal([parent.Path], (await ListFoldersAsync(provider, null)).Select(folder => folder.Path));
+    }
+
+    [Theory]
+    [InlineData(StorageProvider.OneDrive)]
+    [InlineData(StorageProvider.GoogleDrive)]
+    public async Task InspectFolderTellsEmptyOwnAndForeignDisksAndAnOwnDiskIsAttachedUpdatedAndDeleted(StorageProvider provider)
+    {
+        var foreign = await NewDiskAsync(provider, pendingInitialization: false, owner: Guid.NewGuid());
+        var empty = await CreateFolderAsync(provider, null, "pusty");
+        Assert.Equal(FolderInspectionKind.Empty, (await InspectAsync(provider, empty.Path)).Kind);
+        var inspected = await InspectAsync(provider, foreign.RemotePath);
+        Assert.Equal((FolderInspectionKind.ExistingDisk, true), (inspected.Kind, inspected.RequiresRecoveryFork));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => DispatchAsync("AttachDisk", AttachRequest(provider, foreign.RemotePath, inspected.Manifest!)));
+
+        var own = await NewDiskAsync(provider, pendingInitialization: false);
+        Assert.Equal(true, await DispatchAsync("DeleteDiskConfiguration", new { own.DiskId }));
+        Assert.Empty(await _host.Get<IDiskConfigurationStore>().LoadAsync());
+        inspected = await InspectAsync(provider, own.RemotePath);
+        Assert.Equal((FolderInspectionKind.ExistingDisk, false, own.DiskId), (inspected.Kind, inspected.RequiresRecoveryFork, inspected.Manifest!.DiskId));
+        var attached = (DiskConfiguration)(await DispatchAsync("AttachDisk", AttachRequest(provider, own.RemotePath, inspected.Manifest)))!;
+        Assert.Equal((own.DiskId, own.CredentialId), (attached.DiskId, attached.CredentialId));
+        var updated = (DiskConfiguration)(await DispatchAsync("UpdateDisk", new UpdateDiskRequest(own.DiskId, "Zmieniony", 2 * DiskSize, 'f', true)))!;
+        Assert.Equal(("Zmieniony", 2 * DiskSize, 'F', true), (updated.DisplayName, updated.CacheLimitBytes, updated.PreferredDriveLetter, updated.AutoMount));
+        Assert.Equal(updated, (await _host.Get<IDiskConfigurationStore>().LoadAsync()).Single());
+    }
+
+    [Theory]
+    [InlineData(StorageProvider.OneDrive, "/graph/monitor/")]
+    [InlineData(StorageProvider.GoogleDrive, "/copy")]
+    public async Task RecoveryForkCopiesAForeignDiskToANewDiskAndResumesAfterAnInterruption(StorageProvider provider, string copyPath)
+    {
+        // The source is a disk of another installation with integrity protection and data.
+        var source = await NewDiskAsync(provider, pendingInitialization: false, owner: Guid.NewGuid());
+        var data = new byte[8192];
+        Random.Shared.NextBytes(data);
+        var integrity = await IntegrityChunkStore.OpenAsync(await OpenStoreAsync(source), source.DiskId);
+        await integrity.ScanAsync(IntegrityScanMode.Initialize);
+        await using (var storage = await ChunkBlockStorage.OpenAsync(integrity, DiskSize, source.ChunkSize, 512, source.DiskId))
+            await storage.WriteAsync(source.ChunkSize - 4096, data);
+        var parent = await CreateFolderAsync(provider, null, "Odzyskane");
+        var prepare = new PrepareRecoveryForkRequest(provider, source.RemotePath, parent.Path, "Kopia", (await InspectAsync(provider, source.RemotePath)).Manifest!);
+        var plan = (RecoveryForkPreparation)(await DispatchAsync("PrepareRecoveryFork", prepare))!;
+        try
+        {
+            // The copy stalls and the operation is cancelled; a second preparation finds the plan.
+            var begin = new BeginRecoveryForkRequest(plan.TransactionId, "Odzyskany", DiskSize, 'G', false, Path.Combine(_host.Root, "Cache"));
+            _host.Stall = path => path.Value!.Contains(copyPath, StringComparison.Ordinal);
+            var interrupted = (ManagementOperationProgress)(await DispatchAsync("BeginRecoveryFork", begin))!;
+            await _host.Stalled.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            await DispatchAsync("CancelOperation", new { interrupted.OperationId });
+            Assert.Equal(ManagementOperationState.Canceled, (await WaitAsync(interrupted)).State);
+            _host.Stall = null;
+            Assert.Equal(plan, (RecoveryForkPreparation)(await DispatchAsync("PrepareRecoveryFork", prepare))!);
+
+            var resumed = await WaitAsync((ManagementOperationProgress)(await DispatchAsync("BeginRecoveryFork", begin))!);
+
+            Assert.Equal(ManagementOperationState.Completed, resumed.State);
+            var disk = (await _host.Get<IDiskConfigurationStore>().LoadAsync()).Single(item => item.DiskId == plan.DestinationDiskId);
+            var copy = await InspectAsync(provider, disk.RemotePath);
+            Assert.Equal((plan.DestinationDiskId, false), (copy.Manifest!.DiskId, copy.RequiresRecoveryFork));
+            await using var copied = await ChunkBlockStorage.OpenAsync(await OpenStoreAsync(disk), DiskSize, disk.ChunkSize, 512, disk.DiskId);
+            var read = new byte[data.Length];
+            await copied.ReadAsync(source.ChunkSize - 4096, read);
+            Assert.Equal(data, read);
+        }
+        finally
+        {
+            // The dispatcher keeps fork journals in the service's data folder.
+            var forks = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelviFen", "Recovery", "forks");
+            System.IO.File.Delete(Path.Combine(forks, $"{plan.TransactionId:D}.json"));
+            for (var folder = new DirectoryInfo(forks); folder.Name != "share" && folder.Exists && !folder.EnumerateFileSystemInfos().Any(); folder = folder.Parent!)
+                folder.Delete();
+        }
+    }
+
+    [Fact]
+    public async Task GoogleDriveDisksAreRefusedWhileTheyAreNotEnabled()
+    {
+        await _host.DisposeAsync();
+        _host = await ServiceTestHost.StartAsync(googleDriveDisksEnabled: false);
+        var disk = await NewDiskAsync(StorageProvider.GoogleDrive, pendingInitialization: false);
+
+        await Assert.ThrowsAsync<NotSupportedException>(() => InspectAsync(StorageProvider.GoogleDrive, disk.RemotePath));
+        await Assert.ThrowsAsync<NotSupportedException>(() => _host.Get<DiskLifecycleCoordinator>().MountAsync(disk.DiskId, CancellationToken.None));
+        Assert.False(((IReadOnlyList<CloudProviderView>)(await DispatchAsync("ListProviders", new { }))!).Single(item => item.Provider == StorageProvider.GoogleDrive).CanConfigure);
+    }
+
+    private static string Name(StorageProvider provider) => provider == StorageProvider.OneDrive ? "OneDrive" : "GoogleDrive";
+
+    /// <summary>Begin, the authorize URI followed to the stand-in's redirect, and the callback sent back.</summary>
+    private async Task<CloudProviderView> SignInAsync(StorageProvider provider, string? state = null)
+    {
+        var begin = JsonSerializer.SerializeToElement(await DispatchAsync("Begin" + Name(provider) + "OAuth", new { }), Json);
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var response = await http.GetAsync(begin.GetProperty("authorizationUri").GetString());
+        var callback = response.Headers.Location!.AbsoluteUri;
+        if (state is not null) callback = callback[..(callback.IndexOf("state=", StringComparison.Ordinal) + 6)] + state;
+        return (CloudProviderView)(await DispatchAsync("Complete" + Name(provider) + "OAuth", new { SessionId = begin.GetProperty("sessionId").GetString(), CallbackUri = callback }))!;
+    }
+
+    private async Task<(bool, string?, string?)> ListedAsync(StorageProvider provider)
+    {
+        var view = ((IReadOnlyList<CloudProviderView>)(await DispatchAsync("ListProviders", new { }))!).Single(item => item.Provider == provider);
+        return (view.IsConfigured, view.Account, view.CredentialId);
+    }
+
+    private async Task<DropboxFolderView> CreateFolderAsync(StorageProvider provider, string? parentPath, string name)
+        => (DropboxFolderView)(await DispatchAsync("Create" + Name(provider) + "Folder", new { ParentPath = parentPath, Name = name }))!;
+
+    private async Task<IReadOnlyList<DropboxFolderView>> ListFoldersAsync(StorageProvider provider, string? path)
+        => (IReadOnlyList<DropboxFolderView>)(await DispatchAsync("List" + Name(provider) + "Folders", new { Path = path }))!;
+
+    private async Task<FolderInspection> InspectAsync(StorageProvider provider, string path)
+        => (FolderInspection)(await DispatchAsync("InspectFolder", new { Provider = provider, Path = path }))!;
+
+    private AttachDiskRequest AttachRequest(StorageProvider provider, string path, BelviFenManifest manifest)
+        => new("Podłączony", provider, path, manifest, DiskSize, 'E', false, null!, Path.Combine(_host.Root, "Cache"));
+}
