@@ -60,7 +60,7 @@ public partial class AddDiskWindow : DXWindow
         // handler does that first initialization instead.
         if (!IsLoaded) return;
         var cloud = Provider is BelviFen.Management.StorageProvider.Dropbox or BelviFen.Management.StorageProvider.OneDrive or BelviFen.Management.StorageProvider.GoogleDrive;
-        var local = Provider == BelviFen.Management.StorageProvider.LocalFolder;
+        var local = Provider == BelviFen.Management.StorageProvider.Local;
         DropboxBrowser.Visibility = cloud ? Visibility.Visible : Visibility.Collapsed;
         BrowseLocalButton.Visibility = local ? Visibility.Visible : Visibility.Collapsed;
         FolderPath.IsEnabled = local || Provider == BelviFen.Management.StorageProvider.Dropbox;
@@ -109,7 +109,7 @@ public partial class AddDiskWindow : DXWindow
     }
     private async void CreateFolder_Click(object sender, RoutedEventArgs e) => await GuardAsync(async () =>
     {
-        var created = await _client.SendAsync<object, BelviFen.Management.DropboxFolderView>(Provider == BelviFen.Management.StorageProvider.OneDrive ? "CreateOneDriveFolder" : Provider == BelviFen.Management.StorageProvider.GoogleDrive ? "CreateGoogleDriveFolder" : "CreateDropboxFolder", new { path = CurrentPath(), name = NewFolderName.Text });
+        var created = await _client.SendAsync<object, BelviFen.Management.DropboxFolderView>(Provider == BelviFen.Management.StorageProvider.OneDrive ? "CreateOneDriveFolder" : Provider == BelviFen.Management.StorageProvider.GoogleDrive ? "CreateGoogleDriveFolder" : "CreateDropboxFolder", new { parentPath = CurrentPath(), name = NewFolderName.Text });
         if (IsOpaqueCloudProvider)
         {
             _cloudHistory.Push((created.ParentPath ?? _remotePath, FolderPath.Text));
@@ -211,7 +211,7 @@ public partial class AddDiskWindow : DXWindow
         // fault is raised as an error.
         if (window.FinalProgress?.State != BelviFen.Management.ManagementOperationState.Completed)
         {
-            if (window.FinalProgress?.State == BelviFen.Management.ManagementOperationState.Faulted)
+            if (window.FinalProgress?.State == BelviFen.Management.ManagementOperationState.Failed)
                 throw new BelviFen.Management.ManagementException(window.FinalProgress.Message ?? Localization.T("Recovery Fork nie powiódł się.", "Recovery Fork failed."), window.FinalProgress.TechnicalDetails);
             return;
         }

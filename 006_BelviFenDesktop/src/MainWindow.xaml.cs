@@ -70,8 +70,8 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         /// Both Uncertain and Lost count as critical, so the ownership alert in RefreshAsync also
         /// fires when ownership is only in doubt, not just when it is confirmed lost.
         /// </summary>
-        public bool IsOwnershipCritical => Status.Ownership is OwnershipState.Uncertain or OwnershipState.Lost;
-        public bool IsIntegrityCritical => Status.Health == DiskHealthState.Critical;
+        public bool IsOwnershipCritical => Status.Ownership is OwnershipState.OwnershipUncertain or OwnershipState.OwnershipLost;
+        public bool IsIntegrityCritical => Status.Health is DiskHealthState.Critical or DiskHealthState.Corrupted;
         public string Details => $"""
             Disk ID: {Configuration.DiskId}
             Target IQN: {Configuration.TargetIqn}
@@ -235,7 +235,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         DropboxStatus.Foreground = dropbox?.IsConfigured == true ? Brushes.SeaGreen : Brushes.DarkOrange;
         DropboxAccount.Text = dropbox?.Account is null
             ? ""
-            : "Konto: " + dropbox.Account + "  •  " + (dropbox.AuthenticationKind == ProviderAuthenticationKind.OAuth
+            : "Konto: " + dropbox.Account + "  •  " + (dropbox.AuthenticationKind == ProviderAuthenticationKind.OAuthPkce
                 ? (dropbox.UseCustomApp ? "OAuth 2.0 • własna aplikacja" : "OAuth 2.0 • BelviFen")
                 : "token developerski");
         ConfigureDropboxButton.Content = dropbox?.IsConfigured == true ? Localization.T("Połącz ponownie", "Reconnect") : Localization.T("Połącz z Dropbox", "Connect to Dropbox");
@@ -325,9 +325,9 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         // here, including "Disabled", falls into the last arm.
         var (label, foreground, badge) = value.State switch
         {
-            "Active" => (Localization.T("Aktywna", "Active"), "#166534", "#DCFCE7"),
-            "Grace" => (Localization.T("Okres dodatkowy", "Grace period"), "#9A3412", "#FFEDD5"),
-            "Offline" => (Localization.T("Tryb offline", "Offline mode"), "#9A3412", "#FEF3C7"),
+            "Licensed" => (Localization.T("Aktywna", "Active"), "#166534", "#DCFCE7"),
+            "ReleaseGraceStart" or "ReleaseGraceActive" => (Localization.T("Okres dodatkowy", "Grace period"), "#9A3412", "#FFEDD5"),
+            "OfflineGrace" => (Localization.T("Tryb offline", "Offline mode"), "#9A3412", "#FEF3C7"),
             "Expired" => (Localization.T("Wygasła", "Expired"), "#991B1B", "#FEE2E2"),
             "Invalid" => (Localization.T("Nieprawidłowa", "Invalid"), "#991B1B", "#FEE2E2"),
             "NotActivated" => (Localization.T("Nieaktywowana", "Not activated"), "#334155", "#E2E8F0"),
@@ -509,7 +509,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             var operation = await _client.SendAsync<IntegrityScanRequest, ManagementOperationProgress>("BeginRecoveryScan", new(disk.Configuration.DiskId, mode));
             var window = new OperationProgressWindow(_client, operation) { Owner = this };
             window.ShowDialog();
-            if (window.FinalProgress is { State: ManagementOperationState.Error } failed) ShowManagementFailure(failed);
+            if (window.FinalProgress is { State: ManagementOperationState.Failed } failed) ShowManagementFailure(failed);
             else if (window.FinalProgress?.IntegrityReport is { } report)
             {
                 RecoverySummary.Text = report.Success
@@ -551,7 +551,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             var operation = await _client.SendAsync<ExecuteRepairRequest, ManagementOperationProgress>("BeginRepair", new(disk.Configuration.DiskId, plan.PlanId));
             var window = new OperationProgressWindow(_client, operation) { Owner = this };
             window.ShowDialog();
-            if (window.FinalProgress is { State: ManagementOperationState.Error } failed) ShowManagementFailure(failed);
+            if (window.FinalProgress is { State: ManagementOperationState.Failed } failed) ShowManagementFailure(failed);
             else RecoverySummary.Text = window.FinalProgress?.Message ?? "Naprawa zakończona.";
         });
     }
@@ -573,7 +573,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
                 "BeginExportVhdx", new(disk.Configuration.DiskId, dialog.FileName, true));
             var window = new OperationProgressWindow(_client, operation) { Owner = this };
             window.ShowDialog();
-            if (window.FinalProgress is { State: ManagementOperationState.Error } failed)
+            if (window.FinalProgress is { State: ManagementOperationState.Failed } failed)
                 ShowManagementFailure(failed);
             else
             {
@@ -584,14 +584,14 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
     }
     private static string PolishProblem(BelviFen.Recovery.RecoveryProblemKind value) => value switch
     {
-        BelviFen.Recovery.RecoveryProblemKind.CachedCleanAvailable => "poprawna kopia CLEAN w cache",
-        BelviFen.Recovery.RecoveryProblemKind.RemoteValidAvailable => "poprawna kopia zdalna",
-        BelviFen.Recovery.RecoveryProblemKind.PreviousRevisionAvailable => "poprawna wcześniejsza wersja Dropbox",
-        BelviFen.Recovery.RecoveryProblemKind.MissingEverywhere => "brakujący fragment danych",
-        BelviFen.Recovery.RecoveryProblemKind.CorruptedEverywhere => "uszkodzony fragment bez poprawnej kopii",
+        BelviFen.Recovery.RecoveryProblemKind.RepairableCleanCache => "poprawna kopia CLEAN w cache",
+        BelviFen.Recovery.RecoveryProblemKind.RepairableRemoteCopy => "poprawna kopia zdalna",
+        BelviFen.Recovery.RecoveryProblemKind.RepairableProviderRevision => "poprawna wcześniejsza wersja Dropbox",
+        BelviFen.Recovery.RecoveryProblemKind.MissingUnrecoverable => "brakujący fragment danych",
+        BelviFen.Recovery.RecoveryProblemKind.CorruptedUnrecoverable => "uszkodzony fragment bez poprawnej kopii",
         BelviFen.Recovery.RecoveryProblemKind.MetadataConflict => "konflikt metadanych",
         BelviFen.Recovery.RecoveryProblemKind.RevisionConflict => "konflikt revision",
-        BelviFen.Recovery.RecoveryProblemKind.CorruptedDirtyCachedOnly => "uszkodzone niezsynchonizowane dane lokalne",
+        BelviFen.Recovery.RecoveryProblemKind.DirtyLocalCorruption => "uszkodzone niezsynchonizowane dane lokalne",
         _ => value.ToString()
     };
     private void DiskSelection_Changed(object sender, SelectedItemChangedEventArgs e)
@@ -620,7 +620,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             // The loop ends on any outcome other than an error. Only the RecoveryConflict error
             // code (compared case-sensitively) offers the archive-and-retry path. Any other error
             // is shown and the loop ends.
-            if (window.FinalProgress is not { State: ManagementOperationState.Error } failure) break;
+            if (window.FinalProgress is not { State: ManagementOperationState.Failed } failure) break;
             if (!string.Equals(failure.ErrorCode, "RecoveryConflict", StringComparison.Ordinal))
             {
                 ShowManagementFailure(failure);
@@ -648,17 +648,17 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         if (SelectedDisk is null) return;
         // The first unmount is requested without force, so the service can wait for
         // synchronization.
-        var progress = await _client.SendAsync<object, ManagementOperationProgress>("BeginUnmount", new { SelectedDisk.Configuration.DiskId, Force = false });
+        var progress = await _client.SendAsync<object, ManagementOperationProgress>("BeginUnmount", new { SelectedDisk.Configuration.DiskId, DisconnectAnyway = false });
         var window = new OperationProgressWindow(_client, progress) { Owner = this };
         window.ShowDialog();
-        if (window.FinalProgress is { State: ManagementOperationState.Cancelled })
+        if (window.FinalProgress is { State: ManagementOperationState.Canceled })
             return;
-        if (window.FinalProgress is { State: ManagementOperationState.Error } failure)
+        if (window.FinalProgress is { State: ManagementOperationState.Failed } failure)
         {
             ShowManagementFailure(failure);
             return;
         }
-        // A result that is neither Cancelled, Error nor Completed, or no result at all, means
+        // A result that is neither Canceled, Failed nor Completed, or no result at all, means
         // synchronization did not finish. The user then chooses between retrying, forcing, or
         // staying connected.
         if (window.FinalProgress?.State != ManagementOperationState.Completed)
@@ -671,7 +671,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             if (decision == MessageBoxResult.Yes) { Disconnect_Click(this, new RoutedEventArgs()); return; }
             if (decision != MessageBoxResult.No) return;
             // A forced disconnect runs only after the user explicitly chooses No.
-            var result = await _client.SendAsync<object, DisconnectResult>("Unmount", new { SelectedDisk.Configuration.DiskId, Force = true });
+            var result = await _client.SendAsync<object, DisconnectResult>("Unmount", new { SelectedDisk.Configuration.DiskId, DisconnectAnyway = true });
         }
         await RefreshAsync(silent: true);
     });
@@ -705,7 +705,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             "BeginIntegrityScan", new(SelectedDisk.Configuration.DiskId, mode.Value));
         var window = new OperationProgressWindow(_client, operation) { Owner = this };
         window.ShowDialog();
-        if (window.FinalProgress is { State: ManagementOperationState.Error } failure)
+        if (window.FinalProgress is { State: ManagementOperationState.Failed } failure)
             ShowManagementFailure(failure);
         else if (window.FinalProgress?.IntegrityReport is { } report)
             ShowIntegrityReport(report);
@@ -930,8 +930,8 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         OwnershipState.Owned => Localization.T("Dysk dostępny (Owned)", "Disk available (Owned)"),
         OwnershipState.Acquiring => Localization.T("Przejmowanie dysku...", "Acquiring disk..."),
         OwnershipState.Renewing => Localization.T("Odnawianie lease...", "Renewing lease..."),
-        OwnershipState.Uncertain => Localization.T("Stan dysku niepewny", "Disk ownership uncertain"),
-        OwnershipState.Lost => Localization.T("Utracono prawo zapisu", "Write ownership lost"),
+        OwnershipState.OwnershipUncertain => Localization.T("Stan dysku niepewny", "Disk ownership uncertain"),
+        OwnershipState.OwnershipLost => Localization.T("Utracono prawo zapisu", "Write ownership lost"),
         OwnershipState.Releasing => Localization.T("Zwalnianie lease...", "Releasing lease..."),
         _ => Localization.T("Brak lease", "No lease")
     };
@@ -942,14 +942,14 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         DiskHealthState.Healthy => Localization.T("Zdrowy", "Healthy"),
         DiskHealthState.Warning => Localization.T("Ostrzeżenie", "Warning"),
         DiskHealthState.Degraded => Localization.T("Zdegradowany", "Degraded"),
-        DiskHealthState.Critical => Localization.T("Krytyczny", "Critical"),
+        DiskHealthState.Critical or DiskHealthState.Corrupted => Localization.T("Krytyczny", "Critical"),
         DiskHealthState.Verifying => Localization.T("Weryfikowanie...", "Verifying..."),
         _ => Localization.T("Nieznany", "Unknown")
     };
 
     private static string PolishIntegrity(IntegrityProtectionState state) => state switch
     {
-        IntegrityProtectionState.Enabled => Localization.T("OK / ochrona aktywna", "OK / protection active"),
+        IntegrityProtectionState.Active => Localization.T("OK / ochrona aktywna", "OK / protection active"),
         IntegrityProtectionState.NotInitialized => Localization.T("Ochrona niezainicjalizowana", "Protection not initialized"),
         IntegrityProtectionState.Error => Localization.T("Błąd integralności", "Integrity error"),
         _ => state.ToString()
