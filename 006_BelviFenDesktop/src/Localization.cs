@@ -60,7 +60,7 @@ internal static class Localization
             case CheckEdit { Content: string content } check:
                 check.Content = Translate(content);
                 break;
-            case TextEdit { NullText: { } hint } edit:
+            case TextEdit { NullText: string hint } edit:
                 edit.NullText = Translate(hint);
                 break;
             case GridControl grid:

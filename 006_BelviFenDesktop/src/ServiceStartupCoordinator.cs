@@ -75,7 +75,7 @@ internal static class ServiceStartupCoordinator
                         $"Usługa BelviFen używa protokołu management {apiInfo.ProtocolVersion}, a Desktop wymaga {RequiredManagementProtocolVersion}.");
                 return;
             }
-            catch (Exception error) when (error is IOException or TimeoutException)
+            catch (Exception error) when (error is IOException or System.TimeoutException)
             {
                 last = error;
                 await Task.Delay(500, cancellationToken);
