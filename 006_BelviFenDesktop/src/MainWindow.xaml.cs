@@ -911,15 +911,15 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
     /// </summary>
     private static string PolishService(string status) => status switch
     {
-        var value when value.Equals("Running", StringComparison.OrdinalIgnoreCase) => Localization.T("Uruchomiona", "Running"),
+        var value when value.Equals("Uruchomiona", StringComparison.OrdinalIgnoreCase) => Localization.T("Uruchomiona", "Running"),
         var value when value.Equals("Stopped", StringComparison.OrdinalIgnoreCase) => Localization.T("Zatrzymana", "Stopped"),
         _ => status
     };
 
     private static string PolishProviderStatus(string status) => status switch
     {
-        "Connected" or "Online" => Localization.T("Połączono", "Connected"),
-        "Not configured" => Localization.T("Nie skonfigurowano", "Not configured"),
+        "Połączono" => Localization.T("Połączono", "Connected"),
+        "Nie skonfigurowano" => Localization.T("Nie skonfigurowano", "Not configured"),
         "Error" => Localization.T("Błąd", "Error"),
         _ => status
     };
