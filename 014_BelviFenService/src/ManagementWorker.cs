@@ -27,6 +27,9 @@ public sealed class ManagementWorker(
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         _ = AutoMountAsync(stoppingToken);
+        // Off Windows the pipe is a socket file that goes away with its last server instance; an
+        // idle instance held for the worker's lifetime keeps it in place between two clients.
+        using var keepAlive = OperatingSystem.IsWindows() ? null : CreatePipe();
         while (!stoppingToken.IsCancellationRequested)
         {
             var pipe = CreatePipe();
@@ -59,6 +62,9 @@ public sealed class ManagementWorker(
 
     private static NamedPipeServerStream CreatePipe()
     {
+        // Off Windows the pipe is a Unix domain socket, which takes no ACL.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream("BelviFen.Management", PipeDirection.InOut, 8, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         // Jawny SID, bez LocalAccountSid: interaktywny CreatorOwner nie mapuje się na pełne
         // prawa pipe listy ACL na Windows Server (Access denied 5 po połączeniu).
         var acl = new PipeSecurity();
