@@ -35,7 +35,7 @@ var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
 });
 // The service name here must match the name the service is installed under, or the Windows service
 // control manager will not bind to it.
-builder.Services.AddWindowsService(options => options.ServiceName = "BelviFen Service");
+builder.Services.AddWindowsService(options => options.ServiceName = "BelviFen");
 
 // A missing section yields default options rather than null, so the service still starts with
 // OAuth unconfigured.
