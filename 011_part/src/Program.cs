@@ -23,10 +23,10 @@ internal partial class Program
                 var disk = ResolveDisk(disks, args[2]);
                 if (args[1].Equals("scan", StringComparison.OrdinalIgnoreCase))
                     return await WaitForOperationAsync(client, "BeginRecoveryScan",
-                        new IntegrityScanRequest(disk.Configuration.DiskId, IntegrityScanMode.Scan));
+                        new IntegrityScanRequest(disk.Configuration.DiskId, IntegrityScanMode.Quick));
                 if (args[1].Equals("verify", StringComparison.OrdinalIgnoreCase))
                     return await WaitForOperationAsync(client, "BeginRecoveryScan",
-                        new IntegrityScanRequest(disk.Configuration.DiskId, IntegrityScanMode.Verify));
+                        new IntegrityScanRequest(disk.Configuration.DiskId, IntegrityScanMode.Full));
                 if (args[1].Equals("repair", StringComparison.OrdinalIgnoreCase))
                 {
                     var plan = await client.SendAsync<AnalyzeRepairRequest, BelviFen.Recovery.RepairPlan>(

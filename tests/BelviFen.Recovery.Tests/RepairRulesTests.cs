@@ -1,0 +1,120 @@
+using BelviFen.Leasing;
+using BelviFen.Storage.Cache;
+using BelviFen.Storage.Chunk;
+
+namespace BelviFen.Recovery.Tests;
+
+/// <summary>
+/// The planner and executor over the integrity layer and the cache, as RecoveryService joins them.
+/// </summary>
+public sealed class RepairRulesTests : IDisposable
+{
+    private const string Key = "blocks/0000000000000001.blk";
+    private static readonly Guid DiskId = Guid.NewGuid();
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "belvifen-tests", Guid.NewGuid().ToString("N"));
+    private string CachePath => Path.Combine(_root, "cache");
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
+    }
+
+    private static byte[] Data(byte value) => Enumerable.Repeat(value, 64).ToArray();
+
+    private static async Task<IntegrityChunkStore> OpenIntegrityAsync(IChunkStore remote)
+    {
+        var integrity = await IntegrityChunkStore.OpenAsync(remote, DiskId);
+        Assert.True((await integrity.ScanAsync(IntegrityScanMode.Initialize)).Success);
+        return integrity;
+    }
+
+    private async Task<CachedChunkStore> OpenCacheWithCleanChunkAsync(IntegrityChunkStore integrity)
+    {
+        var cache = await CachedChunkStore.OpenAsync(integrity, new CachedChunkStoreOptions { Path = CachePath, MaxSizeBytes = 1 << 20, StartBackgroundUploader = false });
+        await cache.WriteAsync(Key, Data(1));
+        await cache.FlushRemoteAsync();
+        return cache;
+    }
+
+    private RepairExecutor Executor(IIntegrityRecoveryStore integrity, IVerifiedCleanChunkSource? cache = null, IProviderRevisionSource? revisions = null)
+        => new(integrity, new OpenGate(), Path.Combine(_root, "Recovery"), DiskId, cache, revisions);
+
+    [Fact]
+    public async Task DamagedRemoteChunkIsRebuiltFromTheVerifiedCleanCacheCopy()
+    {
+        var remote = new RevisionedMemoryStore();
+        var integrity = await OpenIntegrityAsync(remote);
+        await using var cache = await OpenCacheWithCleanChunkAsync(integrity);
+        await remote.WriteAsync(Key, Data(9));
+
+        var plan = await new RecoveryPlanner(integrity, cache).AnalyzeRepairAsync(DiskId);
+        var item = Assert.Single(plan.Items);
+        Assert.Equal((RecoveryProblemKind.RepairableCleanCache, RepairSourceKind.VerifiedLocalClean), (item.Problem, item.Source));
+
+        var report = await Executor(integrity, cache).ExecuteRepairAsync(plan);
+        Assert.Equal(1, report.Repaired);
+        Assert.Equal(Data(1), await remote.ReadAsync(Key));
+        Assert.True((await integrity.ScanAsync(IntegrityScanMode.Full)).Success);
+    }
+
+    [Fact]
+    public async Task CorruptedCleanCacheCopyIsRebuiltFromTheVerifiedRemote()
+    {
+        var remote = new RevisionedMemoryStore();
+        var integrity = await OpenIntegrityAsync(remote);
+        await using var cache = await OpenCacheWithCleanChunkAsync(integrity);
+        await System.IO.File.WriteAllBytesAsync(Path.Combine(CachePath, "chunks", Uri.EscapeDataString(Key) + ".chunk"), Data(9));
+
+        var plan = await new RecoveryPlanner(integrity, cache, remote).AnalyzeRepairAsync(DiskId);
+        var item = Assert.Single(plan.Items);
+        Assert.Equal((RecoveryProblemKind.RepairableRemoteCopy, RepairSourceKind.VerifiedRemote), (item.Problem, item.Source));
+
+        await Executor(integrity, cache, remote).ExecuteRepairAsync(plan);
+        Assert.Equal(LocalRecoveryChunkState.CleanValid, (await cache.InspectLocalAsync(Key)).State);
+        Assert.Equal(Data(1), await cache.ReadAsync(Key));
+    }
+
+    [Fact]
+    public async Task DamagedRemoteChunkWithoutCacheIsRestoredFromTheMatchingProviderRevision()
+    {
+        var remote = new RevisionedMemoryStore();
+        await using var integrity = await OpenIntegrityAsync(remote);
+        await integrity.WriteAsync(Key, Data(1));
+        var good = (await remote.ReadRevisionedAsync(Key)).Metadata.Revision;
+        await remote.WriteAsync(Key, Data(9));
+
+        var plan = await new RecoveryPlanner(integrity, null, remote).AnalyzeRepairAsync(DiskId);
+        var item = Assert.Single(plan.Items);
+        Assert.Equal((RepairSourceKind.ProviderRevision, good), (item.Source, item.SourceRevision));
+
+        await Executor(integrity, null, remote).ExecuteRepairAsync(plan);
+        Assert.Equal(Data(1), await remote.ReadAsync(Key));
+        Assert.True((await integrity.ScanAsync(IntegrityScanMode.Full)).Success);
+    }
+
+    [Fact]
+    public async Task PlanWithAnUnrecoverableChunkIsRefusedBeforeAnythingIsWritten()
+    {
+        var folder = Path.Combine(_root, "remote");
+        await using var integrity = await OpenIntegrityAsync(new LocalChunkStore(folder));
+        await integrity.WriteAsync(Key, Data(1));
+        var chunkFile = Path.Combine(folder, "blocks", "0000000000000001.blk");
+        await System.IO.File.WriteAllBytesAsync(chunkFile, Data(9));
+
+        var plan = await new RecoveryPlanner(integrity).AnalyzeRepairAsync(DiskId);
+        var item = Assert.Single(plan.Items);
+        Assert.Equal((RecoveryProblemKind.CorruptedUnrecoverable, false), (item.Problem, item.IsRepairable));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(async () => await Executor(integrity).ExecuteRepairAsync(plan));
+        Assert.Equal(Data(9), await System.IO.File.ReadAllBytesAsync(chunkFile));
+        Assert.False(Directory.Exists(Path.Combine(_root, "Recovery")));
+    }
+
+    private sealed class OpenGate : IRemoteWriteGate
+    {
+        public OwnershipState State => OwnershipState.Owned;
+        public long? FencingToken => 0;
+        public void EnsureLocalWriteAllowed() { }
+        public ValueTask EnsureRemoteWriteAllowedAsync(CancellationToken cancellationToken = default) => ValueTask.CompletedTask;
+    }
+}
