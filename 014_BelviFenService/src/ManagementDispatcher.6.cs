@@ -24,11 +24,12 @@ public sealed partial class ManagementDispatcher
             ["Synchronizacja cache", "Sprawdzanie chunków", "Raport integralności"]);
         _ = Task.Run(async () =>
         {
-            // Writes are suspended before the try, so if SuspendWrites throws, ResumeWrites in the
-            // finally is not reached. Once it returns, writes are resumed on every path: success,
-            // cancellation or failure.
-            runtime.SuspendWrites(request.DiskId);
+            // Writes are suspended before the try, so if SuspendWrites throws (the disk is not
+            // running), the operation fails and ResumeWrites in the finally is not reached. Once it
+            // returns, writes are resumed on every path: success, cancellation or failure.
             CancellationToken token = operations.Token(operation.OperationId);
+            try { runtime.SuspendWrites(request.DiskId); }
+            catch (Exception exception) { operations.Fail(operation.OperationId, exception); return; }
             try
             {
                 // The local flush runs before the remote flush so that pending data reaches the
