@@ -1,5 +1,6 @@
 using System.Text.Json;
 using BelviFen.Management;
+using BelviFen.Recovery;
 using BelviFen.Storage.Chunk;
 
 namespace BelviFen.Service.Tests;
@@ -106,6 +107,39 @@ public sealed partial class DiskLifecycleTests
             for (var folder = new DirectoryInfo(forks); folder.Name != "share" && folder.Exists && !folder.EnumerateFileSystemInfos().Any(); folder = folder.Parent!)
                 folder.Delete();
         }
+    }
+
+    [Theory]
+    [InlineData(StorageProvider.OneDrive)]
+    [InlineData(StorageProvider.GoogleDrive)]
+    public async Task DamagedCacheCopyIsRepairedFromTheRemoteAndADamagedRemoteChunkIsFoundButNotRewritten(StorageProvider provider)
+    {
+        var disk = await NewDiskAsync(provider, pendingInitialization: true);
+        var lifecycle = _host.Get<DiskLifecycleCoordinator>();
+        lifecycle.AuthorizeNewDiskCreatedByCurrentWorkflow(disk.DiskId);
+        await lifecycle.MountAsync(disk.DiskId, CancellationToken.None);
+        await using (var initiator = await IscsiTestInitiator.LoginAsync(disk.TargetPort, disk.TargetIqn))
+            await initiator.WriteAsync(2048, Enumerable.Repeat((byte)7, 8192).ToArray());
+        await lifecycle.UnmountAsync(disk.DiskId, false, CancellationToken.None, null);
+        const string key = "blocks/0000000000000000.blk";
+        await System.IO.File.WriteAllBytesAsync(Path.Combine(disk.CachePath, disk.DiskId.ToString("D"), "chunks", Uri.EscapeDataString(key) + ".chunk"), new byte[disk.ChunkSize]);
+        Assert.Equal((ManagementOperationState.Completed, "Naprawiono i zweryfikowano 1 chunków."), await RepairAsync(disk, RepairSourceKind.VerifiedRemote));
+
+        // Rewriting a remote chunk needs conditional writes, which neither provider offers.
+        await using (var remote = await OpenStoreAsync(disk))
+            await remote.WriteAsync(key, new byte[disk.ChunkSize]);
+        var scan = await WaitAsync((ManagementOperationProgress)(await DispatchAsync("BeginRecoveryScan", new IntegrityScanRequest(disk.DiskId, IntegrityScanMode.Full)))!);
+        Assert.Equal(key, Assert.Single(scan.IntegrityReport!.Issues).Key);
+        Assert.Equal((ManagementOperationState.Failed, "Provider nie obsługuje operacji CAS/revision."), await RepairAsync(disk, RepairSourceKind.VerifiedLocalClean));
+    }
+
+    /// <summary>AnalyzeRepair, its one item's source checked, then BeginRepair of that plan.</summary>
+    private async Task<(ManagementOperationState, string?)> RepairAsync(DiskConfiguration disk, RepairSourceKind source)
+    {
+        var plan = (RepairPlan)(await DispatchAsync("AnalyzeRepair", new AnalyzeRepairRequest(disk.DiskId)))!;
+        Assert.Equal(source, Assert.Single(plan.Items).Source);
+        var repair = await WaitAsync((ManagementOperationProgress)(await DispatchAsync("BeginRepair", new ExecuteRepairRequest(disk.DiskId, plan.PlanId)))!);
+        return (repair.State, repair.Message);
     }
 
     [Fact]
