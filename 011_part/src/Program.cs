@@ -64,7 +64,8 @@ internal partial class Program
 
     /// <summary>
     /// The begin reply supplies only the OperationId. Progress is polled every 500 ms until the
-    /// state leaves Running, then 0 means Completed and 1 any other end state.
+    /// state leaves Running, then 0 means Completed and 1 any other end state, or a completed scan
+    /// whose report found problems (each damaged chunk is named).
     /// </summary>
     internal static async Task<int> WaitForOperationAsync<T>(ManagementPipeClient client, string name, T request)
     {
@@ -80,6 +81,11 @@ internal partial class Program
             await Task.Delay(500);
         }
         Console.WriteLine();
+        if (operation.IntegrityReport is { Success: false } report)
+        {
+            foreach (var issue in report.Issues) Console.Error.WriteLine($"{issue.Key}: {issue.State} {issue.Message}");
+            return 1;
+        }
         if (operation.State == ManagementOperationState.Completed) return 0;
         Console.Error.WriteLine(operation.TechnicalDetails ?? operation.Message);
         return 1;
