@@ -667,7 +667,7 @@ internal sealed class IscsiConnection(
     /// Fixed-format sense with the given key and ASC, ASCQ 0, and an additional length of 10,
     /// giving 18 bytes in total.
     /// </summary>
-    private static ScsiResult Check(byte key, byte asc)
+    internal static ScsiResult Check(byte key, byte asc)
     {
         var s = new byte[18];
         s[0] = 0x70;

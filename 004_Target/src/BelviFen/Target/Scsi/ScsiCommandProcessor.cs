@@ -279,14 +279,6 @@ public sealed class ScsiCommandProcessor(IBlockStorage storage, Action<string> l
 
     private static byte[] Ascii(string text, int width) => Encoding.ASCII.GetBytes(text.PadRight(width)[..width]);
 
-    /// <summary>Fixed-format sense (0x70), 18 bytes, with the given key and ASC, ASCQ 0.</summary>
-    private static ScsiResult Check(byte key, byte asc)
-    {
-        var s = new byte[18];
-        s[0] = 0x70;
-        s[2] = key;
-        s[7] = 10;
-        s[12] = asc;
-        return new ScsiResult(ScsiResult.CheckCondition, [], s);
-    }
+    /// <summary>Fixed-format sense, built as the connection builds its own.</summary>
+    private static ScsiResult Check(byte key, byte asc) => Protocol.IscsiConnection.Check(key, asc);
 }
