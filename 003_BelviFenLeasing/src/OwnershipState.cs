@@ -12,9 +12,5 @@ public enum OwnershipState
     /// </summary>
     OwnershipUncertain,
     OwnershipLost,
-    Releasing,
-    /// <summary>
-    /// Nothing is known about the lease: the disk is not mounted here.
-    /// </summary>
-    Unknown = 7
+    Releasing
 }

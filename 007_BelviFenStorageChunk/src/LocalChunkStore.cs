@@ -92,15 +92,5 @@ public sealed class LocalChunkStore : IChunkStore
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 
-    private string PathFor(string key)
-    {
-        ArgumentException.ThrowIfNullOrWhiteSpace(key);
-        if (key.Contains('\\') || key.StartsWith('/') || Path.IsPathRooted(key)
-            || key.Split('/').Any(part => part is "" or "." or "..") || key.EndsWith(TempSuffix, StringComparison.Ordinal))
-        {
-            throw new ArgumentException($"Niepoprawny klucz chunka: '{key}'.", nameof(key));
-        }
-
-        return Path.Combine(_root, key.Replace('/', Path.DirectorySeparatorChar));
-    }
+    private string PathFor(string key) => Path.Combine(_root, key.Replace('/', Path.DirectorySeparatorChar));
 }

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace BelviFen.Storage.GoogleDrive;
 
-/// <summary>Odświeża access token Google Drive z serializacją współbieżnych refreshy.</summary>
+/// <summary>Refreshes the Google Drive access token, one refresh at a time.</summary>
 public sealed class GoogleDriveAccessTokenProvider
 {
     private readonly GoogleDriveStoredCredential _credential;

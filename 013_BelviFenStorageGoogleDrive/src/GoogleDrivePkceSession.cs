@@ -12,7 +12,7 @@ public sealed class GoogleDrivePkceSession
     /// drive.file lets the app see only the folders and files it created or was given, which is all
     /// the disks need.
     /// </summary>
-    public static readonly string[] Scopes = ["https://www.googleapis.com/auth/drive.file"];
+    private const string Scope = "https://www.googleapis.com/auth/drive.file";
     private readonly string _clientId;
     private readonly string _clientSecret;
     private readonly string _verifier;
@@ -37,7 +37,7 @@ public sealed class GoogleDrivePkceSession
             ["client_id"] = _clientId,
             ["redirect_uri"] = redirectUri.ToString(),
             ["response_type"] = "code",
-            ["scope"] = string.Join(' ', Scopes),
+            ["scope"] = Scope,
             ["state"] = _state,
             ["code_challenge"] = challenge,
             ["code_challenge_method"] = "S256",

@@ -96,7 +96,7 @@ public sealed partial class ManagementDispatcher
         // Max over an empty sequence of nullable values yields null, so the result is null when no
         // disk has synced yet.
         DateTimeOffset? lastRemoteSync = statuses.Where(item => item.LastRemoteSync.HasValue).Select(item => item.LastRemoteSync).Max();
-        OwnershipState ownership = active?.Ownership ?? OwnershipState.Unknown;
+        OwnershipState ownership = active?.Ownership ?? OwnershipState.NoLease;
         // This keeps the first 8 hex digits of the 32-digit "N" form.
         string leaseId = active?.LeaseId?.ToString("N").Substring(0, 8);
 

@@ -334,7 +334,7 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
       return new DiskRuntimeStatus(
         id,
         DiskMountState.Unmounted,
-        CloudState.Unknown,
+        CloudState.NotApplicable,
         0,
         0,
         0,
@@ -342,20 +342,20 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
         0,
         null,
         null,
-        OwnershipState.Unknown,
+        OwnershipState.NoLease,
         null,
         null,
         null,
         null, DiskHealthState.Inactive, IntegrityProtectionState.Unknown, 0, 0, 0, 0, null, null, null);
     }
-    var mountState = _mounted.ContainsKey(id) ? DiskMountState.Mounted : DiskMountState.Attached;
+    var mountState = _mounted.ContainsKey(id) ? DiskMountState.Mounted : DiskMountState.Mounting;
     var integrity = running.Integrity.GetIntegrityStatus();
     if (running.Cache is null)
     {
       return new DiskRuntimeStatus(
         id,
         mountState,
-        CloudState.Unknown,
+        CloudState.NotApplicable,
         0,
         0,
         0,
@@ -363,7 +363,7 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
         0,
         null,
         null,
-        OwnershipState.Unknown,
+        OwnershipState.NoLease,
         null,
         null,
         null,
@@ -381,7 +381,7 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
     var cache = running.Cache.GetStatus();
     var pending = cache.DirtyChunks + cache.UploadingChunks;
     var lease = running.Lease?.GetSnapshot();
-    var ownership = lease?.State ?? running.WriteGate?.State ?? OwnershipState.Unknown;
+    var ownership = lease?.State ?? running.WriteGate?.State ?? OwnershipState.NoLease;
     // The first matching condition wins: corruption or lost ownership, then dirty data while
     // offline, then offline or an uncertain lease, then the integrity result. For example, 3 dirty
     // chunks while offline give RecoveryRequired, not RemoteUnavailable.

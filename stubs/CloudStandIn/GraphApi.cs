@@ -12,6 +12,8 @@ internal sealed class GraphApi(ItemStore store, TokenIssuer tokens, string drive
 {
     /// <summary>Finished copies by monitor id; kept in memory, so a restart expires them.</summary>
     private readonly Dictionary<string, string> _monitors = new();
+    // Each name check and the create that follows it are one step, so a name is never taken twice.
+    private readonly object _names = new();
 
     public void Map(WebApplication app)
     {
@@ -90,11 +92,14 @@ internal sealed class GraphApi(ItemStore store, TokenIssuer tokens, string drive
         if (parent is null || !parent.IsFolder || name.Length == 0) return NotFound();
         using var body = new MemoryStream();
         await request.Body.CopyToAsync(body);
-        var existing = Child(parent, name);
-        if (existing is { IsFolder: true }) return Error(409, "nameAlreadyExists", "A folder has this name.");
-        return existing is null
-            ? Results.Json(Json(store.CreateFile(parent.Id, name, body.ToArray())), statusCode: 201)
-            : Results.Json(Json(store.Replace(existing, body.ToArray())));
+        lock (_names)
+        {
+            var existing = Child(parent, name);
+            if (existing is { IsFolder: true }) return Error(409, "nameAlreadyExists", "A folder has this name.");
+            return existing is null
+                ? Results.Json(Json(store.CreateFile(parent.Id, name, body.ToArray())), statusCode: 201)
+                : Results.Json(Json(store.Replace(existing, body.ToArray())));
+        }
     }
 
     private async Task<IResult> CreateFolderAsync(HttpRequest request, StoredItem parent)
@@ -103,8 +108,11 @@ internal sealed class GraphApi(ItemStore store, TokenIssuer tokens, string drive
         var name = body.TryGetProperty("name", out var n) ? n.GetString() : null;
         if (string.IsNullOrWhiteSpace(name) || !body.TryGetProperty("folder", out _)) return Error(400, "invalidRequest", "A folder needs a name and a folder facet.");
         // Only "fail" is asked for; an existing name is then a conflict.
-        if (Child(parent, name) is not null) return Error(409, "nameAlreadyExists", "An item with this name already exists.");
-        return Results.Json(Json(store.CreateFolder(parent.Id, name)), statusCode: 201);
+        lock (_names)
+        {
+            if (Child(parent, name) is not null) return Error(409, "nameAlreadyExists", "An item with this name already exists.");
+            return Results.Json(Json(store.CreateFolder(parent.Id, name)), statusCode: 201);
+        }
     }
 
     /// <summary>The copy runs at once; its monitor then reports it completed.</summary>
@@ -115,8 +123,12 @@ internal sealed class GraphApi(ItemStore store, TokenIssuer tokens, string drive
         var parent = store.Get(parentId);
         var name = body.TryGetProperty("name", out var n) ? n.GetString()! : source.Name;
         if (parent is not { IsFolder: true }) return NotFound();
-        if (Child(parent, name) is not null) return Error(409, "nameAlreadyExists", "An item with this name already exists.");
-        var copy = store.Copy(source, parent.Id, name);
+        StoredItem copy;
+        lock (_names)
+        {
+            if (Child(parent, name) is not null) return Error(409, "nameAlreadyExists", "An item with this name already exists.");
+            copy = store.Copy(source, parent.Id, name);
+        }
         var monitorId = Guid.NewGuid().ToString("N");
         lock (_monitors) _monitors[monitorId] = copy.Id;
         return Results.Accepted($"{request.Scheme}://{request.Host}{request.PathBase}/graph/monitor/{monitorId}");
@@ -140,11 +152,10 @@ internal sealed class GraphApi(ItemStore store, TokenIssuer tokens, string drive
     {
         var json = new Dictionary<string, object>
         {
-            ["id"] = item.Id, ["name"] = item.Name, ["size"] = store.TreeSize(item), ["eTag"] = $"\"{{{item.Id}}},{item.Version}\"",
+            ["id"] = item.Id, ["name"] = item.Name, ["size"] = item.Size, ["eTag"] = $"\"{{{item.Id}}},{item.Version}\"",
             ["lastModifiedDateTime"] = item.Modified,
-            [item.IsFolder ? "folder" : "file"] = item.IsFolder ? new { childCount = store.Children(item.Id).Count } : new { mimeType = "application/octet-stream" }
+            [item.IsFolder ? "folder" : "file"] = new { }
         };
-        if (item.ParentId is not null) json["parentReference"] = new { driveId, id = item.ParentId };
         return json;
     }
 

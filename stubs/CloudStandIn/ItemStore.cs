@@ -48,9 +48,6 @@ internal sealed class ItemStore
     public List<StoredItem> Children(string parentId)
     { lock (_gate) return _items.Values.Where(item => item.ParentId == parentId).OrderBy(item => item.Name, StringComparer.Ordinal).ThenBy(item => item.Id, StringComparer.Ordinal).ToList(); }
 
-    /// <summary>Total size of the files below a folder.</summary>
-    public long TreeSize(StoredItem item) => item.IsFolder ? Children(item.Id).Sum(TreeSize) : item.Size;
-
     public StoredItem CreateFolder(string parentId, string name)
     { lock (_gate) return Add(new StoredItem { Id = NewId(), Name = name, ParentId = parentId, IsFolder = true }); }
 

@@ -16,7 +16,6 @@ public sealed class LicenseCoordinatorTests : IDisposable
     private const string Refusal = "Serwer licencji odmawia aktywacji.";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "belvifen-tests", Guid.NewGuid().ToString("N"));
     private readonly Guid _installationId = Guid.NewGuid();
-    private readonly ECDsa _trustedKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private readonly HttpListener _listener = new();
     private readonly HttpClient _http;
     private readonly Task _serving;
@@ -34,12 +33,15 @@ public sealed class LicenseCoordinatorTests : IDisposable
         _listener.Start();
         _serving = ServeRefusalsAsync();
 
+        // Only the public half of a throwaway key is trusted; its private half is never kept.
+        string trustedPublicKey;
+        using (var throwaway = ECDsa.Create(ECCurve.NamedCurves.nistP256)) trustedPublicKey = throwaway.ExportSubjectPublicKeyInfoPem();
         var options = new LicensingClientOptions
         {
             ApiBaseUrl = $"http://127.0.0.1:{port}/",
             CertificateKeyId = "test-key",
             Issuer = "test-issuer",
-            CertificatePublicKeyPem = _trustedKey.ExportSubjectPublicKeyInfoPem(),
+            CertificatePublicKeyPem = trustedPublicKey,
         };
         options.Validate();
         _http = new HttpClient { BaseAddress = new Uri(options.ApiBaseUrl), Timeout = options.RequestTimeout };
@@ -53,7 +55,6 @@ public sealed class LicenseCoordinatorTests : IDisposable
         _listener.Stop();
         _listener.Close();
         _http.Dispose();
-        _trustedKey.Dispose();
         if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
     }
 

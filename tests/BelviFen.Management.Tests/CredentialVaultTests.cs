@@ -20,6 +20,7 @@ public sealed class CredentialVaultTests : IDisposable
 
     public void Dispose()
     {
+        Environment.SetEnvironmentVariable("BELVIFEN_DPAPI_KEY_FILE", null);
         if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
     }
 

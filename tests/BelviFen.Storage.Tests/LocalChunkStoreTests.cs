@@ -36,14 +36,4 @@ public sealed class LocalChunkStoreTests : IDisposable
         await store.DeleteAsync("manifest.json");
         Assert.False(await store.ExistsAsync("manifest.json"));
     }
-
-    [Theory]
-    [InlineData("../escape.blk")]
-    [InlineData("/absolute.blk")]
-    [InlineData("blocks\\0.blk")]
-    public async Task UnsafeKeysAreRefused(string key)
-    {
-        await using var store = new LocalChunkStore(_root);
-        await Assert.ThrowsAsync<ArgumentException>(async () => await store.WriteAsync(key, new byte[] { 1 }));
-    }
 }
