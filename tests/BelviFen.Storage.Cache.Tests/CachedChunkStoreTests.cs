@@ -1,4 +1,5 @@
 using BelviFen.Leasing;
+using BelviFen.Recovery.Tests;
 using BelviFen.Storage.Cache;
 using BelviFen.Storage.Chunk;
 
@@ -9,14 +10,15 @@ public sealed class CachedChunkStoreTests : IDisposable
     private readonly string _root = Path.Combine(Path.GetTempPath(), "belvifen-tests", Guid.NewGuid().ToString("N"));
     private string CachePath => Path.Combine(_root, "cache");
     private string RemotePath => Path.Combine(_root, "remote");
+    private RevisionedMemoryStore? _revisionedRemote;
 
     public void Dispose()
     {
         if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
     }
 
-    private ValueTask<CachedChunkStore> OpenAsync(ICacheFaultInjector? faults = null, IRemoteWriteGate? gate = null, long? previousToken = null, long maxSize = 1 << 20)
-        => CachedChunkStore.OpenAsync(new LocalChunkStore(RemotePath), new CachedChunkStoreOptions
+    private async ValueTask<CachedChunkStore> OpenAsync(ICacheFaultInjector? faults = null, IRemoteWriteGate? gate = null, long? previousToken = null, long maxSize = 1 << 20)
+        => await CachedChunkStore.OpenAsync(await RemoteAsync(), new CachedChunkStoreOptions
         {
             Path = CachePath,
             MaxSizeBytes = maxSize,
@@ -25,6 +27,12 @@ public sealed class CachedChunkStoreTests : IDisposable
             RemoteWriteGate = gate,
             RecoverablePreviousFencingToken = previousToken,
         }, null, faults);
+
+    /// <summary>
+    /// The local folder, or the integrity layer over the revisioned remote once a test made one.
+    /// </summary>
+    private async ValueTask<IChunkStore> RemoteAsync()
+        => _revisionedRemote is null ? new LocalChunkStore(RemotePath) : await IntegrityChunkStore.OpenAsync(_revisionedRemote, Guid.Empty);
 
     private static byte[] Data(byte value) => Enumerable.Repeat(value, 16).ToArray();
 
@@ -48,32 +56,45 @@ public sealed class CachedChunkStoreTests : IDisposable
     }
 
     [Theory]
-    [InlineData(CacheFaultPoint.AfterWalFlush)]
-    [InlineData(CacheFaultPoint.AfterChunkWrite)]
-    [InlineData(CacheFaultPoint.AfterChunkFlush)]
-    [InlineData(CacheFaultPoint.AfterDirtyMetadata)]
-    [InlineData(CacheFaultPoint.BeforeUpload)]
-    [InlineData(CacheFaultPoint.AfterUploadBeforeMarkClean)]
-    public async Task CrashAtEachFaultPointLosesNoAcknowledgedWrite(CacheFaultPoint point)
+    [InlineData(CacheFaultPoint.AfterWalFlush, false)]
+    [InlineData(CacheFaultPoint.AfterChunkWrite, false)]
+    [InlineData(CacheFaultPoint.AfterChunkFlush, false)]
+    [InlineData(CacheFaultPoint.AfterDirtyMetadata, false)]
+    [InlineData(CacheFaultPoint.BeforeUpload, false)]
+    [InlineData(CacheFaultPoint.AfterUploadBeforeMarkClean, false)]
+    [InlineData(CacheFaultPoint.AfterUploadBeforeMarkClean, true)]
+    public async Task CrashAtEachFaultPointLosesNoAcknowledgedWrite(CacheFaultPoint point, bool revisioned)
     {
-        var faults = new CrashAt(point, "b") { Armed = false };
+        const string a = "blocks/a.blk", b = "blocks/b.blk";
+        if (revisioned)
+        {
+            _revisionedRemote = new RevisionedMemoryStore();
+            Assert.True((await (await IntegrityChunkStore.OpenAsync(_revisionedRemote, Guid.Empty)).ScanAsync(IntegrityScanMode.Initialize)).Success);
+        }
+        var faults = new CrashAt(point, b) { Armed = false };
         var crashed = await OpenAsync(faults);
-        await crashed.WriteAsync("a", Data(1));
-        await crashed.WriteAsync("b", Data(2));
+        await crashed.WriteAsync(a, Data(1));
+        await crashed.WriteAsync(b, Data(2));
+        if (revisioned)
+        {
+            // The upload that crashes is then a conditional write at the revision b has remotely.
+            await crashed.FlushRemoteAsync();
+            await crashed.WriteAsync(b, Data(2));
+        }
         faults.Armed = true;
         if (point < CacheFaultPoint.BeforeUpload)
-            await Assert.ThrowsAsync<CacheCrashSimulationException>(async () => await crashed.WriteAsync("b", Data(3)));
+            await Assert.ThrowsAsync<CacheCrashSimulationException>(async () => await crashed.WriteAsync(b, Data(3)));
         else
             await Assert.ThrowsAsync<CacheCrashSimulationException>(async () => await crashed.FlushRemoteAsync());
 
         // The crashed instance is abandoned, not disposed, as after a real crash.
         await using var reopened = await OpenAsync();
-        Assert.Equal(Data(1), await reopened.ReadAsync("a"));
-        Assert.Equal(point < CacheFaultPoint.BeforeUpload ? Data(3) : Data(2), await reopened.ReadAsync("b"));
+        Assert.Equal(Data(1), await reopened.ReadAsync(a));
+        Assert.Equal(point < CacheFaultPoint.BeforeUpload ? Data(3) : Data(2), await reopened.ReadAsync(b));
         Assert.Equal(0, (await CachedChunkStore.InspectOfflineAsync(CachePath, default)).WalFiles);
         await reopened.FlushRemoteAsync();
         Assert.Equal(0, reopened.DirtyCount);
-        Assert.Equal(await reopened.ReadAsync("b"), await new LocalChunkStore(RemotePath).ReadAsync("b"));
+        Assert.Equal(await reopened.ReadAsync(b), await (await RemoteAsync()).ReadAsync(b));
     }
 
     [Fact]
@@ -123,6 +144,17 @@ public sealed class CachedChunkStoreTests : IDisposable
         Assert.Equal(3, cache.DirtyCount);
         Assert.Equal(48, cache.GetStatus().CacheSizeBytes);
         Assert.Equal(Data(1), await cache.ReadAsync("a"));
+    }
+
+    [Fact]
+    public async Task ListingOfAnEarlierSessionDoesNotHideAChunkWrittenSince()
+    {
+        await using (var first = await OpenAsync())
+            await foreach (var _ in first.ListAsync()) { }
+        await new LocalChunkStore(RemotePath).WriteAsync("blocks/a.blk", Data(4));
+
+        await using var reopened = await OpenAsync();
+        Assert.Equal(Data(4), await reopened.ReadAsync("blocks/a.blk"));
     }
 
     private Dictionary<string, string> Snapshot() => Directory.EnumerateFiles(CachePath, "*", SearchOption.AllDirectories)
