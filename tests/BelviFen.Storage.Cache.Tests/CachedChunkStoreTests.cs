@@ -95,6 +95,10 @@ public sealed class CachedChunkStoreTests : IDisposable
         await reopened.FlushRemoteAsync();
         Assert.Equal(0, reopened.DirtyCount);
         Assert.Equal(await reopened.ReadAsync(b), await (await RemoteAsync()).ReadAsync(b));
+        // Uploads go on afterwards: the retried upload did not leave the remote in an error state.
+        await reopened.WriteAsync(a, Data(4));
+        await reopened.FlushRemoteAsync();
+        Assert.Equal(0, reopened.DirtyCount);
     }
 
     [Fact]
