@@ -29,9 +29,14 @@ public sealed class DiskLifecycleCoordinator(
     public async Task MountAsync(Guid diskId, CancellationToken ct, Action<string>? progress = null)
     {
         var disk = await LoadAsync(diskId, ct).ConfigureAwait(false);
+        // Formatting erases the disk, so a pending new disk mounts only for the workflow that created it.
+        if (disk.NewDiskPendingInitialization && !_newDisks.ContainsKey(diskId))
+            throw new InvalidOperationException("Nowy dysk oczekuje na jednorazową inicjalizację. Wznów konfigurację nowego dysku przed podłączeniem.");
         Report(progress, diskId, "Sprawdzanie usługi Microsoft iSCSI");
         await disks.EnsureIscsiServiceAsync(ct).ConfigureAwait(false);
         Report(progress, diskId, "Otwieranie storage i sprawdzanie cache/WAL");
+        // A disk already running is left running if this mount fails.
+        var started = runtime.GetStatus(diskId).MountState == DiskMountState.Unmounted;
         await runtime.StartAsync(disk, ct).ConfigureAwait(false);
         try
         {
@@ -43,9 +48,6 @@ public sealed class DiskLifecycleCoordinator(
             var identity = await disks.WaitForDiskAsync(disk, DiskArrivalTimeout, ct).ConfigureAwait(false);
             if (disk.NewDiskPendingInitialization)
             {
-                // Formatting erases the disk, so it runs only for a disk this workflow created.
-                if (!_newDisks.ContainsKey(diskId))
-                    throw new InvalidOperationException("Nowy dysk oczekuje na jednorazową inicjalizację. Wznów konfigurację nowego dysku przed podłączeniem.");
                 Report(progress, diskId, "Inicjalizacja i formatowanie nowego dysku");
                 await disks.InitializeAndFormatAsync(identity, disk.PreferredDriveLetter,
                     new DiskInitializationAuthorization(diskId, true), ct).ConfigureAwait(false);
@@ -68,12 +70,15 @@ public sealed class DiskLifecycleCoordinator(
         }
         catch (Exception exception)
         {
-            // Undo with CancellationToken.None, so a cancelled mount still leaves nothing running.
+            // Undo with CancellationToken.None, so a cancelled mount still undoes what it started.
             log.Write($"Disk {diskId}: mount failed, undoing: {exception.Message}");
             try { await disks.DisconnectTargetAsync(disk.TargetIqn, CancellationToken.None).ConfigureAwait(false); }
             catch (Exception undo) { log.Write($"Disk {diskId}: disconnect after failed mount: {undo.Message}"); }
-            try { await runtime.StopAsync(diskId, CancellationToken.None).ConfigureAwait(false); }
-            catch (Exception undo) { log.Write($"Disk {diskId}: stop after failed mount: {undo.Message}"); }
+            if (started)
+            {
+                try { await runtime.StopAsync(diskId, CancellationToken.None).ConfigureAwait(false); }
+                catch (Exception undo) { log.Write($"Disk {diskId}: stop after failed mount: {undo.Message}"); }
+            }
             throw;
         }
     }
@@ -102,14 +107,14 @@ public sealed class DiskLifecycleCoordinator(
                 return new DisconnectResult(false, status.DirtyChunks, status.DirtyBytes,
                     $"Synchronizacja z chmurą nie została zakończona. {status.DirtyChunks} dirty chunks pozostaje w lokalnym cache.");
             }
+            Report(progress, diskId, "Rozłączanie sesji iSCSI");
+            await disks.DisconnectTargetAsync(disk.TargetIqn, ct).ConfigureAwait(false);
         }
         catch
         {
             await RestoreAsync(disk).ConfigureAwait(false);
             throw;
         }
-        Report(progress, diskId, "Rozłączanie sesji iSCSI");
-        await disks.DisconnectTargetAsync(disk.TargetIqn, ct).ConfigureAwait(false);
         Report(progress, diskId, "Zatrzymywanie targetu iSCSI");
         await runtime.StopServingAsync(diskId, ct).ConfigureAwait(false);
         await runtime.StopAsync(diskId, ct).ConfigureAwait(false);
@@ -132,8 +137,7 @@ public sealed class DiskLifecycleCoordinator(
         var lastProgress = DateTimeOffset.UtcNow;
         while (!flush.IsCompleted)
         {
-            await Task.WhenAny(flush, Task.Delay(options.RemoteFlushProgressInterval, ct)).ConfigureAwait(false);
-            ct.ThrowIfCancellationRequested();
+            await Task.WhenAny(flush, Task.Delay(options.RemoteFlushProgressInterval)).ConfigureAwait(false);
             var status = runtime.GetStatus(diskId);
             if (status.DirtyChunks < lowest)
             {

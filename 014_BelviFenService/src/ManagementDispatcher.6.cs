@@ -24,14 +24,12 @@ public sealed partial class ManagementDispatcher
             ["Synchronizacja cache", "Sprawdzanie chunków", "Raport integralności"]);
         _ = Task.Run(async () =>
         {
-            // Writes are suspended before the try, so if SuspendWrites throws (the disk is not
-            // running), the operation fails and ResumeWrites in the finally is not reached. Once it
-            // returns, writes are resumed on every path: success, cancellation or failure.
+            // Writes are resumed on every path: success, cancellation or failure. If SuspendWrites
+            // throws (the disk is not running), the operation fails and ResumeWrites does nothing.
             CancellationToken token = operations.Token(operation.OperationId);
-            try { runtime.SuspendWrites(request.DiskId); }
-            catch (Exception exception) { operations.Fail(operation.OperationId, exception); return; }
             try
             {
+                runtime.SuspendWrites(request.DiskId);
                 // The local flush runs before the remote flush so that pending data reaches the
                 // remote store before the chunks are scanned.
                 await runtime.FlushLocalAsync(request.DiskId, token).ConfigureAwait(false);

@@ -151,7 +151,6 @@ builder.Services.AddSingleton(provider => new LicenseCoordinator(
     provider.GetRequiredService<LicenseCertificateVerifier>(),
     cancellationToken => provider.GetRequiredService<InstallationIdentityStore>().GetOrCreateAsync(cancellationToken),
     log.Write));
-// Registered once, so the container disposes the runtime once at shutdown.
 builder.Services.AddSingleton<IDiskTargetRuntime, TargetRuntime>();
 // Off Windows a stand-in takes the place of the iSCSI initiator and disk management.
 builder.Services.AddSingleton<IWindowsDiskManager>(

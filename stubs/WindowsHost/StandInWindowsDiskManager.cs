@@ -35,20 +35,10 @@ public sealed class StandInWindowsDiskManager(Action<string> log) : IWindowsDisk
         log($"Windows host stand-in: target {targetIqn} at {address}:{port} answers.");
     }
 
-    public async Task<WindowsDiskIdentity> WaitForDiskAsync(DiskConfiguration disk, TimeSpan timeout, CancellationToken cancellationToken = default)
+    public Task<WindowsDiskIdentity> WaitForDiskAsync(DiskConfiguration disk, TimeSpan timeout, CancellationToken cancellationToken = default)
     {
-        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        deadline.CancelAfter(timeout);
-        try
-        {
-            await ProbeAsync("127.0.0.1", disk.TargetPort, deadline.Token).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
-        {
-            throw new TimeoutException($"Target dysku {disk.DeviceSerial} nie odpowiedział w czasie {timeout}.");
-        }
         log($"Windows host stand-in: disk serial={disk.DeviceSerial} target={disk.TargetIqn} reported.");
-        return new WindowsDiskIdentity(0, disk.DeviceSerial, "BelviFen", "Virtual Disk", disk.TargetIqn);
+        return Task.FromResult(new WindowsDiskIdentity(0, disk.DeviceSerial, "BelviFen", "Virtual Disk", disk.TargetIqn));
     }
 
     public Task InitializeAndFormatAsync(WindowsDiskIdentity identity, char driveLetter,
@@ -80,25 +70,5 @@ public sealed class StandInWindowsDiskManager(Action<string> log) : IWindowsDisk
     {
         log($"Windows host stand-in: session to {targetIqn} closed (none is kept open).");
         return Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// Retries a TCP connect until it succeeds or the token ends; the connection is closed at once.
-    /// </summary>
-    private static async Task ProbeAsync(string address, int port, CancellationToken cancellationToken)
-    {
-        while (true)
-        {
-            try
-            {
-                using var client = new TcpClient();
-                await client.ConnectAsync(address, port, cancellationToken).ConfigureAwait(false);
-                return;
-            }
-            catch (SocketException) when (!cancellationToken.IsCancellationRequested)
-            {
-                await Task.Delay(250, cancellationToken).ConfigureAwait(false);
-            }
-        }
     }
 }

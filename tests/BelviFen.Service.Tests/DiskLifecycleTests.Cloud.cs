@@ -17,8 +17,8 @@ public sealed partial class DiskLifecycleTests
         var connected = await SignInAsync(provider);
 
         Assert.Equal((true, "Stand-in User", connected.CredentialId), await ListedAsync(provider));
-        Assert.Equal(connected.CredentialId, ((CloudProviderView)(await DispatchAsync("TestConfigured" + Name(provider), new { }))!).CredentialId);
-        Assert.Equal(true, await DispatchAsync("Remove" + Name(provider) + "Configuration", new { }));
+        Assert.Equal(connected.CredentialId, ((CloudProviderView)(await _host.DispatchAsync("TestConfigured" + Name(provider), new { }))!).CredentialId);
+        Assert.Equal(true, await _host.DispatchAsync("Remove" + Name(provider) + "Configuration", new { }));
         Assert.Equal((false, null, null), await ListedAsync(provider));
     }
 
@@ -46,16 +46,16 @@ public sealed partial class DiskLifecycleTests
         Assert.Equal(FolderInspectionKind.Empty, (await InspectAsync(provider, empty.Path)).Kind);
         var inspected = await InspectAsync(provider, foreign.RemotePath);
         Assert.Equal((FolderInspectionKind.ExistingDisk, true), (inspected.Kind, inspected.RequiresRecoveryFork));
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => DispatchAsync("AttachDisk", AttachRequest(provider, foreign.RemotePath, inspected.Manifest!)));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _host.DispatchAsync("AttachDisk", AttachRequest(provider, foreign.RemotePath, inspected.Manifest!)));
 
         var own = await NewDiskAsync(provider, pendingInitialization: false);
-        Assert.Equal(true, await DispatchAsync("DeleteDiskConfiguration", new { own.DiskId }));
+        Assert.Equal(true, await _host.DispatchAsync("DeleteDiskConfiguration", new { own.DiskId }));
         Assert.Empty(await _host.Get<IDiskConfigurationStore>().LoadAsync());
         inspected = await InspectAsync(provider, own.RemotePath);
         Assert.Equal((FolderInspectionKind.ExistingDisk, false, own.DiskId), (inspected.Kind, inspected.RequiresRecoveryFork, inspected.Manifest!.DiskId));
-        var attached = (DiskConfiguration)(await DispatchAsync("AttachDisk", AttachRequest(provider, own.RemotePath, inspected.Manifest)))!;
+        var attached = (DiskConfiguration)(await _host.DispatchAsync("AttachDisk", AttachRequest(provider, own.RemotePath, inspected.Manifest)))!;
         Assert.Equal((own.DiskId, own.CredentialId), (attached.DiskId, attached.CredentialId));
-        var updated = (DiskConfiguration)(await DispatchAsync("UpdateDisk", new UpdateDiskRequest(own.DiskId, "Zmieniony", 2 * DiskSize, 'f', true)))!;
+        var updated = (DiskConfiguration)(await _host.DispatchAsync("UpdateDisk", new UpdateDiskRequest(own.DiskId, "Zmieniony", 2 * DiskSize, 'f', true)))!;
         Assert.Equal(("Zmieniony", 2 * DiskSize, 'F', true), (updated.DisplayName, updated.CacheLimitBytes, updated.PreferredDriveLetter, updated.AutoMount));
         Assert.Equal(updated, (await _host.Get<IDiskConfigurationStore>().LoadAsync()).Single());
     }
@@ -75,20 +75,20 @@ public sealed partial class DiskLifecycleTests
             await storage.WriteAsync(source.ChunkSize - 4096, data);
         var parent = await CreateFolderAsync(provider, null, "Odzyskane");
         var prepare = new PrepareRecoveryForkRequest(provider, source.RemotePath, parent.Path, "Kopia", (await InspectAsync(provider, source.RemotePath)).Manifest!);
-        var plan = (RecoveryForkPreparation)(await DispatchAsync("PrepareRecoveryFork", prepare))!;
+        var plan = (RecoveryForkPreparation)(await _host.DispatchAsync("PrepareRecoveryFork", prepare))!;
         try
         {
             // The copy stalls and the operation is cancelled; a second preparation finds the plan.
             var begin = new BeginRecoveryForkRequest(plan.TransactionId, "Odzyskany", DiskSize, 'G', false, Path.Combine(_host.Root, "Cache"));
             _host.Stall = path => path.Value!.Contains(copyPath, StringComparison.Ordinal);
-            var interrupted = (ManagementOperationProgress)(await DispatchAsync("BeginRecoveryFork", begin))!;
+            var interrupted = (ManagementOperationProgress)(await _host.DispatchAsync("BeginRecoveryFork", begin))!;
             await _host.Stalled.Task.WaitAsync(TimeSpan.FromSeconds(30));
-            await DispatchAsync("CancelOperation", new { interrupted.OperationId });
-            Assert.Equal(ManagementOperationState.Canceled, (await WaitAsync(interrupted)).State);
+            await _host.DispatchAsync("CancelOperation", new { interrupted.OperationId });
+            Assert.Equal(ManagementOperationState.Canceled, (await _host.WaitAsync(interrupted)).State);
             _host.Stall = null;
-            Assert.Equal(plan, (RecoveryForkPreparation)(await DispatchAsync("PrepareRecoveryFork", prepare))!);
+            Assert.Equal(plan, (RecoveryForkPreparation)(await _host.DispatchAsync("PrepareRecoveryFork", prepare))!);
 
-            var resumed = await WaitAsync((ManagementOperationProgress)(await DispatchAsync("BeginRecoveryFork", begin))!);
+            var resumed = await _host.WaitAsync((ManagementOperationProgress)(await _host.DispatchAsync("BeginRecoveryFork", begin))!);
 
             Assert.Equal(ManagementOperationState.Completed, resumed.State);
             var disk = (await _host.Get<IDiskConfigurationStore>().LoadAsync()).Single(item => item.DiskId == plan.DestinationDiskId);
@@ -104,8 +104,8 @@ public sealed partial class DiskLifecycleTests
             // The dispatcher keeps fork journals in the service's data folder.
             var forks = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BelviFen", "Recovery", "forks");
             System.IO.File.Delete(Path.Combine(forks, $"{plan.TransactionId:D}.json"));
-            for (var folder = new DirectoryInfo(forks); folder.Name != "share" && folder.Exists && !folder.EnumerateFileSystemInfos().Any(); folder = folder.Parent!)
-                folder.Delete();
+            if (Directory.Exists(forks) && !Directory.EnumerateFileSystemEntries(forks).Any())
+                Directory.Delete(forks);
         }
     }
 
@@ -118,8 +118,7 @@ public sealed partial class DiskLifecycleTests
         var lifecycle = _host.Get<DiskLifecycleCoordinator>();
         lifecycle.AuthorizeNewDiskCreatedByCurrentWorkflow(disk.DiskId);
         await lifecycle.MountAsync(disk.DiskId, CancellationToken.None);
-        await using (var initiator = await IscsiTestInitiator.LoginAsync(disk.TargetPort, disk.TargetIqn))
-            await initiator.WriteAsync(2048, Enumerable.Repeat((byte)7, 8192).ToArray());
+        await QemuIoAsync(disk, "write -P 7 1M 8k");
         await lifecycle.UnmountAsync(disk.DiskId, false, CancellationToken.None, null);
         const string key = "blocks/0000000000000000.blk";
         await System.IO.File.WriteAllBytesAsync(Path.Combine(disk.CachePath, disk.DiskId.ToString("D"), "chunks", Uri.EscapeDataString(key) + ".chunk"), new byte[disk.ChunkSize]);
@@ -128,7 +127,7 @@ public sealed partial class DiskLifecycleTests
         // Rewriting a remote chunk needs conditional writes, which neither provider offers.
         await using (var remote = await OpenStoreAsync(disk))
             await remote.WriteAsync(key, new byte[disk.ChunkSize]);
-        var scan = await WaitAsync((ManagementOperationProgress)(await DispatchAsync("BeginRecoveryScan", new IntegrityScanRequest(disk.DiskId, IntegrityScanMode.Full)))!);
+        var scan = await _host.WaitAsync((ManagementOperationProgress)(await _host.DispatchAsync("BeginRecoveryScan", new IntegrityScanRequest(disk.DiskId, IntegrityScanMode.Full)))!);
         Assert.Equal(key, Assert.Single(scan.IntegrityReport!.Issues).Key);
         Assert.Equal((ManagementOperationState.Failed, "Provider nie obsługuje operacji CAS/revision."), await RepairAsync(disk, RepairSourceKind.VerifiedLocalClean));
     }
@@ -136,9 +135,9 @@ public sealed partial class DiskLifecycleTests
     /// <summary>AnalyzeRepair, its one item's source checked, then BeginRepair of that plan.</summary>
     private async Task<(ManagementOperationState, string?)> RepairAsync(DiskConfiguration disk, RepairSourceKind source)
     {
-        var plan = (RepairPlan)(await DispatchAsync("AnalyzeRepair", new AnalyzeRepairRequest(disk.DiskId)))!;
+        var plan = (RepairPlan)(await _host.DispatchAsync("AnalyzeRepair", new AnalyzeRepairRequest(disk.DiskId)))!;
         Assert.Equal(source, Assert.Single(plan.Items).Source);
-        var repair = await WaitAsync((ManagementOperationProgress)(await DispatchAsync("BeginRepair", new ExecuteRepairRequest(disk.DiskId, plan.PlanId)))!);
+        var repair = await _host.WaitAsync((ManagementOperationProgress)(await _host.DispatchAsync("BeginRepair", new ExecuteRepairRequest(disk.DiskId, plan.PlanId)))!);
         return (repair.State, repair.Message);
     }
 
@@ -151,7 +150,7 @@ public sealed partial class DiskLifecycleTests
 
         await Assert.ThrowsAsync<NotSupportedException>(() => InspectAsync(StorageProvider.GoogleDrive, disk.RemotePath));
         await Assert.ThrowsAsync<NotSupportedException>(() => _host.Get<DiskLifecycleCoordinator>().MountAsync(disk.DiskId, CancellationToken.None));
-        Assert.False(((IReadOnlyList<CloudProviderView>)(await DispatchAsync("ListProviders", new { }))!).Single(item => item.Provider == StorageProvider.GoogleDrive).CanConfigure);
+        Assert.False(((IReadOnlyList<CloudProviderView>)(await _host.DispatchAsync("ListProviders", new { }))!).Single(item => item.Provider == StorageProvider.GoogleDrive).CanConfigure);
     }
 
     private static string Name(StorageProvider provider) => provider == StorageProvider.OneDrive ? "OneDrive" : "GoogleDrive";
@@ -159,28 +158,28 @@ public sealed partial class DiskLifecycleTests
     /// <summary>Begin, the authorize URI followed to the stand-in's redirect, and the callback sent back.</summary>
     private async Task<CloudProviderView> SignInAsync(StorageProvider provider, string? state = null)
     {
-        var begin = JsonSerializer.SerializeToElement(await DispatchAsync("Begin" + Name(provider) + "OAuth", new { }), Json);
+        var begin = JsonSerializer.SerializeToElement(await _host.DispatchAsync("Begin" + Name(provider) + "OAuth", new { }), ServiceTestHost.Json);
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         using var response = await http.GetAsync(begin.GetProperty("authorizationUri").GetString());
         var callback = response.Headers.Location!.AbsoluteUri;
         if (state is not null) callback = callback[..(callback.IndexOf("state=", StringComparison.Ordinal) + 6)] + state;
-        return (CloudProviderView)(await DispatchAsync("Complete" + Name(provider) + "OAuth", new { SessionId = begin.GetProperty("sessionId").GetString(), CallbackUri = callback }))!;
+        return (CloudProviderView)(await _host.DispatchAsync("Complete" + Name(provider) + "OAuth", new { SessionId = begin.GetProperty("sessionId").GetString(), CallbackUri = callback }))!;
     }
 
     private async Task<(bool, string?, string?)> ListedAsync(StorageProvider provider)
     {
-        var view = ((IReadOnlyList<CloudProviderView>)(await DispatchAsync("ListProviders", new { }))!).Single(item => item.Provider == provider);
+        var view = ((IReadOnlyList<CloudProviderView>)(await _host.DispatchAsync("ListProviders", new { }))!).Single(item => item.Provider == provider);
         return (view.IsConfigured, view.Account, view.CredentialId);
     }
 
     private async Task<DropboxFolderView> CreateFolderAsync(StorageProvider provider, string? parentPath, string name)
-        => (DropboxFolderView)(await DispatchAsync("Create" + Name(provider) + "Folder", new { ParentPath = parentPath, Name = name }))!;
+        => (DropboxFolderView)(await _host.DispatchAsync("Create" + Name(provider) + "Folder", new { ParentPath = parentPath, Name = name }))!;
 
     private async Task<IReadOnlyList<DropboxFolderView>> ListFoldersAsync(StorageProvider provider, string? path)
-        => (IReadOnlyList<DropboxFolderView>)(await DispatchAsync("List" + Name(provider) + "Folders", new { Path = path }))!;
+        => (IReadOnlyList<DropboxFolderView>)(await _host.DispatchAsync("List" + Name(provider) + "Folders", new { Path = path }))!;
 
     private async Task<FolderInspection> InspectAsync(StorageProvider provider, string path)
-        => (FolderInspection)(await DispatchAsync("InspectFolder", new { Provider = provider, Path = path }))!;
+        => (FolderInspection)(await _host.DispatchAsync("InspectFolder", new { Provider = provider, Path = path }))!;
 
     private AttachDiskRequest AttachRequest(StorageProvider provider, string path, BelviFenManifest manifest)
         => new("Podłączony", provider, path, manifest, DiskSize, 'E', false, null!, Path.Combine(_host.Root, "Cache"));

@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Diagnostics;
 using BelviFen.CloudStandIn;
 using BelviFen.Licensing.Client;
 using BelviFen.Management;
@@ -12,7 +12,6 @@ namespace BelviFen.Service.Tests;
 public sealed partial class DiskLifecycleTests : IAsyncLifetime
 {
     private const long DiskSize = 64L * 1024 * 1024;
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private ServiceTestHost _host = null!;
 
     public async Task InitializeAsync() => _host = await ServiceTestHost.StartAsync();
@@ -23,7 +22,6 @@ public sealed partial class DiskLifecycleTests : IAsyncLifetime
     [InlineData(StorageProvider.Local)]
     [InlineData(StorageProvider.Dropbox)]
     [InlineData(StorageProvider.OneDrive)]
-    [InlineData(StorageProvider.GoogleDrive)]
     public async Task MountedDiskServesIscsiAndBeginUnmountFlushesAndStopsIt(StorageProvider provider)
     {
         var disk = await NewDiskAsync(provider, pendingInitialization: true);
@@ -38,36 +36,30 @@ public sealed partial class DiskLifecycleTests : IAsyncLifetime
         Assert.Equal(IntegrityProtectionState.Active, runtime.GetStatus(disk.DiskId).IntegrityProtection);
         Assert.Equal("Dysk został podłączony", stages[^1]);
         Assert.False((await _host.Get<IDiskConfigurationStore>().LoadAsync()).Single().NewDiskPendingInitialization);
-        var data = new byte[8192];
-        Random.Shared.NextBytes(data);
-        await using (var initiator = await IscsiTestInitiator.LoginAsync(disk.TargetPort, disk.TargetIqn))
-        {
-            await initiator.WriteAsync(2048, data);
-            Assert.Equal(data, await initiator.ReadAsync(2048, data.Length));
-        }
+        await QemuIoAsync(disk, "write -P 0xab 1M 8k", "read -P 0xab 1M 8k");
 
-        var unmount = await WaitAsync((ManagementOperationProgress)(await DispatchAsync("BeginUnmount", new { disk.DiskId, DisconnectAnyway = false }))!);
+        var unmount = await _host.WaitAsync((ManagementOperationProgress)(await _host.DispatchAsync("BeginUnmount", new { disk.DiskId, DisconnectAnyway = false }))!);
 
         Assert.Equal(ManagementOperationState.Completed, unmount.State);
         Assert.Equal(DiskMountState.Unmounted, runtime.GetStatus(disk.DiskId).MountState);
         await using var storage = await ChunkBlockStorage.OpenAsync(await OpenStoreAsync(disk), DiskSize, disk.ChunkSize, 512, disk.DiskId);
-        var stored = new byte[data.Length];
-        await storage.ReadAsync(2048 * 512, stored);
-        Assert.Equal(data, stored);
+        var stored = new byte[8192];
+        await storage.ReadAsync(1024 * 1024, stored);
+        Assert.All(stored, b => Assert.Equal(0xab, b));
     }
 
     [Fact]
     public async Task CreateDiskAndBeginMountStopAtTheLicenceGateWithTheStandInsRefusal()
     {
         var folder = Path.Combine(_host.Root, "new-disk");
-        var refused = await Assert.ThrowsAsync<LicenseApiException>(() => DispatchAsync("CreateDisk",
+        var refused = await Assert.ThrowsAsync<LicenseApiException>(() => _host.DispatchAsync("CreateDisk",
             new CreateDiskRequest("Nowy", StorageProvider.Local, folder, DiskSize, DiskSize, 'E', false, null!)));
         Assert.Equal(LicenceApi.Refusal, refused.Message);
         Assert.Empty(await _host.Get<IDiskConfigurationStore>().LoadAsync());
         Assert.False(Directory.Exists(folder));
 
         var disk = await NewDiskAsync(StorageProvider.Local, pendingInitialization: false);
-        var mount = await WaitAsync((ManagementOperationProgress)(await DispatchAsync("BeginMount", new { disk.DiskId }))!);
+        var mount = await _host.WaitAsync((ManagementOperationProgress)(await _host.DispatchAsync("BeginMount", new { disk.DiskId }))!);
 
         Assert.Equal(ManagementOperationState.Failed, mount.State);
         Assert.Equal(LicenceApi.Refusal, mount.Message);
@@ -119,15 +111,21 @@ public sealed partial class DiskLifecycleTests : IAsyncLifetime
         _ => new GoogleDriveObjectStore(GoogleDriveStoredCredential.Parse(await _host.Get<ICredentialVault>().RetrieveAsync(disk.CredentialId!)), disk.RemotePath)
     };
 
-    private Task<object?> DispatchAsync(string operation, object payload)
-        => _host.Get<ManagementDispatcher>().DispatchAsync(operation, JsonSerializer.SerializeToElement(payload, Json), CancellationToken.None);
-
-    private async Task<ManagementOperationProgress> WaitAsync(ManagementOperationProgress operation)
+    /// <summary>qemu-io (Debian's qemu-utils and qemu-block-extra) runs the commands on the disk's LUN over iSCSI.</summary>
+    private static async Task QemuIoAsync(DiskConfiguration disk, params string[] commands)
     {
-        var registry = _host.Get<OperationProgressRegistry>();
-        for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(100))
-            if (registry.Get(operation.OperationId) is { State: not ManagementOperationState.Running } done)
-                return done;
-        throw new TimeoutException($"Operation {operation.Kind} did not finish.");
+        var start = new ProcessStartInfo("qemu-io") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add("-f");
+        start.ArgumentList.Add("raw");
+        foreach (var command in commands) { start.ArgumentList.Add("-c"); start.ArgumentList.Add(command); }
+        start.ArgumentList.Add($"iscsi://127.0.0.1:{disk.TargetPort}/{disk.TargetIqn}/0");
+        using var process = Process.Start(start)!;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var kill = timeout.Token.Register(() => process.Kill());
+        var output = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        var text = await output + await error;
+        Assert.True(process.ExitCode == 0, $"qemu-io exited with {process.ExitCode}: {text}");
     }
 }

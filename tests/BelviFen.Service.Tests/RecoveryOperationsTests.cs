@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text.Json;
 using BelviFen.Leasing;
 using BelviFen.Management;
 using BelviFen.Recovery;
@@ -18,7 +17,6 @@ public sealed class RecoveryOperationsTests : IAsyncLifetime
 {
     private const long DiskSize = 64L * 1024 * 1024;
     private const string Key = "blocks/0000000000000001.blk";
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private ServiceTestHost _host = null!;
 
     public async Task InitializeAsync() => _host = await ServiceTestHost.StartAsync();
@@ -32,13 +30,13 @@ public sealed class RecoveryOperationsTests : IAsyncLifetime
         await using (var remote = OpenDropbox(disk))
             await remote.WriteAsync(Key, new byte[disk.ChunkSize]);
         // Without the cache's clean copy the provider's revisions are the only source left.
-        await DispatchAsync("ArchiveRecoveryCache", new ArchiveRecoveryCacheRequest(disk.DiskId, true));
+        await _host.DispatchAsync("ArchiveRecoveryCache", new ArchiveRecoveryCacheRequest(disk.DiskId, true));
 
         var scan = await RunAsync("BeginRecoveryScan", new IntegrityScanRequest(disk.DiskId, IntegrityScanMode.Full));
         Assert.Equal(ManagementOperationState.Completed, scan.State);
         Assert.Equal(Key, Assert.Single(scan.IntegrityReport!.Issues).Key);
 
-        var plan = (RepairPlan)(await DispatchAsync("AnalyzeRepair", new AnalyzeRepairRequest(disk.DiskId)))!;
+        var plan = (RepairPlan)(await _host.DispatchAsync("AnalyzeRepair", new AnalyzeRepairRequest(disk.DiskId)))!;
         Assert.Equal(RepairSourceKind.ProviderRevision, Assert.Single(plan.Items).Source);
         var repair = await RunAsync("BeginRepair", new ExecuteRepairRequest(disk.DiskId, plan.PlanId));
         Assert.Equal((ManagementOperationState.Completed, "Naprawiono i zweryfikowano 1 chunków."), (repair.State, repair.Message));
@@ -53,9 +51,9 @@ public sealed class RecoveryOperationsTests : IAsyncLifetime
     public async Task LocalDiskOperationsEndCanceledOrFailedWithTheirMessage()
     {
         var disk = await NewDiskAsync(StorageProvider.Local);
-        var scan = (ManagementOperationProgress)(await DispatchAsync("BeginRecoveryScan", new IntegrityScanRequest(disk.DiskId, IntegrityScanMode.Full)))!;
-        Assert.True((bool)(await DispatchAsync("CancelOperation", new { scan.OperationId }))!);
-        Assert.Equal(ManagementOperationState.Canceled, (await WaitAsync(scan)).State);
+        var scan = (ManagementOperationProgress)(await _host.DispatchAsync("BeginRecoveryScan", new IntegrityScanRequest(disk.DiskId, IntegrityScanMode.Full)))!;
+        Assert.True((bool)(await _host.DispatchAsync("CancelOperation", new { scan.OperationId }))!);
+        Assert.Equal(ManagementOperationState.Canceled, (await _host.WaitAsync(scan)).State);
 
         var export = await RunAsync("BeginExportVhdx", new ExportVhdxRequest(disk.DiskId, Path.Combine(_host.Root, "disk.vhdx"), true));
         Assert.Equal((ManagementOperationState.Failed, "Eksport VHDX wymaga Windows."), (export.State, export.Message));
@@ -125,18 +123,6 @@ public sealed class RecoveryOperationsTests : IAsyncLifetime
 
     private static DropboxChunkStore OpenDropbox(DiskConfiguration disk) => new(DropboxStoredCredential.Developer("developer-token"), disk.RemotePath, null);
 
-    private Task<object?> DispatchAsync(string operation, object payload)
-        => _host.Get<ManagementDispatcher>().DispatchAsync(operation, JsonSerializer.SerializeToElement(payload, Json), CancellationToken.None);
-
     private async Task<ManagementOperationProgress> RunAsync(string operation, object payload)
-        => await WaitAsync((ManagementOperationProgress)(await DispatchAsync(operation, payload))!);
-
-    private async Task<ManagementOperationProgress> WaitAsync(ManagementOperationProgress operation)
-    {
-        var registry = _host.Get<OperationProgressRegistry>();
-        for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(50))
-            if (registry.Get(operation.OperationId) is { State: not ManagementOperationState.Running } done)
-                return done;
-        throw new TimeoutException($"Operation {operation.Kind} did not finish.");
-    }
+        => await _host.WaitAsync((ManagementOperationProgress)(await _host.DispatchAsync(operation, payload))!);
 }

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using BelviFen.CloudStandIn;
 using BelviFen.Leasing;
 using BelviFen.Licensing.Client;
@@ -27,7 +28,7 @@ internal sealed class ServiceTestHost : IAsyncDisposable
         Environment.SetEnvironmentVariable("BELVIFEN_DROPBOX_ROOT", Path.Combine(root, "dropbox"));
         foreach (var (name, value) in CloudStandInServer.Environment(CloudStandInServer.BaseAddress(standIn))) Environment.SetEnvironmentVariable(name, value);
         System.IO.File.WriteAllText(Path.Combine(root, "machine-id"), Guid.NewGuid().ToString("N"));
-        var licensing = new ConfigurationBuilder().AddJsonFile(ServiceSettingsPath()).Build()
+        var licensing = new ConfigurationBuilder().AddJsonFile("appsettings.json").Build()
             .GetSection("Licensing").Get<LicensingClientOptions>()! with { ApiBaseUrl = CloudStandInServer.BaseAddress(standIn) + "licensing/" };
         licensing.Validate();
         var log = new RollingFileLog(Path.Combine(root, "Logs"));
@@ -89,12 +90,19 @@ internal sealed class ServiceTestHost : IAsyncDisposable
         return host = new ServiceTestHost(root, standIn, googleDriveDisksEnabled);
     }
 
-    /// <summary>
-    /// The service's own appsettings.json in the source tree: in the test output it is overwritten
-    /// by the Target program's file of the same name.
-    /// </summary>
-    private static string ServiceSettingsPath([System.Runtime.CompilerServices.CallerFilePath] string source = "")
-        => Path.Combine(Path.GetDirectoryName(source)!, "..", "..", "014_BelviFenService", "appsettings.json");
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    public Task<object?> DispatchAsync(string operation, object payload)
+        => Get<ManagementDispatcher>().DispatchAsync(operation, JsonSerializer.SerializeToElement(payload, Json), CancellationToken.None);
+
+    public async Task<ManagementOperationProgress> WaitAsync(ManagementOperationProgress operation)
+    {
+        var registry = Get<OperationProgressRegistry>();
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; await Task.Delay(50))
+            if (registry.Get(operation.OperationId) is { State: not ManagementOperationState.Running } done)
+                return done;
+        throw new TimeoutException($"Operation {operation.Kind} did not finish.");
+    }
 
     /// <summary>A loopback port free at the time of the call.</summary>
     public static int FreePort()
