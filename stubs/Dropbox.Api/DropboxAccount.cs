@@ -36,11 +36,11 @@ internal sealed class DropboxAccount
     public static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     /// <summary>Authorization step, consenting at once: records a code bound to the app, redirect URI and PKCE challenge.</summary>
-    public string IssueCode(string appKey, string redirectUri, string challenge, string[] scopes, bool offline) => Update(state =>
+    public string IssueCode(string appKey, string redirectUri, string challenge, string[] scopes) => Update(state =>
     {
         var code = NewToken(24);
         state.Codes.RemoveAll(item => item.ExpiresUtc <= DateTime.UtcNow);
-        state.Codes.Add(new PendingCode(code, appKey, redirectUri, challenge, scopes, offline, DateTime.UtcNow.AddMinutes(10)));
+        state.Codes.Add(new PendingCode(code, appKey, redirectUri, challenge, scopes, DateTime.UtcNow.AddMinutes(10)));
         return code;
     });
 
@@ -54,7 +54,7 @@ internal sealed class DropboxAccount
         if (pending.RedirectUri != redirectUri) throw new OAuth2Exception("invalid_grant", "redirect_uri mismatch");
         if (Base64Url(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(codeVerifier))) != pending.Challenge)
             throw new OAuth2Exception("invalid_grant", "invalid code verifier");
-        var grant = new Grant { AppKey = appKey, RefreshToken = pending.Offline ? NewToken(48) : null, Scopes = pending.Scopes };
+        var grant = new Grant { AppKey = appKey, RefreshToken = NewToken(48), Scopes = pending.Scopes };
         state.Grants.Add(grant);
         var (token, expires) = grant.IssueAccessToken();
         return new OAuth2Response(token, grant.RefreshToken, expires, grant.Scopes);
@@ -138,7 +138,7 @@ internal sealed class DropboxAccount
         public List<string> RevokedTokens { get; set; } = [];
     }
 
-    internal sealed record PendingCode(string Code, string AppKey, string RedirectUri, string Challenge, string[] Scopes, bool Offline, DateTime ExpiresUtc);
+    internal sealed record PendingCode(string Code, string AppKey, string RedirectUri, string Challenge, string[] Scopes, DateTime ExpiresUtc);
 
     internal sealed class Grant
     {

@@ -7,12 +7,11 @@ namespace Dropbox.Api;
 
 public sealed class DropboxClientConfig
 {
-    public DropboxClientConfig(string userAgent) => UserAgent = userAgent;
+    // No request leaves the machine, so the user agent goes nowhere.
+    public DropboxClientConfig(string userAgent) { }
 
-    public string UserAgent { get; }
     public HttpClient? HttpClient { get; set; }
     public int MaxRetriesOnError { get; set; } = 4;
-    /// <summary>Computes the content hash of each upload, which the server checks against what it received.</summary>
     public bool AutoContentHash { get; set; }
     public bool DisposeUploadStream { get; set; } = true;
 }

@@ -3,7 +3,7 @@ namespace Dropbox.Api;
 
 public class DropboxException : Exception
 {
-    public DropboxException(string message, Exception? innerException = null) : base(message, innerException) { }
+    public DropboxException(string message) : base(message) { }
 }
 
 /// <summary>An endpoint-specific error (HTTP 409 on the wire) carrying the endpoint's error union.</summary>

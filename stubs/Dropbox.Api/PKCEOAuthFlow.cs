@@ -13,8 +13,6 @@ public enum OAuthResponseType
 
 public enum TokenAccessType
 {
-    Legacy,
-    Online,
     Offline
 }
 
@@ -29,11 +27,11 @@ public sealed class PKCEOAuthFlow
         string clientId,
         string redirectUri,
         string state,
-        TokenAccessType tokenAccessType = TokenAccessType.Legacy,
+        TokenAccessType tokenAccessType,
         string[]? scopeList = null)
     {
         var challenge = DropboxAccount.Base64Url(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(_codeVerifier)));
-        var code = DropboxAccount.Open().IssueCode(clientId, redirectUri, challenge, scopeList ?? [], tokenAccessType == TokenAccessType.Offline);
+        var code = DropboxAccount.Open().IssueCode(clientId, redirectUri, challenge, scopeList ?? []);
         var separator = redirectUri.Contains('?') ? "&" : "?";
         return new Uri(redirectUri + separator + "code=" + Uri.EscapeDataString(code) + "&state=" + Uri.EscapeDataString(state));
     }

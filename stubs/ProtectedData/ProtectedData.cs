@@ -7,7 +7,7 @@ namespace System.Security.Cryptography;
 
 public static class ProtectedData
 {
-    public const string KeyFileVariable = "BELVIFEN_DPAPI_KEY_FILE";
+    private const string KeyFileVariable = "BELVIFEN_DPAPI_KEY_FILE";
     private const byte FormatVersion = 1;
     private const int NonceSize = 12;
     private const int TagSize = 16;

@@ -38,6 +38,7 @@ public sealed class IscsiTargetEndToEndTests : IDisposable
         {
             Assert.Contains($"[{options.DeviceSerial}]", await RunAsync("iscsi-inq", "-e", "1", "-c", "128", lun));
             Assert.Equal(Size.ToString(), (await RunAsync("iscsi-readcapacity16", "-s", lun)).Trim());
+            await RunAsync("iscsi-test-cu", "-t", "iSCSI.iSCSIResiduals.Read10Residuals", lun);
             var io = await RunAsync("qemu-io", "-f", "raw", "-c", "write -P 0xab 4096 64k", "-c", "read -P 0xab 4096 64k", lun);
             Assert.DoesNotContain("fail", io, StringComparison.OrdinalIgnoreCase);
         }
@@ -52,7 +53,7 @@ public sealed class IscsiTargetEndToEndTests : IDisposable
         Assert.All(written, b => Assert.Equal(0xab, b));
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 
 namespace BelviFen.Target.Tests;
@@ -19,12 +17,12 @@ public sealed class TargetConfigTests : IDisposable
         Assert.Equal(1, exitCode);
         Assert.Contains("Nieobsługiwany Storage.Type 'Tape'", output);
 
-        (_, output) = await RunAsync($$"""{ "Port": {{FreePort()}}, "Storage": { "Type": "File", "Path": "disk.img", "LogicalSize": 1048576 } }""");
+        (_, output) = await RunAsync($$"""{ "Port": {{IscsiTargetEndToEndTests.FreePort()}}, "Storage": { "Type": "File", "Path": "disk.img", "LogicalSize": 1048576 } }""");
         Assert.Contains("Backend plikowy", output);
         Assert.Equal(1048576, new FileInfo(Path.Combine(_root, "disk.img")).Length);
 
         (_, output) = await RunAsync($$"""
-            { "Port": {{FreePort()}},
+            { "Port": {{IscsiTargetEndToEndTests.FreePort()}},
               "Storage": { "Type": "Chunk", "LogicalSize": 1048576, "ChunkSize": 65536, "ChunkStore": { "Type": "Local", "Path": "chunks" } } }
             """);
         Assert.Contains("Backend chunkowy: chunk=65536 B", output);
@@ -58,14 +56,5 @@ public sealed class TargetConfigTests : IDisposable
 
         await process.WaitForExitAsync(timeout.Token);
         return (process.ExitCode, output + await error);
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }

@@ -5,7 +5,7 @@
 //   tree/…/history                           the file's revisions, oldest first, one per line
 //   tree/…/node.lock                         held (FileShare.None, i.e. flock) while the path is changed,
 //                                            which serialises writers per path across processes
-//   revisions/<rev> and <rev>.json           content and metadata of each kept revision (the last KeptRevisions per file)
+//   revisions/<rev> and <rev>.json           content and metadata of each revision
 //   cursors/<id>.<page>.json                 remaining pages of a folder listing
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -14,7 +14,6 @@ namespace Dropbox.Api.Files;
 
 internal sealed class AccountFiles
 {
-    private const int KeptRevisions = 10;
     private const int PageSize = 100;
     private const int BlockSize = 4 * 1024 * 1024;
     private static readonly TimeSpan LockWait = TimeSpan.FromSeconds(10);
@@ -64,15 +63,10 @@ internal sealed class AccountFiles
             ?? throw new ApiException<DownloadError>(new(new("not_found")));
     }
 
-    public async Task<FileMetadata> UploadAsync(string path, WriteMode mode, bool strictConflict, byte[] data, string? contentHash)
+    public async Task<FileMetadata> UploadAsync(string path, WriteMode mode, bool strictConflict, byte[] data)
     {
         var segments = Segments(path, false);
         var hash = ContentHash(data);
-        if (contentHash is not null && !string.Equals(contentHash, hash, StringComparison.OrdinalIgnoreCase))
-        {
-            throw new ApiException<UploadError>(UploadError.ContentHashMismatch());
-        }
-
         if (!await EnsureFoldersAsync(segments, segments.Length - 1).ConfigureAwait(false))
         {
             throw new ApiException<UploadError>(UploadError.Path("conflict"));
@@ -98,14 +92,8 @@ internal sealed class AccountFiles
         WriteAtomic(Path.Combine(_revisions, revision), data);
         WriteAtomic(Path.Combine(_revisions, revision + ".json"), JsonSerializer.SerializeToUtf8Bytes(stored, Json));
         WriteNode(directory, stored);
-        var history = ReadHistory(directory).Append(revision).ToList();
-        foreach (var pruned in history.Take(Math.Max(0, history.Count - KeptRevisions)))
-        {
-            System.IO.File.Delete(Path.Combine(_revisions, pruned));
-            System.IO.File.Delete(Path.Combine(_revisions, pruned + ".json"));
-        }
-
-        WriteAtomic(Path.Combine(directory, "history"), System.Text.Encoding.UTF8.GetBytes(string.Join('\n', history.TakeLast(KeptRevisions))));
+        var history = ReadHistory(directory).Append(revision);
+        WriteAtomic(Path.Combine(directory, "history"), System.Text.Encoding.UTF8.GetBytes(string.Join('\n', history)));
         return (FileMetadata)stored.ToMetadata();
     }
 

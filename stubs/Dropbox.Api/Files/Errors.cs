@@ -67,40 +67,33 @@ public sealed class CreateFolderError(WriteError path)
 
 public sealed class DeleteError
 {
+    private readonly UnionCase<LookupError>? _pathLookup;
+    private readonly UnionCase<WriteError>? _pathWrite;
+
     private DeleteError(LookupError? lookup, WriteError? write)
     {
-        AsPathLookup = lookup is null ? null : new(lookup);
-        AsPathWrite = write is null ? null : new(write);
+        _pathLookup = lookup is null ? null : new(lookup);
+        _pathWrite = write is null ? null : new(write);
     }
 
-    public bool IsPathLookup => AsPathLookup is not null;
-    public UnionCase<LookupError>? AsPathLookup { get; }
-    public bool IsPathWrite => AsPathWrite is not null;
-    public UnionCase<WriteError>? AsPathWrite { get; }
+    public bool IsPathLookup => _pathLookup is not null;
+    public UnionCase<LookupError> AsPathLookup => _pathLookup ?? throw new InvalidOperationException("DeleteError is not path_lookup.");
+    public bool IsPathWrite => _pathWrite is not null;
+    public UnionCase<WriteError> AsPathWrite => _pathWrite ?? throw new InvalidOperationException("DeleteError is not path_write.");
 
     internal static DeleteError Lookup(string tag) => new(new LookupError(tag), null);
 
     internal static DeleteError Write(string tag) => new(null, new WriteError(tag));
 
-    public override string ToString() => IsPathLookup ? "path_lookup/" + AsPathLookup!.Value : "path_write/" + AsPathWrite!.Value;
+    public override string ToString() => IsPathLookup ? "path_lookup/" + AsPathLookup.Value : "path_write/" + AsPathWrite.Value;
 }
 
-public sealed class UploadError
+public sealed class UploadError(UploadWriteFailed path)
 {
-    private readonly string _tag;
+    public bool IsPath => true;
+    public UnionCase<UploadWriteFailed> AsPath { get; } = new(path);
 
-    private UploadError(string tag, UploadWriteFailed? path)
-    {
-        _tag = tag;
-        AsPath = path is null ? null : new(path);
-    }
+    internal static UploadError Path(string reason) => new(new UploadWriteFailed(new WriteError(reason)));
 
-    public bool IsPath => AsPath is not null;
-    public UnionCase<UploadWriteFailed>? AsPath { get; }
-
-    internal static UploadError Path(string reason) => new("path/" + reason, new UploadWriteFailed(new WriteError(reason)));
-
-    internal static UploadError ContentHashMismatch() => new("content_hash_mismatch", null);
-
-    public override string ToString() => _tag;
+    public override string ToString() => "path/" + path.Reason;
 }

@@ -29,16 +29,13 @@ public sealed class FilesUserRoutes
         {
             using var buffer = new MemoryStream();
             if (body is not null) await body.CopyToAsync(buffer).ConfigureAwait(false);
-            if (_client.Config.DisposeUploadStream) body?.Dispose();
-            var data = buffer.ToArray();
-            contentHash ??= _client.Config.AutoContentHash ? AccountFiles.ContentHash(data) : null;
-            return await files.UploadAsync(path, mode ?? WriteMode.Add.Instance, strictConflict, data, contentHash).ConfigureAwait(false);
+            return await files.UploadAsync(path, mode ?? WriteMode.Add.Instance, strictConflict, buffer.ToArray()).ConfigureAwait(false);
         });
 
-    public Task DeleteV2Async(string path, string? parentRev = null)
-        => CallAsync(async files => { await files.DeleteAsync(path, parentRev).ConfigureAwait(false); return true; });
+    public Task DeleteV2Async(string path) => DeleteV2Async(new DeleteArg(path));
 
-    public Task DeleteV2Async(DeleteArg deleteArg) => DeleteV2Async(deleteArg.Path, deleteArg.ParentRev);
+    public Task DeleteV2Async(DeleteArg deleteArg)
+        => CallAsync(async files => { await files.DeleteAsync(deleteArg.Path, deleteArg.ParentRev).ConfigureAwait(false); return true; });
 
     /// <summary>Deleted entries are never listed.</summary>
     public Task<ListFolderResult> ListFolderAsync(
@@ -60,20 +57,9 @@ public sealed class FilesUserRoutes
     public Task<ListRevisionsResult> ListRevisionsAsync(ListRevisionsArg listRevisionsArg)
         => CallAsync(files => Task.FromResult(files.ListRevisions(listRevisionsArg)));
 
-    /// <summary>Retries a call answered with 429 up to MaxRetriesOnError times, waiting RetryAfter seconds.</summary>
     private async Task<T> CallAsync<T>(Func<AccountFiles, Task<T>> call)
     {
-        for (var attempt = 0; ; attempt++)
-        {
-            _client.Authorize();
-            try
-            {
-                return await call(_client.Account.Files).ConfigureAwait(false);
-            }
-            catch (RateLimitException exception) when (attempt < _client.Config.MaxRetriesOnError)
-            {
-                await Task.Delay(TimeSpan.FromSeconds(exception.RetryAfter)).ConfigureAwait(false);
-            }
-        }
+        _client.Authorize();
+        return await call(_client.Account.Files).ConfigureAwait(false);
     }
 }

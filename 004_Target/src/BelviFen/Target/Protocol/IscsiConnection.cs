@@ -453,10 +453,10 @@ internal sealed class IscsiConnection(
         uint processedTransferLength = 0)
     {
         // Good results with data go out as Data-In PDUs; the last of them carries the status, so
-        // no separate response PDU follows. Data beyond the expected length is dropped; a
-        // shortfall sets the underflow flag and residual, e.g. 36 bytes against 96 expected gives
-        // residual 60. With nothing expected, the data goes nowhere and the response PDU below
-        // reports it as overflow.
+        // no separate response PDU follows. Data beyond the expected length is dropped and the
+        // last Data-In reports it as overflow; a shortfall sets the underflow flag and residual,
+        // e.g. 36 bytes against 96 expected gives residual 60. With nothing expected, the data
+        // goes nowhere and the response PDU below reports it as overflow.
         if (result.Status == ScsiResult.Good && result.Data.Length != 0 && expected != 0)
         {
             var actual = checked((int)Math.Min((uint)result.Data.Length,
@@ -468,8 +468,6 @@ internal sealed class IscsiConnection(
                 byte flags = 0;
                 if (segment.Final) flags |= 0x80;
                 if (segment.StatusPresent) flags |= 0x01;
-                if (segment.StatusPresent && actual < expected)
-                    flags |= 0x02;
                 var h = IscsiPdu.CreateHeader(0x25, flags);
                 h[3] = 0;
                 IscsiPdu.WriteUInt32(h, 16, itt);
@@ -477,8 +475,9 @@ internal sealed class IscsiConnection(
                 Sequence(h, segment.StatusPresent);
                 IscsiPdu.WriteUInt32(h, 36, segment.DataSn);
                 IscsiPdu.WriteUInt32(h, 40, segment.BufferOffset);
-                if (segment.StatusPresent && actual < expected)
-                    IscsiPdu.WriteUInt32(h, 44, expected - (uint)actual);
+                if (segment.StatusPresent)
+                    IscsiResponseAccounting.ApplyTransferResidual(
+                        h, expected, (uint)result.Data.Length);
                 LogScsiResponse(h, segment.Length, segment.StatusPresent);
                 await IscsiPduCodec.WriteAsync(_stream, h,
                     result.Data.AsMemory((int)segment.BufferOffset,
