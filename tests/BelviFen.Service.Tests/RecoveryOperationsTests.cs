@@ -48,13 +48,10 @@ public sealed class RecoveryOperationsTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task LocalDiskOperationsEndCanceledOrFailedWithTheirMessage()
+    public async Task LocalDiskOperationsEndFailedWithTheirMessage()
     {
+        // Cancelling ends an operation Canceled: the recovery fork test stalls one to check it.
         var disk = await NewDiskAsync(StorageProvider.Local);
-        var scan = (ManagementOperationProgress)(await _host.DispatchAsync("BeginRecoveryScan", new IntegrityScanRequest(disk.DiskId, IntegrityScanMode.Full)))!;
-        Assert.True((bool)(await _host.DispatchAsync("CancelOperation", new { scan.OperationId }))!);
-        Assert.Equal(ManagementOperationState.Canceled, (await _host.WaitAsync(scan)).State);
-
         var export = await RunAsync("BeginExportVhdx", new ExportVhdxRequest(disk.DiskId, Path.Combine(_host.Root, "disk.vhdx"), true));
         Assert.Equal((ManagementOperationState.Failed, "Eksport VHDX wymaga Windows."), (export.State, export.Message));
         Assert.Empty(Directory.EnumerateFiles(_host.Root, "disk*.vhdx"));
