@@ -1,44 +1,38 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using BelviFen.CloudStandIn;
 using BelviFen.Licensing.Client;
+using Microsoft.AspNetCore.Builder;
 
 namespace BelviFen.Licensing.Tests;
 
 /// <summary>
-/// The coordinator against a licence API on a loopback port that refuses everything, as the
-/// licence stand-in does. The key pairs are made here and thrown away: no certificate verifies.
+/// The coordinator against the licence stand-in on a free loopback port, which refuses everything.
+/// The key pairs are made here and thrown away: no certificate verifies.
 /// </summary>
 public sealed class LicenseCoordinatorTests : IDisposable
 {
-    private const string Refusal = "Serwer licencji odmawia aktywacji.";
     private readonly string _root = Path.Combine(Path.GetTempPath(), "belvifen-tests", Guid.NewGuid().ToString("N"));
     private readonly Guid _installationId = Guid.NewGuid();
-    private readonly HttpListener _listener = new();
+    private readonly WebApplication _standIn;
     private readonly HttpClient _http;
-    private readonly Task _serving;
     private readonly LicenseStateStore _store;
     private readonly LicenseCoordinator _coordinator;
     private int _requests;
 
     public LicenseCoordinatorTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        _serving = ServeRefusalsAsync();
+        _standIn = CloudStandInServer.Create(0, Path.Combine(_root, "cloud"));
+        _standIn.Use(async (context, next) => { Interlocked.Increment(ref _requests); await next(context); });
+        _standIn.StartAsync().GetAwaiter().GetResult();
 
         // Only the public half of a throwaway key is trusted; its private half is never kept.
         string trustedPublicKey;
         using (var throwaway = ECDsa.Create(ECCurve.NamedCurves.nistP256)) trustedPublicKey = throwaway.ExportSubjectPublicKeyInfoPem();
         var options = new LicensingClientOptions
         {
-            ApiBaseUrl = $"http://127.0.0.1:{port}/",
+            ApiBaseUrl = CloudStandInServer.BaseAddress(_standIn) + "licensing/",
             CertificateKeyId = "test-key",
             Issuer = "test-issuer",
             CertificatePublicKeyPem = trustedPublicKey,
@@ -52,8 +46,7 @@ public sealed class LicenseCoordinatorTests : IDisposable
 
     public void Dispose()
     {
-        _listener.Stop();
-        _listener.Close();
+        _standIn.DisposeAsync().AsTask().GetAwaiter().GetResult();
         _http.Dispose();
         if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
     }
@@ -67,7 +60,7 @@ public sealed class LicenseCoordinatorTests : IDisposable
         Assert.Equal(0, _requests);
 
         var refused = await Assert.ThrowsAsync<LicenseApiException>(() => _coordinator.EnsureMayStartProtectedOperationAsync());
-        Assert.Equal(Refusal, refused.Message);
+        Assert.Equal(LicenceApi.Refusal, refused.Message);
         Assert.Equal(403, refused.StatusCode);
         Assert.Equal(1, _requests);
         Assert.Null(await _store.LoadAsync());
@@ -117,22 +110,6 @@ public sealed class LicenseCoordinatorTests : IDisposable
 
     private static string Base64Url(byte[] value) =>
         Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private async Task ServeRefusalsAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
-            Interlocked.Increment(ref _requests);
-            context.Response.StatusCode = 403;
-            context.Response.ContentType = "application/json";
-            var body = JsonSerializer.SerializeToUtf8Bytes(new { code = "license_refused", title = Refusal });
-            await context.Response.OutputStream.WriteAsync(body);
-            context.Response.Close();
-        }
-    }
 
     private sealed class FixedSecret : ILicenseDeviceSecretStore
     {
