@@ -1,13 +1,12 @@
 namespace BelviFen.Licensing.Client;
 
 /// <summary>
-/// Bound from the "Licensing" configuration section. Licensing is on unless the settings say
-/// otherwise; the certificate key, key id and issuer have no defaults, so no certificate verifies
+/// Bound from the "Licensing" configuration section. Licensing is always on; the certificate key, key id and issuer have no defaults, so no certificate verifies
 /// until they are configured.
 /// </summary>
 public sealed record LicensingClientOptions
 {
-    public bool Enabled { get; init; } = true;
+    public bool Enabled { get; } = true;
 
     /// <summary>Base address of the licence API; the relative API paths need it to end in '/'.</summary>
     public string? ApiBaseUrl { get; init; }
@@ -25,16 +24,11 @@ public sealed record LicensingClientOptions
     /// <summary>Base64 of the PEM text, read when CertificatePublicKeyPem is blank.</summary>
     public string? CertificatePublicKeyPemBase64 { get; init; }
 
-    /// <summary>
-    /// Refuses settings the client cannot work with; with licensing disabled only the timeouts
-    /// matter, since the HTTP client is still built.
-    /// </summary>
+    /// <summary>Refuses settings the client cannot work with.</summary>
     public void Validate()
     {
         if (RequestTimeout <= TimeSpan.Zero || FailedRefreshRetryDelay <= TimeSpan.Zero)
             throw new InvalidOperationException("Licensing: RequestTimeout i FailedRefreshRetryDelay muszą być dodatnie.");
-        if (!Enabled)
-            return;
         if (!Uri.TryCreate(ApiBaseUrl, UriKind.Absolute, out var uri) ||
             uri.Scheme is not ("http" or "https") ||
             !uri.AbsolutePath.EndsWith('/'))

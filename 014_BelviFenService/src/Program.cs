@@ -151,7 +151,9 @@ builder.Services.AddSingleton(provider => new LicenseCoordinator(
     provider.GetRequiredService<LicenseCertificateVerifier>(),
     cancellationToken => provider.GetRequiredService<InstallationIdentityStore>().GetOrCreateAsync(cancellationToken),
     log.Write));
-builder.Services.AddSingleton<IDiskTargetRuntime, TargetRuntime>();
+builder.Services.AddSingleton<TargetRuntime>();
+// Both types resolve to the same TargetRuntime singleton instead of two separate instances.
+builder.Services.AddSingleton<IDiskTargetRuntime>(provider => provider.GetRequiredService<TargetRuntime>());
 // Off Windows a stand-in takes the place of the iSCSI initiator and disk management.
 builder.Services.AddSingleton<IWindowsDiskManager>(
     _ => new SafeWindowsDiskManager(OperatingSystem.IsWindows()

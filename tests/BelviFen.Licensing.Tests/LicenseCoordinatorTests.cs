@@ -4,6 +4,7 @@ using System.Text.Json;
 using BelviFen.CloudStandIn;
 using BelviFen.Licensing.Client;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.Configuration;
 
 namespace BelviFen.Licensing.Tests;
 
@@ -91,6 +92,10 @@ public sealed class LicenseCoordinatorTests : IDisposable
     {
         var defaults = new LicensingClientOptions();
         Assert.True(defaults.Enabled);
+        var bound = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?> { ["Licensing:Enabled"] = "false" })
+            .Build().GetSection("Licensing").Get<LicensingClientOptions>();
+        Assert.True(bound?.Enabled);
         Assert.Throws<InvalidOperationException>(defaults.Validate);
         Assert.Throws<InvalidOperationException>((defaults with { ApiBaseUrl = "http://127.0.0.1:1/", RequestTimeout = TimeSpan.Zero }).Validate);
     }
