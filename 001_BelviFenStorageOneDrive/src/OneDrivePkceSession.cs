@@ -91,7 +91,7 @@ public sealed class OneDrivePkceSession
     /// A repeated key makes ToDictionary throw, so a callback with a duplicated parameter fails
     /// instead of picking one value. A part without '=' maps to an empty string.
     /// </summary>
-    private static Dictionary<string, string> ParseQuery(string query) => query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries).Select(static part => part.Split('=', 2)).ToDictionary(static part => Uri.UnescapeDataString(part[0]), static part => part.Length == 2 ? Uri.UnescapeDataString(part[1].Replace('+', ' ')) : string.Empty, StringComparer.Ordinal);
+    internal static Dictionary<string, string> ParseQuery(string query) => query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries).Select(static part => part.Split('=', 2)).ToDictionary(static part => Uri.UnescapeDataString(part[0]), static part => part.Length == 2 ? Uri.UnescapeDataString(part[1].Replace('+', ' ')) : string.Empty, StringComparer.Ordinal);
     private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+','-').Replace('/','_');
     /// <summary>
     /// Error bodies are cut to 800 characters so exception messages stay bounded.

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using BelviFen.Storage.OneDrive;
 
 namespace BelviFen.Storage.GoogleDrive;
 
@@ -54,11 +55,11 @@ public sealed class GoogleDrivePkceSession
     /// </summary>
     internal static string AuthorizeUri => Environment.GetEnvironmentVariable("BELVIFEN_GOOGLE_DRIVE_AUTH_URL") is { Length: > 0 } url ? url : "https://accounts.google.com/o/oauth2/v2/auth";
     internal static string TokenUri => Environment.GetEnvironmentVariable("BELVIFEN_GOOGLE_DRIVE_TOKEN_URL") is { Length: > 0 } url ? url : "https://oauth2.googleapis.com/token";
-    public static bool IsExpectedLoopbackCallback(Uri expected, Uri actual) => expected.Scheme.Equals(actual.Scheme, StringComparison.OrdinalIgnoreCase) && expected.IsLoopback && actual.IsLoopback && expected.Port == actual.Port && expected.AbsolutePath.TrimEnd('/').Equals(actual.AbsolutePath.TrimEnd('/'), StringComparison.Ordinal);
+    public static bool IsExpectedLoopbackCallback(Uri expected, Uri actual) => OneDrivePkceSession.IsExpectedLoopbackCallback(expected, actual);
     public async Task<GoogleDriveStoredCredential> CompleteAsync(Uri callback, CancellationToken cancellationToken = default)
     {
         if (DateTimeOffset.UtcNow >= Start.ExpiresUtc) throw new TimeoutException("Sesja Google OAuth wygasła.");
-        var query = ParseQuery(callback.Query);
+        var query = OneDrivePkceSession.ParseQuery(callback.Query);
         // State is checked before error and code, so a callback that did not come from this
         // session is rejected even when it carries an error.
         if (!query.TryGetValue("state", out var state) || !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(state), Encoding.UTF8.GetBytes(_state)))
@@ -83,11 +84,6 @@ public sealed class GoogleDrivePkceSession
         var email = user.TryGetProperty("emailAddress", out var mail) ? mail.GetString() : null;
         return new GoogleDriveStoredCredential { ClientId = _clientId, ClientSecret = _clientSecret, RefreshToken = refreshToken, AccountId = user.TryGetProperty("permissionId", out var id) ? id.GetString() ?? email ?? "" : email ?? "", DisplayName = user.TryGetProperty("displayName", out var name) ? name.GetString() ?? email ?? "konto Google" : email ?? "konto Google" };
     }
-    /// <summary>
-    /// A repeated key makes ToDictionary throw, so a callback with a duplicated parameter fails
-    /// instead of picking one value.
-    /// </summary>
-    private static Dictionary<string, string> ParseQuery(string query) => query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries).Select(static part => part.Split('=', 2)).ToDictionary(static part => Uri.UnescapeDataString(part[0]), static part => part.Length == 2 ? Uri.UnescapeDataString(part[1].Replace('+', ' ')) : string.Empty, StringComparer.Ordinal);
     private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     private static string Trim(string value) => value.Length > 800 ? value[..800] : value;
 }
