@@ -116,17 +116,17 @@ internal sealed class ItemStore
 
     private void WriteContent(StoredItem item, byte[] data)
     {
-        var temp = ContentPath(item.Id) + ".tmp";
-        System.IO.File.WriteAllBytes(temp, data);
-        System.IO.File.Move(temp, ContentPath(item.Id), true);
+        WriteAtomic(ContentPath(item.Id), data);
         item.Size = data.Length; item.Md5 = Convert.ToHexStringLower(MD5.HashData(data));
     }
 
-    private void SaveIndex()
+    private void SaveIndex() => WriteAtomic(Path.Combine(_folder, "index.json"), JsonSerializer.SerializeToUtf8Bytes(_items.Values));
+
+    /// <summary>Writes a temp file beside the target and moves it over, so readers see the old or the new file whole.</summary>
+    internal static void WriteAtomic(string path, byte[] data)
     {
-        var index = Path.Combine(_folder, "index.json");
-        System.IO.File.WriteAllText(index + ".tmp", JsonSerializer.Serialize(_items.Values));
-        System.IO.File.Move(index + ".tmp", index, true);
+        System.IO.File.WriteAllBytes(path + ".tmp", data);
+        System.IO.File.Move(path + ".tmp", path, true);
     }
 
     private string ContentPath(string id) => Path.Combine(_folder, "content", id);

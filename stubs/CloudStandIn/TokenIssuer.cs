@@ -1,6 +1,7 @@
 // Stand-in for the Microsoft and Google OAuth 2.0 sign-in (authorize and token endpoints) that the
 // OneDrive and Google Drive code uses: the authorize page grants at once and redirects back with a
 // code; tokens are issued only for codes and refresh tokens issued here. Not the vendors' code.
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -59,7 +60,7 @@ internal sealed class TokenIssuer
             if (grant == "authorization_code")
             {
                 if (!_codes.Remove(form["code"].ToString(), out var pending) || pending.ExpiresUtc < DateTimeOffset.UtcNow || pending.ClientId != clientId || pending.RedirectUri != form["redirect_uri"]
-                    || pending.Challenge != Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString()))).TrimEnd('=').Replace('+', '-').Replace('/', '_'))
+                    || pending.Challenge != Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"].ToString()))))
                     return Error("invalid_grant");
                 refreshToken = NewToken(); _issued.RefreshTokens[refreshToken] = clientId;
             }
@@ -92,7 +93,6 @@ internal sealed class TokenIssuer
     private void Save()
     {
         foreach (var expired in _issued.AccessTokens.Where(pair => pair.Value < DateTimeOffset.UtcNow).Select(pair => pair.Key).ToList()) _issued.AccessTokens.Remove(expired);
-        System.IO.File.WriteAllText(_file + ".tmp", JsonSerializer.Serialize(_issued));
-        System.IO.File.Move(_file + ".tmp", _file, true);
+        ItemStore.WriteAtomic(_file, JsonSerializer.SerializeToUtf8Bytes(_issued));
     }
 }

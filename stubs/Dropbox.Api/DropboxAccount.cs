@@ -2,6 +2,7 @@
 // The folder is named by BELVIFEN_DROPBOX_ROOT (default: <temp>/BelviFen.Dropbox), so every process on the
 // machine (the Target, the service, the tests) sees the same account. auth.json holds the account name and
 // the tokens this stand-in has issued; tree/ and revisions/ hold the files (see Files/AccountFiles.cs).
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Dropbox.Api.Files;
@@ -31,9 +32,10 @@ internal sealed class DropboxAccount
         return new(string.IsNullOrWhiteSpace(folder) ? Path.Combine(Path.GetTempPath(), "BelviFen.Dropbox") : folder);
     }
 
-    public static string NewToken(int bytes) => Base64Url(RandomNumberGenerator.GetBytes(bytes));
+    public static string NewToken(int bytes) => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(bytes));
 
-    public static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    /// <summary>The PKCE S256 challenge of a verifier.</summary>
+    public static string Challenge(string verifier) => Base64Url.EncodeToString(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(verifier)));
 
     /// <summary>Authorization step, consenting at once: records a code bound to the app, redirect URI and PKCE challenge.</summary>
     public string IssueCode(string appKey, string redirectUri, string challenge, string[] scopes) => Update(state =>
@@ -52,7 +54,7 @@ internal sealed class DropboxAccount
         state.Codes.Remove(pending);
         if (pending.AppKey != appKey) throw new OAuth2Exception("invalid_client", "client_id doesn't match the code");
         if (pending.RedirectUri != redirectUri) throw new OAuth2Exception("invalid_grant", "redirect_uri mismatch");
-        if (Base64Url(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(codeVerifier))) != pending.Challenge)
+        if (Challenge(codeVerifier) != pending.Challenge)
             throw new OAuth2Exception("invalid_grant", "invalid code verifier");
         var grant = new Grant { AppKey = appKey, RefreshToken = NewToken(48), Scopes = pending.Scopes };
         state.Grants.Add(grant);
@@ -105,8 +107,7 @@ internal sealed class DropboxAccount
         catch (FileNotFoundException)
         {
             // The first reader creates the account, so every later reader sees the same id.
-            Update(_ => true);
-            return JsonSerializer.Deserialize<AuthState>(System.IO.File.ReadAllBytes(_authPath), Json)!;
+            return Update(state => state);
         }
     }
 
@@ -118,7 +119,7 @@ internal sealed class DropboxAccount
             using var fileLock = AccountFiles.LockAsync(_authPath + ".lock").GetAwaiter().GetResult();
             var state = System.IO.File.Exists(_authPath)
                 ? JsonSerializer.Deserialize<AuthState>(System.IO.File.ReadAllBytes(_authPath), Json)!
-                : new AuthState();
+                : new AuthState { AccountId = "dbid:" + NewToken(24), DisplayName = Environment.UserName };
             var result = change(state);
             AccountFiles.WriteAtomic(_authPath, JsonSerializer.SerializeToUtf8Bytes(state, Json));
             return result;
@@ -131,8 +132,8 @@ internal sealed class DropboxAccount
 
     internal sealed class AuthState
     {
-        public string AccountId { get; set; } = "dbid:" + NewToken(24);
-        public string DisplayName { get; set; } = Environment.UserName;
+        public string AccountId { get; set; } = "";
+        public string DisplayName { get; set; } = "";
         public List<PendingCode> Codes { get; set; } = [];
         public List<Grant> Grants { get; set; } = [];
         public List<string> RevokedTokens { get; set; } = [];

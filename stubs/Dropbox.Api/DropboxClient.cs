@@ -11,9 +11,9 @@ public sealed class DropboxClientConfig
     public DropboxClientConfig(string userAgent) { }
 
     public HttpClient? HttpClient { get; set; }
-    public int MaxRetriesOnError { get; set; } = 4;
+    public int MaxRetriesOnError { get; set; }
     public bool AutoContentHash { get; set; }
-    public bool DisposeUploadStream { get; set; } = true;
+    public bool DisposeUploadStream { get; set; }
 }
 
 public sealed class DropboxClient : IDisposable
@@ -25,27 +25,26 @@ public sealed class DropboxClient : IDisposable
     private bool _disposed;
 
     public DropboxClient(string refreshToken, string appKey, DropboxClientConfig config)
-        : this(null, refreshToken, appKey, config)
+        : this(null, refreshToken, appKey)
     {
     }
 
     public DropboxClient(string accessToken, DropboxClientConfig config)
-        : this(accessToken, null, null, config)
+        : this(accessToken, refreshToken: null, appKey: null)
     {
     }
 
     public DropboxClient(string accessToken, string refreshToken, DateTime accessTokenExpiresAt, string appKey)
-        : this(accessToken, refreshToken, appKey, new DropboxClientConfig("BelviFen"))
+        : this(accessToken, refreshToken, appKey)
     {
         _accessTokenExpiresAt = accessTokenExpiresAt;
     }
 
-    private DropboxClient(string? accessToken, string? refreshToken, string? appKey, DropboxClientConfig config)
+    private DropboxClient(string? accessToken, string? refreshToken, string? appKey)
     {
         _accessToken = accessToken;
         _refreshToken = refreshToken;
         _appKey = appKey;
-        Config = config;
         Account = DropboxAccount.Open();
         Files = new FilesUserRoutes(this);
         Users = new UsersUserRoutes(this);
@@ -56,7 +55,6 @@ public sealed class DropboxClient : IDisposable
     public UsersUserRoutes Users { get; }
     public AuthUserRoutes Auth { get; }
 
-    internal DropboxClientConfig Config { get; }
     internal DropboxAccount Account { get; }
 
     /// <summary>Refreshes the access token when there is none or it has expired, then checks it with the account.</summary>

@@ -1,7 +1,6 @@
 // Stands in for the Dropbox .NET SDK (Dropbox.Api): the PKCE sign-in. There is no consent page: the
 // stand-in's authorization server consents at once, so the authorize URI is the redirect URI carrying
 // code and state, as Dropbox would send the browser after the user allowed access.
-using System.Security.Cryptography;
 using System.Web;
 
 namespace Dropbox.Api;
@@ -30,8 +29,7 @@ public sealed class PKCEOAuthFlow
         TokenAccessType tokenAccessType,
         string[]? scopeList = null)
     {
-        var challenge = DropboxAccount.Base64Url(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(_codeVerifier)));
-        var code = DropboxAccount.Open().IssueCode(clientId, redirectUri, challenge, scopeList ?? []);
+        var code = DropboxAccount.Open().IssueCode(clientId, redirectUri, DropboxAccount.Challenge(_codeVerifier), scopeList ?? []);
         var separator = redirectUri.Contains('?') ? "&" : "?";
         return new Uri(redirectUri + separator + "code=" + Uri.EscapeDataString(code) + "&state=" + Uri.EscapeDataString(state));
     }

@@ -264,14 +264,7 @@ internal sealed class AccountFiles
     private IDownloadResponse<FileMetadata>? ReadRevision(string revision)
     {
         var node = ReadStoredRevision(revision);
-        try
-        {
-            return node is null ? null : new DownloadResponse((FileMetadata)node.ToMetadata(), System.IO.File.ReadAllBytes(Path.Combine(_revisions, revision)));
-        }
-        catch (FileNotFoundException)
-        {
-            return null;
-        }
+        return node is null ? null : new DownloadResponse((FileMetadata)node.ToMetadata(), System.IO.File.ReadAllBytes(Path.Combine(_revisions, revision)));
     }
 
     private Node? ReadStoredRevision(string revision)
