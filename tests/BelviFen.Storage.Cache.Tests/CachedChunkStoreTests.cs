@@ -101,6 +101,39 @@ public sealed class CachedChunkStoreTests : IDisposable
         Assert.Equal(0, reopened.DirtyCount);
     }
 
+    /// <summary>
+    /// A chunk written again while its upload is landing, then a crash before the upload is marked:
+    /// the new copy must not be sent against the revision the landed upload replaced.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task WriteDuringAnUploadThatLandsBeforeACrashIsUploadedAfterRecovery(bool writeCutOff)
+    {
+        const string b = "blocks/b.blk";
+        _revisionedRemote = new RevisionedMemoryStore();
+        Assert.True((await (await IntegrityChunkStore.OpenAsync(_revisionedRemote, Guid.Empty)).ScanAsync(IntegrityScanMode.Initialize)).Success);
+        var faults = new HoldUpload { WriteCutOff = writeCutOff };
+        var crashed = await OpenAsync(faults);
+        await crashed.WriteAsync(b, Data(1));
+        await crashed.FlushRemoteAsync();
+        await crashed.WriteAsync(b, Data(2));
+        faults.Armed = true;
+        var flush = crashed.FlushRemoteAsync().AsTask();
+        await faults.Landed.Task;
+        if (writeCutOff)
+            await Assert.ThrowsAsync<CacheCrashSimulationException>(async () => await crashed.WriteAsync(b, Data(3)));
+        else
+            await crashed.WriteAsync(b, Data(3));
+        faults.Release.SetResult();
+        await Assert.ThrowsAsync<CacheCrashSimulationException>(() => flush);
+
+        await using var reopened = await OpenAsync();
+        await reopened.FlushRemoteAsync();
+        Assert.Equal(0, reopened.DirtyCount);
+        Assert.Equal(Data(3), await (await RemoteAsync()).ReadAsync(b));
+    }
+
     [Fact]
     public async Task ForeignFencingTokenEndsInRecoveryConflictAndChangesNothing()
     {
@@ -170,6 +203,26 @@ public sealed class CachedChunkStoreTests : IDisposable
 
         public ValueTask HitAsync(CacheFaultPoint hit, string hitKey, CancellationToken cancellationToken)
             => Armed && hit == point && hitKey == key ? throw new CacheCrashSimulationException(hit, hitKey) : ValueTask.CompletedTask;
+    }
+
+    /// <summary>Holds the landed upload until released, then crashes it; cuts off writes after their chunk flush if asked.</summary>
+    private sealed class HoldUpload : ICacheFaultInjector
+    {
+        public readonly TaskCompletionSource Landed = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public readonly TaskCompletionSource Release = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public bool Armed { get; set; }
+        public bool WriteCutOff { get; init; }
+
+        public async ValueTask HitAsync(CacheFaultPoint hit, string key, CancellationToken cancellationToken)
+        {
+            if (Armed && hit == CacheFaultPoint.AfterUploadBeforeMarkClean)
+            {
+                Landed.SetResult();
+                await Release.Task;
+                throw new CacheCrashSimulationException(hit, key);
+            }
+            if (Armed && WriteCutOff && hit == CacheFaultPoint.AfterChunkFlush) throw new CacheCrashSimulationException(hit, key);
+        }
     }
 
     private sealed class Gate(long token) : IRemoteWriteGate
