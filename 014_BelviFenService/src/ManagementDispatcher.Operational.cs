@@ -40,6 +40,8 @@ public sealed partial class ManagementDispatcher
             // the disk's credential.
             await using var client = await DropboxClientAsync(newCredentialId, ct);
             var account = await client.TestConnectionAsync(ct).ConfigureAwait(false);
+            // Read before the save: nothing after it may throw into the rollback below.
+            var providerEntries = await providers.LoadAsync(ct).ConfigureAwait(false);
             var oldId = disk.CredentialId;
             all[index] = disk with { CredentialId = newCredentialId };
             await configurations.SaveAsync(all, ct).ConfigureAwait(false);
@@ -47,7 +49,7 @@ public sealed partial class ManagementDispatcher
             // refers to it; credentials can be shared between disk configurations and the account.
             if (!string.IsNullOrWhiteSpace(oldId) && !all.Any(item => item.DiskId != disk.DiskId
                  && string.Equals(item.CredentialId, oldId, StringComparison.Ordinal))
-                 && !(await providers.LoadAsync(ct).ConfigureAwait(false)).Any(item => string.Equals(item.CredentialId, oldId, StringComparison.Ordinal)))
+                 && !providerEntries.Any(item => string.Equals(item.CredentialId, oldId, StringComparison.Ordinal)))
             {
                 // A failed delete of the old entry is ignored because the disk already uses the
                 // new credential; only an orphaned vault entry remains.
