@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Text;
 
 namespace BelviFen.Storage.OneDrive;
@@ -24,7 +25,7 @@ public sealed record OneDriveLocation(string DriveId, string ItemId)
         if (parts.Length != 2) throw new InvalidDataException("Nieprawidłowy identyfikator folderu OneDrive.");
         return Create(Decode(parts[0]), Decode(parts[1]));
     }
-    private static string Encode(string value) => Convert.ToBase64String(Encoding.UTF8.GetBytes(value)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    private static string Encode(string value) => Base64Url.EncodeToString(Encoding.UTF8.GetBytes(value));
     private static string Decode(string value)
     {
         // Reverses the URL-safe alphabet and restores the '=' padding to a multiple of four.

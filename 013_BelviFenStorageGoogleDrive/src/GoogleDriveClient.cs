@@ -88,14 +88,7 @@ internal sealed class GoogleDriveClient(
     /// </summary>
     public static Uri ApiUri(string relative) => new(new Uri(Environment.GetEnvironmentVariable("BELVIFEN_GOOGLE_DRIVE_API_URL") is { Length: > 0 } url ? url : "https://www.googleapis.com/drive/v3/"), relative);
     public static Uri UploadUri(string relative) => new(new Uri(Environment.GetEnvironmentVariable("BELVIFEN_GOOGLE_DRIVE_UPLOAD_URL") is { Length: > 0 } url ? url : "https://www.googleapis.com/upload/drive/v3/"), relative);
-    public static string NormalizeKey(string key)
-    {
-        if (string.IsNullOrWhiteSpace(key)) throw new ArgumentException("Klucz nie może być pusty.", nameof(key));
-        // For example "\\a\\b/" becomes "a/b"; a doubled slash, "." or ".." is refused.
-        var normalized = key.Replace('\\', '/').Trim('/');
-        if (normalized.Split('/').Any(part => part is "" or "." or "..")) throw new ArgumentException("Klucz zawiera niedozwolony segment.", nameof(key));
-        return normalized;
-    }
+    public static string NormalizeKey(string key) => BelviFen.Storage.OneDrive.OneDriveGraphClient.NormalizeKey(key);
     /// <summary>
     /// A single-quoted Drive query literal: backslash and quote are escaped with a backslash, so
     /// "it's" becomes 'it\'s'.

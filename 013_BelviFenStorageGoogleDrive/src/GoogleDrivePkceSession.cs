@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -29,9 +30,9 @@ public sealed class GoogleDrivePkceSession
             throw new ArgumentException("Google Drive redirect URI musi być lokalnym adresem HTTP.", nameof(redirectUri));
         _clientId = clientId.Trim();
         _clientSecret = clientSecret.Trim();
-        _verifier = Base64Url(RandomNumberGenerator.GetBytes(64));
-        _state = Base64Url(RandomNumberGenerator.GetBytes(32));
-        var challenge = Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(_verifier)));
+        _verifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(64));
+        _state = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+        var challenge = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(_verifier)));
         // access_type=offline with prompt=consent makes Google return a refresh token every time.
         var query = new Dictionary<string, string>
         {
@@ -84,6 +85,5 @@ public sealed class GoogleDrivePkceSession
         var email = user.TryGetProperty("emailAddress", out var mail) ? mail.GetString() : null;
         return new GoogleDriveStoredCredential { ClientId = _clientId, ClientSecret = _clientSecret, RefreshToken = refreshToken, AccountId = user.TryGetProperty("permissionId", out var id) ? id.GetString() ?? email ?? "" : email ?? "", DisplayName = user.TryGetProperty("displayName", out var name) ? name.GetString() ?? email ?? "konto Google" : email ?? "konto Google" };
     }
-    private static string Base64Url(byte[] value) => Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
     private static string Trim(string value) => value.Length > 800 ? value[..800] : value;
 }
