@@ -1,3 +1,4 @@
+using System.Buffers;
 using System.Security.Cryptography;
 
 namespace BelviFen.Storage.Dropbox;
@@ -13,11 +14,19 @@ internal static class ContentHasher
     public static string ComputeHash(Stream stream)
     {
         using var digests = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var block = new byte[BlockSize];
-        int filled;
-        while ((filled = stream.ReadAtLeast(block, BlockSize, throwOnEndOfStream: false)) > 0)
+        // Called for every chunk read and written, so the 4 MiB block buffer is rented.
+        var block = ArrayPool<byte>.Shared.Rent(BlockSize);
+        try
         {
-            digests.AppendData(SHA256.HashData(block.AsSpan(0, filled)));
+            int filled;
+            while ((filled = stream.ReadAtLeast(block.AsSpan(0, BlockSize), BlockSize, throwOnEndOfStream: false)) > 0)
+            {
+                digests.AppendData(SHA256.HashData(block.AsSpan(0, filled)));
+            }
+        }
+        finally
+        {
+            ArrayPool<byte>.Shared.Return(block);
         }
 
         return Convert.ToHexStringLower(digests.GetHashAndReset());
