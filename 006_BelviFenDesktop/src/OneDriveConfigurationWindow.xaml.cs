@@ -8,10 +8,24 @@ namespace BelviFen.Desktop;
 public partial class OneDriveConfigurationWindow : DXWindow
 {
     private readonly ManagementPipeClient _client;
-    public OneDriveConfigurationWindow(ManagementPipeClient client)
+    private readonly StorageProvider _provider;
+    private readonly string _name;
+    private readonly string _vendor;
+    public OneDriveConfigurationWindow(ManagementPipeClient client) : this(client, StorageProvider.OneDrive, "OneDrive", "Microsoft") { }
+
+    /// <summary>
+    /// The same sign-in for another provider whose service operations are Begin{provider}OAuth and
+    /// Complete{provider}OAuth; vendor names the account when the service reports none.
+    /// </summary>
+    protected OneDriveConfigurationWindow(ManagementPipeClient client, StorageProvider provider, string name, string vendor)
     {
         _client = client;
+        _provider = provider;
+        _name = name;
+        _vendor = vendor;
         InitializeComponent();
+        Title = name;
+        ConnectButton.Content = "Połącz z " + name;
         Localization.Apply(this);
     }
 
@@ -26,7 +40,7 @@ public partial class OneDriveConfigurationWindow : DXWindow
             ConnectButton.IsEnabled = false;
             Status.Text = Localization.Translate("Przygotowywanie bezpiecznego logowania...");
             var start = await _client.SendAsync<object, BeginOneDriveOAuthResponse>(
-                "BeginOneDriveOAuth", new { });
+                $"Begin{_provider}OAuth", new { });
             // The loopback listener is opened before the browser starts so the redirect cannot
             // arrive before anything listens, and it is disposed when the method leaves.
             await using var listener = new LoopbackOAuthListener(new Uri(start.RedirectUri));
@@ -38,11 +52,11 @@ public partial class OneDriveConfigurationWindow : DXWindow
             var callback = await listener.WaitForCallbackAsync(cancellation.Token);
             Status.Text = Localization.Translate("Zapisywanie zaszyfrowanego poświadczenia...");
             var view = await _client.SendAsync<CompleteOneDriveOAuthRequest, CloudProviderView>(
-                "CompleteOneDriveOAuth",
+                $"Complete{_provider}OAuth",
                 new CompleteOneDriveOAuthRequest(start.SessionId, callback.ToString()),
                 cancellation.Token);
             Status.Text = "✓ " + Localization.T("Połączono", "Connected") + ": " +
-                (view.Account ?? Localization.T("konto Microsoft", "Microsoft account"));
+                (view.Account ?? Localization.T("konto " + _vendor, _vendor + " account"));
             // Short pause so the "Connected" text is visible before the dialog closes.
             await Task.Delay(350);
             DialogResult = true;
@@ -53,7 +67,7 @@ public partial class OneDriveConfigurationWindow : DXWindow
         }
         catch (Exception error)
         {
-            Status.Text = Localization.Translate("Nie udało się połączyć z OneDrive.");
+            Status.Text = Localization.Translate($"Nie udało się połączyć z {_name}.");
             MainWindow.ShowError(error);
         }
         finally { ConnectButton.IsEnabled = true; }
