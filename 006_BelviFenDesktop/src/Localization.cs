@@ -17,12 +17,11 @@ namespace BelviFen.Desktop;
 /// </summary>
 internal static class Localization
 {
-    public static CultureInfo Culture { get; private set; } = CultureInfo.CurrentUICulture;
+    public static CultureInfo Culture { get; } = CultureInfo.CurrentUICulture;
     private static bool Polish => Culture.TwoLetterISOLanguageName == "pl";
 
     public static void Initialize()
     {
-        Culture = CultureInfo.CurrentUICulture;
         // WPF formats bound values in en-US unless told otherwise.
         FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
             new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(Culture.IetfLanguageTag)));
