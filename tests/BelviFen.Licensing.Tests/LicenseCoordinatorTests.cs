@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -73,18 +74,18 @@ public sealed class LicenseCoordinatorTests : IDisposable
         using var otherKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var contact = DateTimeOffset.UtcNow.AddHours(-1);
         await _store.SaveAsync(new StoredLicenseState(1, Certificate(otherKey), contact));
-        Assert.Equal(contact, (await new LicenseStateStore(Path.Combine(_root, "license-state.json")).LoadAsync())!.LastSuccessfulContact);
 
         var status = await _coordinator.GetStatusAsync();
         Assert.Equal(LocalLicenseState.Invalid, status.State);
         Assert.Contains("Podpis certyfikatu licencji jest nieprawidłowy.", status.Message);
         Assert.Null(status.ActivationId);
+        Assert.Equal(contact, status.LastSuccessfulContact);
 
         await Assert.ThrowsAsync<LicenseRequiredException>(() => _coordinator.EnsureMayStartProtectedOperationAsync());
         Assert.Equal(0, _requests);
 
         await _store.DeleteAsync();
-        Assert.Null(await _store.LoadAsync());
+        Assert.Equal(LocalLicenseState.NotActivated, (await _coordinator.GetStatusAsync()).State);
     }
 
     [Fact]
@@ -106,15 +107,12 @@ public sealed class LicenseCoordinatorTests : IDisposable
         var now = DateTimeOffset.UtcNow;
         var claims = new LicenseCertificateClaims(1, "test-issuer", Guid.NewGuid(), Guid.NewGuid(), _installationId,
             "trial", "active", "trial", 1, now, now.AddDays(1), now.AddDays(30), now.AddDays(7));
-        var head = Base64Url(JsonSerializer.SerializeToUtf8Bytes(new { typ = "DRL1", alg = "ES256", kid = "test-key" }));
-        var body = Base64Url(JsonSerializer.SerializeToUtf8Bytes(claims, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+        var head = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(new { typ = "DRL1", alg = "ES256", kid = "test-key" }));
+        var body = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(claims, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
         var signature = signer.SignData(Encoding.ASCII.GetBytes(head + "." + body), HashAlgorithmName.SHA256,
             DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        return head + "." + body + "." + Base64Url(signature);
+        return head + "." + body + "." + Base64Url.EncodeToString(signature);
     }
-
-    private static string Base64Url(byte[] value) =>
-        Convert.ToBase64String(value).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     private sealed class FixedSecret : ILicenseDeviceSecretStore
     {

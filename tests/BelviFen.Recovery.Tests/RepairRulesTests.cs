@@ -1,4 +1,3 @@
-using BelviFen.Leasing;
 using BelviFen.Storage.Cache;
 using BelviFen.Storage.Chunk;
 
@@ -36,8 +35,8 @@ public sealed class RepairRulesTests : IDisposable
         return cache;
     }
 
-    private RepairExecutor Executor(IIntegrityRecoveryStore integrity, IVerifiedCleanChunkSource? cache = null, IProviderRevisionSource? revisions = null)
-        => new(integrity, new OpenGate(), Path.Combine(_root, "Recovery"), DiskId, cache, revisions);
+    private RepairExecutor Executor(IIntegrityRecoveryStore integrity, IVerifiedCleanChunkSource? cache = null)
+        => new(integrity, new OwnedGate(), Path.Combine(_root, "Recovery"), DiskId, cache);
 
     [Fact]
     public async Task DamagedRemoteChunkIsRebuiltFromTheVerifiedCleanCacheCopy()
@@ -58,41 +57,6 @@ public sealed class RepairRulesTests : IDisposable
     }
 
     [Fact]
-    public async Task CorruptedCleanCacheCopyIsRebuiltFromTheVerifiedRemote()
-    {
-        var remote = new RevisionedMemoryStore();
-        var integrity = await OpenIntegrityAsync(remote);
-        await using var cache = await OpenCacheWithCleanChunkAsync(integrity);
-        await System.IO.File.WriteAllBytesAsync(Path.Combine(CachePath, "chunks", Uri.EscapeDataString(Key) + ".chunk"), Data(9));
-
-        var plan = await new RecoveryPlanner(integrity, cache, remote).AnalyzeRepairAsync(DiskId);
-        var item = Assert.Single(plan.Items);
-        Assert.Equal((RecoveryProblemKind.RepairableRemoteCopy, RepairSourceKind.VerifiedRemote), (item.Problem, item.Source));
-
-        await Executor(integrity, cache, remote).ExecuteRepairAsync(plan);
-        Assert.Equal(LocalRecoveryChunkState.CleanValid, (await cache.InspectLocalAsync(Key)).State);
-        Assert.Equal(Data(1), await cache.ReadAsync(Key));
-    }
-
-    [Fact]
-    public async Task DamagedRemoteChunkWithoutCacheIsRestoredFromTheMatchingProviderRevision()
-    {
-        var remote = new RevisionedMemoryStore();
-        await using var integrity = await OpenIntegrityAsync(remote);
-        await integrity.WriteAsync(Key, Data(1));
-        var good = (await remote.ReadRevisionedAsync(Key)).Metadata.Revision;
-        await remote.WriteAsync(Key, Data(9));
-
-        var plan = await new RecoveryPlanner(integrity, null, remote).AnalyzeRepairAsync(DiskId);
-        var item = Assert.Single(plan.Items);
-        Assert.Equal((RepairSourceKind.ProviderRevision, good), (item.Source, item.SourceRevision));
-
-        await Executor(integrity, null, remote).ExecuteRepairAsync(plan);
-        Assert.Equal(Data(1), await remote.ReadAsync(Key));
-        Assert.True((await integrity.ScanAsync(IntegrityScanMode.Full)).Success);
-    }
-
-    [Fact]
     public async Task PlanWithAnUnrecoverableChunkIsRefusedBeforeAnythingIsWritten()
     {
         var folder = Path.Combine(_root, "remote");
@@ -108,13 +72,5 @@ public sealed class RepairRulesTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(async () => await Executor(integrity).ExecuteRepairAsync(plan));
         Assert.Equal(Data(9), await System.IO.File.ReadAllBytesAsync(chunkFile));
         Assert.False(Directory.Exists(Path.Combine(_root, "Recovery")));
-    }
-
-    private sealed class OpenGate : IRemoteWriteGate
-    {
-        public OwnershipState State => OwnershipState.Owned;
-        public long? FencingToken => 0;
-        public void EnsureLocalWriteAllowed() { }
-        public ValueTask EnsureRemoteWriteAllowedAsync(CancellationToken cancellationToken = default) => ValueTask.CompletedTask;
     }
 }

@@ -1,19 +1,18 @@
-using BelviFen.Recovery;
 using BelviFen.Storage.Chunk;
 
 namespace BelviFen.Recovery.Tests;
 
 /// <summary>
-/// A provider that keeps every revision of every object in memory, as the revisioned providers do,
-/// so the repair paths that need CAS writes and revision history can run.
+/// A provider that keeps its objects in memory, each under the revision its last write gave it, as
+/// the revisioned providers do, so the paths that need CAS writes can run.
 /// </summary>
-internal sealed class RevisionedMemoryStore : IRevisionedChunkStore, IProviderRevisionSource
+internal sealed class RevisionedMemoryStore : IRevisionedChunkStore
 {
-    private readonly Dictionary<string, List<RevisionedChunkObject>> _objects = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, RevisionedChunkObject> _objects = new(StringComparer.Ordinal);
     private int _nextRevision;
 
     public ValueTask<RevisionedChunkObject> ReadRevisionedAsync(string key, CancellationToken cancellationToken = default)
-        => ValueTask.FromResult(_objects.TryGetValue(key, out var history) ? history[^1] : throw new ChunkNotFoundException(key));
+        => ValueTask.FromResult(_objects.TryGetValue(key, out var current) ? current : throw new ChunkNotFoundException(key));
 
     public async ValueTask<byte[]> ReadAsync(string key, CancellationToken cancellationToken = default)
         => (await ReadRevisionedAsync(key, cancellationToken)).Data;
@@ -44,22 +43,14 @@ internal sealed class RevisionedMemoryStore : IRevisionedChunkStore, IProviderRe
     public IAsyncEnumerable<string> ListAsync(string prefix = "", CancellationToken cancellationToken = default)
         => _objects.Keys.Where(key => key.StartsWith(prefix, StringComparison.Ordinal)).ToArray().ToAsyncEnumerable();
 
-    public ValueTask<IReadOnlyList<ProviderRevisionCandidate>> ListRevisionsAsync(string key, CancellationToken cancellationToken = default)
-        => ValueTask.FromResult<IReadOnlyList<ProviderRevisionCandidate>>(_objects[key].AsEnumerable().Reverse()
-            .Select(item => new ProviderRevisionCandidate(item.Metadata.Revision, item.Metadata.ServerModifiedUtc, item.Metadata.Size, true)).ToArray());
-
-    public ValueTask<byte[]> ReadRevisionAsync(string key, string revision, CancellationToken cancellationToken = default)
-        => ValueTask.FromResult(_objects[key].Single(item => item.Metadata.Revision == revision).Data);
-
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 
-    private bool IsCurrent(string key, string revision) => _objects.TryGetValue(key, out var history) && history[^1].Metadata.Revision == revision;
+    private bool IsCurrent(string key, string revision) => _objects.TryGetValue(key, out var current) && current.Metadata.Revision == revision;
 
     private RevisionedChunkMetadata Put(string key, ReadOnlyMemory<byte> data)
     {
         var metadata = new RevisionedChunkMetadata($"rev{++_nextRevision}", DateTimeOffset.UtcNow, data.Length);
-        if (!_objects.TryGetValue(key, out var history)) _objects[key] = history = [];
-        history.Add(new RevisionedChunkObject(data.ToArray(), metadata));
+        _objects[key] = new RevisionedChunkObject(data.ToArray(), metadata);
         return metadata;
     }
 }

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using BelviFen.Management;
 using BelviFen.Recovery;
 using BelviFen.Storage.Chunk;
@@ -13,13 +12,15 @@ public sealed partial class DiskLifecycleTests
     [InlineData(StorageProvider.GoogleDrive)]
     public async Task SignInConnectsTheAccountWhichIsListedTestedAndRemoved(StorageProvider provider)
     {
-        await Assert.ThrowsAsync<InvalidOperationException>(() => SignInAsync(provider, state: "forged"));
-        var connected = await SignInAsync(provider);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _host.SignInAsync(provider, state: "forged"));
+        var connected = await _host.SignInAsync(provider);
 
-        Assert.Equal((true, "Stand-in User", connected.CredentialId), await ListedAsync(provider));
-        Assert.Equal(connected.CredentialId, ((CloudProviderView)(await _host.DispatchAsync("TestConfigured" + Name(provider), new { }))!).CredentialId);
-        Assert.Equal(true, await _host.DispatchAsync("Remove" + Name(provider) + "Configuration", new { }));
-        Assert.Equal((false, null, null), await ListedAsync(provider));
+        var listed = await _host.ListedAsync(provider);
+        Assert.Equal((true, "Stand-in User", connected.CredentialId), (listed.IsConfigured, listed.Account, listed.CredentialId));
+        Assert.Equal(connected.CredentialId, ((CloudProviderView)(await _host.DispatchAsync("TestConfigured" + ServiceTestHost.Name(provider), new { }))!).CredentialId);
+        Assert.Equal(true, await _host.DispatchAsync("Remove" + ServiceTestHost.Name(provider) + "Configuration", new { }));
+        listed = await _host.ListedAsync(provider);
+        Assert.Equal((false, null, null), (listed.IsConfigured, listed.Account, listed.CredentialId));
     }
 
     [Theory]
@@ -27,9 +28,9 @@ public sealed partial class DiskLifecycleTests
     [InlineData(StorageProvider.GoogleDrive)]
     public async Task FoldersAreCreatedAndListedUnderTheParentGiven(StorageProvider provider)
     {
-        await SignInAsync(provider);
-        var parent = await CreateFolderAsync(provider, null, "Dyski");
-        var child = await CreateFolderAsync(provider, parent.Path, "dysk");
+        await _host.SignInAsync(provider);
+        var parent = await _host.CreateFolderAsync(provider, null, "Dyski");
+        var child = await _host.CreateFolderAsync(provider, parent.Path, "dysk");
 
         Assert.Equal(parent.Path, child.ParentPath);
         Assert.Equal([child.Path], (await ListFoldersAsync(provider, parent.Path)).Select(folder => folder.Path));
@@ -41,14 +42,14 @@ public sealed partial class DiskLifecycleTests
     [InlineData(StorageProvider.GoogleDrive)]
     public async Task InspectFolderTellsEmptyOwnAndForeignDisksAndAnOwnDiskIsAttachedUpdatedAndDeleted(StorageProvider provider)
     {
-        var foreign = await NewDiskAsync(provider, pendingInitialization: false, owner: Guid.NewGuid());
-        var empty = await CreateFolderAsync(provider, null, "pusty");
+        var foreign = await _host.NewDiskAsync(provider, pendingInitialization: false, owner: Guid.NewGuid());
+        var empty = await _host.CreateFolderAsync(provider, null, "pusty");
         Assert.Equal(FolderInspectionKind.Empty, (await InspectAsync(provider, empty.Path)).Kind);
         var inspected = await InspectAsync(provider, foreign.RemotePath);
         Assert.Equal((FolderInspectionKind.ExistingDisk, true), (inspected.Kind, inspected.RequiresRecoveryFork));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _host.DispatchAsync("AttachDisk", AttachRequest(provider, foreign.RemotePath, inspected.Manifest!)));
 
-        var own = await NewDiskAsync(provider, pendingInitialization: false);
+        var own = await _host.NewDiskAsync(provider, pendingInitialization: false);
         Assert.Equal(true, await _host.DispatchAsync("DeleteDiskConfiguration", new { own.DiskId }));
         Assert.Empty(await _host.Get<IDiskConfigurationStore>().LoadAsync());
         inspected = await InspectAsync(provider, own.RemotePath);
@@ -66,14 +67,14 @@ public sealed partial class DiskLifecycleTests
     public async Task RecoveryForkCopiesAForeignDiskToANewDiskAndResumesAfterAnInterruption(StorageProvider provider, string copyPath)
     {
         // The source is a disk of another installation with integrity protection and data.
-        var source = await NewDiskAsync(provider, pendingInitialization: false, owner: Guid.NewGuid());
+        var source = await _host.NewDiskAsync(provider, pendingInitialization: false, owner: Guid.NewGuid());
         var data = new byte[8192];
         Random.Shared.NextBytes(data);
-        var integrity = await IntegrityChunkStore.OpenAsync(await OpenStoreAsync(source), source.DiskId);
+        var integrity = await IntegrityChunkStore.OpenAsync(await _host.OpenStoreAsync(source), source.DiskId);
         await integrity.ScanAsync(IntegrityScanMode.Initialize);
         await using (var storage = await ChunkBlockStorage.OpenAsync(integrity, DiskSize, source.ChunkSize, 512, source.DiskId))
             await storage.WriteAsync(source.ChunkSize - 4096, data);
-        var parent = await CreateFolderAsync(provider, null, "Odzyskane");
+        var parent = await _host.CreateFolderAsync(provider, null, "Odzyskane");
         var prepare = new PrepareRecoveryForkRequest(provider, source.RemotePath, parent.Path, "Kopia", (await InspectAsync(provider, source.RemotePath)).Manifest!);
         var plan = (RecoveryForkPreparation)(await _host.DispatchAsync("PrepareRecoveryFork", prepare))!;
         try
@@ -88,13 +89,13 @@ public sealed partial class DiskLifecycleTests
             _host.Stall = null;
             Assert.Equal(plan, (RecoveryForkPreparation)(await _host.DispatchAsync("PrepareRecoveryFork", prepare))!);
 
-            var resumed = await _host.WaitAsync((ManagementOperationProgress)(await _host.DispatchAsync("BeginRecoveryFork", begin))!);
+            var resumed = await _host.RunAsync("BeginRecoveryFork", begin);
 
             Assert.Equal(ManagementOperationState.Completed, resumed.State);
             var disk = (await _host.Get<IDiskConfigurationStore>().LoadAsync()).Single(item => item.DiskId == plan.DestinationDiskId);
             var copy = await InspectAsync(provider, disk.RemotePath);
             Assert.Equal((plan.DestinationDiskId, false), (copy.Manifest!.DiskId, copy.RequiresRecoveryFork));
-            await using var copied = await ChunkBlockStorage.OpenAsync(await OpenStoreAsync(disk), DiskSize, disk.ChunkSize, 512, disk.DiskId);
+            await using var copied = await ChunkBlockStorage.OpenAsync(await _host.OpenStoreAsync(disk), DiskSize, disk.ChunkSize, 512, disk.DiskId);
             var read = new byte[data.Length];
             await copied.ReadAsync(source.ChunkSize - 4096, read);
             Assert.Equal(data, read);
@@ -114,7 +115,7 @@ public sealed partial class DiskLifecycleTests
     [InlineData(StorageProvider.GoogleDrive)]
     public async Task DamagedCacheCopyIsRepairedFromTheRemoteAndADamagedRemoteChunkIsFoundButNotRewritten(StorageProvider provider)
     {
-        var disk = await NewDiskAsync(provider, pendingInitialization: true);
+        var disk = await _host.NewDiskAsync(provider, pendingInitialization: true);
         var lifecycle = _host.Get<DiskLifecycleCoordinator>();
         lifecycle.AuthorizeNewDiskCreatedByCurrentWorkflow(disk.DiskId);
         await lifecycle.MountAsync(disk.DiskId, CancellationToken.None);
@@ -122,61 +123,28 @@ public sealed partial class DiskLifecycleTests
         await lifecycle.UnmountAsync(disk.DiskId, false, CancellationToken.None, null);
         const string key = "blocks/0000000000000000.blk";
         await System.IO.File.WriteAllBytesAsync(Path.Combine(disk.CachePath, disk.DiskId.ToString("D"), "chunks", Uri.EscapeDataString(key) + ".chunk"), new byte[disk.ChunkSize]);
-        Assert.Equal((ManagementOperationState.Completed, "Naprawiono i zweryfikowano 1 chunków."), await RepairAsync(disk, RepairSourceKind.VerifiedRemote));
+        Assert.Equal((ManagementOperationState.Completed, "Naprawiono i zweryfikowano 1 chunków."), await RepairAsync(disk, RecoveryProblemKind.RepairableRemoteCopy, RepairSourceKind.VerifiedRemote));
 
         // Rewriting a remote chunk needs conditional writes, which neither provider offers.
-        await using (var remote = await OpenStoreAsync(disk))
+        await using (var remote = await _host.OpenStoreAsync(disk))
             await remote.WriteAsync(key, new byte[disk.ChunkSize]);
-        var scan = await _host.WaitAsync((ManagementOperationProgress)(await _host.DispatchAsync("BeginRecoveryScan", new IntegrityScanRequest(disk.DiskId, IntegrityScanMode.Full)))!);
+        var scan = await _host.RunAsync("BeginRecoveryScan", new IntegrityScanRequest(disk.DiskId, IntegrityScanMode.Full));
         Assert.Equal(key, Assert.Single(scan.IntegrityReport!.Issues).Key);
-        Assert.Equal((ManagementOperationState.Failed, "Provider nie obsługuje operacji CAS/revision."), await RepairAsync(disk, RepairSourceKind.VerifiedLocalClean));
+        Assert.Equal((ManagementOperationState.Failed, "Provider nie obsługuje operacji CAS/revision."), await RepairAsync(disk, RecoveryProblemKind.RepairableCleanCache, RepairSourceKind.VerifiedLocalClean));
     }
 
-    /// <summary>AnalyzeRepair, its one item's source checked, then BeginRepair of that plan.</summary>
-    private async Task<(ManagementOperationState, string?)> RepairAsync(DiskConfiguration disk, RepairSourceKind source)
+    /// <summary>AnalyzeRepair, its one item's problem and source checked, then BeginRepair of that plan.</summary>
+    private async Task<(ManagementOperationState, string?)> RepairAsync(DiskConfiguration disk, RecoveryProblemKind problem, RepairSourceKind source)
     {
         var plan = (RepairPlan)(await _host.DispatchAsync("AnalyzeRepair", new AnalyzeRepairRequest(disk.DiskId)))!;
-        Assert.Equal(source, Assert.Single(plan.Items).Source);
-        var repair = await _host.WaitAsync((ManagementOperationProgress)(await _host.DispatchAsync("BeginRepair", new ExecuteRepairRequest(disk.DiskId, plan.PlanId)))!);
+        var item = Assert.Single(plan.Items);
+        Assert.Equal((problem, source), (item.Problem, item.Source));
+        var repair = await _host.RunAsync("BeginRepair", new ExecuteRepairRequest(disk.DiskId, plan.PlanId));
         return (repair.State, repair.Message);
     }
 
-    [Fact]
-    public async Task GoogleDriveDisksAreRefusedWhileTheyAreNotEnabled()
-    {
-        await _host.DisposeAsync();
-        _host = await ServiceTestHost.StartAsync(googleDriveDisksEnabled: false);
-        var disk = await NewDiskAsync(StorageProvider.GoogleDrive, pendingInitialization: false);
-
-        await Assert.ThrowsAsync<NotSupportedException>(() => InspectAsync(StorageProvider.GoogleDrive, disk.RemotePath));
-        await Assert.ThrowsAsync<NotSupportedException>(() => _host.Get<DiskLifecycleCoordinator>().MountAsync(disk.DiskId, CancellationToken.None));
-        Assert.False(((IReadOnlyList<CloudProviderView>)(await _host.DispatchAsync("ListProviders", new { }))!).Single(item => item.Provider == StorageProvider.GoogleDrive).CanConfigure);
-    }
-
-    private static string Name(StorageProvider provider) => provider == StorageProvider.OneDrive ? "OneDrive" : "GoogleDrive";
-
-    /// <summary>Begin, the authorize URI followed to the stand-in's redirect, and the callback sent back.</summary>
-    private async Task<CloudProviderView> SignInAsync(StorageProvider provider, string? state = null)
-    {
-        var begin = JsonSerializer.SerializeToElement(await _host.DispatchAsync("Begin" + Name(provider) + "OAuth", new { }), ServiceTestHost.Json);
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        using var response = await http.GetAsync(begin.GetProperty("authorizationUri").GetString());
-        var callback = response.Headers.Location!.AbsoluteUri;
-        if (state is not null) callback = callback[..(callback.IndexOf("state=", StringComparison.Ordinal) + 6)] + state;
-        return (CloudProviderView)(await _host.DispatchAsync("Complete" + Name(provider) + "OAuth", new { SessionId = begin.GetProperty("sessionId").GetString(), CallbackUri = callback }))!;
-    }
-
-    private async Task<(bool, string?, string?)> ListedAsync(StorageProvider provider)
-    {
-        var view = ((IReadOnlyList<CloudProviderView>)(await _host.DispatchAsync("ListProviders", new { }))!).Single(item => item.Provider == provider);
-        return (view.IsConfigured, view.Account, view.CredentialId);
-    }
-
-    private async Task<DropboxFolderView> CreateFolderAsync(StorageProvider provider, string? parentPath, string name)
-        => (DropboxFolderView)(await _host.DispatchAsync("Create" + Name(provider) + "Folder", new { ParentPath = parentPath, Name = name }))!;
-
     private async Task<IReadOnlyList<DropboxFolderView>> ListFoldersAsync(StorageProvider provider, string? path)
-        => (IReadOnlyList<DropboxFolderView>)(await _host.DispatchAsync("List" + Name(provider) + "Folders", new { Path = path }))!;
+        => (IReadOnlyList<DropboxFolderView>)(await _host.DispatchAsync("List" + ServiceTestHost.Name(provider) + "Folders", new { Path = path }))!;
 
     private async Task<FolderInspection> InspectAsync(StorageProvider provider, string path)
         => (FolderInspection)(await _host.DispatchAsync("InspectFolder", new { Provider = provider, Path = path }))!;

@@ -3,6 +3,11 @@ using BelviFen.CloudStandIn;
 using BelviFen.Leasing;
 using BelviFen.Licensing.Client;
 using BelviFen.Management;
+using BelviFen.Storage.Chunk;
+using BelviFen.Storage.Dropbox;
+using BelviFen.Storage.GoogleDrive;
+using BelviFen.Storage.OneDrive;
+using BelviFen.Target.Tests;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
@@ -90,7 +95,9 @@ internal sealed class ServiceTestHost : IAsyncDisposable
         return host = new ServiceTestHost(root, standIn, googleDriveDisksEnabled);
     }
 
-    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    public const long DiskSize = 64L * 1024 * 1024;
+
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     public Task<object?> DispatchAsync(string operation, object payload)
         => Get<ManagementDispatcher>().DispatchAsync(operation, JsonSerializer.SerializeToElement(payload, Json), CancellationToken.None);
@@ -104,13 +111,74 @@ internal sealed class ServiceTestHost : IAsyncDisposable
         throw new TimeoutException($"Operation {operation.Kind} did not finish.");
     }
 
-    /// <summary>A loopback port free at the time of the call.</summary>
-    public static int FreePort()
+    /// <summary>Begins the operation and waits for it to finish.</summary>
+    public async Task<ManagementOperationProgress> RunAsync(string operation, object payload)
+        => await WaitAsync((ManagementOperationProgress)(await DispatchAsync(operation, payload))!);
+
+    /// <summary>
+    /// A disk folder with its manifest (and, on OneDrive and Google Drive, the owner's marker) and a
+    /// saved configuration, as CreateDisk leaves them.
+    /// </summary>
+    public async Task<DiskConfiguration> NewDiskAsync(StorageProvider provider, bool pendingInitialization, Guid? owner = null)
     {
-        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        var diskId = Guid.NewGuid();
+        string? credentialId = null;
+        var remotePath = provider == StorageProvider.Local ? Path.Combine(Root, "disk") : "/BelviFen/disk";
+        if (provider == StorageProvider.Dropbox)
+        {
+            credentialId = "dropbox-test";
+            await Get<ICredentialVault>().StoreAsync(credentialId, DropboxStoredCredential.Developer("developer-token").Serialize());
+        }
+        else if (provider is StorageProvider.OneDrive or StorageProvider.GoogleDrive)
+        {
+            credentialId = (await Get<IProviderConfigurationStore>().LoadAsync()).SingleOrDefault(item => item.Provider == provider)?.CredentialId
+                ?? (await SignInAsync(provider)).CredentialId;
+            remotePath = (await CreateFolderAsync(provider, null, "disk-" + diskId.ToString("N"))).Path;
+        }
+        var disk = new DiskConfiguration
+        {
+            DiskId = diskId, DisplayName = "Test " + provider, Provider = provider, LogicalSize = DiskSize,
+            RemotePath = remotePath,
+            CachePath = Path.Combine(Root, "Cache"), CacheLimitBytes = DiskSize, TargetIqn = $"iqn.2026-10.example.belvifen:{diskId:N}",
+            TargetPort = TestTools.FreePort(), AutoMount = false, NewDiskPendingInitialization = pendingInitialization, CredentialId = credentialId
+        };
+        await using (var store = await OpenStoreAsync(disk))
+        {
+            await ManifestInspector.CreateAsync(store, new BelviFenManifest(1, diskId, DiskSize, disk.ChunkSize, 512));
+            if (provider is StorageProvider.OneDrive or StorageProvider.GoogleDrive)
+                await InstallationBoundOwnership.CreateAsync(store, diskId, owner ?? await Get<InstallationIdentityStore>().GetOrCreateAsync());
+        }
+        await Get<IDiskConfigurationStore>().SaveAsync([disk]);
+        return disk;
     }
+
+    public async Task<IChunkStore> OpenStoreAsync(DiskConfiguration disk) => disk.Provider switch
+    {
+        StorageProvider.Local => new LocalChunkStore(disk.RemotePath),
+        StorageProvider.Dropbox => new DropboxChunkStore(DropboxStoredCredential.Parse(await Get<ICredentialVault>().RetrieveAsync(disk.CredentialId!)), disk.RemotePath, null),
+        StorageProvider.OneDrive => new OneDriveVersionedObjectStore(OneDriveStoredCredential.Parse(await Get<ICredentialVault>().RetrieveAsync(disk.CredentialId!)), disk.RemotePath),
+        _ => new GoogleDriveObjectStore(GoogleDriveStoredCredential.Parse(await Get<ICredentialVault>().RetrieveAsync(disk.CredentialId!)), disk.RemotePath)
+    };
+
+    public static string Name(StorageProvider provider) => provider == StorageProvider.OneDrive ? "OneDrive" : "GoogleDrive";
+
+    /// <summary>Begin, the authorize URI followed to the stand-in's redirect, and the callback sent back.</summary>
+    public async Task<CloudProviderView> SignInAsync(StorageProvider provider, string? state = null)
+    {
+        var begin = JsonSerializer.SerializeToElement(await DispatchAsync("Begin" + Name(provider) + "OAuth", new { }), Json);
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var response = await http.GetAsync(begin.GetProperty("authorizationUri").GetString());
+        var callback = response.Headers.Location!.AbsoluteUri;
+        if (state is not null) callback = callback[..(callback.IndexOf("state=", StringComparison.Ordinal) + 6)] + state;
+        return (CloudProviderView)(await DispatchAsync("Complete" + Name(provider) + "OAuth", new { SessionId = begin.GetProperty("sessionId").GetString(), CallbackUri = callback }))!;
+    }
+
+    public async Task<DropboxFolderView> CreateFolderAsync(StorageProvider provider, string? parentPath, string name)
+        => (DropboxFolderView)(await DispatchAsync("Create" + Name(provider) + "Folder", new { ParentPath = parentPath, Name = name }))!;
+
+    /// <summary>The provider's entry in ListProviders.</summary>
+    public async Task<CloudProviderView> ListedAsync(StorageProvider provider)
+        => ((IReadOnlyList<CloudProviderView>)(await DispatchAsync("ListProviders", new { }))!).Single(item => item.Provider == provider);
 
     public async ValueTask DisposeAsync()
     {

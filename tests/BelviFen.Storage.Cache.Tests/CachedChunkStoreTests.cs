@@ -137,17 +137,17 @@ public sealed class CachedChunkStoreTests : IDisposable
     [Fact]
     public async Task ForeignFencingTokenEndsInRecoveryConflictAndChangesNothing()
     {
-        var crashed = await OpenAsync(new CrashAt(CacheFaultPoint.AfterWalFlush, "b"), new Gate(5));
+        var crashed = await OpenAsync(new CrashAt(CacheFaultPoint.AfterWalFlush, "b"), new OwnedGate(5));
         await crashed.WriteAsync("a", Data(1));
         await Assert.ThrowsAsync<CacheCrashSimulationException>(async () => await crashed.WriteAsync("b", Data(2)));
         var before = Snapshot();
 
-        await Assert.ThrowsAsync<RecoveryConflictException>(async () => await OpenAsync(gate: new Gate(7)));
+        await Assert.ThrowsAsync<RecoveryConflictException>(async () => await OpenAsync(gate: new OwnedGate(7)));
         Assert.Equal(before, Snapshot());
         Assert.False(Directory.Exists(RemotePath));
 
         // The same installation's replaced lease may recover it under the new token.
-        await using var recovered = await OpenAsync(gate: new Gate(7), previousToken: 5);
+        await using var recovered = await OpenAsync(gate: new OwnedGate(7), previousToken: 5);
         Assert.Equal(Data(2), await recovered.ReadAsync("b"));
         Assert.Equal(2, recovered.DirtyCount);
     }
@@ -223,13 +223,5 @@ public sealed class CachedChunkStoreTests : IDisposable
             }
             if (Armed && WriteCutOff && hit == CacheFaultPoint.AfterChunkFlush) throw new CacheCrashSimulationException(hit, key);
         }
-    }
-
-    private sealed class Gate(long token) : IRemoteWriteGate
-    {
-        public OwnershipState State => OwnershipState.Owned;
-        public long? FencingToken => token;
-        public void EnsureLocalWriteAllowed() { }
-        public ValueTask EnsureRemoteWriteAllowedAsync(CancellationToken cancellationToken = default) => ValueTask.CompletedTask;
     }
 }

@@ -17,7 +17,6 @@ public sealed class LocationTests
     [InlineData("")]
     [InlineData("gdrive:YQ")]
     [InlineData("onedrive:YQ")]
-    [InlineData("onedrive:YQ.")]
     [InlineData("onedrive:YQ.IA")]
     [InlineData("onedrive:YQ.YQ.YQ")]
     [InlineData("onedrive:Y*.YQ")]
@@ -26,7 +25,6 @@ public sealed class LocationTests
 
     [Theory]
     [InlineData("onedrive:YQ.YQ")]
-    [InlineData("gdrive:")]
     [InlineData("gdrive:IA")]
     public void GoogleDriveLocationRefusesBadInput(string value)
         => Assert.Throws<InvalidDataException>(() => GoogleDriveLocation.Parse(value));

@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using BelviFen.Core;
 using BelviFen.Storage.Chunk;
 using BelviFen.Storage.File;
@@ -30,16 +27,16 @@ public sealed class IscsiTargetEndToEndTests : IDisposable
         await using IBlockStorage storage = type == "File"
             ? new FileBlockStorage(Path.Combine(_root, "disk.img"), Size)
             : await ChunkBlockStorage.OpenAsync(new LocalChunkStore(Path.Combine(_root, "chunks")), Size, 1024 * 1024);
-        var options = new TargetOptions { Port = FreePort(), DeviceSerial = "DR" + Guid.NewGuid().ToString("N") };
+        var options = new TargetOptions { Port = TestTools.FreePort(), DeviceSerial = "DR" + Guid.NewGuid().ToString("N") };
         var lun = $"iscsi://127.0.0.1:{options.Port}/{options.TargetName}/0";
         using var cts = new CancellationTokenSource();
         var server = new IscsiTargetServer(options, storage, _ => { }).RunAsync(cts.Token);
         try
         {
-            Assert.Contains($"[{options.DeviceSerial}]", await RunAsync("iscsi-inq", "-e", "1", "-c", "128", lun));
-            Assert.Equal(Size.ToString(), (await RunAsync("iscsi-readcapacity16", "-s", lun)).Trim());
-            await RunAsync("iscsi-test-cu", "-t", "iSCSI.iSCSIResiduals.Read10Residuals", lun);
-            var io = await RunAsync("qemu-io", "-f", "raw", "-c", "write -P 0xab 4096 64k", "-c", "read -P 0xab 4096 64k", lun);
+            Assert.Contains($"[{options.DeviceSerial}]", await TestTools.RunAsync("iscsi-inq", "-e", "1", "-c", "128", lun));
+            Assert.Equal(Size.ToString(), (await TestTools.RunAsync("iscsi-readcapacity16", "-s", lun)).Trim());
+            await TestTools.RunAsync("iscsi-test-cu", "-t", "iSCSI.iSCSIResiduals.Read10Residuals", lun);
+            var io = await TestTools.RunAsync("qemu-io", "-f", "raw", "-c", "write -P 0xab 4096 64k", "-c", "read -P 0xab 4096 64k", lun);
             Assert.DoesNotContain("fail", io, StringComparison.OrdinalIgnoreCase);
         }
         finally
@@ -51,36 +48,5 @@ public sealed class IscsiTargetEndToEndTests : IDisposable
         var written = new byte[64 * 1024];
         await storage.ReadAsync(4096, written);
         Assert.All(written, b => Assert.Equal(0xab, b));
-    }
-
-    internal static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    private static async Task<string> RunAsync(string tool, params string[] arguments)
-    {
-        var start = new ProcessStartInfo(tool) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in arguments) start.ArgumentList.Add(argument);
-        using var process = Process.Start(start)!;
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var output = process.StandardOutput.ReadToEndAsync(timeout.Token);
-        var error = process.StandardError.ReadToEndAsync(timeout.Token);
-        try
-        {
-            await process.WaitForExitAsync(timeout.Token);
-        }
-        catch (OperationCanceledException)
-        {
-            process.Kill();
-            throw;
-        }
-        var text = await output + await error;
-        Assert.True(process.ExitCode == 0, $"{tool} exited with {process.ExitCode}: {text}");
-        return text;
     }
 }

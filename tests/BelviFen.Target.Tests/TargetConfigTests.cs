@@ -17,12 +17,12 @@ public sealed class TargetConfigTests : IDisposable
         Assert.Equal(1, exitCode);
         Assert.Contains("Nieobsługiwany Storage.Type 'Tape'", output);
 
-        (_, output) = await RunAsync($$"""{ "Port": {{IscsiTargetEndToEndTests.FreePort()}}, "Storage": { "Type": "File", "Path": "disk.img", "LogicalSize": 1048576 } }""");
+        (_, output) = await RunAsync($$"""{ "Port": {{TestTools.FreePort()}}, "Storage": { "Type": "File", "Path": "disk.img", "LogicalSize": 1048576 } }""");
         Assert.Contains("Backend plikowy", output);
         Assert.Equal(1048576, new FileInfo(Path.Combine(_root, "disk.img")).Length);
 
         (_, output) = await RunAsync($$"""
-            { "Port": {{IscsiTargetEndToEndTests.FreePort()}},
+            { "Port": {{TestTools.FreePort()}},
               "Storage": { "Type": "Chunk", "LogicalSize": 1048576, "ChunkSize": 65536, "ChunkStore": { "Type": "Local", "Path": "chunks" } } }
             """);
         Assert.Contains("Backend chunkowy: chunk=65536 B", output);
