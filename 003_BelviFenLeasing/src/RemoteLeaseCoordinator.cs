@@ -27,7 +27,7 @@ namespace BelviFen.Leasing
         private readonly RemoteLeaseOptions _options;
         private readonly Action<string> _log;
         private readonly TimeProvider _time;
-        private readonly CancellationTokenSource _stop = new();
+        private CancellationTokenSource _stop = new();
         private readonly SemaphoreSlim _gate = new(1, 1);
         private LeaseHandle _owned;
         private Task _renewer;
@@ -67,6 +67,9 @@ namespace BelviFen.Leasing
                     // changes cannot extend write rights.
                     _lastConfirmedTimestamp = _time.GetTimestamp();
                     SetState(OwnershipState.Owned);
+                    // A release cancelled the previous renewer's source; this acquisition gets a
+                    // new one.
+                    if (_stop.IsCancellationRequested) { _stop.Dispose(); _stop = new(); }
                     _renewer = Task.Run(() => RenewLoopAsync(_stop.Token));
                 }
                 catch
@@ -160,8 +163,8 @@ namespace BelviFen.Leasing
             {
                 while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
                 {
-                    // Release or loss ends the loop; it is never restarted, because _stop stays
-                    // cancelled.
+                    // Release or loss ends the loop; after a release the next acquire starts a new
+                    // one.
                     if (_owned is null || _state is OwnershipState.Releasing or OwnershipState.OwnershipLost) return;
                     SetState(OwnershipState.Renewing);
                     try
@@ -206,8 +209,8 @@ namespace BelviFen.Leasing
         }
         private async ValueTask StopRenewerAsync()
         {
-            // Cancelling is permanent for this instance; the renewer cannot be started again after
-            // release or dispose.
+            // After a release the next acquire starts a renewer with a new source; after dispose
+            // none is started.
             _stop.Cancel();
             if (_renewer is not null)
             {

@@ -30,23 +30,23 @@ public class RevisionedRemoteLeaseManager : IRemoteLeaseManager
     {
         var currentObject = await TryReadAsync(LeaseKey, cancellationToken).ConfigureAwait(false);
         var current = currentObject is null ? null : DeserializeLease(currentObject.Data);
+        if (current is not null) ValidateLease(current, diskId);
+
+        // The fence is reserved before the expiry check and the lease write, so a refused or
+        // lost takeover still consumes a number; tokens rise but may skip values.
+        var (fencingToken, serverNowUtc) = await ReserveFencingTokenAsync(diskId, cancellationToken).ConfigureAwait(false);
         if (current is not null)
         {
-            ValidateLease(current, diskId);
             // Expiry is measured from the server's modification time, not the ExpiresUtc written
-            // by the holder, so a skewed local clock cannot shorten or lengthen another owner's
-            // lease.
+            // by the holder, and compared with the server's time of the fence write, so a skewed
+            // local clock cannot shorten or lengthen another owner's lease.
             var authoritativeExpiry = currentObject!.Metadata.ServerModifiedUtc + _options.TimeToLive;
-            if (_time.GetUtcNow() < authoritativeExpiry)
+            if (serverNowUtc < authoritativeExpiry)
             {
                 _log?.Invoke($"lease conflict disk={diskId} owner={Short(current.InstallationId)} expires={authoritativeExpiry:O}");
                 throw new LeaseConflictException("Dysk jest aktualnie używany przez inną instalację BelviFen.", current, null);
             }
         }
-
-        // The fence is reserved before the lease write, so a takeover that then loses the CAS race
-        // still consumes a number; tokens rise but may skip values.
-        var fencingToken = await ReserveFencingTokenAsync(diskId, cancellationToken).ConfigureAwait(false);
         var now = _time.GetUtcNow();
         var lease = new RemoteLeaseDocument
         {
@@ -140,7 +140,7 @@ public class RevisionedRemoteLeaseManager : IRemoteLeaseManager
         return current is null ? null : ToHandle(DeserializeLease(current.Data), current.Metadata);
     }
 
-    private async ValueTask<long> ReserveFencingTokenAsync(Guid diskId, CancellationToken cancellationToken)
+    private async ValueTask<(long Token, DateTimeOffset ServerModifiedUtc)> ReserveFencingTokenAsync(Guid diskId, CancellationToken cancellationToken)
     {
         // Loops until a CAS succeeds; only write conflicts retry, while malformed or foreign fence
         // data throws.
@@ -154,12 +154,12 @@ public class RevisionedRemoteLeaseManager : IRemoteLeaseManager
                     // The first reservation for a disk yields 1, matching the rule that valid
                     // tokens are at least 1.
                     var fresh = new FencingState { DiskId = diskId, FencingToken = 1 };
-                    await _store.CreateIfAbsentAsync(
+                    var created = await _store.CreateIfAbsentAsync(
                         FenceKey,
                         JsonSerializer.SerializeToUtf8Bytes(fresh, JsonOptions),
                         cancellationToken).ConfigureAwait(false);
                     _log?.Invoke($"fencing token reserved disk={diskId} token={fresh.FencingToken}");
-                    return fresh.FencingToken;
+                    return (fresh.FencingToken, created.ServerModifiedUtc);
                 }
 
                 var state = JsonSerializer.Deserialize<FencingState>(current.Data, JsonOptions) ??
@@ -171,13 +171,13 @@ public class RevisionedRemoteLeaseManager : IRemoteLeaseManager
                 // checked makes a counter at long.MaxValue throw OverflowException rather than
                 // wrap to a negative token.
                 var next = state with { FencingToken = checked(state.FencingToken + 1) };
-                await _store.WriteIfRevisionAsync(
+                var written = await _store.WriteIfRevisionAsync(
                     FenceKey,
                     JsonSerializer.SerializeToUtf8Bytes(next, JsonOptions),
                     current.Metadata.Revision,
                     cancellationToken).ConfigureAwait(false);
                 _log?.Invoke($"fencing token reserved disk={diskId} token={next.FencingToken}");
-                return next.FencingToken;
+                return (next.FencingToken, written.ServerModifiedUtc);
             }
             catch (RemoteWriteConflictException)
             {

@@ -76,7 +76,7 @@ public sealed class EncryptedJsonCredentialVault : ICredentialVault
                 await SaveUnsafeAsync(document, cancellationToken).ConfigureAwait(false);
             // The legacy file is deleted too, so a later Retrieve cannot bring back a deleted
             // secret through migration.
-            if (_legacyDirectory is not null)
+            if (_legacyDirectory is not null && Directory.Exists(_legacyDirectory))
                 File.Delete(Path.Combine(_legacyDirectory, id + ".credential"));
         }
         finally { _gate.Release(); }

@@ -18,7 +18,7 @@ public sealed class RecoveryCacheArchiver
         if (disk.Provider is not StorageProvider.Dropbox and not StorageProvider.OneDrive)
             throw new InvalidOperationException("Recovery conflict archive jest dostępny tylko dla storage zdalnego.");
 
-        var cacheRoot = Path.GetFullPath(disk.CachePath);
+        var cacheRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(disk.CachePath));
         var activePath = Path.GetFullPath(Path.Combine(cacheRoot, disk.DiskId.ToString("D")));
         // The cache folder must sit directly under the cache root, using the platform's path case
         // rules, so the move below cannot reach outside it.

@@ -122,6 +122,9 @@ public sealed partial class ManagementDispatcher
         // changed. Disk edits made in the meantime are overwritten.
         var disks = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         EnsureProviderDisksUnmounted(disks, StorageProvider.OneDrive, "OneDrive");
+        // Snapshots for the catch block, as on the Dropbox path.
+        var previousProviders = await providers.LoadAsync(ct).ConfigureAwait(false);
+        var previousDisks = disks.ToList();
         var credential = await oneDriveOAuth.CompleteAsync(request.SessionId, callback, ct).ConfigureAwait(false);
         var credentialId = "onedrive-oauth-" + Guid.NewGuid().ToString("N");
         await credentials.StoreAsync(credentialId, credential.Serialize(), ct).ConfigureAwait(false);
@@ -148,8 +151,8 @@ public sealed partial class ManagementDispatcher
                     disks[index] = disks[index] with { CredentialId = credentialId };
             }
             await configurations.SaveAsync(disks, ct).ConfigureAwait(false);
-            // A failure here is caught by the catch below and deletes the new credential, even
-            // though providers and disks were already saved with it.
+            // A failure here is caught by the catch below, which binds the earlier account again
+            // before it deletes the new credential.
             if (old is not null &&
                 !string.Equals(old.CredentialId, credentialId, StringComparison.Ordinal))
                 await credentials.DeleteAsync(old.CredentialId, ct).ConfigureAwait(false);
@@ -169,8 +172,9 @@ public sealed partial class ManagementDispatcher
         }
         catch
         {
-            // Unlike the Dropbox path, nothing is restored here. If the failure comes after the
-            // provider or disk save, those lists may still reference this deleted credential id.
+            // As on the Dropbox path, the provider and disk lists are restored first, so neither
+            // references the deleted credential id.
+            await RestoreProviderBindingAsync(previousProviders, previousDisks).ConfigureAwait(false);
             await credentials.DeleteAsync(credentialId, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
@@ -247,6 +251,8 @@ public sealed partial class ManagementDispatcher
             throw new InvalidDataException("Callback Google OAuth jest nieprawidłowy.");
         var disks = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         EnsureProviderDisksUnmounted(disks, StorageProvider.GoogleDrive, "Google Drive");
+        var previousProviders = await providers.LoadAsync(ct).ConfigureAwait(false);
+        var previousDisks = disks.ToList();
         var credential = await googleDriveOAuth.CompleteAsync(request.SessionId, callback, ct).ConfigureAwait(false);
         var credentialId = "google-drive-oauth-" + Guid.NewGuid().ToString("N");
         await credentials.StoreAsync(credentialId, credential.Serialize(), ct).ConfigureAwait(false);
@@ -283,6 +289,7 @@ public sealed partial class ManagementDispatcher
         }
         catch
         {
+            await RestoreProviderBindingAsync(previousProviders, previousDisks).ConfigureAwait(false);
             await credentials.DeleteAsync(credentialId, CancellationToken.None).ConfigureAwait(false);
             throw;
         }

@@ -302,7 +302,7 @@ public sealed partial class ManagementDispatcher
         }
         catch (Exception ex)
         {
-            log.Write($"Dropbox credential binding rollback failed: {ex}");
+            log.Write($"Provider credential binding rollback failed: {ex}");
         }
     }
 

@@ -51,10 +51,10 @@ public sealed partial class ManagementDispatcher
                  && string.Equals(item.CredentialId, oldId, StringComparison.Ordinal))
                  && !providerEntries.Any(item => string.Equals(item.CredentialId, oldId, StringComparison.Ordinal)))
             {
-                // A failed delete of the old entry is ignored because the disk already uses the
-                // new credential; only an orphaned vault entry remains.
+                // A failed or cancelled delete of the old entry is ignored because the disk already
+                // uses the new credential; only an orphaned vault entry remains.
                 try { await credentials.DeleteAsync(oldId, ct).ConfigureAwait(false); }
-                catch (IOException) { }
+                catch { }
             }
             return account;
         }

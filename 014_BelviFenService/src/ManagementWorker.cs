@@ -32,21 +32,25 @@ public sealed class ManagementWorker(
         using var keepAlive = OperatingSystem.IsWindows() ? null : CreatePipe();
         while (!stoppingToken.IsCancellationRequested)
         {
-            var pipe = CreatePipe();
+            NamedPipeServerStream? pipe = null;
             try
             {
+                // Created inside the try: while every instance is taken by a client, creation
+                // throws and the loop waits for one to leave instead of ending.
+                pipe = CreatePipe();
                 await pipe.WaitForConnectionAsync(stoppingToken).ConfigureAwait(false);
                 _ = HandleAndDisposeAsync(pipe, stoppingToken);
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
-                await pipe.DisposeAsync().ConfigureAwait(false);
+                if (pipe is not null) await pipe.DisposeAsync().ConfigureAwait(false);
                 break;
             }
             catch (Exception ex)
             {
-                await pipe.DisposeAsync().ConfigureAwait(false);
                 log.Write($"Management IPC error: {ex}");
+                if (pipe is not null) await pipe.DisposeAsync().ConfigureAwait(false);
+                else await Task.Delay(TimeSpan.FromSeconds(1), stoppingToken).ConfigureAwait(false);
             }
         }
     }
@@ -68,10 +72,10 @@ public sealed class ManagementWorker(
         // Jawny SID, bez LocalAccountSid: interaktywny CreatorOwner nie mapuje się na pełne
         // prawa pipe listy ACL na Windows Server (Access denied 5 po połączeniu).
         var acl = new PipeSecurity();
+        // Clients may connect but not create instances, so no other process can serve this name.
         const PipeAccessRights ClientRights =
             PipeAccessRights.ReadData |
             PipeAccessRights.WriteData |
-            PipeAccessRights.CreateNewInstance |
             PipeAccessRights.ReadExtendedAttributes |
             PipeAccessRights.WriteExtendedAttributes |
             PipeAccessRights.ReadAttributes |

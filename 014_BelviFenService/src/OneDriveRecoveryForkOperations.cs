@@ -86,7 +86,7 @@ internal sealed class OneDriveRecoveryForkOperations(
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(100) };
         var copy = new OneDriveRecoveryCopy(http, _tokens.GetAsync, log);
         var providerProgress = progress is null ? null : new Progress<ProviderRecoveryCopyProgress>(value =>
-            progress.Report(new(RecoveryForkTransactionState.SnapshottingSource, value.ObjectsCompleted,
+            progress.Report(new(RecoveryForkTransactionState.CopyingInProvider, value.ObjectsCompleted,
                 value.ObjectsTotal, value.BytesCompleted, value.BytesTotal, "Kopiowanie danych wewnątrz OneDrive")));
         ProviderRecoveryCopyResult result;
         try

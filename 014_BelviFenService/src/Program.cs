@@ -24,7 +24,9 @@ var informationalVersion =
     ?? "unknown";
 // Location is empty for single-file publishes; the "unknown" fallback keeps the startup line from
 // failing.
-var fileVersion = FileVersionInfo.GetVersionInfo(entryAssembly.Location).FileVersion ?? "unknown";
+var fileVersion = (entryAssembly.Location.Length == 0
+    ? null
+    : FileVersionInfo.GetVersionInfo(entryAssembly.Location).FileVersion) ?? "unknown";
 log.Write(
     $"BelviFen Service starting version={informationalVersion} fileVersion={fileVersion}");
 

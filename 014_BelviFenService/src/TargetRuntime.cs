@@ -199,8 +199,16 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
         disk)))
       {
         cts.Cancel();
+        // The losing server is awaited before its storage goes; its remote lease stops renewing
+        // and runs out by its TTL.
+        await Task.WhenAny(server).ConfigureAwait(false);
         await storage.DisposeAsync().ConfigureAwait(false);
+        if (lease is not null)
+        {
+          await lease.DisposeAsync().ConfigureAwait(false);
+        }
         localLease.Dispose();
+        cts.Dispose();
         return;
       }
       EnsureHealthMonitorStarted();
@@ -439,6 +447,12 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
     catch (OperationCanceledException) when (running.Cancellation.IsCancellationRequested)
     {
     }
+    catch (TimeoutException)
+    {
+      // The disk is already out of the map: a server that has not stopped within 10 s does not
+      // keep its storage and leases from being released below.
+      log.Write($"Disk {id}: serwer iSCSI nie zatrzymał się w ciągu 10 s.");
+    }
     // The lease is released only when nothing is left dirty. Otherwise it is kept until its TTL
     // runs out, so no other holder can take over while unuploaded writes remain.
     if (running.Cache is not null && running.Lease is not null)
@@ -470,6 +484,11 @@ public sealed class TargetRuntime(ICredentialVault credentials, InstallationIden
 
   public async ValueTask DisposeAsync()
   {
+    // Program.cs registers the runtime under two types, so the container disposes it twice.
+    if (_healthMonitorCancellation.IsCancellationRequested)
+    {
+      return;
+    }
     // The keys are copied first because StopAsync removes entries during the loop.
     foreach (var id in _running.Keys.ToArray())
     {

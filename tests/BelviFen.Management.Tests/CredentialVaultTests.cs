@@ -28,6 +28,8 @@ public sealed class CredentialVaultTests : IDisposable
     public async Task StoresReadsBackAndDeletesWithoutKeepingTheSecretInClear()
     {
         var vault = new EncryptedJsonCredentialVault(_path, _legacy);
+        // On a fresh install neither the vault nor the legacy folder exists yet.
+        await vault.DeleteAsync("never-stored");
         await vault.StoreAsync("dropbox-1", "sekret-token");
 
         Assert.Equal("sekret-token", await new EncryptedJsonCredentialVault(_path, _legacy).RetrieveAsync("dropbox-1"));

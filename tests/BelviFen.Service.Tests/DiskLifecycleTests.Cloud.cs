@@ -18,6 +18,12 @@ public sealed partial class DiskLifecycleTests
         var listed = await _host.ListedAsync(provider);
         Assert.Equal((true, "Stand-in User", connected.CredentialId), (listed.IsConfigured, listed.Account, listed.CredentialId));
         Assert.Equal(connected.CredentialId, ((CloudProviderView)(await _host.DispatchAsync("TestConfigured" + ServiceTestHost.Name(provider), new { }))!).CredentialId);
+
+        // A sign-in whose disk save fails leaves the earlier account bound.
+        Directory.CreateDirectory(Path.Combine(_host.Root, "disks.json.tmp"));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _host.SignInAsync(provider));
+        Directory.Delete(Path.Combine(_host.Root, "disks.json.tmp"));
+        Assert.Equal(connected.CredentialId, ((CloudProviderView)(await _host.DispatchAsync("TestConfigured" + ServiceTestHost.Name(provider), new { }))!).CredentialId);
         Assert.Equal(true, await _host.DispatchAsync("Remove" + ServiceTestHost.Name(provider) + "Configuration", new { }));
         listed = await _host.ListedAsync(provider);
         Assert.Equal((false, null, null), (listed.IsConfigured, listed.Account, listed.CredentialId));

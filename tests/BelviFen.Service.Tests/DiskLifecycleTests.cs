@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using BelviFen.CloudStandIn;
 using BelviFen.Licensing.Client;
 using BelviFen.Management;
@@ -61,6 +62,30 @@ public sealed partial class DiskLifecycleTests : IAsyncLifetime
         Assert.Equal(ManagementOperationState.Failed, mount.State);
         Assert.Equal(LicenceApi.Refusal, mount.Message);
         Assert.Equal(DiskMountState.Unmounted, _host.Get<IDiskTargetRuntime>().GetStatus(disk.DiskId).MountState);
+    }
+
+    [Fact]
+    public async Task PipeAnswersAgainAfterEveryInstanceWasTakenByAnIdleClient()
+    {
+        var worker = new ManagementWorker(_host.Get<ManagementDispatcher>(), _host.Get<IDiskConfigurationStore>(),
+            _host.Get<DiskLifecycleCoordinator>(), _host.Get<LicenseCoordinator>(), _host.Get<RollingFileLog>());
+        await worker.StartAsync(CancellationToken.None);
+        var idle = new List<NamedPipeClientStream>();
+        for (var index = 0; index < 8; index++)
+        {
+            idle.Add(new NamedPipeClientStream(".", "BelviFen.Management"));
+            await idle[^1].ConnectAsync(5000);
+        }
+        await Task.Delay(TimeSpan.FromSeconds(1));
+        idle.ForEach(client => client.Dispose());
+
+        await using var pipe = new NamedPipeClientStream(".", "BelviFen.Management");
+        await pipe.ConnectAsync(5000);
+        using var reader = new StreamReader(pipe);
+        await using var writer = new StreamWriter(pipe) { AutoFlush = true };
+        await writer.WriteLineAsync("""{"operation":"ListDisks","payload":{}}""");
+        Assert.StartsWith("""{"success":true""", await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(15)));
+        await worker.StopAsync(CancellationToken.None);
     }
 
     /// <summary>qemu-io (Debian's qemu-utils and qemu-block-extra) runs the commands on the disk's LUN over iSCSI.</summary>

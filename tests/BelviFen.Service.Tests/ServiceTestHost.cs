@@ -58,7 +58,8 @@ internal sealed class ServiceTestHost : IAsyncDisposable
             new LicenseApiClient(new HttpClient { BaseAddress = new Uri(licensing.ApiBaseUrl!) }),
             new LicenseCertificateVerifier(licensing),
             ct => provider.GetRequiredService<InstallationIdentityStore>().GetOrCreateAsync(ct), log.Write));
-        services.AddSingleton<IDiskTargetRuntime, TargetRuntime>();
+        services.AddSingleton<TargetRuntime>();
+        services.AddSingleton<IDiskTargetRuntime>(provider => provider.GetRequiredService<TargetRuntime>());
         services.AddSingleton<IWindowsDiskManager>(new SafeWindowsDiskManager(new StandInWindowsDiskManager(log.Write)));
         services.AddSingleton(new DiskLifecycleOptions());
         services.AddSingleton<DiskLifecycleCoordinator>();

@@ -48,5 +48,29 @@ public sealed class DropboxStoreTests : IDisposable
 
         await Assert.ThrowsAsync<LeaseConflictException>(() =>
             new DropboxRemoteLeaseManager(second, options).AcquireAsync(diskId, Guid.NewGuid(), Guid.NewGuid()).AsTask());
+        // A clock running ahead of the server's does not make the live lease look expired.
+        await Assert.ThrowsAsync<LeaseConflictException>(() => new DropboxRemoteLeaseManager(second, options,
+            timeProvider: new ClockAhead(TimeSpan.FromMinutes(2))).AcquireAsync(diskId, Guid.NewGuid(), Guid.NewGuid()).AsTask());
+    }
+
+    [Fact]
+    public async Task CoordinatorRenewsAgainAfterAReleaseAndASecondAcquire()
+    {
+        var diskId = Guid.NewGuid();
+        var options = new RemoteLeaseOptions { TimeToLive = TimeSpan.FromSeconds(2), RenewInterval = TimeSpan.FromMilliseconds(200) };
+        await using var store = new DropboxChunkStore(DropboxStoredCredential.Developer("first"), "/disks/three");
+        await using var coordinator = new RemoteLeaseCoordinator(new DropboxRemoteLeaseManager(store, options), options);
+        await coordinator.AcquireAsync(diskId, Guid.NewGuid(), Guid.NewGuid());
+        await coordinator.ReleaseAsync();
+        await coordinator.AcquireAsync(diskId, Guid.NewGuid(), Guid.NewGuid());
+
+        await Task.Delay(TimeSpan.FromSeconds(3));
+        coordinator.EnsureLocalWriteAllowed();
+        await coordinator.ReleaseAsync();
+    }
+
+    private sealed class ClockAhead(TimeSpan by) : TimeProvider
+    {
+        public override DateTimeOffset GetUtcNow() => base.GetUtcNow() + by;
     }
 }
