@@ -97,6 +97,10 @@ public partial class AddDiskWindow : DXWindow
         await GuardAsync(LoadFoldersAsync);
     }
 
+    // Up, a new folder, browsing and typing all change the chosen folder, so each drops the
+    // inspection and Finish waits for the new folder to be inspected.
+    private void FolderPath_Changed(object sender, RoutedEventArgs e) { _inspection = null; FinishButton.IsEnabled = false; }
+
     private async void Up_Click(object sender, RoutedEventArgs e)
     {
         if (IsOpaqueCloudProvider)
