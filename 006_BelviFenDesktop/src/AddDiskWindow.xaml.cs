@@ -156,10 +156,10 @@ public partial class AddDiskWindow : DXWindow
     private async void Finish_Click(object sender, RoutedEventArgs e) => await GuardAsync(async () =>
     {
         if (_inspection is null) throw new InvalidOperationException(Localization.T("Najpierw sprawdź wybrany folder.", "Check the selected folder first."));
-        // The cast binds before the multiplication, so the fraction is cut off first: 2.7 GB
-        // becomes 2 * 1024^3 = 2147483648 bytes. checked makes an oversized product throw, and
-        // GuardAsync shows that throw as an error.
-        var cache = checked((long)Convert.ToDouble(CacheSize.Value) * 1024L * 1024L * 1024L);
+        // The GB value is scaled before the cast, so a fraction is kept: 1.5 GB becomes
+        // 1610612736 bytes. checked makes an oversized product throw, and GuardAsync shows that
+        // throw as an error.
+        var cache = checked((long)(Convert.ToDouble(CacheSize.Value) * 1024L * 1024L * 1024L));
         var letter = DriveLetter.SelectedItem!.ToString()![0];
         // A disk owned by another installation is never attached directly; it only gets a recovery
         // copy.
@@ -167,8 +167,8 @@ public partial class AddDiskWindow : DXWindow
         DiskConfiguration config;
         if (_inspection.Kind == FolderInspectionKind.Empty)
         {
-            // Same rule as the cache: the whole-GB part is taken, then scaled; 100 gives
-            // 107374182400 bytes.
+            // Unlike the cache, the whole-GB part is taken, then scaled, so the size stays a whole
+            // number of sectors; 100 gives 107374182400 bytes.
             var size = checked((long)Convert.ToDouble(LogicalSize.Value) * 1024L * 1024L * 1024L);
             config = await _client.SendAsync<CreateDiskRequest, DiskConfiguration>("CreateDisk", new CreateDiskRequest(DiskName.Text, Provider, CurrentPath(), size, cache, letter, AutoMount.IsChecked == true, null, _defaults.CachePath));
         }

@@ -24,10 +24,10 @@ public partial class EditDiskWindow : DevExpress.Xpf.Core.DXWindow
     {
         try
         {
-            // The fraction is dropped before multiplying, so 2.7 GB becomes 2 GiB; checked makes
-            // an overflow throw, which is caught and shown. The letter is the first character of
-            // the item, e.g. 'F' from "F:".
-            var request = new UpdateDiskRequest(_disk.DiskId, DiskName.Text, checked((long)Convert.ToDouble(CacheSize.Value) * 1024L * 1024 * 1024), DriveLetter.SelectedItem.ToString()![0], AutoMount.IsChecked == true);
+            // The GB value is scaled before the cast, so a fraction is kept: 2.5 GB becomes
+            // 2684354560 bytes; checked makes an overflow throw, which is caught and shown. The
+            // letter is the first character of the item, e.g. 'F' from "F:".
+            var request = new UpdateDiskRequest(_disk.DiskId, DiskName.Text, checked((long)(Convert.ToDouble(CacheSize.Value) * 1024L * 1024 * 1024)), DriveLetter.SelectedItem.ToString()![0], AutoMount.IsChecked == true);
             await _client.SendAsync<UpdateDiskRequest, DiskConfiguration>("UpdateDisk", request);
             base.DialogResult = true;
         }

@@ -848,7 +848,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             StartWithWindows.IsChecked == true,
             DefaultDriveLetter.SelectedItem?.ToString()?[0] ?? 'E',
             DefaultCachePath.Text,
-            checked((long)Convert.ToDouble(DefaultCacheLimit.Value) * 1024 * 1024 * 1024),
+            checked((long)(Convert.ToDouble(DefaultCacheLimit.Value) * 1024 * 1024 * 1024)),
             LogLevel.SelectedItem?.ToString() ?? "Information",
             "Zamknij tylko GUI");
         await DesktopSettingsStore.SaveAsync(settings);
