@@ -136,7 +136,9 @@ internal static class ServiceStartupCoordinator
     private static Task StartAndWaitAsync(ServiceController service, CancellationToken cancellationToken) =>
         Task.Run(() =>
         {
-            service.Start();
+            // A service already starting, e.g. right after logon, refuses another Start as
+            // already running, so only its end is waited for.
+            if (service.Status != ServiceControllerStatus.StartPending) service.Start();
             // Throws if the service is not Running within 20 seconds; the token only stops the
             // task before it begins, not the wait.
             service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(20));
