@@ -9,6 +9,7 @@ public partial class OperationProgressWindow : DXWindow
 {
     private readonly ManagementPipeClient _client;
     private readonly Guid _operationId;
+    private bool _closed;
 
     public OperationProgressWindow(ManagementPipeClient client, ManagementOperationProgress operation)
     {
@@ -31,15 +32,17 @@ public partial class OperationProgressWindow : DXWindow
         // Polling starts on Loaded, when the window is shown, so setting DialogResult later is
         // valid.
         Loaded += async (_, _) => await PollAsync();
+        // The title-bar close can end the dialog while the operation runs; polling stops with it.
+        Closed += (_, _) => _closed = true;
     }
 
     public ManagementOperationProgress? FinalProgress { get; private set; }
 
     private async Task PollAsync()
     {
-        // Polls every 350 ms until the state leaves Running or a request throws; either exit
-        // enables Close.
-        while (true)
+        // Polls every 350 ms until the state leaves Running, a request throws or the window is
+        // closed; the first two enable Close.
+        while (!_closed)
         {
             try
             {
@@ -51,9 +54,10 @@ public partial class OperationProgressWindow : DXWindow
                     FinalProgress = progress;
                     CloseButton.IsEnabled = true;
                     CancelButton.Visibility = Visibility.Collapsed;
-                    // Only Completed closes the window automatically; Failed and other end states
-                    // stay open so the user can read the steps and message.
-                    if (progress.State == ManagementOperationState.Completed) { await Task.Delay(450); DialogResult = true; }
+                    // Only Completed closes the window automatically, unless the user closed it
+                    // first; Failed and other end states stay open so the user can read the steps
+                    // and message.
+                    if (progress.State == ManagementOperationState.Completed) { await Task.Delay(450); if (!_closed) DialogResult = true; }
                     break;
                 }
             }
