@@ -756,6 +756,9 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
     /// </summary>
     private async Task CompleteAddAsync(Guid? diskId)
     {
+        // A timer refresh still in flight would make this one return at once with the old rows,
+        // so it is awaited first.
+        while (_refreshing) await Task.Delay(50);
         await RefreshAsync(silent: true);
         if (diskId is null) return;
         // The new disk is looked up in the grid's rows by id. If it is missing, SelectedDisk
