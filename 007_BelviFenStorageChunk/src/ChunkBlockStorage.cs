@@ -191,6 +191,7 @@ public sealed class ChunkBlockStorage : IBlockStorage, IAsyncDisposable
 
     private static Initialization OpenLocalSynchronously(string path, long logicalSize, int chunkSize, int sectorSize)
     {
+        ValidateGeometry(logicalSize, chunkSize, sectorSize);
         var store = new LocalChunkStore(path);
         try
         {

@@ -80,7 +80,10 @@ public sealed class IntegrityChunkStore : IRevisionedChunkStore, IRevisionMetada
     /// </summary>
     public async ValueTask DeleteIfRevisionAsync(string key,string expectedRevision,CancellationToken cancellationToken=default){EnsureRevisioned();await _revisioned!.DeleteIfRevisionAsync(key,expectedRevision,cancellationToken).ConfigureAwait(false);if(IsBlock(key)&&IsProtectionEnabled){var meta=await TryReadMetadataAsync(key,cancellationToken).ConfigureAwait(false);if(meta!=null)await _revisioned.DeleteIfRevisionAsync(MetadataKey(key),meta.Value.Object.Metadata.Revision,cancellationToken).ConfigureAwait(false);}}
     public IAsyncEnumerable<string> ListAsync(string prefix,CancellationToken cancellationToken=default)=>_inner.ListAsync(prefix,cancellationToken);
-    public async ValueTask<IntegrityScanReport> ScanAsync(IntegrityScanMode mode,Action<IntegrityScanProgress>? progress=null,CancellationToken cancellationToken=default){var started=DateTimeOffset.UtcNow;_health=DiskHealthState.Verifying;_log?.Invoke($"Integrity scan start disk={_diskId} mode={mode}");
+    public async ValueTask<IntegrityScanReport> ScanAsync(IntegrityScanMode mode,Action<IntegrityScanProgress>? progress=null,CancellationToken cancellationToken=default){var started=DateTimeOffset.UtcNow;var healthBefore=_health;_health=DiskHealthState.Verifying;_log?.Invoke($"Integrity scan start disk={_diskId} mode={mode}");
+    // A scan that ends early (cancelled, or a listing or write failed) puts back the health it found,
+    // unless a chunk failure has already marked it Critical.
+    try{
     var blocks=new HashSet<string>(StringComparer.Ordinal);
     await foreach(var key in _inner.ListAsync(BlocksPrefix,cancellationToken).ConfigureAwait(false)){if(IsBlock(key))blocks.Add(key);}
     var metadata=new HashSet<string>(StringComparer.Ordinal);
@@ -111,6 +114,7 @@ public sealed class IntegrityChunkStore : IRevisionedChunkStore, IRevisionMetada
     // protection is Active.
     _allocated=keys.Length;_verified=chunks-issues.Count;_corrupted=corruptedCount;_missing=missingCount;if(mode==IntegrityScanMode.Quick)_lastQuick=DateTimeOffset.UtcNow;else _lastFull=DateTimeOffset.UtcNow;_health=issues.Count==0?(_protection==IntegrityProtectionState.Active?DiskHealthState.Healthy:DiskHealthState.Unknown):DiskHealthState.Critical;_lastError=issues.FirstOrDefault()?.Message;
     await WriteStatusAsync(cancellationToken).ConfigureAwait(false);var report=new IntegrityScanReport(mode,issues.Count==0,chunks,actualBytes,corruptedCount,missingCount,unreadableCount,DateTimeOffset.UtcNow-started,DateTimeOffset.UtcNow,issues);_log?.Invoke($"Integrity scan end disk={_diskId} mode={mode} chunks={chunks} bytes={actualBytes} errors={issues.Count}");return report;}
+    catch{if(_health==DiskHealthState.Verifying)_health=healthBefore;throw;}}
     public async ValueTask DisposeAsync(){_metadataGate.Dispose();await _inner.DisposeAsync().ConfigureAwait(false);}
     /// <summary>
     /// Metadata and block presence must agree; either one alone is an integrity failure, not a

@@ -36,4 +36,22 @@ public sealed class LocalChunkStoreTests : IDisposable
         await store.DeleteAsync("manifest.json");
         Assert.False(await store.ExistsAsync("manifest.json"));
     }
+
+    [Theory]
+    [InlineData(1000)]
+    [InlineData(0)]
+    public void ThePathConstructorRefusesABadChunkSizeBeforeWritingAManifest(int chunkSize)
+    {
+        Assert.Throws<ArgumentOutOfRangeException>(() => new ChunkBlockStorage(_root, 1024 * 1024, chunkSize));
+        Assert.False(System.IO.File.Exists(Path.Combine(_root, "manifest.json")));
+    }
+
+    [Fact]
+    public async Task ACancelledScanLeavesHealthAsItWas()
+    {
+        await using var integrity = await IntegrityChunkStore.OpenAsync(new LocalChunkStore(_root), Guid.NewGuid());
+        await integrity.WriteAsync("blocks/0000000000000000.blk", new byte[] { 1 });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(async () => await integrity.ScanAsync(IntegrityScanMode.Initialize, cancellationToken: new CancellationToken(true)));
+        Assert.Equal(DiskHealthState.Unknown, integrity.GetIntegrityStatus().Health);
+    }
 }
