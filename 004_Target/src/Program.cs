@@ -54,11 +54,14 @@ try
             : $"Backend plikowy: {((FileBlockStorage)deviceStorage).Path}");
         using CancellationTokenSource operatorCommandsCancellation =
             CancellationTokenSource.CreateLinkedTokenSource(shutdown.Token);
-        // Operator commands are started only for chunk storage, and nothing awaits their task.
+        // Held by a running flush-remote; taken below before the storage is disposed.
+        using SemaphoreSlim operatorFlush = new(1, 1);
+        // Operator commands are started only for chunk storage, and nothing awaits their task: the
+        // console read it waits in does not end on cancellation.
         if (deviceStorage is ChunkBlockStorage operatorStorage)
         {
             _ = Task.Run(
-                () => RunOperatorCommandsAsync(operatorStorage, Log, operatorCommandsCancellation.Token),
+                () => RunOperatorCommandsAsync(operatorStorage, operatorFlush, Log, operatorCommandsCancellation.Token),
                 operatorCommandsCancellation.Token);
         }
 
@@ -69,8 +72,9 @@ try
         finally
         {
             // This stops the console reader on any server exit, including a failure, not only on
-            // Ctrl+C.
+            // Ctrl+C, and waits for a flush-remote still running.
             operatorCommandsCancellation.Cancel();
+            await operatorFlush.WaitAsync();
         }
     }
     Log("Target zatrzymany.");
@@ -85,7 +89,7 @@ static void Log(string text) => Console.WriteLine($"[{DateTimeOffset.Now:yyyy-MM
 
 // Runs until cancellation or end of standard input; a redirected or closed stdin makes
 // ReadLineAsync return null.
-static async Task RunOperatorCommandsAsync(ChunkBlockStorage storage, Action<string> log, CancellationToken cancellationToken)
+static async Task RunOperatorCommandsAsync(ChunkBlockStorage storage, SemaphoreSlim flush, Action<string> log, CancellationToken cancellationToken)
 {
     log("Polecenia operatora: 'status', 'flush-remote'.");
     while (!cancellationToken.IsCancellationRequested)
@@ -109,6 +113,7 @@ static async Task RunOperatorCommandsAsync(ChunkBlockStorage storage, Action<str
                 log($"Remote sync: Dirty={storage.DirtyChunkCount}");
                 break;
             case "flush-remote":
+                await flush.WaitAsync(cancellationToken).ConfigureAwait(false);
                 try
                 {
                     log($"Remote flush start: Dirty={storage.DirtyChunkCount}");
@@ -120,6 +125,10 @@ static async Task RunOperatorCommandsAsync(ChunkBlockStorage storage, Action<str
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     log($"Remote flush failed: {ex.GetType().Name}: {ex.Message}; Dirty={storage.DirtyChunkCount}");
+                }
+                finally
+                {
+                    flush.Release();
                 }
                 break;
             // Blank lines are ignored without a warning.

@@ -512,6 +512,9 @@ internal sealed class IscsiConnection(
         // Function values 5 to 7 answer "complete"; every other function answers with code 5.
         b[2] = function is 5 or 6 or 7
             ? (byte)0 : (byte)5;
+        // A reset answered "complete" also ends the writes still waiting for Data-Out, so their
+        // slots and task tags are free again.
+        if (b[2] == 0) _writes.Clear();
         IscsiPdu.WriteUInt32(b, 16, req.InitiatorTaskTag);
         Sequence(b, true);
         await IscsiPduCodec.WriteAsync(_stream, b, ReadOnlyMemory<byte>.Empty, ct);
