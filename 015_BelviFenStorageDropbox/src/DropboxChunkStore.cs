@@ -103,6 +103,8 @@ public sealed class DropboxChunkStore
             null,
             token => _transport.DownloadAsync(GetDropboxPath(key), token),
             cancellationToken).ConfigureAwait(false);
+        // The size is known only once downloaded, so GET counts its bytes here.
+        Interlocked.Add(ref _bytesDownloaded, value.Data.Length);
 
         // Verification is skipped when the server returns no content hash. Otherwise a mismatch
         // fails the read instead of returning corrupted data.
@@ -165,6 +167,7 @@ public sealed class DropboxChunkStore
             null,
             token => _transport.DownloadAsync(GetDropboxPath(key), token),
             cancellationToken).ConfigureAwait(false);
+        Interlocked.Add(ref _bytesDownloaded, value.Data.Length);
 
         ValidateDownloadedHash(key, value);
         // The size comes from the downloaded byte count, not from server metadata.
@@ -427,6 +430,7 @@ public sealed class DropboxChunkStore
             null,
             token => _transport.DownloadRevisionAsync(revision, token),
             cancellationToken).ConfigureAwait(false);
+        Interlocked.Add(ref _bytesDownloaded, value.Data.Length);
         ValidateDownloadedHash(key, value);
         // The downloaded data must belong to the requested revision. Otherwise the bytes would be
         // attributed to the wrong version.

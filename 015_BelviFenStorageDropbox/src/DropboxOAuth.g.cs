@@ -20,6 +20,7 @@ public sealed class DropboxPkceSession
     private readonly string _appKey;
     private readonly string _state;
     private readonly Uri _redirectUri;
+    private readonly TimeProvider _timeProvider;
     private readonly global::Dropbox.Api.PKCEOAuthFlow _flow = new();
     private static readonly string[] RequiredScopes =
     [
@@ -48,7 +49,8 @@ public sealed class DropboxPkceSession
             _state,
             tokenAccessType: global::Dropbox.Api.TokenAccessType.Offline,
             scopeList: RequiredScopes);
-        var now = (timeProvider ?? TimeProvider.System).GetUtcNow();
+        _timeProvider = timeProvider ?? TimeProvider.System;
+        var now = _timeProvider.GetUtcNow();
         Start = new DropboxOAuthStart(Guid.NewGuid().ToString("N"), authorizationUri, redirectUri, now.AddMinutes(10));
     }
 
@@ -56,7 +58,7 @@ public sealed class DropboxPkceSession
 
     public async Task<DropboxOAuthResult> CompleteAsync(Uri callbackUri, CancellationToken cancellationToken = default)
     {
-        if (DateTimeOffset.UtcNow >= Start.ExpiresUtc)
+        if (_timeProvider.GetUtcNow() >= Start.ExpiresUtc)
         {
             throw new TimeoutException("Sesja Dropbox OAuth wygasła.");
         }

@@ -434,8 +434,8 @@ internal sealed class DropboxSdkTransport : IDropboxTransport, IAsyncDisposable
         }
 
         // When the caller has not cancelled, a TaskCanceledException here comes from the client's
-        // own timeout. It is reported as a transient network failure, unlike the non-transient
-        // HttpRequestException and IOException below.
+        // own timeout. It is reported as a network failure with IsTimeout set, unlike the
+        // HttpRequestException and IOException below; callers retry both kinds.
         if (exception is TaskCanceledException)
         {
             return new ChunkStoreNetworkException(
