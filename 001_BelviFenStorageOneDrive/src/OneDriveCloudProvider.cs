@@ -9,6 +9,7 @@ public sealed class OneDriveCloudProvider:ICloudProvider,IAsyncDisposable
 {
     public const string Id="onedrive";
     private readonly OneDriveVersionedObjectStore _store;
+    private readonly HttpClient _recoveryHttp=new(){Timeout=TimeSpan.FromSeconds(100)};
     public string ProviderId=>Id;
     public string DisplayName=>"Microsoft OneDrive";
     public ProviderCapabilities Capabilities{get;}=new(
@@ -35,7 +36,7 @@ public sealed class OneDriveCloudProvider:ICloudProvider,IAsyncDisposable
         var tokens=new OneDriveAccessTokenProvider(credential);
         // Recovery copies get their own client with a 100 second timeout, longer than the 60
         // seconds used for token and browser calls.
-        RecoveryCopy=new OneDriveRecoveryCopy(new HttpClient{Timeout=TimeSpan.FromSeconds(100)},tokens.GetAsync,log);
+        RecoveryCopy=new OneDriveRecoveryCopy(_recoveryHttp,tokens.GetAsync,log);
     }
-    public ValueTask DisposeAsync()=>_store.DisposeAsync();
+    public ValueTask DisposeAsync(){_recoveryHttp.Dispose();return _store.DisposeAsync();}
 }
