@@ -9,6 +9,7 @@ public sealed class OneDriveCloudProvider:ICloudProvider,IAsyncDisposable
 {
     public const string Id="onedrive";
     private readonly OneDriveVersionedObjectStore _store;
+    private readonly OneDriveProviderBrowser _browser;
     private readonly HttpClient _recoveryHttp=new(){Timeout=TimeSpan.FromSeconds(100)};
     public string ProviderId=>Id;
     public string DisplayName=>"Microsoft OneDrive";
@@ -25,7 +26,7 @@ public sealed class OneDriveCloudProvider:ICloudProvider,IAsyncDisposable
     {
         _store=new OneDriveVersionedObjectStore(credential,rootOpaqueId,log);
         ObjectStore=_store;
-        Browser=new OneDriveProviderBrowser(credential,log:log);
+        Browser=_browser=new OneDriveProviderBrowser(credential,log:log);
         Authentication=new OneDriveProviderAuthentication(credential);
         // Shared locking always fails here, so callers cannot rely on a remote lease and must use
         // another form of ownership.
@@ -38,5 +39,5 @@ public sealed class OneDriveCloudProvider:ICloudProvider,IAsyncDisposable
         // seconds used for token and browser calls.
         RecoveryCopy=new OneDriveRecoveryCopy(_recoveryHttp,tokens.GetAsync,log);
     }
-    public ValueTask DisposeAsync(){_recoveryHttp.Dispose();return _store.DisposeAsync();}
+    public async ValueTask DisposeAsync(){_recoveryHttp.Dispose();await _browser.DisposeAsync().ConfigureAwait(false);await _store.DisposeAsync().ConfigureAwait(false);}
 }
