@@ -9,6 +9,8 @@ public sealed class OneDriveCloudProvider:ICloudProvider,IAsyncDisposable
 {
     public const string Id="onedrive";
     private readonly OneDriveVersionedObjectStore _store;
+    private readonly OneDriveProviderBrowser _browser;
+    private readonly HttpClient _recoveryHttp=new(){Timeout=TimeSpan.FromSeconds(100)};
     public string ProviderId=>Id;
     public string DisplayName=>"Microsoft OneDrive";
     public ProviderCapabilities Capabilities{get;}=new(
@@ -24,7 +26,7 @@ public sealed class OneDriveCloudProvider:ICloudProvider,IAsyncDisposable
     {
         _store=new OneDriveVersionedObjectStore(credential,rootOpaqueId,log);
         ObjectStore=_store;
-        Browser=new OneDriveProviderBrowser(credential,log:log);
+        Browser=_browser=new OneDriveProviderBrowser(credential,log:log);
         Authentication=new OneDriveProviderAuthentication(credential);
         // Shared locking always fails here, so callers cannot rely on a remote lease and must use
         // another form of ownership.
@@ -35,7 +37,7 @@ public sealed class OneDriveCloudProvider:ICloudProvider,IAsyncDisposable
         var tokens=new OneDriveAccessTokenProvider(credential);
         // Recovery copies get their own client with a 100 second timeout, longer than the 60
         // seconds used for token and browser calls.
-        RecoveryCopy=new OneDriveRecoveryCopy(new HttpClient{Timeout=TimeSpan.FromSeconds(100)},tokens.GetAsync,log);
+        RecoveryCopy=new OneDriveRecoveryCopy(_recoveryHttp,tokens.GetAsync,log);
     }
-    public ValueTask DisposeAsync()=>_store.DisposeAsync();
+    public async ValueTask DisposeAsync(){_recoveryHttp.Dispose();await _browser.DisposeAsync().ConfigureAwait(false);await _store.DisposeAsync().ConfigureAwait(false);}
 }
