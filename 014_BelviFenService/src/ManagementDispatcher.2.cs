@@ -122,7 +122,8 @@ public sealed partial class ManagementDispatcher
         // changed. Disk edits made in the meantime are overwritten.
         var disks = (await configurations.LoadAsync(ct).ConfigureAwait(false)).ToList();
         EnsureProviderDisksUnmounted(disks, StorageProvider.OneDrive, "OneDrive");
-        // Snapshots for the catch block, as on the Dropbox path.
+        // Read once, as on the Dropbox path: the new lists are built from these and the catch
+        // block restores them.
         var previousProviders = await providers.LoadAsync(ct).ConfigureAwait(false);
         var previousDisks = disks.ToList();
         var credential = await oneDriveOAuth.CompleteAsync(request.SessionId, callback, ct).ConfigureAwait(false);
@@ -134,7 +135,7 @@ public sealed partial class ManagementDispatcher
             // memory only, and the stored copy is the one written just above.
             var tokens = new OneDriveAccessTokenProvider(credential);
             await tokens.GetAsync(ct).ConfigureAwait(false);
-            var all = (await providers.LoadAsync(ct).ConfigureAwait(false)).ToList();
+            var all = previousProviders.ToList();
             var old = all.SingleOrDefault(item => item.Provider == StorageProvider.OneDrive);
             all.RemoveAll(item => item.Provider == StorageProvider.OneDrive);
             all.Add(new ProviderConfiguration(
@@ -264,7 +265,7 @@ public sealed partial class ManagementDispatcher
             // that a token can be issued.
             await using (var browser = new GoogleDriveProviderBrowser(credential, log: log.Write))
                 await browser.ListFoldersAsync(null, ct).ConfigureAwait(false);
-            var all = (await providers.LoadAsync(ct).ConfigureAwait(false)).ToList();
+            var all = previousProviders.ToList();
             var old = all.SingleOrDefault(item => item.Provider == StorageProvider.GoogleDrive);
             all.RemoveAll(item => item.Provider == StorageProvider.GoogleDrive);
             all.Add(new ProviderConfiguration(
