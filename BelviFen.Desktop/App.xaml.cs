@@ -18,7 +18,7 @@ public partial class App : Application
 
         // Elevated helper mode runs the service start and exits with its result code, with no
         // splash or window.
-        if (e.Args.Contains("--start-service-elevated", StringComparer.OrdinalIgnoreCase))
+        if (e.Args.Contains(ServiceStartupCoordinator.ElevatedHelperArgument, StringComparer.OrdinalIgnoreCase))
         {
             Shutdown(await ServiceStartupCoordinator.RunElevatedHelperAsync());
             return;
