@@ -75,8 +75,7 @@ public partial class AddDiskWindow : DXWindow
 
     private async Task LoadFoldersAsync()
     {
-        var selected = FoldersList;
-        selected.ItemsSource = await _client.SendAsync<object, BelviFen.Management.DropboxFolderView[]>(Provider == BelviFen.Management.StorageProvider.OneDrive ? "ListOneDriveFolders" : Provider == BelviFen.Management.StorageProvider.GoogleDrive ? "ListGoogleDriveFolders" : "ListDropboxFolders", new { path = CurrentPath() });
+        FoldersList.ItemsSource = await _client.SendAsync<object, BelviFen.Management.DropboxFolderView[]>(Provider == BelviFen.Management.StorageProvider.OneDrive ? "ListOneDriveFolders" : Provider == BelviFen.Management.StorageProvider.GoogleDrive ? "ListGoogleDriveFolders" : "ListDropboxFolders", new { path = CurrentPath() });
     }
 
     private async void Folder_DoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -133,8 +132,7 @@ public partial class AddDiskWindow : DXWindow
     {
         // The result decides what Finish does: create on an empty folder, attach, or recover.
         // Other data in the folder disables Finish.
-        var inspection = await _client.SendAsync<object, FolderInspection>("InspectFolder", new { provider = Provider, path = CurrentPath() });
-        _inspection = inspection;
+        _inspection = await _client.SendAsync<object, FolderInspection>("InspectFolder", new { provider = Provider, path = CurrentPath() });
         switch (_inspection.Kind)
         {
             case FolderInspectionKind.Empty:

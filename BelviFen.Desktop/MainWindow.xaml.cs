@@ -193,11 +193,9 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             // the later panels keep their previous values and the status line reports that the
             // service is unavailable.
             await RefreshProvidersAsync();
-            var diagnostics = await _client.SendAsync<object, DiagnosticsSnapshot>("GetDiagnostics", new());
-            _diagnostics = diagnostics;
+            _diagnostics = await _client.SendAsync<object, DiagnosticsSnapshot>("GetDiagnostics", new());
             RenderDiagnostics(_diagnostics);
-            var license = await _client.SendAsync<object, LicenseStatusView>("GetLicenseStatus", new());
-            _licenseStatus = license;
+            _licenseStatus = await _client.SendAsync<object, LicenseStatusView>("GetLicenseStatus", new());
             RenderLicense(_licenseStatus);
             // Localization is applied again after the freshly built content has been assigned to
             // the controls.
@@ -396,8 +394,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             SetLicenseBusy(true);
             try
             {
-                var status = await _client.SendAsync<object, LicenseStatusView>("RefreshLicense", new());
-                _licenseStatus = status;
+                _licenseStatus = await _client.SendAsync<object, LicenseStatusView>("RefreshLicense", new());
                 RenderLicense(_licenseStatus);
             }
             finally { SetLicenseBusy(false); }
@@ -419,8 +416,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             SetLicenseBusy(true);
             try
             {
-                var status = await _client.SendAsync<ActivateLicenseRequest, LicenseStatusView>("ActivateLicense", new(pasted));
-                _licenseStatus = status;
+                _licenseStatus = await _client.SendAsync<ActivateLicenseRequest, LicenseStatusView>("ActivateLicense", new(pasted));
                 // The password box is cleared only after the service has accepted the key. If
                 // activation fails, the exception skips this line and the key stays in the box for
                 // another try.
@@ -485,8 +481,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
                 // The status is read again after deactivating, so the view shows what the service
                 // now reports rather than a state assumed by this window.
                 await _client.SendAsync<object, bool>("DeactivateLicense", new());
-                var status = await _client.SendAsync<object, LicenseStatusView>("GetLicenseStatus", new());
-                _licenseStatus = status;
+                _licenseStatus = await _client.SendAsync<object, LicenseStatusView>("GetLicenseStatus", new());
                 RenderLicense(_licenseStatus);
                 DXMessageBox.Show(Localization.T("Urządzenie zostało dezaktywowane.", "The device has been deactivated."), "BelviFen", MessageBoxButton.OK, MessageBoxImage.Information);
             }
@@ -670,7 +665,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             if (decision == MessageBoxResult.Yes) { Disconnect_Click(this, new RoutedEventArgs()); return; }
             if (decision != MessageBoxResult.No) return;
             // A forced disconnect runs only after the user explicitly chooses No.
-            var result = await _client.SendAsync<object, DisconnectResult>("Unmount", new { SelectedDisk.Configuration.DiskId, DisconnectAnyway = true });
+            await _client.SendAsync<object, DisconnectResult>("Unmount", new { SelectedDisk.Configuration.DiskId, DisconnectAnyway = true });
         }
         await RefreshAsync(silent: true);
     });
