@@ -29,7 +29,7 @@ public partial class AddDiskWindow : DXWindow
         DriveLetter.ItemsSource = Enumerable.Range(68, 23).Select(value => $"{(char)value}:").ToArray();
         DriveLetter.SelectedItem = $"{_defaults.DefaultDriveLetter}:";
         // Settings hold bytes and the box shows GB, so 2147483648 bytes is displayed as 2.
-        CacheSize.Value = (decimal)_defaults.CacheLimitBytes / 1024m / 1024m / 1024m;
+        CacheSize.Value = _defaults.CacheLimitBytes / 1024m / 1024m / 1024m;
         // Provider data is loaded once the window is shown. GuardAsync turns pipe errors into an
         // error box and keeps them from escaping the async lambda.
         Loaded += async (_, _) => await GuardAsync(InitializeProviderAsync);
@@ -141,7 +141,7 @@ public partial class AddDiskWindow : DXWindow
             case FolderInspectionKind.ExistingDisk:
                 // The size of an existing disk comes from its manifest and is locked, since
                 // attaching cannot change it.
-                var manifest = _inspection.Manifest!; LogicalSize.Value = (decimal)manifest.LogicalSize / 1024m / 1024m / 1024m; LogicalSize.IsEnabled = false;
+                var manifest = _inspection.Manifest!; LogicalSize.Value = manifest.LogicalSize / 1024m / 1024m / 1024m; LogicalSize.IsEnabled = false;
                 InspectionStatus.Text = $"{Localization.T("Znaleziono istniejący dysk BelviFen", "Existing BelviFen disk found")}\nDisk ID: {manifest.DiskId}\n{Localization.T("Rozmiar", "Size")}: {MainWindow.Size(manifest.LogicalSize)}\nChunk: {MainWindow.Size(manifest.ChunkSize)}\n{Localization.T("Sektor", "Sector")}: {manifest.SectorSize}\nFormat: {manifest.FormatVersion}" +
                     (_inspection.RequiresRecoveryFork ? Localization.T("\n\nDysk należy do innej instalacji. Bezpośrednie montowanie jest zablokowane. BelviFen może utworzyć niezależną, zweryfikowaną kopię dla tego komputera. Oryginał pozostanie bez zmian.", "\n\nThe disk belongs to another installation. Direct connection is blocked. BelviFen can create an independent, verified copy for this computer. The source remains unchanged.") : string.Empty);
                 FinishButton.Content = _inspection.RequiresRecoveryFork ? Localization.T("Odzyskaj na tym komputerze", "Recover on this computer") : Localization.T("Podłącz istniejący dysk", "Connect existing disk"); FinishButton.IsEnabled = true; break;

@@ -29,7 +29,7 @@ public partial class EditDiskWindow : DevExpress.Xpf.Core.DXWindow
             // letter is the first character of the item, e.g. 'F' from "F:".
             var request = new UpdateDiskRequest(_disk.DiskId, DiskName.Text, checked((long)(Convert.ToDouble(CacheSize.Value) * 1024L * 1024 * 1024)), DriveLetter.SelectedItem.ToString()![0], AutoMount.IsChecked == true);
             await _client.SendAsync<UpdateDiskRequest, DiskConfiguration>("UpdateDisk", request);
-            base.DialogResult = true;
+            DialogResult = true;
         }
         catch (Exception ex) { MainWindow.ShowError(ex); }
     }
