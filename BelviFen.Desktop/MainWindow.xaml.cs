@@ -54,8 +54,8 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             Localization.T("Zsynchronizowany", "Synchronized");
         public string Dirty => $"{Status.DirtyChunks} / {MainWindow.Size(Status.DirtyBytes)}";
         public string Cache => MainWindow.Size(Status.CacheSizeBytes) + " / " + MainWindow.Size(Status.CacheLimitBytes);
-        public string Health => MainWindow.PolishHealth(Status.Health);
-        public string Integrity => MainWindow.PolishIntegrity(Status.IntegrityProtection);
+        public string Health => MainWindow.HealthText(Status.Health);
+        public string Integrity => MainWindow.IntegrityText(Status.IntegrityProtection);
         /// <summary>
         /// The last full scan is shown in preference to the last quick scan. The dash appears only
         /// when neither scan has run.
@@ -79,7 +79,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
             Stan zdrowia: {Health}
             Integralność: {Integrity}
             Chmura: {Cloud}
-            Ownership: {MainWindow.PolishOwnership(Status.Ownership)}
+            Ownership: {MainWindow.OwnershipText(Status.Ownership)}
             Lease ID: {Status.LeaseId?.ToString("N")[..8] ?? "—"}
             Fencing token: {Status.FencingToken?.ToString() ?? "—"}
             Lease expires: {Status.LeaseExpires?.ToLocalTime().ToString("G") ?? "—"}
@@ -228,7 +228,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         // The status text uses the service status only when the provider reports IsConfigured. A
         // provider that is missing from the list is shown the same way as one that is not
         // configured.
-        DropboxStatus.Text = "Stan: " + (dropbox?.IsConfigured == true ? PolishProviderStatus(dropbox.Status) : "Nie skonfigurowano");
+        DropboxStatus.Text = "Stan: " + (dropbox?.IsConfigured == true ? ProviderStatusText(dropbox.Status) : "Nie skonfigurowano");
         DropboxStatus.Foreground = dropbox?.IsConfigured == true ? Brushes.SeaGreen : Brushes.DarkOrange;
         DropboxAccount.Text = dropbox?.Account is null
             ? ""
@@ -239,14 +239,14 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         DisconnectDropboxButton.IsEnabled = dropbox?.IsConfigured == true;
         RenderProviderPolicy(dropbox, DropboxAdvantages, DropboxLimitations, DropboxRecovery);
 
-        OneDriveStatus.Text = "Stan: " + (oneDrive?.IsConfigured == true ? PolishProviderStatus(oneDrive.Status) : "Nie skonfigurowano");
+        OneDriveStatus.Text = "Stan: " + (oneDrive?.IsConfigured == true ? ProviderStatusText(oneDrive.Status) : "Nie skonfigurowano");
         OneDriveStatus.Foreground = oneDrive?.IsConfigured == true ? Brushes.SeaGreen : Brushes.DarkOrange;
         OneDriveAccount.Text = oneDrive?.Account is null ? "" : "Konto: " + oneDrive.Account;
         ConfigureOneDriveButton.Content = oneDrive?.IsConfigured == true ? Localization.T("Połącz ponownie", "Reconnect") : Localization.T("Połącz z OneDrive", "Connect to OneDrive");
         DisconnectOneDriveButton.IsEnabled = oneDrive?.IsConfigured == true;
         RenderProviderPolicy(oneDrive, OneDriveAdvantages, OneDriveLimitations, OneDriveRecovery);
 
-        GoogleDriveStatus.Text = "Stan: " + (googleDrive?.IsConfigured == true ? PolishProviderStatus(googleDrive.Status) : "Nie skonfigurowano");
+        GoogleDriveStatus.Text = "Stan: " + (googleDrive?.IsConfigured == true ? ProviderStatusText(googleDrive.Status) : "Nie skonfigurowano");
         GoogleDriveStatus.Foreground = googleDrive?.IsConfigured == true ? Brushes.SeaGreen : Brushes.DarkOrange;
         GoogleDriveAccount.Text = googleDrive?.Account is null ? "" : "Konto: " + googleDrive.Account;
         ConfigureGoogleDriveButton.Content = googleDrive?.IsConfigured == true ? Localization.T("Połącz ponownie", "Reconnect") : Localization.T("Połącz z Google Drive", "Connect to Google Drive");
@@ -273,22 +273,22 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
 
     private void RenderDiagnostics(DiagnosticsSnapshot value)
     {
-        DiagService.Text = PolishService(value.BelviFenService);
-        DiagIscsi.Text = PolishService(value.IscsiService);
+        DiagService.Text = ServiceStatusText(value.BelviFenService);
+        DiagIscsi.Text = ServiceStatusText(value.IscsiService);
         DiagTarget.Text = value.TargetStatus;
-        DiagDropbox.Text = PolishProviderStatus(value.DropboxStatus);
+        DiagDropbox.Text = ProviderStatusText(value.DropboxStatus);
         DiagCachePath.Text = string.IsNullOrWhiteSpace(value.CachePath) ? "—" : value.CachePath;
         DiagCacheUsage.Text = Size(value.CacheUsageBytes) + " / " + Size(value.CacheLimitBytes);
         DiagDirty.Text = $"{value.DirtyChunks} / {Size(value.DirtyBytes)}";
         DiagLastSync.Text = value.LastSync?.ToLocalTime().ToString("g") ?? "—";
-        DiagOwnership.Text = PolishOwnership(value.Ownership);
+        DiagOwnership.Text = OwnershipText(value.Ownership);
         DiagLeaseId.Text = value.LeaseId ?? "—";
         DiagFencingToken.Text = value.FencingToken?.ToString() ?? "—";
         DiagLastRenew.Text = value.LastLeaseRenew?.ToLocalTime().ToString("G") ?? "—";
         DiagLeaseExpires.Text = value.LeaseExpires?.ToLocalTime().ToString("G") ?? "—";
 
-        DiagHealth.Text = PolishHealth(value.Health);
-        DiagIntegrity.Text = PolishIntegrity(value.IntegrityProtection);
+        DiagHealth.Text = HealthText(value.Health);
+        DiagIntegrity.Text = IntegrityText(value.IntegrityProtection);
         DiagChunks.Text = $"{value.AllocatedChunks} / {value.VerifiedChunks}";
         DiagIntegrityFailures.Text = $"{value.CorruptedChunks} / {value.MissingChunks}";
         DiagLastQuickScan.Text = value.LastQuickScan?.ToLocalTime().ToString("G") ?? "—";
@@ -907,14 +907,14 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
     /// <summary>
     /// Service names are compared ignoring case. Any other status text is passed through unchanged.
     /// </summary>
-    private static string PolishService(string status) => status switch
+    private static string ServiceStatusText(string status) => status switch
     {
         var value when value.Equals("Uruchomiona", StringComparison.OrdinalIgnoreCase) => Localization.T("Uruchomiona", "Running"),
         var value when value.Equals("Stopped", StringComparison.OrdinalIgnoreCase) => Localization.T("Zatrzymana", "Stopped"),
         _ => status
     };
 
-    private static string PolishProviderStatus(string status) => status switch
+    private static string ProviderStatusText(string status) => status switch
     {
         "Połączono" => Localization.T("Połączono", "Connected"),
         "Nie skonfigurowano" => Localization.T("Nie skonfigurowano", "Not configured"),
@@ -922,7 +922,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         _ => status
     };
 
-    private static string PolishOwnership(OwnershipState state) => state switch
+    private static string OwnershipText(OwnershipState state) => state switch
     {
         OwnershipState.Owned => Localization.T("Dysk dostępny (Owned)", "Disk available (Owned)"),
         OwnershipState.Acquiring => Localization.T("Przejmowanie dysku...", "Acquiring disk..."),
@@ -934,7 +934,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
     };
 
 
-    private static string PolishHealth(DiskHealthState state) => state switch
+    private static string HealthText(DiskHealthState state) => state switch
     {
         DiskHealthState.Healthy => Localization.T("Zdrowy", "Healthy"),
         DiskHealthState.Warning => Localization.T("Ostrzeżenie", "Warning"),
@@ -944,7 +944,7 @@ public partial class MainWindow : DXWindow, INotifyPropertyChanged
         _ => Localization.T("Nieznany", "Unknown")
     };
 
-    private static string PolishIntegrity(IntegrityProtectionState state) => state switch
+    private static string IntegrityText(IntegrityProtectionState state) => state switch
     {
         IntegrityProtectionState.Active => Localization.T("OK / ochrona aktywna", "OK / protection active"),
         IntegrityProtectionState.NotInitialized => Localization.T("Ochrona niezainicjalizowana", "Protection not initialized"),
