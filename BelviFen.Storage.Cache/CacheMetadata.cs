@@ -50,22 +50,22 @@ internal sealed record WalRecord(string Key, long Version, byte[] Data, long? Fe
 
     public static byte[] Serialize(string key, long version, ReadOnlyMemory<byte> data, long? fencingToken = null)
     {
-        var key1 = Encoding.UTF8.GetBytes(key);
+        var keyBytes = Encoding.UTF8.GetBytes(key);
         var hash = SHA256.HashData(data.Span);
         // Fixed 64-byte header: magic, format version, data version, key length, data length,
         // fencing token (bytes 24-31) and SHA-256 (bytes 32-63), then key and data.
-        var buffer = new byte[64 + key1.Length + data.Length];
+        var buffer = new byte[64 + keyBytes.Length + data.Length];
         BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(0, 4), Magic);
         BinaryPrimitives.WriteInt32LittleEndian(buffer.AsSpan(4, 4), CurrentFormatVersion);
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(8, 8), version);
-        BinaryPrimitives.WriteInt32LittleEndian(buffer.AsSpan(16, 4), key1.Length);
+        BinaryPrimitives.WriteInt32LittleEndian(buffer.AsSpan(16, 4), keyBytes.Length);
         BinaryPrimitives.WriteInt32LittleEndian(buffer.AsSpan(20, 4), data.Length);
         // A null token is written as 0, and reading turns 0 or less back into null, so 0 can't be
         // a real token.
         BinaryPrimitives.WriteInt64LittleEndian(buffer.AsSpan(24, 8), fencingToken ?? 0);
         hash.CopyTo(buffer.AsSpan(32, 32));
-        key1.CopyTo(buffer.AsSpan(64));
-        data.Span.CopyTo(buffer.AsSpan(64 + key1.Length));
+        keyBytes.CopyTo(buffer.AsSpan(64));
+        data.Span.CopyTo(buffer.AsSpan(64 + keyBytes.Length));
         return buffer;
     }
 
