@@ -1,6 +1,6 @@
 namespace BelviFen.Leasing;
 
-/// <summary>Model ownershipu dysku wymagany przez roadmapę M3.</summary>
+/// <summary>Model ownershipu dysku.</summary>
 public enum OwnershipState
 {
     NoLease,

@@ -4,7 +4,7 @@ using BelviFen.Storage.Chunk;
 namespace BelviFen.Leasing;
 
 /// <summary>
-/// M3 lease: dokument lease.json oraz osobny licznik fencing. Renew odświeża RenewedUtc;
+/// Lease: dokument lease.json oraz osobny licznik fencing. Renew odświeża RenewedUtc;
 /// przejęcie po wygaśnięciu ustawia świeży ExpiresUtc wyłącznie po CAS-owym przejęciu.
 /// </summary>
 public class RevisionedRemoteLeaseManager : IRemoteLeaseManager
