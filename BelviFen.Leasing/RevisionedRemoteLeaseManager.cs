@@ -11,7 +11,7 @@ public class RevisionedRemoteLeaseManager : IRemoteLeaseManager
 {
     private const string LeaseKey = "lease.json";
     private const string FenceKey = "lease-fence.json";
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     private readonly IRevisionedChunkStore _store;
     private readonly RemoteLeaseOptions _options;
     private readonly TimeProvider _time;
