@@ -1,6 +1,6 @@
 namespace BelviFen.Leasing;
 
-/// <summary>Kryterium blokujące SQLite PutPage/FlushRange i upload chunków/indeksu bez poprawnego lease.</summary>
+/// <summary>Kryterium blokujące lokalne zapisy i upload chunków/indeksu bez poprawnego lease.</summary>
 public interface IRemoteWriteGate
 {
     OwnershipState State { get; }
