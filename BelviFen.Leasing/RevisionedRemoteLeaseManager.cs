@@ -4,14 +4,14 @@ using BelviFen.Storage.Chunk;
 namespace BelviFen.Leasing;
 
 /// <summary>
-/// M3 lease: dokument lease.json oraz osobny licznik fencing. Renew odświeża RenewedUtc;
+/// Lease: dokument lease.json oraz osobny licznik fencing. Renew odświeża RenewedUtc;
 /// przejęcie po wygaśnięciu ustawia świeży ExpiresUtc wyłącznie po CAS-owym przejęciu.
 /// </summary>
 public class RevisionedRemoteLeaseManager : IRemoteLeaseManager
 {
     private const string LeaseKey = "lease.json";
     private const string FenceKey = "lease-fence.json";
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new(System.Text.Json.JsonSerializerDefaults.Web) { WriteIndented = true };
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web) { WriteIndented = true };
     private readonly IRevisionedChunkStore _store;
     private readonly RemoteLeaseOptions _options;
     private readonly TimeProvider _time;
