@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json.Serialization;
-using BelviFen.Storage.Chunk;
-
 namespace BelviFen.Management;
 
 /// <summary>

@@ -1,10 +1,3 @@
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography;
-using BelviFen.Leasing;
-using BelviFen.Storage.Chunk;
-using System.IO.Pipes;
-
 namespace BelviFen.Management;
 
 public sealed record DiskConfiguration

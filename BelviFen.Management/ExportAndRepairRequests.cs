@@ -1,6 +1,3 @@
-using System.IO.Pipes;
-using System.Text.Json;
-
 namespace BelviFen.Management;
 
 /// <summary>

@@ -1,7 +1,3 @@
-using System.Threading.Channels;
-using BelviFen.Storage.Chunk;
-using System.Security.Cryptography;
-
 namespace BelviFen.Management;
 
 /// <summary>

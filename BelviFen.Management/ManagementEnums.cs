@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using BelviFen.Leasing;
-
 namespace BelviFen.Management;
 
 public enum ProviderProductStatus { Available, Experimental, Blocked }

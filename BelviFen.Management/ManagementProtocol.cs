@@ -1,8 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using BelviFen.Leasing;
-using BelviFen.Storage.Chunk;
-
 namespace BelviFen.Management;
 
 public static class ManagementProtocol

@@ -1,8 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using BelviFen.Storage.Chunk;
-
 namespace BelviFen.Management;
 
 /// <summary>
