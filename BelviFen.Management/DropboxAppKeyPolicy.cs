@@ -16,9 +16,9 @@ public static class DropboxAppKeyPolicy
     {
         if (useCustomApp)
         {
-            var app = string.IsNullOrWhiteSpace(customAppKey) ? null : customAppKey.Trim();
-            if (app is null) throw new InvalidDataException("Podaj App Key własnej aplikacji Dropbox.");
-            return new DropboxAppKeySelection(true, app, app);
+            var customKey = string.IsNullOrWhiteSpace(customAppKey) ? null : customAppKey.Trim();
+            if (customKey is null) throw new InvalidDataException("Podaj App Key własnej aplikacji Dropbox.");
+            return new DropboxAppKeySelection(true, customKey, customKey);
         }
 
         var official = officialAppKey?.Trim() ?? string.Empty;
