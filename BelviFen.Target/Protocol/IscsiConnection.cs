@@ -158,9 +158,9 @@ internal sealed class IscsiConnection(
                     _initialR2T = true;
                     answer.Add(new(key, "Yes")); break;
                 case "MaxRecvDataSegmentLength":
-                    if (TryParseNegotiatedLength(value, out var targetMaximum))
+                    if (TryParseNegotiatedLength(value, out var initiatorRecvLength))
                     {
-                        _initiatorMaxRecvDataSegmentLength = targetMaximum;
+                        _initiatorMaxRecvDataSegmentLength = initiatorRecvLength;
                         log("Initiator MaxRecvDataSegmentLength=" +
                             _initiatorMaxRecvDataSegmentLength);
                     }
