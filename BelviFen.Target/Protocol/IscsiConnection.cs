@@ -571,13 +571,13 @@ internal sealed class IscsiConnection(
     /// Fills StatSN, ExpCmdSN and MaxCmdSN. StatSN advances only for PDUs that carry status, so
     /// Data-In without status and R2T reuse the current value.
     /// </summary>
-    private void Sequence(byte[] h, bool bearing)
+    private void Sequence(byte[] h, bool carriesStatus)
     {
         IscsiPdu.WriteUInt32(h, 24, _statSn);
         IscsiPdu.WriteUInt32(h, 28, _expCmdSn);
         // The window is 32 commands, e.g. ExpCmdSN 10 gives MaxCmdSN 42.
         IscsiPdu.WriteUInt32(h, 32, _expCmdSn + CommandWindow);
-        if (bearing) _statSn++;
+        if (carriesStatus) _statSn++;
     }
 
     private void LogScsiResponse(byte[] h, int dataSegmentLength,
