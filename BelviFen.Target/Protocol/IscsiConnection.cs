@@ -23,7 +23,7 @@ internal sealed class IscsiConnection(
     private uint _statSn;
     private uint _expCmdSn;
     private uint _nextTtt = 1;
-    private bool _full;
+    private bool _fullFeaturePhase;
     private bool _discovery;
     private bool _targetSelected;
     private bool _sentTpgt;
@@ -50,7 +50,7 @@ internal sealed class IscsiConnection(
                 if (pdu is null) break;
                 // Until a login reaches full feature phase, any other opcode ends the connection
                 // instead of being rejected, because no session parameters exist yet.
-                if (!_full && pdu.Opcode != 3)
+                if (!_fullFeaturePhase && pdu.Opcode != 3)
                     throw new InvalidDataException(
                         "Przed Full Feature Phase dozwolony jest tylko Login Request.");
                 // DispatchAsync returns false for logout or a failed login, which closes the
@@ -236,7 +236,7 @@ internal sealed class IscsiConnection(
         if (transit && next == 3)
         {
             _firstBurstLength = Math.Min(_firstBurstLength, _maxBurstLength);
-            _full = true;
+            _fullFeaturePhase = true;
             log("Login iSCSI zakończony: session=" +
                 (_discovery ? "Discovery" : "Normal") + ", LUN=0");
             log($"Negotiated MaxRecvDataSegmentLength=" +
