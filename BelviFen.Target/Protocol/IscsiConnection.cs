@@ -127,9 +127,8 @@ internal sealed class IscsiConnection(
         // Bit 0x40 is the Continue flag; text split across PDUs is not assembled, so it is refused
         // outright.
         if ((req.Header[1] & 0x40) != 0) { status = 2; detail = 0x0b; }
-        foreach (var pair in ParseText(req.Data))
+        foreach (var (key, value) in ParseText(req.Data))
         {
-            var (key, value) = pair;
             switch (key)
             {
                 case "InitiatorName":
