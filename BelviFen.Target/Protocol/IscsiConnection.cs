@@ -468,7 +468,7 @@ internal sealed class IscsiConnection(
                 if (segment.Final) flags |= 0x80;
                 if (segment.StatusPresent) flags |= 0x01;
                 var h = IscsiPdu.CreateHeader(0x25, flags);
-                h[3] = 0;
+                h[3] = ScsiResult.Good;
                 IscsiPdu.WriteUInt32(h, 16, itt);
                 IscsiPdu.WriteUInt32(h, 20, 0xffffffff);
                 Sequence(h, segment.StatusPresent);
