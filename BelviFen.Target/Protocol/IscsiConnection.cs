@@ -23,7 +23,7 @@ internal sealed class IscsiConnection(
     private uint _statSn;
     private uint _expCmdSn;
     private uint _nextTtt = 1;
-    private bool _full;
+    private bool _fullFeaturePhase;
     private bool _discovery;
     private bool _targetSelected;
     private bool _sentTpgt;
@@ -50,7 +50,7 @@ internal sealed class IscsiConnection(
                 if (pdu is null) break;
                 // Until a login reaches full feature phase, any other opcode ends the connection
                 // instead of being rejected, because no session parameters exist yet.
-                if (!_full && pdu.Opcode != 3)
+                if (!_fullFeaturePhase && pdu.Opcode != 3)
                     throw new InvalidDataException(
                         "Przed Full Feature Phase dozwolony jest tylko Login Request.");
                 // DispatchAsync returns false for logout or a failed login, which closes the
@@ -127,9 +127,8 @@ internal sealed class IscsiConnection(
         // Bit 0x40 is the Continue flag; text split across PDUs is not assembled, so it is refused
         // outright.
         if ((req.Header[1] & 0x40) != 0) { status = 2; detail = 0x0b; }
-        foreach (var pair in ParseText(req.Data))
+        foreach (var (key, value) in ParseText(req.Data))
         {
-            var (key, value) = pair;
             switch (key)
             {
                 case "InitiatorName":
@@ -158,9 +157,9 @@ internal sealed class IscsiConnection(
                     _initialR2T = true;
                     answer.Add(new(key, "Yes")); break;
                 case "MaxRecvDataSegmentLength":
-                    if (TryParseNegotiatedLength(value, out var targetMaximum))
+                    if (TryParseNegotiatedLength(value, out var initiatorRecvLength))
                     {
-                        _initiatorMaxRecvDataSegmentLength = targetMaximum;
+                        _initiatorMaxRecvDataSegmentLength = initiatorRecvLength;
                         log("Initiator MaxRecvDataSegmentLength=" +
                             _initiatorMaxRecvDataSegmentLength);
                     }
@@ -236,7 +235,7 @@ internal sealed class IscsiConnection(
         if (transit && next == 3)
         {
             _firstBurstLength = Math.Min(_firstBurstLength, _maxBurstLength);
-            _full = true;
+            _fullFeaturePhase = true;
             log("Login iSCSI zakończony: session=" +
                 (_discovery ? "Discovery" : "Normal") + ", LUN=0");
             log($"Negotiated MaxRecvDataSegmentLength=" +
@@ -469,7 +468,7 @@ internal sealed class IscsiConnection(
                 if (segment.Final) flags |= 0x80;
                 if (segment.StatusPresent) flags |= 0x01;
                 var h = IscsiPdu.CreateHeader(0x25, flags);
-                h[3] = 0;
+                h[3] = ScsiResult.Good;
                 IscsiPdu.WriteUInt32(h, 16, itt);
                 IscsiPdu.WriteUInt32(h, 20, 0xffffffff);
                 Sequence(h, segment.StatusPresent);
@@ -571,13 +570,13 @@ internal sealed class IscsiConnection(
     /// Fills StatSN, ExpCmdSN and MaxCmdSN. StatSN advances only for PDUs that carry status, so
     /// Data-In without status and R2T reuse the current value.
     /// </summary>
-    private void Sequence(byte[] h, bool bearing)
+    private void Sequence(byte[] h, bool carriesStatus)
     {
         IscsiPdu.WriteUInt32(h, 24, _statSn);
         IscsiPdu.WriteUInt32(h, 28, _expCmdSn);
         // The window is 32 commands, e.g. ExpCmdSN 10 gives MaxCmdSN 42.
         IscsiPdu.WriteUInt32(h, 32, _expCmdSn + CommandWindow);
-        if (bearing) _statSn++;
+        if (carriesStatus) _statSn++;
     }
 
     private void LogScsiResponse(byte[] h, int dataSegmentLength,
