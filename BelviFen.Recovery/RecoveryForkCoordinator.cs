@@ -51,11 +51,11 @@ public sealed class RecoveryForkCoordinator : IRecoveryForkCoordinator
         if (destinationInstallationId == Guid.Empty) throw new ArgumentException("Destination installationId jest wymagany.");
         if (string.IsNullOrWhiteSpace(destinationFolderName)) throw new ArgumentException("Nazwa folderu docelowego jest wymagana.");
         var snapshot = await _operations.CaptureSourceAsync(sourceLocationOpaqueId, cancellationToken).ConfigureAwait(false);
-        var (size, details) = await _operations.EstimateAsync(sourceLocationOpaqueId, snapshot, cancellationToken).ConfigureAwait(false);
+        var (requiredBytes, copyMethod) = await _operations.EstimateAsync(sourceLocationOpaqueId, snapshot, cancellationToken).ConfigureAwait(false);
         return new RecoveryForkPlan(
             Guid.NewGuid(), providerId.Trim(), sourceDiskId, Guid.NewGuid(),
             destinationInstallationId, sourceLocationOpaqueId, destinationParentOpaqueId,
-            destinationFolderName.Trim(), snapshot, size, details, DateTimeOffset.UtcNow);
+            destinationFolderName.Trim(), snapshot, requiredBytes, copyMethod, DateTimeOffset.UtcNow);
     }
 
     /// <inheritdoc/>
