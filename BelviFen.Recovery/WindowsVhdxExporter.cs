@@ -42,53 +42,46 @@ public sealed class WindowsVhdxExporter : IVhdxExporter
 		var started = DateTimeOffset.UtcNow;
 		var stopwatch = Stopwatch.StartNew();
 		int processed = 0; long downloaded = 0;
-		try
+		int verified;
+		// The disk must be detached before verification reattaches it read-only and before the
+		// move, so writing stays inside this using block.
+		using (var disk = NativeVirtualDisk.CreateAndAttach(
+				partial, options.LogicalSize, options.ChunkSize, options.SectorSize, writable: true))
 		{
-			int verified;
-			// The disk must be detached before verification reattaches it read-only and before the
-			// move, so writing stays inside this using block.
-			using (var disk = NativeVirtualDisk.CreateAndAttach(
-					partial, options.LogicalSize, options.ChunkSize, options.SectorSize, writable: true))
+			// Writes go to the attached disk's physical device path, not to the .vhdx
+			// container, so the container format is kept up by the driver.
+			using var target = File.OpenHandle(
+					disk.PhysicalPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite,
+					FileOptions.WriteThrough | FileOptions.Asynchronous);
+			foreach (var chunk in chunks)
 			{
-				// Writes go to the attached disk's physical device path, not to the .vhdx
-				// container, so the container format is kept up by the driver.
-				using var target = File.OpenHandle(
-						disk.PhysicalPath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite,
-						FileOptions.WriteThrough | FileOptions.Asynchronous);
-				foreach (var chunk in chunks)
-				{
-					cancellationToken.ThrowIfCancellationRequested();
-					var data = await source.ReadVerifiedChunkAsync(chunk.Key, cancellationToken).ConfigureAwait(false);
-					if (data.Length != chunk.Size) throw new InvalidDataException($"Chunk {chunk.Key} ma nieprawidłową długość.");
-					// Chunks are placed by index, not by list order: index 3 with a 4 MiB chunk
-					// size lands at offset 12 MiB. Checked arithmetic turns overflow into an
-					// exception.
-					var offset = checked(chunk.ChunkIndex * options.ChunkSize);
-					await RandomAccess.WriteAsync(target, data, offset, cancellationToken).ConfigureAwait(false);
-					processed++; downloaded += data.Length;
-					Report(progress, chunks.Count, processed, offset + data.Length, downloaded, options.LogicalSize, stopwatch.Elapsed, chunk.Key);
-				}
-				// Flushes before detach so the later read-back and the move see every written
-				// byte.
-				RandomAccess.FlushToDisk(target);
+				cancellationToken.ThrowIfCancellationRequested();
+				var data = await source.ReadVerifiedChunkAsync(chunk.Key, cancellationToken).ConfigureAwait(false);
+				if (data.Length != chunk.Size) throw new InvalidDataException($"Chunk {chunk.Key} ma nieprawidłową długość.");
+				// Chunks are placed by index, not by list order: index 3 with a 4 MiB chunk
+				// size lands at offset 12 MiB. Checked arithmetic turns overflow into an
+				// exception.
+				var offset = checked(chunk.ChunkIndex * options.ChunkSize);
+				await RandomAccess.WriteAsync(target, data, offset, cancellationToken).ConfigureAwait(false);
+				processed++; downloaded += data.Length;
+				Report(progress, chunks.Count, processed, offset + data.Length, downloaded, options.LogicalSize, stopwatch.Elapsed, chunk.Key);
 			}
-			// When verification is off, the report records zero verified chunks.
-			verified = options.VerifyAfterExport ? await VerifyAsync(
-				partial, source, options.ChunkSize, progress, cancellationToken).ConfigureAwait(false) : 0;
-			// The rename happens only after writing and any verification succeed, so a failure
-			// leaves only the partial file.
-			File.Move(partial, destination);
-			var report = new VhdxExportReport(options.DiskId, options.DisplayName, destination, options.LogicalSize,
-				processed, verified, started, DateTimeOffset.UtcNow, options.VerifyAfterExport, "SUCCESS");
-			// The report is written after the move, so a failure here leaves a finished VHDX
-			// without its report.
-			await ExportReportWriter.WriteAsync(report, cancellationToken).ConfigureAwait(false);
-			return report;
+			// Flushes before detach so the later read-back and the move see every written
+			// byte.
+			RandomAccess.FlushToDisk(target);
 		}
-		catch
-		{
-			throw;
-		}
+		// When verification is off, the report records zero verified chunks.
+		verified = options.VerifyAfterExport ? await VerifyAsync(
+			partial, source, options.ChunkSize, progress, cancellationToken).ConfigureAwait(false) : 0;
+		// The rename happens only after writing and any verification succeed, so a failure
+		// leaves only the partial file.
+		File.Move(partial, destination);
+		var report = new VhdxExportReport(options.DiskId, options.DisplayName, destination, options.LogicalSize,
+			processed, verified, started, DateTimeOffset.UtcNow, options.VerifyAfterExport, "SUCCESS");
+		// The report is written after the move, so a failure here leaves a finished VHDX
+		// without its report.
+		await ExportReportWriter.WriteAsync(report, cancellationToken).ConfigureAwait(false);
+		return report;
 	}
 
 	/// <summary>Reads verified chunk ranges from an attached VHDX and compares them with the recovery source.</summary>
