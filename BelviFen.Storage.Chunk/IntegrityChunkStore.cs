@@ -173,7 +173,7 @@ public sealed class IntegrityChunkStore : IRevisionedChunkStore, IRevisionMetada
                 // than ours. In that case the conflict is rethrown so a newer record is not rolled
                 // back.
                 try{await _revisioned.CreateIfAbsentAsync(MetadataKey(key),bytes,ct).ConfigureAwait(false);}
-                catch(RemoteWriteConflictException ex)
+                catch(RemoteWriteConflictException)
                 {
                     var current=await TryReadMetadataAsync(key,ct).ConfigureAwait(false);
                     if(current is null||current.Value.Document.Generation>generation)throw;
