@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json;
 namespace BelviFen.Storage.Chunk;
 
-/// <summary>Wrapper integrity nad dowolnym ChunkStore bez wymagania hasha/version w providerach S3/B2.</summary>
+/// <summary>Integrity wrapper over any ChunkStore, requiring no hash or version support from S3/B2 providers.</summary>
 public sealed class IntegrityChunkStore : IRevisionedChunkStore, IRevisionMetadataStore, IIntegrityChunkStore, IIntegrityRecoveryStore
 {
     private const int FormatVersion = 1;
