@@ -14,7 +14,7 @@ public sealed record ProviderCapabilities(
     public bool Supports(ProviderCapability capability) => (Flags & capability) == capability;
 
     /// <summary>
-    /// Weryfikuje operation-level capabilities wymagane dla exclusive read/write.
+    /// Checks the operation-level capabilities required for exclusive read/write.
     /// </summary>
     public void RequireSafeReadWriteLease()
     {
