@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json;
 namespace BelviFen.Storage.Chunk;
 
-/// <summary>Wrapper integrity nad dowolnym ChunkStore bez wymagania hasha/version w providerach S3/B2.</summary>
+/// <summary>Integrity wrapper over any ChunkStore, requiring no hash or version support from S3/B2 providers.</summary>
 public sealed class IntegrityChunkStore : IRevisionedChunkStore, IRevisionMetadataStore, IIntegrityChunkStore, IIntegrityRecoveryStore
 {
     private const int FormatVersion = 1;
@@ -23,7 +23,7 @@ public sealed class IntegrityChunkStore : IRevisionedChunkStore, IRevisionMetada
     /// unprotected with Unknown health. Any other read or validation failure marks the store
     /// critical and is rethrown. The status file is optional.
     /// </summary>
-    public static async ValueTask<IntegrityChunkStore> OpenAsync(IChunkStore inner,Guid diskId,Action<string>? log=null,CancellationToken cancellationToken=default){var store=new IntegrityChunkStore(inner,diskId,log);try{var f=await inner.ReadAsync(FormatKey,cancellationToken);store.ValidateFormat(f);store._protection=IntegrityProtectionState.Active;store._health=DiskHealthState.Healthy;try{var s=await inner.ReadAsync(StatusKey,cancellationToken);store.LoadStatus(s);}catch(ChunkNotFoundException){}}catch(ChunkNotFoundException){store._protection=IntegrityProtectionState.NotInitialized;store._health=DiskHealthState.Unknown;}catch(OperationCanceledException){throw;}catch(Exception ex){store.RecordCritical($"Integrity metadata corruption: {ex.Message}");throw;}return store;}
+    public static async ValueTask<IntegrityChunkStore> OpenAsync(IChunkStore inner,Guid diskId,Action<string>? log=null,CancellationToken cancellationToken=default){var store=new IntegrityChunkStore(inner,diskId,log);try{var formatBytes=await inner.ReadAsync(FormatKey,cancellationToken);store.ValidateFormat(formatBytes);store._protection=IntegrityProtectionState.Active;store._health=DiskHealthState.Healthy;try{var statusBytes=await inner.ReadAsync(StatusKey,cancellationToken);store.LoadStatus(statusBytes);}catch(ChunkNotFoundException){}}catch(ChunkNotFoundException){store._protection=IntegrityProtectionState.NotInitialized;store._health=DiskHealthState.Unknown;}catch(OperationCanceledException){throw;}catch(Exception ex){store.RecordCritical($"Integrity metadata corruption: {ex.Message}");throw;}return store;}
     public IntegrityRuntimeStatus GetIntegrityStatus()=>new(_protection,_health,Volatile.Read(ref _allocated),Volatile.Read(ref _verified),Volatile.Read(ref _corrupted),Volatile.Read(ref _missing),_lastQuick,_lastFull,_lastError);
     public bool SupportsRevisionedOperations=>_revisioned is not null;
     /// <summary>
@@ -173,7 +173,7 @@ public sealed class IntegrityChunkStore : IRevisionedChunkStore, IRevisionMetada
                 // than ours. In that case the conflict is rethrown so a newer record is not rolled
                 // back.
                 try{await _revisioned.CreateIfAbsentAsync(MetadataKey(key),bytes,ct).ConfigureAwait(false);}
-                catch(RemoteWriteConflictException ex)
+                catch(RemoteWriteConflictException)
                 {
                     var current=await TryReadMetadataAsync(key,ct).ConfigureAwait(false);
                     if(current is null||current.Value.Document.Generation>generation)throw;
