@@ -10,8 +10,8 @@ internal static class DropboxClientFactory
         credential.Kind switch
         {
             DropboxAuthenticationKind.OAuthRefreshToken => new(
-                credential.RefreshToken,
-                credential.AppKey,
+                credential.RefreshToken!,
+                credential.AppKey!,
                 new global::Dropbox.Api.DropboxClientConfig(userAgent)
                 {
                     HttpClient = new HttpClient
