@@ -39,6 +39,3 @@ public sealed record OneDriveStoredCredential
         return parsed;
     }
 }
-
-public sealed record OneDriveOAuthStart(string SessionId,
-    Uri AuthorizationUri, Uri RedirectUri, DateTimeOffset ExpiresUtc);
