@@ -75,17 +75,17 @@ public sealed class OneDriveVersionedObjectStore : IVersionedObjectStore
         var segments=key.Split('/'); var parentId=_root.ItemId;
         for(var index=0;index<segments.Length-1;index++)
         {
-            var name=segments[index]; var childKey="drives/"+OneDriveGraphClient.Escape(_root.DriveId)+"/items/"+OneDriveGraphClient.Escape(parentId)+":/"+Uri.EscapeDataString(name)+"?$select=id,folder";
+            var name=segments[index]; var childByName="drives/"+OneDriveGraphClient.Escape(_root.DriveId)+"/items/"+OneDriveGraphClient.Escape(parentId)+":/"+Uri.EscapeDataString(name)+"?$select=id,folder";
             // A file sitting where a folder is needed stops the write, since the object could
             // never be placed under it.
-            try{ var existing=await _graph.GetJsonAsync(childKey,name,ct).ConfigureAwait(false); if(!existing.TryGetProperty("folder",out _)) throw new ChunkStoreApiException("'"+name+"' istnieje w OneDrive, ale nie jest folderem.",false); parentId=existing.GetProperty("id").GetString()!; continue; }
+            try{ var existing=await _graph.GetJsonAsync(childByName,name,ct).ConfigureAwait(false); if(!existing.TryGetProperty("folder",out _)) throw new ChunkStoreApiException("'"+name+"' istnieje w OneDrive, ale nie jest folderem.",false); parentId=existing.GetProperty("id").GetString()!; continue; }
             catch(ChunkNotFoundException){}
             // conflictBehavior "fail" makes a concurrent create surface as a conflict rather than
             // producing a renamed duplicate folder.
             using var request=new HttpRequestMessage(HttpMethod.Post,OneDriveGraphClient.GraphUri($"drives/{OneDriveGraphClient.Escape(_root.DriveId)}/items/{OneDriveGraphClient.Escape(parentId)}/children")); request.Content=JsonContent.Create(new Dictionary<string,object>{["name"]=name,["folder"]=new Dictionary<string,object>(),["@microsoft.graph.conflictBehavior"]="fail"});
             // A 409 means another writer created the folder between the lookup and the POST, so
             // the existing folder is fetched and used instead of failing the write.
-            var (response,_)=await _graph.SendAsync(request,"MKDIR "+name,ct).ConfigureAwait(false); using(response) { if(response.StatusCode==HttpStatusCode.Conflict){ var existing=await _graph.GetJsonAsync(childKey,name,ct).ConfigureAwait(false); parentId=existing.GetProperty("id").GetString()!; continue; } await _graph.EnsureSuccessAsync(response,name,ct).ConfigureAwait(false); var created=await response.Content.ReadFromJsonAsync<JsonElement>(ct).ConfigureAwait(false); parentId=created.GetProperty("id").GetString()!; }
+            var (response,_)=await _graph.SendAsync(request,"MKDIR "+name,ct).ConfigureAwait(false); using(response) { if(response.StatusCode==HttpStatusCode.Conflict){ var existing=await _graph.GetJsonAsync(childByName,name,ct).ConfigureAwait(false); parentId=existing.GetProperty("id").GetString()!; continue; } await _graph.EnsureSuccessAsync(response,name,ct).ConfigureAwait(false); var created=await response.Content.ReadFromJsonAsync<JsonElement>(ct).ConfigureAwait(false); parentId=created.GetProperty("id").GetString()!; }
         }
     }
     private string ItemByPath(string key)=>"drives/"+OneDriveGraphClient.Escape(_root.DriveId)+"/items/"+OneDriveGraphClient.Escape(_root.ItemId)+":/"+OneDriveGraphClient.EscapePath(key);
