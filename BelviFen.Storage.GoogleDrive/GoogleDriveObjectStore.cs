@@ -259,7 +259,6 @@ public sealed class GoogleDriveObjectStore : IChunkStore, IAsyncDisposable
         });
         using var response = await _client.SendAsync(request, $"MKDIR {name}", ct).ConfigureAwait(false);
         await _client.EnsureSuccessAsync(response, name, ct).ConfigureAwait(false);
-        // Clone before the response disposal.
         var item = await response.Content.ReadFromJsonAsync<JsonElement>(ct).ConfigureAwait(false);
         // Cloning lets the element outlive the parsed document and the response that the using
         // declaration disposes when the method returns.
