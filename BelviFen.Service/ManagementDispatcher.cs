@@ -28,7 +28,7 @@ public sealed partial class ManagementDispatcher
     /// </summary>
     public async Task<object?> DispatchAsync(string operation,JsonElement payload,CancellationToken ct) => operation switch
     {
-        "GetManagementApiInfo"=>new ManagementApiInfo(14,typeof(ManagementDispatcher).Assembly.GetName().Version?.ToString()??"unknown"),
+        "GetManagementApiInfo"=>new ManagementApiInfo(ManagementProtocol.CurrentVersion,typeof(ManagementDispatcher).Assembly.GetName().Version?.ToString()??"unknown"),
         "GetLicenseStatus"=>await GetLicenseStatusAsync(ct),
         "RefreshLicense"=>await RefreshLicenseAsync(ct),
         "BeginLicenseDeviceAuthorization"=>await BeginLicenseDeviceAuthorizationAsync(ct),
