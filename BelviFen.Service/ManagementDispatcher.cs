@@ -131,7 +131,7 @@ public sealed partial class ManagementDispatcher
         var dropbox=values.SingleOrDefault(item=>item.Provider==StorageProvider.Dropbox);
         var oneDrive=values.SingleOrDefault(item=>item.Provider==StorageProvider.OneDrive);
         var googleDrive=values.SingleOrDefault(item=>item.Provider==StorageProvider.GoogleDrive);
-        var driveProduct=ProviderProductCatalog.Get(StorageProvider.Dropbox);
+        var dropboxProduct=ProviderProductCatalog.Get(StorageProvider.Dropbox);
         var oneDriveProduct=ProviderProductCatalog.Get(StorageProvider.OneDrive);
         var googleDriveProduct=ProviderProductCatalog.Get(StorageProvider.GoogleDrive);
         var localProduct=ProviderProductCatalog.Get(StorageProvider.Local);
@@ -142,9 +142,9 @@ public sealed partial class ManagementDispatcher
         [
             new CloudProviderView(StorageProvider.Dropbox,dropbox is not null,dropbox is null?"Nie skonfigurowano":"Połączono",
                 dropbox?.Account,dropbox?.CredentialId,dropbox?.AuthenticationKind??ProviderAuthenticationKind.OAuthPkce,dropbox?.UseCustomApp ?? false,
-                dropbox?.UseCustomApp==true?dropbox.CustomAppKey:null,dropboxOAuth.DeveloperTokenEnabled,driveProduct.DisplayName,
-                driveProduct.Status,driveProduct.MobilityPolicy,driveProduct.CanConfigure,driveProduct.ServerSideRecoveryImplemented,
-                driveProduct.Advantages,driveProduct.Limitations,driveProduct.RecoveryPolicy),
+                dropbox?.UseCustomApp==true?dropbox.CustomAppKey:null,dropboxOAuth.DeveloperTokenEnabled,dropboxProduct.DisplayName,
+                dropboxProduct.Status,dropboxProduct.MobilityPolicy,dropboxProduct.CanConfigure,dropboxProduct.ServerSideRecoveryImplemented,
+                dropboxProduct.Advantages,dropboxProduct.Limitations,dropboxProduct.RecoveryPolicy),
             new CloudProviderView(StorageProvider.OneDrive,oneDrive is not null,oneDrive is null?"Nie skonfigurowano":"Połączono",
                 oneDrive?.Account,oneDrive?.CredentialId,ProviderAuthenticationKind.OAuthPkce,false,null,false,oneDriveProduct.DisplayName,
                 oneDriveProduct.Status,oneDriveProduct.MobilityPolicy,oneDriveProduct.CanConfigure,oneDriveProduct.ServerSideRecoveryImplemented,
