@@ -174,9 +174,9 @@ public sealed class RecoveryService(
                 // Ownership is verified against this installation's id before the gate is marked
                 // verified.
                 await InstallationBoundOwnership.VerifyAsync(remote, disk.DiskId, installationId, ct).ConfigureAwait(false);
-                var onedriveGate = new InstallationBoundWriteGate();
-                onedriveGate.MarkVerified();
-                writeGate = onedriveGate;
+                var installationGate = new InstallationBoundWriteGate();
+                installationGate.MarkVerified();
+                writeGate = installationGate;
                 // Only this branch sets the flag, which lets the cache recover without a fencing
                 // token because no remote lease exists for these providers.
                 installationBoundUnfencedRecovery = true;
