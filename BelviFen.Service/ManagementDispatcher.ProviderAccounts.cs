@@ -74,7 +74,7 @@ public sealed partial class ManagementDispatcher
                 }
             }
             log.Write($"Dropbox OAuth connected account={result.AccountId} scopes={result.GrantedScopes.Count}");
-            var view = new CloudProviderView(
+            return new CloudProviderView(
                 StorageProvider.Dropbox,
                 true,
                 "Połączono",
@@ -84,7 +84,6 @@ public sealed partial class ManagementDispatcher
                 completion.UseCustomApp,
                 completion.UseCustomApp ? completion.CustomAppKey : null,
                 dropboxOAuth.DeveloperTokenEnabled);
-            return view;
         }
         catch
         {
